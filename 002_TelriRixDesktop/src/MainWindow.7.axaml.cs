@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace TelriRix.Desktop;
+
+public partial class MainWindow : Window
+{
+}

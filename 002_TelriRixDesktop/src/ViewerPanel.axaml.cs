@@ -1,0 +1,20 @@
+using Avalonia.Controls;
+using TelriRix.Desktop.Services;
+using TelriRix.Infrastructure.Auth;
+using System.Text.Json;
+using TelriRix.Application.Services;
+using TelriRix.Infrastructure.Audio;
+using TelriRix.Infrastructure.Listening;
+
+namespace TelriRix.Desktop;
+
+public partial class ViewerPanel : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML; the panel has no logic of its own here.
+    /// </summary>
+    public ViewerPanel()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,13 @@
+namespace TelriRix.Desktop.Views;
+
+using Avalonia.Controls;
+
+public partial class SplashWindow : Window
+{
+    public SplashWindow()
+    {
+        // Loads the XAML layout; the status text binds to a SplashViewModel supplied as
+        // DataContext.
+        this.InitializeComponent();
+    }
+}

@@ -1,0 +1,243 @@
+using System;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using TelriRix.Desktop.Theme;
+
+namespace TelriRix.Desktop.Views;
+
+public partial class ThemeEditorWindow : Window
+{
+    /// <summary>
+    /// Binds to the current DataContext with no path, so the converter receives the whole bound
+    /// object; the resource must exist or the cast throws when this runs.
+    /// </summary>
+    TextBlock BackgroundModeModePreviewText()
+    {
+        var item = new TextBlock();
+        item.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding
+        {
+            Converter = (Avalonia.Data.Converters.IValueConverter)this.Resources["ThemeBackgroundModeLabelConverter"]!
+        });
+        return item;
+    }
+
+    /// <summary>
+    /// Builds the same binding as BackgroundModeModePreviewText, through the same converter
+    /// resource.
+    /// </summary>
+    TextBlock BackgroundModeModeColorText()
+    {
+        var item = new TextBlock();
+        item.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding
+        {
+            Converter = (Avalonia.Data.Converters.IValueConverter)this.Resources["ThemeBackgroundModeLabelConverter"]!
+        });
+        return item;
+    }
+} // end ThemeEditorWindow
+
+internal sealed class UnsavedChangesDialog : Window
+{
+    /// <summary>
+    /// Starts as "cancel" so closing by the title bar, Escape or any path that skips the buttons
+    /// reads as cancel, never as save or discard.
+    /// </summary>
+    string _result = "cancel";
+
+    public UnsavedChangesDialog()
+    {
+        Title = "Unsaved Changes";
+        Width = 540;
+        MinWidth = 500;
+        // Width stays fixed at 540 and the height follows the content, so a long wrapped message
+        // grows the dialog downward instead of clipping.
+        SizeToContent = SizeToContent.Height;
+        CanResize = false;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Background = UiPalette.AppChromeBg;
+
+        var msg = new TextBlock
+        {
+            Text = "You have unsaved changes to this theme.",
+            Foreground = UiPalette.TextPrimary,
+            FontSize = 14,
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 2, 0, 0)
+        };
+
+        var saveBtn = new Button
+        {
+            Content = "Save Theme",
+            FontSize = 13,
+            FontWeight = FontWeight.SemiBold,
+            Padding = new Thickness(16, 8),
+            CornerRadius = new CornerRadius(6)
+        };
+        saveBtn.Classes.Add("primary");
+        // Enter triggers Save, while IsCancel on the cancel button maps Escape to cancel; discard
+        // has neither, so it needs an explicit click.
+        saveBtn.IsDefault = true;
+        saveBtn.Click += (_, _) =>
+        {
+            _result = "save";
+            Close();
+        };
+
+        var discardBtn = new Button
+        {
+            Content = "Discard",
+            FontSize = 13,
+            Padding = new Thickness(16, 8),
+            CornerRadius = new CornerRadius(6),
+            Background = UiPalette.DangerBg,
+            Foreground = UiPalette.DangerText
+        };
+        discardBtn.Click += (_, _) =>
+        {
+            _result = "discard";
+            Close();
+        };
+
+        var cancelBtn = new Button
+        {
+            Content = "Cancel",
+            FontSize = 13,
+            Padding = new Thickness(16, 8),
+            CornerRadius = new CornerRadius(6),
+            IsCancel = true
+        };
+        cancelBtn.Classes.Add("ghost");
+        cancelBtn.Click += (_, _) =>
+        {
+            _result = "cancel";
+            Close();
+        };
+
+        var btnRow = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Left,
+            Spacing = 8
+        };
+
+        btnRow.Children.Add(saveBtn);
+        btnRow.Children.Add(discardBtn);
+        btnRow.Children.Add(cancelBtn);
+
+        Content = new StackPanel
+        {
+            Margin = new Thickness(24, 18, 24, 20),
+            Spacing = 16,
+            Children = { msg, btnRow }
+        };
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        base.OnClosed(e);
+    }
+
+    /// <summary>
+    /// Hides Window.ShowDialog(owner) with a string-returning version; completes only after the
+    /// window closes, then reports the button choice.
+    /// </summary>
+    public async Task<string> ShowDialog(Window owner)
+    {
+        await base.ShowDialog(owner);
+        return _result;
+    }
+} // end UnsavedChangesDialog
+
+internal sealed class DeleteThemeConfirmDialog : Window
+{
+    bool _confirmed;
+
+    public DeleteThemeConfirmDialog(string themeName)
+    {
+        Title = "Delete Theme";
+        Width = 540;
+        MinWidth = 500;
+        SizeToContent = SizeToContent.Height;
+        CanResize = false;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Background = UiPalette.AppChromeBg;
+
+        // The theme name goes into the text unescaped and wraps with the rest of the message.
+        var msg = new TextBlock
+        {
+            Text = $"Delete '{themeName}'? This action cannot be undone.",
+            Foreground = UiPalette.TextPrimary,
+            FontSize = 14,
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 2, 0, 0)
+        };
+
+        // This dialog sets no IsDefault or IsCancel, so Enter never confirms the deletion by
+        // accident.
+        var cancelBtn = new Button
+        {
+            Content = "Cancel",
+            FontSize = 13,
+            Padding = new Thickness(16, 8),
+            CornerRadius = new CornerRadius(6),
+            Background = UiPalette.SurfaceCard,
+            Foreground = UiPalette.TextMuted
+        };
+        cancelBtn.Click += (_, _) =>
+        {
+            _confirmed = false;
+            Close();
+        };
+
+        var deleteBtn = new Button
+        {
+            Content = "Delete Theme",
+            FontSize = 13,
+            FontWeight = FontWeight.SemiBold,
+            Padding = new Thickness(16, 8),
+            CornerRadius = new CornerRadius(6),
+            Background = UiPalette.DangerBg,
+            Foreground = UiPalette.DangerText
+        };
+        deleteBtn.Click += (_, _) =>
+        {
+            _confirmed = true;
+            Close();
+        };
+
+        var btnRow = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Left,
+            Spacing = 8
+        };
+
+        // Cancel comes first and Delete Theme last, the reverse of the save dialog, where the
+        // primary action leads.
+        btnRow.Children.Add(cancelBtn);
+        btnRow.Children.Add(deleteBtn);
+
+        Content = new StackPanel
+        {
+            Margin = new Thickness(24, 18, 24, 20),
+            Spacing = 16,
+            Children = { msg, btnRow }
+        };
+    }
+
+    /// <summary>
+    /// Returns false unless the delete button was clicked, since _confirmed starts false and
+    /// closing the window any other way leaves it unchanged.
+    /// </summary>
+    public async Task<bool> ShowDialog(Window owner)
+    {
+        await base.ShowDialog(owner);
+        return _confirmed;
+    }
+
+} // end DeleteThemeConfirmDialog
