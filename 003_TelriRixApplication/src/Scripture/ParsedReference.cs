@@ -8,7 +8,7 @@ namespace TelriRix.Application.Scripture;
 /// <param name="RawMatch">The original text that produced this match.</param>
 /// <param name="Intent">Navigation intent for verse behavior in the UI.</param>
 /// <param name="RangeEndVerse">Optional end verse when the match is a range (inclusive).</param>
-/// <param name="SourcePattern">Optional regex name that produced this match.</param>
+/// <param name="detectionMatchType">Optional name of the pattern that produced this match.</param>
 public record ParsedReference(
     BibleBookInfo Book,
     int Chapter,
@@ -17,7 +17,7 @@ public record ParsedReference(
     string RawMatch,
     ScriptureReferenceIntent Intent = ScriptureReferenceIntent.Unknown,
     int? RangeEndVerse = null,
-    string? SourcePattern = null)
+    string? detectionMatchType = null)
 {
     /// <summary>True when the utterance explicitly targeted a verse (for example "verse eight").</summary>
     public bool HasExplicitVerseIntent =>

@@ -10,5 +10,13 @@ public enum ScriptureReferenceIntent
     ChapterOnly,
     ExplicitVerse,
     VerseRange,
-    VerseOnly
+    VerseOnly,
+    Exact,
+    BookChapter,
+    ExplicitRange,
+    Command,
+    Verse,
+    VerseCommand,
+    ChapterQuery,
+    VerseQuery
 }
