@@ -322,7 +322,7 @@ public class DesktopSessionService : ISessionService
         var generated = await _sermonSummaryService.GenerateAsync(transcript, ct);
         // An empty or whitespace result counts as failure and throws rather than storing a blank
         // summary over an existing one.
-        if (generated is null || string.IsNullOrWhiteSpace(generated.Value.text))
+        if (generated is null || string.IsNullOrWhiteSpace(generated.Value.Text))
         {
             _logger.LogWarning("[DesktopSessionService] Sermon summary generation returned no content for session {SessionId}", sessionId);
             throw new InvalidOperationException("Unable to generate sermon summary in offline mode.");
@@ -338,11 +338,11 @@ public class DesktopSessionService : ISessionService
             Type = SermonSummaryItemType,
             SermonSummary = new SermonSummaryDto
             {
-                Text = generated.Value.text.Trim(),
+                Text = generated.Value.Text.Trim(),
                 GeneratedAtUtc = DateTime.UtcNow,
                 SourceSegmentCount = transcriptLines.Count,
                 SourceCharacterCount = transcriptCharCount,
-                Model = generated.Value.model
+                Model = generated.Value.Model
             }
         });
 

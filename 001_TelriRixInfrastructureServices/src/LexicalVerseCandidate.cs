@@ -12,6 +12,6 @@ internal sealed record LexicalVerseCandidate(
     int BookOrder,
     bool ExactPhrase,
     bool InOrder,
-    int MatchedWords,
+    int Matches,
     int TotalContentWords,
     int MaxGap);

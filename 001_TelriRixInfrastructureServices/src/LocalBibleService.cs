@@ -74,7 +74,7 @@ public class LocalBibleService : IBibleService
         // An unknown book falls back to a cap of 200 verses. Any verses beyond the cap are never
         // returned.
         var bookInfo = BibleBookIndex.FindBookById(book);
-        var maxVerses = bookInfo is not null ? BibleBookIndex.MaxVerses(bookInfo, chapter) : 200;
+        var maxVerses = bookInfo is not null ? BibleBookIndex.MaxVerses(bookInfo, chapter) ?? 200 : 200;
         return await GetVersesAsync(book, chapter, 1, maxVerses, versionId);
     }
 

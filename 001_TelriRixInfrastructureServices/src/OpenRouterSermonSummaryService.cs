@@ -55,7 +55,7 @@ public class OpenRouterSermonSummaryService : ISermonSummaryService
     /// Returns null for a blank transcript, a missing key, or when every model fails; otherwise
     /// returns the summary with the model that produced it.
     /// </summary>
-    public async Task<(string summary, string model)?> GenerateAsync(string transcriptText, CancellationToken ct = default)
+    public async Task<(string Text, string? Model)?> GenerateAsync(string transcriptText, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(transcriptText))
         {

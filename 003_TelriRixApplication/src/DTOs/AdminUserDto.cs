@@ -21,3 +21,14 @@ public class AdminUserDto
     /// </summary>
     public IDictionary<UsageType, double> UsageSummary { get; init; } = new Dictionary<UsageType, double>();
 }
+
+/// <summary>One user's usage over a period, by type.</summary>
+public class UserUsageSummaryDto
+{
+    public required string UserId { get; init; }
+    public required string Email { get; init; }
+    public string? FirstName { get; init; }
+    public string? LastName { get; init; }
+    public double TotalUsage { get; init; }
+    public Dictionary<UsageType, double> ByType { get; init; } = new();
+}

@@ -6,9 +6,9 @@ public enum ServiceHealthStatus
     /// Unknown is the default value, so a status that was never set reads as Unknown and not as Ok.
     /// </summary>
     Unknown,
-    Ok,
+    Healthy,
     Degraded,
-    Down
+    Failing
 }
 
 public record ServiceHealthDto(

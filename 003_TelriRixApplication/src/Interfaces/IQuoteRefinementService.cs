@@ -15,5 +15,5 @@ public interface IQuoteRefinementService
     /// A null result means no usable quotable text could be extracted, and callers must treat that
     /// as no quote rather than an empty one.
     /// </summary>
-    Task<(string CleanText, string Title)?> RefineAsync(string transcriptText, CancellationToken ct = default);
+    Task<(string Title, string Text)?> RefineAsync(string transcriptText, CancellationToken ct = default);
 }

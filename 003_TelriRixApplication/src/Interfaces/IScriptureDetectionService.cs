@@ -35,5 +35,5 @@ public interface IScriptureDetectionService
     // Novo método para detecção de livro isolado
     BibleBookInfo? TryDetectStandaloneBook(string text);
 
-    (bool isPotential, double score) DetectPotentialScripture(string text);
+    (bool HasPotentialScripture, double Confidence) DetectPotentialScripture(string text);
 }

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace TelriRix.Application.Interfaces;
 
 /// <summary>
-/// Gera um título e um resumo para um sermão a partir do texto completo do transcript.
+/// Gera um resumo para um sermão a partir do texto completo do transcript.
 /// Este serviço lida exclusivamente com TEXTO ("minutar") — nunca com áudio.
 ///
 /// IMPORTANTE — escopo arquitetural: o automatch local determinístico (inferred_scripture /
@@ -15,10 +15,10 @@ namespace TelriRix.Application.Interfaces;
 public interface ISermonSummaryService
 {
     /// <summary>
-    /// Gera (título, resumo) para o transcript informado.
+    /// Gera o resumo (e o modelo que o gerou) para o transcript informado.
     /// Retorna <c>null</c> quando o plano do usuário não inclui esta capacidade
     /// (sem reserva extra de cota) ou quando o provedor falha — o chamador deve
     /// degradar para a lógica determinística existente.
     /// </summary>
-    Task<(string Title, string? Summary)?> GenerateAsync(string transcriptText, CancellationToken ct = default);
+    Task<(string Text, string? Model)?> GenerateAsync(string transcriptText, CancellationToken ct = default);
 }

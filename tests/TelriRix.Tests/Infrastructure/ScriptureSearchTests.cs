@@ -1,0 +1,76 @@
+using TelriRix.Application.Interfaces;
+using TelriRix.Domain.Entities;
+using TelriRix.Infrastructure.Services;
+
+namespace TelriRix.Tests.Infrastructure;
+
+public class ScriptureSearchTests : IDisposable
+{
+    private readonly InfrastructureHost _host = new();
+
+    public void Dispose() => _host.Dispose();
+
+    [Theory]
+    [InlineData("turn with me to John chapter three verse sixteen", "JHN", 3, 16)]
+    [InlineData("John 3:16-18", "JHN", 3, 16)]
+    [InlineData("first Corinthians chapter thirteen", "1CO", 13, 1)]
+    public void A_spoken_or_typed_reference_is_detected(string text, string book, int chapter, int verse)
+    {
+        var detection = _host.Get<IScriptureDetectionService>();
+
+        var found = detection.DetectReferences(text);
+
+        Assert.Contains(found, r => r.Book.Id == book && r.Chapter == chapter && r.Verse == verse);
+    }
+
+    [Fact]
+    public void A_range_keeps_its_last_verse_when_not_collapsed()
+    {
+        var parsed = _host.Get<IScriptureDetectionService>().GetReferencesForInput("John 3:16-18");
+
+        Assert.Equal([16, 17, 18], parsed.Where(r => r.Book.Id == "JHN" && r.Chapter == 3).Select(r => r.Verse).Distinct().Order());
+    }
+
+    [Theory]
+    [InlineData("We gathered this morning to pray for the city")]
+    [InlineData("Good job on the march, see you at 3")]
+    public void A_sentence_with_no_reference_finds_none(string text)
+    {
+        Assert.Empty(_host.Get<IScriptureDetectionService>().DetectReferences(text));
+    }
+
+    [Fact]
+    public async Task A_typed_reference_is_resolved_from_the_shipped_bible()
+    {
+        var search = _host.Get<ISearchService>();
+        var found = new List<BibleVerse>();
+        search.OnVerseFound += found.Add;
+
+        await search.SearchAsync("John 3:16");
+
+        var verse = Assert.Single(found);
+        Assert.Equal("John 3:16", verse.Reference);
+        Assert.StartsWith("For God so loved the world", verse.Text);
+    }
+
+    [Fact]
+    public async Task Words_without_a_model_are_found_by_keyword()
+    {
+        var search = _host.Get<IVerseEmbeddingService>();
+        await search.InitializeAsync();
+
+        var matches = await search.SearchAsync("so loved the world", 5, 0.3f);
+
+        Assert.Equal("John 3:16", matches[0].Verse.Reference);
+    }
+
+    [Fact]
+    public async Task The_embedding_service_refuses_without_a_model()
+    {
+        var embedding = new OnnxEmbeddingService(Microsoft.Extensions.Logging.Abstractions.NullLogger<OnnxEmbeddingService>.Instance);
+        if (File.Exists(Path.Combine(AppContext.BaseDirectory, "models", OnnxEmbeddingService.ModelFileName)))
+            return;
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => embedding.EmbedAsync("grace"));
+    }
+}
