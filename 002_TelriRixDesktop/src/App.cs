@@ -19,7 +19,7 @@ using TelriRix.Desktop.Views;
 
 namespace TelriRix.Desktop;
 
-public class App : Application
+public class App : Avalonia.Application
 {
     public App()
     {

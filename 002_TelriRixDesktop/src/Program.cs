@@ -149,7 +149,7 @@ internal class Program
                 logging.AddProvider(new DesktopFileLoggerProvider(logsDir,
                     // Minimum = Trace; the per-category filters above decide
                     // what reaches the provider.
-                    minLevel: LogLevel.Trace));
+                    minimumLevel: LogLevel.Trace));
             })
             .ConfigureServices((context, services) =>
             {

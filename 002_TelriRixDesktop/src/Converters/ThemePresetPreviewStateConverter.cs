@@ -104,7 +104,7 @@ public class ThemePresetPreviewStateConverter : IValueConverter
                     "lyrics",
                     "Amazing grace, how sweet the sound\nThat saved a wretch like me",
                     "Amazing Grace - Verse 1",
-                    animationPreset: "default"),
+                    lyricsRenderMode: "default"),
 
             _ =>
                 StageCanvasStateMapper.WithContent(

@@ -46,7 +46,7 @@ public static class StageCanvasStateMapper
         string displayType,
         string? text,
         string? reference,
-        string? version,
+        string? version = null,
         string? lyricsRenderMode = null,
         string? trailPreviousLine = null,
         string? trailCurrentLine = null,

@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using TelriRix.Application.Configuration;
 using TelriRix.Application.DTOs;
-using TelriRix.Desktop.State;
 
 namespace TelriRix.Desktop.Services;
 

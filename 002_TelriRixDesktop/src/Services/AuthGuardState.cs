@@ -4,6 +4,22 @@ using TelriRix.Application.DTOs;
 
 namespace TelriRix.Desktop.Services;
 
+/// <summary>Where the desktop stands with its sign-in and plan, as the auth guard last decided.</summary>
+public enum AuthGuardState
+{
+    Unauthenticated,
+    Validating,
+    AuthenticatedOnline,
+    EntitlementGrace,
+    OfflineGrace,
+    AuthExpired,
+    AuthRequired,
+    ReauthRequired,
+    QuotaExceeded,
+    DeviceLimitExceeded,
+    SubscriptionInactive
+}
+
 /// <summary>
 /// Outcome of an authentication check. GraceDaysRemaining and LastValidatedAtUtc are null when not
 /// applicable.

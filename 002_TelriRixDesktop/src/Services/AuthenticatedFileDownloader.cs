@@ -31,12 +31,11 @@ internal sealed class AuthenticatedFileDownloader : IFileDownloader
         string url,
         string targetFile,
         Action<int> progress,
-        string? authorization = null,
-        string? accept = null,
+        IDictionary<string, string>? headers = null,
         double timeout = 30,
         CancellationToken cancellationToken = default)
     {
-        using var client = CreateHttpClient(authorization, accept, timeout);
+        using var client = CreateHttpClient(Header(headers, "Authorization"), Header(headers, "Accept"), timeout);
         // ResponseHeadersRead lets the body be streamed to disk instead of being held in memory
         // first.
         using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
@@ -77,11 +76,10 @@ internal sealed class AuthenticatedFileDownloader : IFileDownloader
 
     public async Task<byte[]> DownloadBytes(
         string url,
-        string? authorization = null,
-        string? accept = null,
+        IDictionary<string, string>? headers = null,
         double timeout = 30)
     {
-        using var client = CreateHttpClient(authorization, accept, timeout);
+        using var client = CreateHttpClient(Header(headers, "Authorization"), Header(headers, "Accept"), timeout);
         using var response = await client.GetAsync(url);
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadAsByteArrayAsync();
@@ -89,15 +87,17 @@ internal sealed class AuthenticatedFileDownloader : IFileDownloader
 
     public async Task<string> DownloadString(
         string url,
-        string? authorization = null,
-        string? accept = null,
+        IDictionary<string, string>? headers = null,
         double timeout = 30)
     {
-        using var client = CreateHttpClient(authorization, accept, timeout);
+        using var client = CreateHttpClient(Header(headers, "Authorization"), Header(headers, "Accept"), timeout);
         using var response = await client.GetAsync(url);
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadAsStringAsync();
     }
+
+    private static string? Header(IDictionary<string, string>? headers, string name) =>
+        headers is not null && headers.TryGetValue(name, out var value) ? value : null;
 
     private HttpClient CreateHttpClient(string? authorization, string? accept, double timeout)
     {

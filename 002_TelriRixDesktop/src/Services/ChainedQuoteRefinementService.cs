@@ -35,7 +35,7 @@ public sealed class ChainedQuoteRefinementService : IQuoteRefinementService
         _logger = logger;
     }
 
-    public async Task<(string Quote, string Paraphrase)?> RefineAsync(string transcriptText, CancellationToken ct = default)
+    public async Task<(string Title, string Text)?> RefineAsync(string transcriptText, CancellationToken ct = default)
     {
         // Blank input returns null and never reaches any backend.
         if (string.IsNullOrWhiteSpace(transcriptText))

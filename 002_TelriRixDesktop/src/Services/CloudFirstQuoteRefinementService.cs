@@ -38,7 +38,7 @@ public sealed class CloudFirstQuoteRefinementService : IQuoteRefinementService
         _logger = logger;
     }
 
-    public async Task<(string QuotesText, string RemindersText)?> RefineAsync(
+    public async Task<(string Title, string Text)?> RefineAsync(
         string transcriptText, CancellationToken ct = default)
     {
         // A blank transcript returns null before any provider is tried, and no usage is recorded.

@@ -35,7 +35,7 @@ public sealed class CloudFirstSermonSummaryService : ISermonSummaryService
         _logger = logger;
     }
 
-    public async Task<(string QuotesText, string RemindersText)?> GenerateAsync(
+    public async Task<(string Text, string? Model)?> GenerateAsync(
         string transcriptText, CancellationToken ct = default)
     {
         // A blank transcript returns null at once, with no provider called and no usage recorded.

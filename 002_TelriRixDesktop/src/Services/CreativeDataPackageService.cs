@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using TelriRix.Application.DTOs;
 using TelriRix.Application.Interfaces;
 using TelriRix.Domain.Entities;
-using TelriRix.Infrastructure.Persistence;
 
 namespace TelriRix.Desktop.Services;
 

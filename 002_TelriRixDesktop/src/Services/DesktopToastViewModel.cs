@@ -9,7 +9,10 @@ namespace TelriRix.Desktop.Services;
 public enum DesktopToastKind
 {
     BackgroundTask,
-    Warning
+    Warning,
+    Info,
+    Success,
+    Error
 }
 
 public sealed class DesktopToastViewModel

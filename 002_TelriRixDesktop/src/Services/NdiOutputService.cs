@@ -375,7 +375,7 @@ public sealed class NdiOutputService : IDisposable
 
                             reusableRenderTarget.Render(stageVisual);
                             using var muDecoded = reusableDecoded.Lock();
-                            reusableRenderTarget.CopyPixels(muDecoded, AlphaFormat.Unpremul);
+                            reusableRenderTarget.CopyPixels(muDecoded);
                             Marshal.Copy(
                                 muDecoded.Address,
                                 reusableFrame,

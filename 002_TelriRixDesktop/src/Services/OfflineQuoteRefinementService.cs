@@ -9,7 +9,7 @@ public sealed class OfflineQuoteRefinementService : IQuoteRefinementService
     /// Returns null for blank input or input that becomes empty after cleanup; otherwise a title of
     /// up to six words plus the cleaned quote.
     /// </summary>
-    public Task<(string Name, string Quote)?> RefineAsync(string transcriptText, CancellationToken ct = default)
+    public Task<(string Title, string Text)?> RefineAsync(string transcriptText, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(transcriptText))
             return Task.FromResult<(string, string)?>(null);

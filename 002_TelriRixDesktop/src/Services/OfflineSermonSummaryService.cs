@@ -4,6 +4,6 @@ namespace TelriRix.Desktop.Services;
 
 public class OfflineSermonSummaryService : ISermonSummaryService
 {
-    public Task<(string Title, string Quote)?> GenerateAsync(string transcriptText, CancellationToken ct = default)
-        => Task.FromResult<(string Title, string Quote)?>(null);
+    public Task<(string Text, string? Model)?> GenerateAsync(string transcriptText, CancellationToken ct = default)
+        => Task.FromResult<(string Text, string? Model)?>(null);
 }

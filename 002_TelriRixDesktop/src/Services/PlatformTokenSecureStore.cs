@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using TelriRix.Application.Interfaces;
-using TelriRix.Desktop.Auth;
 
 namespace TelriRix.Desktop.Services;
 

@@ -9,6 +9,16 @@ using TelriRix.Application.Interfaces;
 
 namespace TelriRix.Desktop.Services;
 
+/// <summary>What an update check or download found.</summary>
+public enum UpdateCheckStatus
+{
+    UpToDate,
+    UpdateAvailable,
+    UpdateDownloaded,
+    SkippedNotInstalled,
+    Failed
+}
+
 public sealed record UpdateCheckResult(
     UpdateCheckStatus Status,
     string? Version = null,

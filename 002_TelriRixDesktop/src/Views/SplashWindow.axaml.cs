@@ -6,7 +6,7 @@ public partial class SplashWindow : Window
 {
     public SplashWindow()
     {
-        // Loads the XAML layout; the status text binds to a SplashViewModel supplied as
+        // Loads the XAML layout; the status text binds to the StartupStatusService supplied as
         // DataContext.
         this.InitializeComponent();
     }

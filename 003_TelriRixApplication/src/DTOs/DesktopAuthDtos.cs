@@ -43,3 +43,59 @@ public sealed class DesktopBrowserAuthActionRequestDto
 {
     public string RequestId { get; set; } = string.Empty;
 }
+
+public sealed class DesktopAuthRequestDto
+{
+    public string Email { get; set; } = string.Empty;
+    public string Password { get; set; } = string.Empty;
+    public string DeviceId { get; set; } = string.Empty;
+    public string? DeviceName { get; set; }
+}
+
+/// <summary>The tokens a sign-in, browser sign-in or refresh hands back.</summary>
+public sealed class DesktopTokenResponseDto
+{
+    public string AccessToken { get; set; } = string.Empty;
+    public string RefreshToken { get; set; } = string.Empty;
+    public DateTime AccessTokenExpiresAtUtc { get; set; }
+    public string UserId { get; set; } = string.Empty;
+    public string Email { get; set; } = string.Empty;
+}
+
+public sealed class DesktopRegisterRequestDto
+{
+    public string Email { get; set; } = string.Empty;
+    public string Password { get; set; } = string.Empty;
+    public string? FirstName { get; set; }
+    public string? LastName { get; set; }
+    public string? Organisation { get; set; }
+}
+
+public sealed class DesktopResetPasswordRequestDto
+{
+    public string Email { get; set; } = string.Empty;
+    public string Token { get; set; } = string.Empty;
+    public string Password { get; set; } = string.Empty;
+}
+
+public sealed class DesktopChangePasswordRequestDto
+{
+    public string CurrentPassword { get; set; } = string.Empty;
+    public string NewPassword { get; set; } = string.Empty;
+}
+
+public sealed class DesktopBrowserAuthStartRequestDto
+{
+    public string DeviceId { get; set; } = string.Empty;
+    public string? DeviceName { get; set; }
+    public string CodeChallenge { get; set; } = string.Empty;
+    public string CodeChallengeMethod { get; set; } = "S256";
+}
+
+/// <summary>The answer of me/ping: who the token belongs to and what the account may use.</summary>
+public sealed class DesktopPingResponseDto
+{
+    public string UserId { get; set; } = string.Empty;
+    public string Email { get; set; } = string.Empty;
+    public EntitlementStatusDto? Entitlement { get; set; }
+}

@@ -52,3 +52,10 @@ public sealed class RemoteLyricsSectionDto
     public bool IsOnStage { get; set; }
     public List<RemoteLyricsLineDto> Lines { get; set; } = new();
 }
+
+/// <summary>A phone or browser paired with the desktop's remote-control session.</summary>
+public sealed class RemoteConnectedClientDto
+{
+    public string ClientId { get; set; } = string.Empty;
+    public string DisplayName { get; set; } = string.Empty;
+}
