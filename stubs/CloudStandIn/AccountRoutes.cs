@@ -1,0 +1,52 @@
+using Microsoft.AspNetCore.Identity;
+using TelriRix.Application.DTOs;
+using TelriRix.Application.Interfaces;
+using TelriRix.Infrastructure.Data;
+using TelriRix.Infrastructure.Services;
+
+namespace TelriRix.CloudStandIn;
+
+/// <summary>me/ping, me/bootstrap and entitlements (EntitlementService, MaintenanceModeService).</summary>
+public static class AccountRoutes
+{
+    public static void Map(RouteGroupBuilder authorized)
+    {
+        authorized.MapGet("me/ping", async (HttpContext http, IEntitlementService entitlements) =>
+        {
+            var caller = http.Caller();
+            return Results.Ok(new DesktopPingResponseDto
+            {
+                UserId = caller.UserId,
+                Email = caller.Email,
+                Entitlement = await entitlements.GetStatusAsync(caller.UserId)
+            });
+        });
+
+        authorized.MapGet("entitlements", async (HttpContext http, IEntitlementService entitlements)
+            => Results.Ok(await entitlements.GetStatusAsync(http.Caller().UserId)));
+
+        authorized.MapGet("me/bootstrap", async (HttpContext http, UserManager<ApplicationUser> users,
+            IEntitlementService entitlements, MaintenanceModeService maintenance, IUserSettingsService settings,
+            IStageThemeService themes, ISessionService sessions) =>
+        {
+            var caller = http.Caller();
+            var user = await users.FindByIdAsync(caller.UserId);
+            return Results.Ok(new DesktopBootstrapResponseDto
+            {
+                UserId = caller.UserId,
+                Email = caller.Email,
+                FirstName = user?.FirstName,
+                IsAdmin = false,
+                ServerTimeUtc = DateTime.UtcNow,
+                // The AI and speech routes are not part of the stand-in yet.
+                CanUseOpenRouter = false,
+                CanUseAssemblyAi = false,
+                ActiveAnnouncement = maintenance.ActiveAnnouncement,
+                Entitlement = await entitlements.GetStatusAsync(caller.UserId),
+                Settings = await settings.GetSettingsAsync(caller.UserId) ?? new UserSettingsDto(),
+                Themes = await themes.GetPresetsAsync(caller.UserId),
+                Sessions = await sessions.GetUserSessionsAsync(caller.UserId, 1, 20)
+            });
+        });
+    }
+}

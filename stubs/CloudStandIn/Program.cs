@@ -1,0 +1,101 @@
+// Stand-in for the program's own cloud API (DesktopCloud:BaseUrl, the desktop's api/desktop/v1/*
+// routes), for local runs and tests. The real server is not served here; this one hands each route
+// the desktop calls to the first-commit cloud service that does that work, on PostgreSQL. Sign-in
+// is a plain stand-in of its own (DesktopTokenService). It listens on localhost only:
+// http://localhost:5000 unless --urls or ASPNETCORE_URLS names another loopback address.
+// The AI, speech, bible, remote session e-mail and remote-control hub routes are not here yet and
+// answer 404, which the desktop's callers fall back from.
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
+using TelriRix.Application.Configuration;
+using TelriRix.Application.Interfaces;
+using TelriRix.CloudStandIn;
+using TelriRix.Infrastructure.Data;
+using TelriRix.Infrastructure.Services;
+
+var builder = WebApplication.CreateBuilder(args);
+
+var urls = builder.Configuration["urls"];
+if (string.IsNullOrWhiteSpace(urls))
+{
+    urls = "http://localhost:5000";
+    builder.WebHost.UseUrls(urls);
+}
+foreach (var url in urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+{
+    if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || !(uri.IsLoopback || uri.Host == "localhost"))
+    {
+        Console.Error.WriteLine($"The cloud stand-in listens on localhost only; '{url}' is not a loopback address.");
+        return 1;
+    }
+}
+
+var connectionString = builder.Configuration.GetConnectionString("TelriRix")
+    ?? "Host=localhost;Username=telririx;Password=telririx;Database=telririx_cloud";
+var dataFolder = builder.Configuration["CloudStandIn:DataFolder"]
+    ?? Path.Combine(Path.GetTempPath(), "telririx-cloud-standin");
+Directory.CreateDirectory(dataFolder);
+
+builder.Services.AddDbContextFactory<TelriRixDbContext>(o => o.UseNpgsql(connectionString));
+builder.Services.AddDataProtection()
+    .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataFolder, "keys")));
+builder.Services.AddIdentityCore<ApplicationUser>(o => o.User.RequireUniqueEmail = true)
+    .AddEntityFrameworkStores<TelriRixDbContext>()
+    .AddDefaultTokenProviders();
+
+// Deliberately not bound to configuration: the plan is always enforced, and nothing here can grant
+// a plan or create a subscription, so every account is on the unpaid plan.
+builder.Services.AddSingleton<IOptions<BillingOptions>>(Options.Create(new BillingOptions()));
+builder.Services.AddSingleton<IEntitlementService, EntitlementService>();
+builder.Services.AddSingleton<MaintenanceModeService>();
+builder.Services.AddScoped<ISessionService, SessionService>();
+builder.Services.AddScoped<IUserSettingsService, UserSettingsService>();
+builder.Services.AddScoped<IStageThemeService, StageThemeService>();
+builder.Services.AddScoped<ISongLibraryService, SongLibraryService>();
+builder.Services.AddScoped<IUsageSummaryQueryService, CloudUsageSummaryQueryService>();
+builder.Services.AddSingleton<ISermonSummaryService, NoSermonSummary>();
+builder.Services.AddSingleton<IBackgroundStorageService>(
+    new FolderBackgroundStorageService(Path.Combine(dataFolder, "backgrounds")));
+builder.Services.AddSingleton(sp => new DesktopTokenService(
+    sp.GetRequiredService<IDbContextFactory<TelriRixDbContext>>(),
+    sp.GetRequiredService<IEntitlementService>(),
+    DesktopTokenService.LoadOrCreateKey(Path.Combine(dataFolder, "token-signing.key"))));
+
+builder.Services.AddAuthentication(DesktopBearerHandler.SchemeName)
+    .AddScheme<AuthenticationSchemeOptions, DesktopBearerHandler>(DesktopBearerHandler.SchemeName, null);
+builder.Services.AddAuthorization();
+
+var app = builder.Build();
+
+var dbFactory = app.Services.GetRequiredService<IDbContextFactory<TelriRixDbContext>>();
+await using (var db = await dbFactory.CreateDbContextAsync())
+{
+    await db.Database.EnsureCreatedAsync();
+}
+await StageThemeSeeder.SeedAsync(dbFactory);
+await app.Services.GetRequiredService<MaintenanceModeService>().InitializeAsync();
+
+app.UseAuthentication();
+app.UseAuthorization();
+
+app.MapGet("/health", () => Results.Text("ok"));
+
+var api = app.MapGroup("api/desktop/v1");
+var authorized = app.MapGroup("api/desktop/v1").RequireAuthorization();
+
+AuthRoutes.Map(api, authorized);
+BrowserSignInRoutes.Map(app, api);
+AccountRoutes.Map(authorized);
+DeviceRoutes.Map(authorized);
+SettingsRoutes.Map(authorized);
+ThemeRoutes.Map(authorized);
+SongRoutes.Map(authorized);
+SessionRoutes.Map(authorized);
+UsageRoutes.Map(authorized);
+BackgroundRoutes.Map(app, authorized);
+
+await app.RunAsync();
+return 0;
