@@ -1,6 +1,8 @@
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using TelriRix.Desktop.Services;
 
 namespace TelriRix.Desktop;
 

@@ -14,7 +14,6 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using TelriRix.Application.Interfaces;
-using TelriRix.Application.Options;
 using TelriRix.Application.Services;
 using TelriRix.Desktop.ViewModels;
 using TelriRix.Desktop.Controls;
@@ -107,7 +106,7 @@ public partial class MainWindow : Window
                 viewModel.StatusMessage = "Remote link copied";
             }
             // The button shows "Copied" for 1200 ms, matching the other copy buttons.
-            await ShowTransientButtonFeedbackAsync(button, "Copied", 1200);
+            await PlayAutomationFeedbackAsync(button, "Copied", 1200);
         }
     }
 
@@ -125,7 +124,7 @@ public partial class MainWindow : Window
             {
                 viewModel.StatusMessage = "Summary copied";
             }
-            await ShowTransientButtonFeedbackAsync(button, "Copied", 1200);
+            await PlayAutomationFeedbackAsync(button, "Copied", 1200);
         }
     }
 
@@ -143,7 +142,7 @@ public partial class MainWindow : Window
             // single-value copy below.
             await clipboard.SetTextAsync(viewModel.SupportInfoText);
             viewModel.StatusMessage = "Support bundle copied";
-            await ShowTransientButtonFeedbackAsync(button, "Copied", 1200);
+            await PlayAutomationFeedbackAsync(button, "Copied", 1200);
         }
     }
 
@@ -161,7 +160,7 @@ public partial class MainWindow : Window
             {
                 viewModel.StatusMessage = "Support value copied";
             }
-            await ShowTransientButtonFeedbackAsync(button, "Copied", 1200);
+            await PlayAutomationFeedbackAsync(button, "Copied", 1200);
         }
     }
 

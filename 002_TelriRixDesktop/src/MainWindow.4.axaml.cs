@@ -10,16 +10,12 @@ using Avalonia.VisualTree;
 using TelriRix.Desktop.Controls;
 using TelriRix.Desktop.ViewModels;
 using TelriRix.Desktop.Services;
-using TelriRix.Domain.Models;
-using TelriRix.Infrastructure.Configuration;
 using TelriRix.Domain.Entities;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using System.Text.Json;
 using System.Net.Sockets;
-using TelriRix.Application.Services.BibleTextProviders;
 using TelriRix.Application.Services;
-using WindowSettings = TelriRix.Domain.Models.WindowSettings;
 
 namespace TelriRix.Desktop;
 

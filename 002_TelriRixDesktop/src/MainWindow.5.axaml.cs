@@ -11,17 +11,16 @@ using Microsoft.Extensions.Options;
 using TelriRix.Application.Services;
 using TelriRix.Desktop.Services;
 using TelriRix.Desktop.ViewModels;
-using TelriRix.Infrastructure.Audio;
-using TelriRix.Infrastructure.Auth;
-using TelriRix.Infrastructure.Correction;
 
 namespace TelriRix.Desktop;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
+    public MainWindow() : this(Design.IsDesignMode ? null : Program.Services)
     {
         InitializeComponent();
+        if (_boundViewModel is not null)
+            Init(_boundViewModel);
         // Window-level handler: a Space key press whose sender is a TextBox is marked handled
         // here, so it goes no further up the route.
         KeyDown += OnKeyDown;
@@ -31,7 +30,7 @@ public partial class MainWindow : Window
     /// The window takes its view model after construction; every template binding below resolves
     /// against this DataContext.
     /// </summary>
-    public void Init(MainWindowViewModel viewModel)
+    public void Init(LiveCastViewModel viewModel)
     {
         DataContext = viewModel;
     }

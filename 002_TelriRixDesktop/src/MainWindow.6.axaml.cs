@@ -15,7 +15,6 @@ using TelriRix.Desktop.Services;
 using TelriRix.Application.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 using TelriRix.Desktop.ViewModels;
-using TelriRix.Desktop.Updates;
 
 namespace TelriRix.Desktop;
 

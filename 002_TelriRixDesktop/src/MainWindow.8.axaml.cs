@@ -3,10 +3,7 @@ using System.Security.Cryptography;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Microsoft.AspNetCore.SignalR.Client;
-using TelriRix.Application.Abstractions;
-using TelriRix.Application.Dto;
 using TelriRix.Desktop.ViewModels;
-using TelriRix.Domain.Enums;
 
 using Avalonia.Input;
 using Avalonia.Media;

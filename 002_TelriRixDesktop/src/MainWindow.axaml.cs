@@ -14,7 +14,6 @@ using TelriRix.Desktop.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using TelriRix.Application.Services;
-using TelriRix.Domain.Models;
 using Material.Icons;
 
 namespace TelriRix.Desktop;
@@ -664,7 +663,7 @@ public partial class MainWindow : Window
         if (DataContext is not LiveCastViewModel vm)
             return;
 
-        await vm.CopySessionSummaryCommand.ExecuteAsync(null);
+        await vm.CopySessionSummaryCommand.ExecuteAsync((sender as Button)?.Tag as string);
         var message = vm.StatusMessage;
         // The view model's status message is shown when it reports one of the known copy outcomes.
         // Any other message, such as an error, is replaced by a generic "Recap copied" toast.
@@ -757,7 +756,7 @@ public partial class MainWindow : Window
         if (DataContext is not LiveCastViewModel vm)
             return;
 
-        await vm.DownloadSessionSummaryCommand.ExecuteAsync(null);
+        await vm.DownloadSessionSummaryCommand.ExecuteAsync((sender as Button)?.Tag as SessionHistoryItemViewModel);
     }
 
     /// <summary>

@@ -31,8 +31,7 @@ internal class Program
         VelopackApp.Build().Run();
 
         // Build the DI host synchronously — this only registers services.
-        _host = CreateHostBuilder(args).Build();
-        Services = _host.Services;
+        BuildHost(args);
 
         // Blocks from here until the last window closes.
         Services.GetService<StartupStatusService>()?.Report("Preparing application services...");
@@ -47,6 +46,13 @@ internal class Program
             // are always released.
             ShutdownServicesSafely();
         }
+    }
+
+    /// <summary>Builds the host with every service the program registers and makes it the app's.</summary>
+    internal static void BuildHost(string[] args)
+    {
+        _host = CreateHostBuilder(args).Build();
+        Services = _host.Services;
     }
 
     public static AppBuilder BuildAvaloniaApp()
@@ -150,6 +156,9 @@ internal class Program
                     // Minimum = Trace; the per-category filters above decide
                     // what reaches the provider.
                     minimumLevel: LogLevel.Trace));
+                // The in-app log viewer shows what the program logs at Information and above.
+                logging.AddFilter<LogCaptureLoggerProvider>((string?)null, LogLevel.Information);
+                logging.AddProvider(new LogCaptureLoggerProvider());
             })
             .ConfigureServices((context, services) =>
             {

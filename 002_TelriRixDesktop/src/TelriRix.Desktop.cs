@@ -74,10 +74,7 @@ namespace TelriRix.Desktop
                 root.Children.Add(details);
 
                 var titleText = new TextBlock();
-                titleText.Bind(TextBlock.TextProperty, new CompiledBindingExtension(
-                    new CompiledBindingPathBuilder(1)
-                        .Property(CompiledAvaloniaXaml.XamlIlHelpers.fzh(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
-                        .Build()));
+                titleText.Bind(TextBlock.TextProperty, new Binding("Name"));
                 details.Children.Add(titleText);
 
                 var badge = new Border
@@ -140,15 +137,12 @@ namespace TelriRix.Desktop
             }
 
             /// <summary>
-            /// Shows a single property of the data context, read through a compiled INPC accessor.
+            /// Shows the name of the data context.
             /// </summary>
             public static object Build_16(IServiceProvider serviceProvider)
             {
                 var text = new TextBlock();
-                text.Bind(TextBlock.TextProperty, new CompiledBindingExtension(
-                    new CompiledBindingPathBuilder(1)
-                        .Property(CompiledAvaloniaXaml.XamlIlHelpers.gyz(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
-                        .Build()));
+                text.Bind(TextBlock.TextProperty, new Binding("Name"));
                 return text;
             }
         }

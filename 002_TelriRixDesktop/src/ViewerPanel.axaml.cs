@@ -1,10 +1,7 @@
 using Avalonia.Controls;
 using TelriRix.Desktop.Services;
-using TelriRix.Infrastructure.Auth;
 using System.Text.Json;
 using TelriRix.Application.Services;
-using TelriRix.Infrastructure.Audio;
-using TelriRix.Infrastructure.Listening;
 
 namespace TelriRix.Desktop;
 

@@ -10,6 +10,8 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Material.Icons;
 using Material.Icons.Avalonia;
+using TelriRix.Application.Interfaces;
+using TelriRix.Desktop.ViewModels;
 
 public partial class BibleBrowserPanel : UserControl
 {
@@ -124,6 +126,18 @@ public partial class BibleBrowserPanel : UserControl
         verseText.FontSize = 12;
 
         return border;
+    }
+
+    /// <summary>
+    /// A double tap on a search result presents its verse on stage.
+    /// </summary>
+    private void OnSearchResultDoubleTapped(object? sender, TappedEventArgs e)
+    {
+        if (DataContext is LiveCastViewModel vm && sender is Control { DataContext: VerseMatch match })
+        {
+            vm.PresentVerseCommand.Execute(match.Verse);
+            e.Handled = true;
+        }
     }
 
     /// <summary>

@@ -12,6 +12,6 @@ public partial class BibleBrowserPanel : UserControl
         // Taps do nothing unless DataContext is a LiveCastViewModel; the tapped card's DataContext
         // becomes the argument.
         if (DataContext is LiveCastViewModel vm)
-            vm.ApplyPreparedLyricsItemCommand.Execute((sender as Control)?.DataContext);
+            vm.LoadPreparedLyricsCommand.Execute((sender as Control)?.DataContext);
     }
 }

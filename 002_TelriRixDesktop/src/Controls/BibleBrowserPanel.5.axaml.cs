@@ -1,9 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Interactivity;
-using TelriRix.Application.UseCases.Bible;
-using TelriRix.Application.UseCases.Bible.Models;
-using TelriRix.Domain.Bible;
 
 namespace TelriRix.Desktop.Controls;
 

@@ -94,7 +94,7 @@ public partial class BibleBrowserPanel : UserControl
         Grid.SetColumn(detail, 2);
         // Looked up once per row when the template builds. If the resource is absent, the cast
         // yields null and the binding shows Detail unconverted.
-        Application.Current!.TryFindResource("TruncateTextConverter", out var truncateConverter);
+        Avalonia.Application.Current!.TryFindResource("TruncateTextConverter", out var truncateConverter);
         detail.Bind(TextBlock.TextProperty, new Binding("Detail")
         {
             Converter = truncateConverter as IValueConverter,

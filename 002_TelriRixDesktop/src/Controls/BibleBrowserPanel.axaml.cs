@@ -18,4 +18,39 @@ public partial class BibleBrowserPanel : UserControl
     {
         InitializeComponent();
     }
+
+    /// <summary>
+    /// Returns the control the onboarding tour highlights for a key; keys are trimmed and
+    /// lowercased, and an unknown key gives null.
+    /// </summary>
+    public Control? GetTourTarget(string key)
+    {
+        if (string.IsNullOrWhiteSpace(key)) return null;
+
+        return key.Trim().ToLowerInvariant() switch
+        {
+            "bible-panel" => this,
+            "reference-search-input" or "semantic-context-search-input" => this.FindControl<TextBox>("BibleSearchInput"),
+            "auto-present" => this.FindControl<Button>("AutoPresentButton"),
+            "content-tab-bible" => this.FindControl<Button>("BibleTabButton"),
+            "content-tab-quotes" => this.FindControl<Button>("QuotesTabButton"),
+            "content-tab-lyrics" => this.FindControl<Button>("LyricsTabButton"),
+            _ => null
+        };
+    }
+
+    /// <summary>
+    /// Switches to the Bible tab, so the search box is visible, then focuses it with its text
+    /// selected for typing over.
+    /// </summary>
+    public void FocusSearchInput()
+    {
+        if (DataContext is LiveCastViewModel vm && !vm.IsBibleTabActive)
+            vm.SwitchToBibleTabCommand.Execute(null);
+
+        if (this.FindControl<TextBox>("BibleSearchInput") is not { } searchInput) return;
+
+        searchInput.Focus();
+        searchInput.SelectAll();
+    }
 }

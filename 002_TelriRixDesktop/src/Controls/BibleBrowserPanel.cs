@@ -6,15 +6,16 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using TelriRix.Application.Interfaces;
+using TelriRix.Desktop.ViewModels;
 
 namespace TelriRix.Desktop.Controls;
 
 public partial class BibleBrowserPanel : UserControl
 {
-    public static readonly StyledProperty<BibleBrowserViewModel?> ViewModelProperty =
-        AvaloniaProperty.Register<BibleBrowserPanel, BibleBrowserViewModel?>(nameof(ViewModel));
+    public static readonly StyledProperty<LiveCastViewModel?> ViewModelProperty =
+        AvaloniaProperty.Register<BibleBrowserPanel, LiveCastViewModel?>(nameof(ViewModel));
 
-    public BibleBrowserViewModel? ViewModel
+    public LiveCastViewModel? ViewModel
     {
         get => GetValue(ViewModelProperty);
         set => SetValue(ViewModelProperty, value);

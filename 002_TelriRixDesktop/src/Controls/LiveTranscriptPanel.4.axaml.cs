@@ -15,64 +15,6 @@ namespace TelriRix.Desktop.Controls;
 
 public partial class LiveTranscriptPanel : UserControl
 {
-    public LiveTranscriptPanel()
-    {
-        InitializeComponent();
-    }
-
-    /// <summary>Double-clicking a verse strip expands inline verse text (control surfaces only — never stage/output windows).</summary>
-    private void OnTranscriptMatchStripDoubleTapped(object? sender, RoutedEventArgs e)
-    {
-        // A double tap follows two presses, and the first already toggled, so this toggle reverses
-        // it; with DoubleTapped the strip ends up as it was before the two clicks.
-        if (DataContext is LiveCastViewModel vm
-            && sender is Border { DataContext: SemanticVerseResult result })
-        {
-            vm.ToggleInlineVerseExpansion(result);
-        }
-    }
-
-    /// <summary>Single click toggles inline verse text; ignore clicks that originate from action buttons.</summary>
-    private void OnTranscriptMatchStripPressed(object? sender, PointerPressedEventArgs e)
-    {
-        if (sender is not Border { DataContext: SemanticVerseResult result })
-        {
-            return;
-        }
-
-        // Clicks on the expand, chapter, staged or present buttons bubble up to the strip; without
-        // this check one click would both run the button and toggle the verse text.
-        if (e.Source is Control src && src.FindAncestorOfType<Button>() is not null)
-        {
-            return;
-        }
-
-        // Only the first press of a double click toggles here, so the second press leaves the
-        // first toggle in place rather than undoing it.
-        if (e.ClickCount == 1)
-        {
-            if (DataContext is LiveCastViewModel vm)
-            {
-                vm.ToggleInlineVerseExpansion(result);
-            }
-
-            // Marking the press handled keeps it from bubbling to parent controls, such as a list
-            // that would otherwise treat it as a selection press.
-            e.Handled = true;
-        }
-    }
-
-    private void OnTranscriptMatchExpandClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is LiveCastViewModel vm
-            && sender is Button { DataContext: SemanticVerseResult result })
-        {
-            vm.ToggleInlineVerseExpansion(result);
-            // Handled stops the click at the button so the strip does not see it as well.
-            e.Handled = true;
-        }
-    }
-
     /// <summary>Builds one transcript match strip: a header row with reference, score, preview and actions, plus the expandable full verse text.</summary>
     private Border BuildTranscriptMatchStrip()
     {

@@ -7,6 +7,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -44,6 +45,7 @@ public partial class LiveTranscriptPanel : UserControl
         UpdateActionButtons();
         ApplyRecordingVisualState(false);
     }
+    private TopLevel? _attachedTopLevel;
 
     public Control? GetTourTarget(string key)
     {

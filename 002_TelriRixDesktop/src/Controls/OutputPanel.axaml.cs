@@ -16,7 +16,8 @@ namespace TelriRix.Desktop.Controls;
 
 public partial class OutputPanel : UserControl
 {
-    private const string ApprovedItemDragFormat = "application/x-telririx-approved-item";
+    private static readonly DataFormat<ApprovedItemViewModel> ApprovedItemDragFormat =
+        DataFormat.CreateInProcessFormat<ApprovedItemViewModel>("application/x-telririx-approved-item");
     private const double DragStartThresholdPx = 6.0;
     private const double PreviewAspectRatio = 16.0 / 9.0;
     private LiveCastViewModel? _vm;
@@ -24,6 +25,7 @@ public partial class OutputPanel : UserControl
     private ApprovedItemViewModel? _dragCandidateItem;
     private Border? _dragTargetBorder;
     private Point _dragStartPoint;
+    private PointerPressedEventArgs? _dragPressEvent;
     private bool _dragInProgress;
 
     public OutputPanel()
@@ -183,6 +185,9 @@ public partial class OutputPanel : UserControl
         _dragCandidateBorder = border;
         _dragCandidateItem = item;
         _dragStartPoint = e.GetPosition(this);
+        // Avalonia 12 starts a drag from the press that began it, so the press is kept until the
+        // pointer has moved far enough.
+        _dragPressEvent = e;
         _dragInProgress = false;
     }
 
@@ -194,7 +199,7 @@ public partial class OutputPanel : UserControl
     {
         // _dragInProgress blocks re-entry: pointer moves keep arriving while DoDragDrop is
         // awaited, and without this guard a second drag would start.
-        if (_dragInProgress || _dragCandidateBorder is null || _dragCandidateItem is null)
+        if (_dragInProgress || _dragCandidateBorder is null || _dragCandidateItem is null || _dragPressEvent is null)
             return;
 
         if (sender is not Border border || !ReferenceEquals(border, _dragCandidateBorder))
@@ -216,12 +221,12 @@ public partial class OutputPanel : UserControl
         _dragInProgress = true;
         _dragCandidateBorder.Classes.Set("dragging", true);
 
-        var dataObject = new DataObject();
-        dataObject.Set(ApprovedItemDragFormat, _dragCandidateItem);
+        var dataTransfer = new DataTransfer();
+        dataTransfer.Add(DataTransferItem.Create(ApprovedItemDragFormat, _dragCandidateItem));
 
         try
         {
-            await DragDrop.DoDragDrop(e, dataObject, DragDropEffects.Move);
+            await DragDrop.DoDragDropAsync(_dragPressEvent, dataTransfer, DragDropEffects.Move);
         }
         finally
         {
@@ -245,6 +250,7 @@ public partial class OutputPanel : UserControl
 
         _dragCandidateBorder = null;
         _dragCandidateItem = null;
+        _dragPressEvent = null;
         _dragInProgress = false;
         SetDragTargetBorder(null);
     }
@@ -256,8 +262,7 @@ public partial class OutputPanel : UserControl
 
         // Dropping a card onto itself, or data without the panel's own format, is refused so the
         // highlight clears and the cursor shows no move.
-        if (!e.Data.Contains(ApprovedItemDragFormat) ||
-            e.Data.Get(ApprovedItemDragFormat) is not ApprovedItemViewModel dragged ||
+        if (e.DataTransfer.TryGetValue(ApprovedItemDragFormat) is not ApprovedItemViewModel dragged ||
             ReferenceEquals(dragged, target))
         {
             SetDragTargetBorder(null);
@@ -286,8 +291,7 @@ public partial class OutputPanel : UserControl
         if (vm is null)
             return;
 
-        if (!e.Data.Contains(ApprovedItemDragFormat) ||
-            e.Data.Get(ApprovedItemDragFormat) is not ApprovedItemViewModel dragged ||
+        if (e.DataTransfer.TryGetValue(ApprovedItemDragFormat) is not ApprovedItemViewModel dragged ||
             ReferenceEquals(dragged, target))
         {
             return;

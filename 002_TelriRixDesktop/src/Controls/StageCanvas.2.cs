@@ -340,7 +340,8 @@ public partial class StageCanvas : UserControl
             var radialGradients = new RadialGradientBrush
             {
                 Center = new RelativePoint(centerX, centerY, RelativeUnit.Relative),
-                Radius = 0.78
+                RadiusX = new RelativeScalar(0.78, RelativeUnit.Relative),
+                RadiusY = new RelativeScalar(0.78, RelativeUnit.Relative)
             };
             radialGradients.GradientStops.Add(new GradientStop(start, 0));
             radialGradients.GradientStops.Add(new GradientStop(end, 1));

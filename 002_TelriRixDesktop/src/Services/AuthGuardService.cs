@@ -77,7 +77,7 @@ public sealed class AuthGuardService : IAuthGuardService, IDisposable
                     return cachedWithoutNetwork;
                 }
 
-                var state = hadStoredSession ? AuthGuardState.AuthExpired : AuthGuardState.Unauthenticated;
+                var state = hadStoredSession ? AuthGuardState.AuthExpired : AuthGuardState.AuthRequired;
                 var reason = hadStoredSession ? "reauth_required" : "sign_in_required";
                 var message = hadStoredSession ? "Session expired. Sign in again." : "Sign in to continue.";
                 return SetState(state, reason, message);

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using System.Runtime.InteropServices;
 using TelriRix.Application.DTOs;
 using TelriRix.Application.Interfaces;
-using TelriRix.Application.Parsing;
 using TelriRix.Application.Scripture;
 using TelriRix.Application.Services;
 using TelriRix.Desktop.Services;
@@ -37,7 +36,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                 return;
             }
 
-            await FocusBibleAndHandleDetectedVerseAsync(resolvedVerse, hasExplicitVerseIntent, autoStageInferred: true);
+            await FocusBibleAndHandleDetectedVerseAsync(resolvedVerse, hasExplicitVerseIntent, queueInPending: false);
         });
     }
 
@@ -215,7 +214,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                     return false;
                 }
 
-                results = await Task.Run(async () => await _verseSearch.SearchAsync(query, topK: 1, minScore: 0.30f), ct);
+                results = await Task.Run(async () => await _verseSearch.SearchAsync(query, maxResults: 1, minScore: 0.30f), ct);
                 if (ct.IsCancellationRequested)
                 {
                     return false;

@@ -7,13 +7,10 @@ using TelriRix.Desktop.Services;
 using TelriRix.Desktop.Models;
 using TelriRix.Application.Interfaces;
 using TelriRix.Application.DTOs;
-using TelriRix.Application.Realtime;
 using TelriRix.Domain.Entities;
 using TelriRix.Application.Configuration;
-using TelriRix.Application.Common;
 using TelriRix.Application.Scripture;
 using TelriRix.Infrastructure.Services;
-using TelriRix.Domain.Enums;
 using Avalonia.Controls;
 using Microsoft.Extensions.Logging;
 using NuGet.Versioning;
@@ -23,94 +20,8 @@ namespace TelriRix.Desktop.ViewModels;
 public partial class LiveCastViewModel : ObservableObject, IDisposable
 {
     private static readonly TimeSpan CloudLoaderMinimumVisibleDuration = TimeSpan.FromSeconds(1.5);
-    private readonly IUserSettingsService _settingsService;
-    private readonly IBibleService _bibleService;
-    private readonly SqliteBibleService _sqliteBibleService;
-    private readonly ILogger<LiveCastViewModel> _logger;
-    private readonly NdiOutputService _ndiService;
-    private int _activeCloudChapterLoadCount;
-    private string? _stageSuggestionBookId;
-    private int _stageSuggestionChapter;
-    private int _stageSuggestionVerse;
-    private ThemeEditorWindow? _themeEditorWindow;
-    private StageWindow? _stageWindow;
-    private Control? _ndiFallbackCaptureControl;
-    public string NdiRuntimeCheckLabel { get; }
-    public string NdiOutputWindowCheckLabel { get; }
-    public string NdiStreamCheckLabel { get; }
-    public string NdiNetworkHint { get; }
-
-    [ObservableProperty] public partial BibleVersionDto? SelectedAvailableVersion { get; set; }
-
-    [ObservableProperty] public partial bool NdiEnabled { get; set; }
-
-    [ObservableProperty] public partial bool IsStagePresentationModeActive { get; set; }
 
     [ObservableProperty] public partial DisplayOutputMode SelectedDisplayOutputMode { get; set; } = DisplayOutputMode.Screen;
-
-    [ObservableProperty] public partial bool IsDisplayOutputFlyoutOpen { get; set; }
-
-    [ObservableProperty] public partial int SelectedScreenIndex { get; set; } = -1;
-
-    [ObservableProperty] public partial string NdiStreamName { get; set; } = AppConstants.StageDisplayName;
-
-    [ObservableProperty] public partial string NdiResolutionPreset { get; set; } = "1080p";
-
-    [ObservableProperty] public partial string NdiFrameRatePreset { get; set; } = "30";
-
-    [ObservableProperty] public partial bool NdiTransparentEnabled { get; set; } = true;
-
-    [ObservableProperty] public partial NdiReadinessState NdiState { get; set; } = NdiReadinessState.Unavailable;
-
-    [ObservableProperty] public partial string NdiStatusTitle { get; set; } = "NDI runtime required";
-
-    [ObservableProperty] public partial string NdiStatusDetail { get; set; } = "NDI runtime is not installed. Install NDI Tools, then click Retry.";
-
-    [ObservableProperty] public partial bool IsNdiRuntimeInstalled { get; set; }
-
-    [ObservableProperty] public partial bool IsNdiOutputWindowOpen { get; set; }
-
-    [ObservableProperty] public partial bool IsNdiStreamActive { get; set; }
-
-    [ObservableProperty] public partial bool CanEnableNdi { get; set; }
-
-    [ObservableProperty] public partial bool CanRetryNdiDetection { get; set; }
-
-    [ObservableProperty] public partial string? SearchQuery { get; set; }
-
-    [ObservableProperty] public partial string? StatusMessage { get; set; }
-
-    [ObservableProperty] public partial string? StagedText { get; set; }
-
-    [ObservableProperty] public partial string? StagedType { get; set; }
-
-    [ObservableProperty] public partial StageCanvasState? CurrentStageCanvasState { get; set; }
-
-    [ObservableProperty] public partial bool IsEditingStaged { get; set; }
-
-    [ObservableProperty] public partial string? StagedEditText { get; set; }
-
-    [ObservableProperty] public partial string? CurrentBookId { get; set; }
-
-    [ObservableProperty] public partial string? CurrentBookName { get; set; }
-
-    [ObservableProperty] public partial int CurrentChapter { get; set; }
-
-    [ObservableProperty] public partial string? ChapterTitle { get; set; }
-
-    [ObservableProperty] public partial bool IsCloudChapterLoading { get; set; }
-
-    [ObservableProperty] public partial string? LyricsLibraryFilter { get; set; }
-
-    [ObservableProperty] public partial BibleVerseItemVm? SelectedVerse { get; set; }
-
-    [ObservableProperty] public partial string? SelectedVersionId { get; set; }
-
-    [ObservableProperty] public partial int SettingsTabIndex { get; set; }
-
-    [ObservableProperty] public partial bool IsSettingsOpen { get; set; }
-
-    [ObservableProperty] public partial string? StageBibleSuggestion { get; set; }
 
     private static AudioInputDeviceDescriptor? ChooseFallbackInputDevice(
         IReadOnlyList<AudioInputDeviceDescriptor> devices,
@@ -119,7 +30,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         if (OperatingSystem.IsMacOS())
         {
             var builtInMic = devices.FirstOrDefault(d =>
-                MatchesInputId(d, currentInputId) &&
+                IsOtherAudioInputDevice(d, currentInputId) &&
                 IsLikelyBuiltInMacMic(d.Name));
             if (builtInMic is not null)
             {
@@ -127,13 +38,13 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
             }
         }
 
-        var defaultDevice = devices.FirstOrDefault(d => d.IsDefault && MatchesInputId(d, currentInputId));
+        var defaultDevice = devices.FirstOrDefault(d => d.IsDefault && IsOtherAudioInputDevice(d, currentInputId));
         if (defaultDevice is not null)
         {
             return defaultDevice;
         }
 
-        return devices.FirstOrDefault(d => MatchesInputId(d, currentInputId));
+        return devices.FirstOrDefault(d => IsOtherAudioInputDevice(d, currentInputId));
     }
 
     private static bool IsLikelyBuiltInMacMic(string? name)

@@ -13,7 +13,6 @@ using Microsoft.Extensions.Logging;
 using TelriRix.Application.DTOs;
 using TelriRix.Application.Interfaces;
 using TelriRix.Domain.Entities;
-using TelriRix.Domain.Enums;
 using TelriRix.Infrastructure.Data;
 using TelriRix.Infrastructure.Services;
 using TelriRix.Desktop;

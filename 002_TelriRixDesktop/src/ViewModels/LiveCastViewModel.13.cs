@@ -16,10 +16,8 @@ using PortAudioSharp;
 using QRCoder;
 using TelriRix.Application.DTOs;
 using TelriRix.Application.Interfaces;
-using TelriRix.Desktop.Components;
 using TelriRix.Desktop.Services;
 using TelriRix.Domain.Entities;
-using TelriRix.Domain.Enums;
 
 namespace TelriRix.Desktop.ViewModels;
 
@@ -362,14 +360,14 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     private void StageLyricsSection(LyricsSectionDisplayItem? section)
     {
         if (section is null) return;
-        StageLyricsSectionInternal(section.Order, userInitiated: false);
+        StageLyricsSectionInternal(section.Order);
     }
 
     [RelayCommand]
     private void StageLyricsLine(LyricsLineDisplayItem? line)
     {
         if (line is null) return;
-        StageLyricsLineInternal(line.SectionOrder, line.LineIndex, userInitiated: false);
+        StageLyricsLineInternal(line.SectionOrder, line.LineIndex);
     }
 
     [RelayCommand]

@@ -16,7 +16,6 @@ using Velopack;
 using Velopack.Sources;
 using TelriRix.Application;
 using TelriRix.Application.DTOs;
-using TelriRix.Application.Enums;
 using TelriRix.Application.Interfaces;
 using TelriRix.Application.Services;
 using TelriRix.Desktop.Models;

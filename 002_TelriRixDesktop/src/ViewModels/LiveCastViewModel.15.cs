@@ -15,15 +15,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TelriRix.Application.Interfaces;
 using TelriRix.Application.DTOs;
-using TelriRix.Application.NowPlaying;
-using TelriRix.Application.Presentation;
 using TelriRix.Application.Scripture;
 using TelriRix.Domain.Entities;
 using TelriRix.Desktop.Services;
 using TelriRix.Desktop.Models;
 using TelriRix.Infrastructure.Services;
-using TelriRix.Infrastructure.Settings;
-using ScriptureMode = TelriRix.Application.Interfaces.ScriptureMode;
 
 namespace TelriRix.Desktop.ViewModels;
 
@@ -131,7 +127,7 @@ public partial class LiveCastViewModel
         if (string.IsNullOrWhiteSpace(text))
             return false;
 
-        var references = _scriptureDetection.GetReferencesForInput(text, includePartial: false);
+        var references = _scriptureDetection.GetReferencesForInput(text);
         if (references.Count == 0)
             return false;
 

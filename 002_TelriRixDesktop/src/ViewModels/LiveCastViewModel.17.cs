@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using TelriRix.Application.DTOs;
 using TelriRix.Application.Interfaces;
 using TelriRix.Domain.Entities;
-using DomainTranscriptionState = TelriRix.Domain.ValueObjects.TranscriptionState;
 
 namespace TelriRix.Desktop.ViewModels;
 
@@ -370,7 +369,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
             // A title supplied by the remote wins. The generated title is used only when the
             // command's title is null or whitespace.
             var title = string.IsNullOrWhiteSpace(command.Title) ? refined.Value.Title : command.Title;
-            AddRemoteQuoteDraft(title, refined.Value.Refined);
+            AddRemoteQuoteDraft(title, refined.Value.Text);
             StatusMessage = "Remote quote refined";
         }
         catch (OperationCanceledException)
@@ -492,7 +491,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         if (ActiveLyricsSong != null)
         {
             ActiveLyricsSong.LyricsThemeId = preset.Id;
-            await ReloadActiveLyricsSongThemeAsync(republish: false);
+            await ReloadActiveLyricsSongThemeAsync(refreshStage: false);
             return;
         }
 
@@ -574,7 +573,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         }
 
         // Remote references are resolved as typed input: no lexical matches and not from voice.
-        var directResolution = TryResolveDirectReference(query, hasLexicalMatches: false, fromVoice: false);
+        var directResolution = TryResolveDirectReference(query);
         if (directResolution == null)
         {
             throw new InvalidOperationException("No scripture reference was found.");
@@ -586,7 +585,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         // Nothing is sent to the stage in that case.
         if (!directResolution.HasExplicitVerseIntent)
         {
-            await LoadChapterCoreAsync(directResolution.Primary.Book.Id, directResolution.Primary.Chapter, 1, isSearchContextLoad: false);
+            await LoadChapterCoreAsync(directResolution.Primary.Book.Id, directResolution.Primary.Chapter, 1, clearSuggestions: false);
             IsBibleTabActive = true;
             IsQuotesTabActive = false;
             IsLyricsTabActive = false;
@@ -610,7 +609,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
             directResolution.Primary.Book.Id,
             resolved.Chapter,
             resolved.Verse,
-            isSearchContextLoad: false);
+            clearSuggestions: false);
 
         // The selection is looked up after the chapter has loaded, because ChapterVerses is
         // refilled by that load. It can still end up null if the verse is not in the list.
@@ -619,6 +618,34 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         IsQuotesTabActive = false;
         IsLyricsTabActive = false;
         SendToStage(resolved);
+    }
+
+    private async Task RemoteSelectVerseAsync(RemoteCommandDto command, bool present)
+    {
+        // Book and chapter fall back to the current ones, as for bible.openchapter; the verse must
+        // be given.
+        var bookId = command.BookId ?? CurrentBookId;
+        var chapter = command.Chapter ?? CurrentChapter;
+        if (string.IsNullOrWhiteSpace(bookId) || chapter <= 0 || command.Verse is not int verseNumber || verseNumber <= 0)
+        {
+            throw new InvalidOperationException("Choose a verse.");
+        }
+
+        var resolved = await ResolveVerseWithFallbackAsync(bookId, chapter, verseNumber);
+        if (resolved == null)
+        {
+            throw new InvalidOperationException("Verse was not found.");
+        }
+
+        // Loading the chapter selects the verse; it is staged only for the present commands.
+        await LoadChapterAsync(bookId, resolved.Chapter, resolved.Verse);
+        IsBibleTabActive = true;
+        IsQuotesTabActive = false;
+        IsLyricsTabActive = false;
+        if (present)
+        {
+            SendToStage(resolved);
+        }
     }
 
     private void RemoteMoveLyrics(int direction)
@@ -635,7 +662,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
             // Staging happens only if the move left a valid selection.
             if (ActiveLyricsSectionOrder.HasValue)
             {
-                StageLyricsSectionInternal(ActiveLyricsSectionOrder.Value, fromRemote: true);
+                StageLyricsSectionInternal(ActiveLyricsSectionOrder.Value);
             }
             return;
         }
@@ -643,7 +670,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         MoveLyricsLineSelection(direction);
         if (ActiveLyricsSectionOrder.HasValue && ActiveLyricsLineIndex.HasValue)
         {
-            StageLyricsLineInternal(ActiveLyricsSectionOrder.Value, ActiveLyricsLineIndex.Value, fromRemote: true);
+            StageLyricsLineInternal(ActiveLyricsSectionOrder.Value, ActiveLyricsLineIndex.Value);
         }
     }
 
@@ -658,10 +685,10 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         // missing or negative. A command without a section order does nothing.
         if (IsLyricsSectionMode || !lineIndex.HasValue || lineIndex.Value < 0)
         {
-            StageLyricsSectionInternal(sectionOrder.Value, fromRemote: true);
+            StageLyricsSectionInternal(sectionOrder.Value);
             return;
         }
 
-        StageLyricsLineInternal(sectionOrder.Value, lineIndex.Value, fromRemote: true);
+        StageLyricsLineInternal(sectionOrder.Value, lineIndex.Value);
     }
 }

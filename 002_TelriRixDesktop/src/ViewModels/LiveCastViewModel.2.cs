@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using TelriRix.Application.Configuration;
 using TelriRix.Application.DTOs;
 using TelriRix.Desktop.Services;
-using TelriRix.Desktop.Services.Stt;
 using TelriRix.Desktop.ViewModels.Usage;
 using Avalonia.Controls;
 using System.Reflection;

@@ -255,7 +255,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         // picked again so the list always shows a selection; an empty chapter keeps null.
         if (value is null && ChapterVerses.Count > 0)
         {
-            SelectedVerse = ResolvePreferredChapterSelection();
+            SelectedVerse = ResolvePreferredChapterSelection(null);
         }
     }
 
@@ -353,48 +353,9 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
 
     [ObservableProperty] private bool _isResourceSetupInProgress;
 
-    [ObservableProperty]
-    private bool _isResourceSetupPaused;
-
-    [ObservableProperty]
-    private bool _isResourceSetupFailed;
-
-    [ObservableProperty] private bool _isResourceSetupComplete;
-
-    [ObservableProperty]
-    private double _resourceSetupProgress;
-
-    [ObservableProperty]
-    private string _resourceSetupTitle = "Preparing TelriRix";
-
-    [ObservableProperty]
-    private string _resourceSetupDetail = "Setting up local models… up to 30 minutes remaining";
-
-    [ObservableProperty]
-    private string _resourceSetupError = string.Empty;
-    [ObservableProperty]
-    private string _resourceSetupCurrentResource = string.Empty;
-
-    // ======================================
-    // LOCAL MODEL READINESS
-    // ======================================
-
-    [ObservableProperty] private bool _isWhisperReady;
-    [ObservableProperty] private bool _isEmbeddingReady;
-    [ObservableProperty] private bool _isQuoteModelReady;
-    [ObservableProperty] private bool _isLlamaRuntimeReady;
-
-    // ======================================
-    // APP LOADING OVERLAY
-    // ======================================
-
-    [ObservableProperty] private string _appLoadingDetail = LoadingStatusStrings.Checking;
-
     // ======================================
     // PROMOTE-FOR-ME
     // ======================================
-
-    [ObservableProperty] private string _stageBibleSuggestion = string.Empty;
 
     /// <summary>
     /// The preference is saved on every change, including changes made while preferences are

@@ -7,9 +7,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using TelriRix.Application.Configuration;
 using TelriRix.Application.DTOs;
-using TelriRix.Application.Extensions;
 using TelriRix.Application.Interfaces;
-using TelriRix.Application.Mapping;
 using TelriRix.Desktop.Models;
 using TelriRix.Desktop.Services;
 using TelriRix.Domain.Entities;
@@ -50,10 +48,6 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     private readonly List<TranscriptSegment> _allSessionSegments = new();
     private int _activePartialIndex = -1;
 
-    [ObservableProperty] private bool _remoteControlBibleTabVisible = true;
-    [ObservableProperty] private bool _remoteControlSuggestionsTabVisible = true;
-    [ObservableProperty] private bool _remoteControlQuotesTabVisible = true;
-    [ObservableProperty] private bool _remoteControlLyricsTabVisible = true;
     [ObservableProperty] private int _selectedScreenIndex = -1;
     [ObservableProperty] private string _ndiStreamName = TelriRix.Application.Configuration.AppConstants.StageDisplayName;
     [ObservableProperty] private string _ndiResolutionPreset = "1080p";
@@ -74,19 +68,12 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     [ObservableProperty] private string _searchQuery = string.Empty;
     [ObservableProperty] private string _statusMessage = "Not listening";
     [ObservableProperty] private string _sessionTitle = "Untitled Session";
-    [ObservableProperty] private StageCanvasState _currentStageCanvasState = StageCanvasState.Empty;
-    [ObservableProperty] private string _currentBookId = "GEN";
-    [ObservableProperty] private string _currentBookName = "Genesis";
-    [ObservableProperty] private int _currentChapter = 1;
-    [ObservableProperty] private string _chapterTitle = "Genesis 1";
     [ObservableProperty] private string _bibleVersionLabel = "KJV";
-    [ObservableProperty] private bool _isBibleTabActive = true;
     [ObservableProperty] private string _lyricsQuery = string.Empty;
     [ObservableProperty] private string _lyricsLibraryFilter = string.Empty;
     [ObservableProperty] private string _lyricsMode = "line";
     [ObservableProperty] private string _lyricsModalMode = "search";
     [ObservableProperty] private string _lyricsPasteTitle = string.Empty;
-    [ObservableProperty] private string _lyricsPasteArtist = string.Empty;
     [ObservableProperty] private string _lyricsPasteText = string.Empty;
     [ObservableProperty] private string _lyricsErrorMessage = string.Empty;
     [ObservableProperty] private string _stagedLyricsRenderMode = "default";
@@ -269,10 +256,8 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
             settingsService,
             currentUserService,
             logger as ILogger<SettingsViewModel> ?? NullLogger<SettingsViewModel>.Instance,
-            authService: null,
-            authGuard: null,
             cloudApiClient: cloudApiClient,
-            desktopAuthService: authGuardService);
+            authGuardService: authGuardService);
         Settings.ThemeDraftSaved += OnThemeDraftSaved;
         Settings.ThemeSelectionChanged += OnThemeSelectionChanged;
         Settings.ThemeEditorOpenRequested += OnThemeEditorOpenRequested;
@@ -398,10 +383,10 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                 SetStartupStep("Checking sign-in...");
                 var guardResult = await _authGuardService.InitializeAsync();
                 ApplyAuthGuardState(guardResult);
-                // When reauthentication is required or auth has expired, startup stops here:
+                // When sign-in or reauthentication is required or auth has expired, startup stops here:
                 // settings, library, session and resources are not loaded until the user signs in
                 // again.
-                if (guardResult.State is AuthGuardState.ReauthRequired or AuthGuardState.AuthExpired)
+                if (guardResult.State is AuthGuardState.ReauthRequired or AuthGuardState.AuthExpired or AuthGuardState.AuthRequired)
                 {
                     return;
                 }

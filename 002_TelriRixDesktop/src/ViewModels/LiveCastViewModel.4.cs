@@ -10,7 +10,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using TelriRix.Application.DTOs;
-using TelriRix.Application.Options;
 using TelriRix.Application.Services;
 using TelriRix.Desktop.Services;
 using TelriRix.Domain.Entities;

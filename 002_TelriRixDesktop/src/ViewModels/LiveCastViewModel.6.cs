@@ -421,6 +421,20 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
+    private async Task CopySessionSummaryAsync(string? summaryText)
+    {
+        if (string.IsNullOrWhiteSpace(summaryText))
+        {
+            StatusMessage = "No summary to copy.";
+            return;
+        }
+
+        StatusMessage = await TrySetClipboardTextAsync(summaryText.Trim())
+            ? "AI session summary copied to clipboard."
+            : "Could not copy to clipboard.";
+    }
+
+    [RelayCommand]
     private async Task DownloadSessionSummaryAsync(SessionHistoryItemViewModel? item)
     {
         // The download is refused when there is no summary text, not just when there is no item.

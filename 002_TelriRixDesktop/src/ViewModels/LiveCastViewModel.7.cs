@@ -6,7 +6,6 @@ using TelriRix.Application.Interfaces;
 using TelriRix.Desktop.Models;
 using TelriRix.Desktop.Services;
 using TelriRix.Domain.Entities;
-using TelriRix.Infrastructure.ExternalServices;
 using Material.Icons;
 using Microsoft.Extensions.Logging;
 
@@ -14,96 +13,6 @@ namespace TelriRix.Desktop.ViewModels;
 
 public partial class LiveCastViewModel : ObservableObject, IDisposable
 {
-    private readonly ISttService _sttService;
-    private readonly ISearchService _searchService;
-    private readonly ISessionService _sessionService;
-    private readonly IVerseEmbeddingService _verseSearch;
-    private readonly IQuoteRefinementService _quoteRefinement;
-    private readonly IScriptureDetectionService _scriptureDetection;
-    private readonly ILogger<LiveCastViewModel> _logger;
-    private CancellationTokenSource? _partialDetectionCts;
-    private string? _lastPartialDetectedRefKey;
-    private (string BookId, int? Chapter, DateTime At)? _pendingTranscriptBook;
-    private double? _stageDetectionConfidence;
-    private string? _currentStagedVerseIdentity;
-    private Guid? _currentStagedQuoteId;
-    private string? _currentStagedLyricsSongIdentity;
-    private string? _stageSuggestionBookId;
-    private int _stageSuggestionChapter;
-    private int _stageSuggestionVerse;
-    private DateTime _lastPartialDetectedRefAtUtc;
-    private readonly Queue<(string RefKey, DateTime Ts)> _recentPartialDetectedRefs = new();
-    private readonly Dictionary<string, DateTime> _recentPartialDetectedRefTimes = new(StringComparer.OrdinalIgnoreCase);
-    private readonly HashSet<(string BookId, int Chapter, int Verse, string Source)> _pendingVerseKeys = new();
-    private readonly HashSet<string> _pinnedPendingItemKeys = new(StringComparer.Ordinal);
-    private readonly HashSet<string> _pinnedApprovedItemKeys = new(StringComparer.Ordinal);
-    private int _currentStageIndex = -1;
-    private int _activePartialIndex = -1;
-    private readonly List<object> _approvedOrder = new();
-    
-    public bool CanUseSemanticSearch { get; }
-    public bool CanUseQuoteRefinement { get; }
-
-    [ObservableProperty]
-    private bool _isRecording;
-
-    [ObservableProperty]
-    private string _searchQuery = string.Empty;
-
-    [ObservableProperty]
-    private string _statusMessage = "Not listening";
-
-    [ObservableProperty]
-    private bool _isSearching;
-
-    [ObservableProperty]
-    private bool _isTranscriptAutoSearchEnabled = true;
-
-    [ObservableProperty]
-    private bool _isTranscriptBreatheActive;
-
-    [ObservableProperty]
-    private Guid? _activeSessionId;
-
-    [ObservableProperty]
-    private string? _stagedReference;
-
-    [ObservableProperty]
-    private string? _stagedText;
-
-    [ObservableProperty]
-    private string? _stagedType;
-
-    [ObservableProperty]
-    private string? _stagedVersion;
-
-    [ObservableProperty]
-    private StageCanvasState? _currentStageCanvasState;
-
-    [ObservableProperty]
-    private string? _currentPartialText;
-
-    [ObservableProperty]
-    private bool _isBibleTabActive = true;
-
-    [ObservableProperty]
-    private bool _isQuotesTabActive;
-
-    [ObservableProperty]
-    private bool _isLyricsTabActive;
-
-    [ObservableProperty]
-    private bool _isQuoteRefinementInProgress;
-
-    [ObservableProperty]
-    private bool _stagedSortNewestFirst;
-
-    [ObservableProperty]
-    private string? _selectedVersionId;
-
-    [ObservableProperty]
-    private string? _stageBibleSuggestion;
-
     private async Task StopRecordingAsync()
     {
         try
@@ -174,8 +83,8 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                     await FocusBibleAndHandleDetectedVerseAsync(
                         resolvedVerse,
                         directResolution.HasExplicitVerseIntent,
-                        autoStage: true,
-                        allowInlinePresent: true);
+                        queueInPending: false,
+                        preserveChapterSuggestions: true);
                 }
                 else
                 {
@@ -186,7 +95,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                         directResolution.Primary.Book.Id,
                         directResolution.Primary.Chapter,
                         directResolution.TargetVerse,
-                        persistContext: false);
+                        clearSuggestions: false);
                 }
 
                 Dispatcher.UIThread.Post(() =>
@@ -226,7 +135,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
 
             // The search waits at most 1.5 s for the engine and may fetch the model. IsReady is
             // checked again because readiness can still be false after the wait returns.
-            if (await EnsureVerseSearchReadyAsync(timeoutMs: 1500, source: "manual-search", allowModelFetch: true) && _verseSearch.IsReady)
+            if (await EnsureVerseSearchReadyAsync(maxWaitMs: 1500, reason: "manual-search", startIfNeeded: true) && _verseSearch.IsReady)
             {
                 await TrackUsageSafeAsync(UsageType.Search, 1, "source=desktop-manual-search");
 
@@ -306,7 +215,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         StagedReference = verseToStage.Reference;
         StagedText = verseToStage.Text;
         StagedType = "verse";
-        StagedVersion = ResolveVerseVersionDisplayLabel(verseToStage, allowStageFallback: true);
+        StagedVersion = ResolveVerseVersionDisplayLabel(verseToStage, allowCurrentFallback: true);
         _currentStagedLyricsSongIdentity = null;
         ClearStagedLyricsTrailContext();
         if (addIfMissing && existing == null)
@@ -605,6 +514,38 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         MarkActivity();
     }
 
+    /// <summary>The approved verse that is on stage now, or null when the stage shows anything else.</summary>
+    public BibleVerse? StagedVerse =>
+        string.Equals(StagedType, "verse", StringComparison.OrdinalIgnoreCase) && _currentStagedVerseIdentity is { } identity
+            ? StagedVerses.FirstOrDefault(v => string.Equals(MakeVerseIdentityKey(v), identity, StringComparison.OrdinalIgnoreCase))
+            : null;
+
+    /// <summary>Copies what is on stage, with its reference on a second line.</summary>
+    [RelayCommand]
+    private async Task CopyPresentAsync()
+    {
+        if (string.IsNullOrWhiteSpace(StagedText))
+            return;
+
+        var payload = StagedReference is not null
+            ? $"{StagedText}\n— {StagedReference}"
+            : StagedText;
+        StatusMessage = await TrySetClipboardTextAsync(payload)
+            ? "Copied to clipboard"
+            : "Could not copy to clipboard.";
+    }
+
+    /// <summary>Puts text on the clipboard of the app's main window; false when there is none.</summary>
+    private static async Task<bool> TrySetClipboardTextAsync(string text)
+    {
+        if (Avalonia.Application.Current?.ApplicationLifetime is not Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime { MainWindow: { } window }
+            || Avalonia.Controls.TopLevel.GetTopLevel(window)?.Clipboard is not { } clipboard)
+            return false;
+
+        await Avalonia.Input.Platform.ClipboardExtensions.SetTextAsync(clipboard, text);
+        return true;
+    }
+
     [RelayCommand]
     private void RemoveStagedVerse(BibleVerse verse)
     {
@@ -733,7 +674,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         _activePartialIndex = -1;
         CurrentPartialText = null;
         TranscriptWordCount = 0;
-        ResetTranscriptStatsCounters(announcedRate: true);
+        ResetTranscriptStatsCounters(resetPackets: false);
         // Detection still in flight is cancelled, and the recent-reference history is reset, so
         // references from the cleared transcript cannot suppress or trigger matches in new speech.
         _partialDetectionCts?.Cancel();

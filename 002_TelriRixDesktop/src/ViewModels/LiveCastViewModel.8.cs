@@ -21,13 +21,9 @@ using Microsoft.Extensions.Options;
 using QRCoder;
 using TelriRix.Application.Interfaces;
 using TelriRix.Application.Scripture;
-using TelriRix.Desktop.Presentation;
-using TelriRix.Desktop.Runtime;
 using TelriRix.Desktop.Services;
 using TelriRix.Domain.Entities;
-using TelriRix.Domain.Enums;
 using TelriRix.Infrastructure.Data;
-using TelriRix.Infrastructure.Realtime;
 using Material.Icons;
 
 namespace TelriRix.Desktop.ViewModels;
@@ -257,9 +253,9 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                 await SearchAndAttachTopMatchAsync(
                     segmentId,
                     partialText,
-                    persistHistory: false,
-                    source: "transcript-auto-partial",
-                    expectedRevision: revision,
+                    isFinalPass: false,
+                    reason: "transcript-auto-partial",
+                    partialRevision: revision,
                     ct: cts.Token);
             }
             catch (OperationCanceledException)
@@ -321,8 +317,8 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
             var attempted = await SearchAndAttachTopMatchAsync(
                 segmentId,
                 candidate,
-                persistHistory: true,
-                source: "transcript-auto-final");
+                isFinalPass: true,
+                reason: "transcript-auto-final");
             // Any sentence that actually attempts a search counts. The skip log is written only
             // when every candidate was skipped.
             anyAttempted |= attempted;
@@ -551,7 +547,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
             var stageRef = GetTranscriptDetectionContextReference() ?? StagedReference;
             // A direct parse of the spoken reference wins. The context-aware detector runs only
             // when it finds nothing.
-            var directResolution = await Task.Run(() => TryResolveDirectReference(text, rememberPendingBook: true, allowImpliedChapter: true));
+            var directResolution = await Task.Run(() => TryResolveDirectReference(text));
             var orderedRefs = directResolution?.OrderedRefs
                 ?? await Task.Run(() => _scriptureDetection.DetectReferences(text!, stageRef));
 
@@ -630,8 +626,8 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                 await FocusBibleAndHandleDetectedVerseAsync(
                     verseEntity,
                     hasExplicitVerseIntent,
-                    openPopupForChapterSelections: true,
-                    persistContext: true);
+                    queueInPending: true,
+                    preserveChapterSuggestions: true);
 
                 if (!string.IsNullOrWhiteSpace(parsed.Book.Id))
                 {
@@ -674,7 +670,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
 
             var stageRef = GetTranscriptDetectionContextReference() ?? StagedReference;
 
-            var directResolution = await Task.Run(() => TryResolveDirectReference(text, rememberPendingBook: true, allowImpliedChapter: true));
+            var directResolution = await Task.Run(() => TryResolveDirectReference(text));
             if (directResolution is not null)
             {
                 // Partials remember the book only for chapter-only hits. This keeps a flickering
@@ -688,7 +684,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                     source,
                     text,
                     detectedAtOverride,
-                    explicitlyRequestedMultipleReferences: ShouldProcessAllOrderedTranscriptReferences(directResolution));
+                    processAllOrderedOnFinal: ShouldProcessAllOrderedTranscriptReferences(directResolution));
                 return;
             }
 
@@ -758,9 +754,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                         IsStandaloneBookChapterNavigationIntent(text, standaloneBook))
                     {
                         var implicitChapterResolution = TryResolveDirectReference(
-                            standaloneBook.Name + " chapter 1",
-                            rememberPendingBook: false,
-                            allowImpliedChapter: true);
+                            standaloneBook.Name + " chapter 1");
 
                         if (implicitChapterResolution is not null)
                         {

@@ -4,14 +4,12 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
-using TelriRix.Application.Enums;
 using TelriRix.Application.Interfaces;
 using TelriRix.Application.Scripture;
 using TelriRix.Domain.Entities;
 using TelriRix.Desktop.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TelriRix.Domain.Interfaces;
 using Avalonia.Threading;
 using Microsoft.Extensions.Logging;
 
@@ -24,7 +22,7 @@ public partial class LiveCastViewModel
         VerseFlowSource source,
         string transcriptText,
         DateTime? detectedAtOverride,
-        bool processAllOrderedOnFinal)
+        bool processAllOrderedOnFinal = false)
     {
         // The pool is ordered by confidence so that, when a final result processes every
         // reference, the strongest one is shown first. An empty pool returns before the
@@ -207,7 +205,7 @@ public partial class LiveCastViewModel
             0.86,
             $"{book.Name} {context.Value.Chapter}:1",
             ScriptureReferenceIntent.VerseQuery,
-            DetectionSource: "desktop-standalone-verse-context");
+            detectionMatchType: "desktop-standalone-verse-context");
 
         var parsed = ResolveExplicitVerseCommandPrimary(text, pseudoPrimary);
         var refs = new[] { parsed };
@@ -253,10 +251,10 @@ public partial class LiveCastViewModel
         ClearPendingTranscriptBook();
         // The intent comes from the anchored parse, not from re-detection, because the synthetic
         // text always contains a colon once a verse is known.
-        return resolution.Value with
+        return resolution with
         {
             HasExplicitVerseIntent = hasExplicitVerseIntent,
-            TargetVerse = hasExplicitVerseIntent ? resolution.Value.Primary.Verse : 1
+            TargetVerse = hasExplicitVerseIntent ? resolution.Primary.Verse : 1
         };
     }
 
@@ -293,10 +291,10 @@ public partial class LiveCastViewModel
             book.Id,
             anchoredReference);
 
-        return resolution.Value with
+        return resolution with
         {
             HasExplicitVerseIntent = true,
-            TargetVerse = resolution.Value.Primary.Verse
+            TargetVerse = resolution.Primary.Verse
         };
     }
 
@@ -338,7 +336,7 @@ public partial class LiveCastViewModel
                     fallback.Confidence,
                     $"{anchorBook.Name} {anchorChapter}:{resolvedVerse}",
                     ScriptureReferenceIntent.VerseQuery,
-                    DetectionSource: "desktop-standalone-verse-command");
+                    detectionMatchType: "desktop-standalone-verse-command");
             }
         }
 
@@ -499,13 +497,13 @@ public partial class LiveCastViewModel
 
         // A pending book expires after 10 seconds and is cleared on read. An expired book then
         // also fails later checks.
-        if ((DateTime.UtcNow - pending.PendingSinceUtc).TotalSeconds > 10)
+        if ((DateTime.UtcNow - pending.ObservedAtUtc).TotalSeconds > 10)
         {
             _logger.LogInformation(
                 "[Scripture][Unified] Pending book expired: {BookId} Chapter={Chapter} AgeSeconds={AgeSeconds}",
                 pending.BookId,
                 pending.Chapter,
-                (DateTime.UtcNow - pending.PendingSinceUtc).TotalSeconds);
+                (DateTime.UtcNow - pending.ObservedAtUtc).TotalSeconds);
             _pendingTranscriptBook = null;
             bookId = string.Empty;
             chapter = null;

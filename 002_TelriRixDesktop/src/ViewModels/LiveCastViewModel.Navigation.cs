@@ -4,9 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using System.Collections.ObjectModel;
 using System.Linq;
 using TelriRix.Application.Interfaces;
-using TelriRix.Application.OutputRouting;
-using TelriRix.Application.Projection;
-using TelriRix.Application.Pipeline;
 using TelriRix.Application.Scripture;
 using TelriRix.Domain.Entities;
 using TelriRix.Desktop.Services;
@@ -330,7 +327,7 @@ public partial class LiveCastViewModel
         // A chapter-only request (Verse 0 or no explicit intent) opens the chapter at verse 1. For
         // example "john 3" loads John 3 with verse 1 selected.
         var selectedVerse = hasExplicitVerseIntent && verse.Verse > 0 ? verse.Verse : 1;
-        await LoadChapterCoreAsync(verse.BookId, verse.Chapter, selectedVerse, updateSuggestions: !preserveChapterSuggestions);
+        await LoadChapterCoreAsync(verse.BookId, verse.Chapter, selectedVerse, clearSuggestions: !preserveChapterSuggestions);
 
         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {

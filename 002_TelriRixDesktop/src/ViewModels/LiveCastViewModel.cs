@@ -16,8 +16,6 @@ using TelriRix.Domain.Entities;
 using TelriRix.Infrastructure.Services;
 using Avalonia.Layout;
 using TelriRix.Desktop.Services;
-using TelriRix.Desktop.Models.Overlays;
-using TelriRix.Desktop.Views.Warnings;
 
 namespace TelriRix.Desktop.ViewModels;
 
@@ -248,9 +246,6 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     private bool _isAnnouncementBannerVisible;
 
     [ObservableProperty]
-    private bool _isUpdateReadyBannerVisible;
-
-    [ObservableProperty]
     private bool _isUpdateDownloaded;
 
     [ObservableProperty]
@@ -264,11 +259,6 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     /// Makes sure the startup announcement is checked only once for each run.
     /// </summary>
     private bool _hasCheckedStartupAnnouncement;
-    /// <summary>
-    /// Set while stored update preferences load, so change handlers do not save the values just
-    /// read.
-    /// </summary>
-    private bool _isLoadingUpdatePreferences;
 
     // ── Connected features ────────────────────────────
     [ObservableProperty]
@@ -280,9 +270,6 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     private bool _isResourceSetupConsentRequired;
-
-    [ObservableProperty]
-    private bool _isResourceSetupInProgress;
 
     [ObservableProperty]
     private bool _isResourceSetupPaused;
@@ -297,16 +284,10 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     private double _resourceSetupProgress;
 
     [ObservableProperty]
-    private bool _isWhisperReady;
-
-    [ObservableProperty]
     private bool _isEmbeddingReady;
 
     [ObservableProperty]
     private bool _isQuoteModelReady;
-
-    [ObservableProperty]
-    private bool _isLlamaRuntimeReady;
 
     // ── Observable Properties ─────────────────────────
 
@@ -314,13 +295,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     private bool _isRecording;
 
     [ObservableProperty]
-    private bool _ndiEnabled;
-
-    [ObservableProperty]
     private bool _isStagePresentationModeActive;
-
-    [ObservableProperty]
-    private DisplayOutputMode _selectedDisplayOutputMode;
 
     [ObservableProperty]
     private bool _isDisplayOutputFlyoutOpen;
@@ -361,21 +336,12 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     private bool _isSearching;
 
     [ObservableProperty]
-    private bool _isTranscriptAutoSearchEnabled;
-
-    [ObservableProperty]
     private bool _isTranscriptBreatheActive;
-
-    [ObservableProperty]
-    private Guid? _activeSessionId;
 
     [ObservableProperty]
     private double _audioLevel;
 
     // Staged item display
-    [ObservableProperty]
-    private string? _stagedReference;
-
     [ObservableProperty]
     private string? _stagedText;
 
@@ -427,9 +393,6 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     private TelriRix.Application.DTOs.SongDto? _activeLyricsSong;
 
     [ObservableProperty]
-    private TelriRix.Application.DTOs.SongDto? _lyricsPendingDeleteSong;
-
-    [ObservableProperty]
     private bool _wrapLongLyricsLines;
 
     [ObservableProperty]
@@ -449,18 +412,6 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     /// </summary>
     private bool _syncingLyricsMode;
     private Guid? _activePreparedLyricsItemId;
-
-    [ObservableProperty]
-    private int? _activeLyricsSectionOrder;
-
-    [ObservableProperty]
-    private int? _activeLyricsLineIndex;
-
-    [ObservableProperty]
-    private int? _stagedLyricsSectionOrder;
-
-    [ObservableProperty]
-    private int? _stagedLyricsLineIndex;
 
     [ObservableProperty]
     private string? _stagedTrailPreviousLine;
@@ -524,9 +475,6 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     private bool _isOnboardingOpen;
-
-    [ObservableProperty]
-    private int _onboardingStepIndex;
 
     [ObservableProperty]
     private int _settingsTabIndex;

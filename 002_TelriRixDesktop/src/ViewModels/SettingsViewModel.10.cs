@@ -6,44 +6,6 @@ namespace TelriRix.Desktop.ViewModels;
 
 public partial class SettingsViewModel : ObservableObject
 {
-    [ObservableProperty]
-    private bool _hasPendingThemeAssignments;
-    [ObservableProperty]
-    private Color _themeDraftMainTextColor;
-    [ObservableProperty]
-    private Color _themeDraftReferenceColor;
-    [ObservableProperty]
-    private Color _themeDraftBackgroundPrimaryColor;
-    [ObservableProperty]
-    private Color _themeDraftBackgroundSecondaryColor;
-    [ObservableProperty]
-    private Color _themeDraftBackgroundOverlayColor;
-    [ObservableProperty]
-    private Color _themeDraftMainTextStripPrimaryColor;
-    [ObservableProperty]
-    private Color _themeDraftMainTextStripSecondaryColor;
-    [ObservableProperty]
-    private Color _themeDraftMainTextStripBorderColor;
-    [ObservableProperty]
-    private Color _themeDraftReferenceStripPrimaryColor;
-    [ObservableProperty]
-    private Color _themeDraftReferenceStripSecondaryColor;
-    [ObservableProperty]
-    private Color _themeDraftReferenceStripBorderColor;
-    [ObservableProperty]
-    private Color _themeDraftMainTextShadowColor;
-    [ObservableProperty]
-    private Color _themeDraftReferenceShadowColor;
-    [ObservableProperty]
-    private Color _emptyStageBackgroundColor;
-    [ObservableProperty]
-    private Color _emptyStageBackgroundGradientStartColor;
-    [ObservableProperty]
-    private Color _emptyStageBackgroundGradientEndColor;
-
-    [ObservableProperty]
-    private string _emptyStageBackgroundMode = "Gradient";
-
     /// <summary>
     /// Mode selects which idle-screen panel is visible. HasEmptyStageImageFile depends on the mode
     /// as well as the path, so it is re-raised here too. The bitmap is reloaded because the image
@@ -58,9 +20,6 @@ public partial class SettingsViewModel : ObservableObject
         ReloadEmptyStageBackgroundImageBitmap();
     }
 
-    [ObservableProperty]
-    private string _emptyStageBackgroundImagePath = string.Empty;
-
     /// <summary>
     /// Changing the path changes the file-name label and the image-presence flag, and reloads the
     /// bitmap preview.
@@ -72,9 +31,6 @@ public partial class SettingsViewModel : ObservableObject
         ReloadEmptyStageBackgroundImageBitmap();
     }
 
-    [ObservableProperty]
-    private string _emptyStageBackgroundColorHex = "#000000";
-
     /// <summary>
     /// Each hex string is the editable source, and its Color twin is derived from it through
     /// SyncHexToColor. Assigning a Color field directly does not update the hex. Keep edits going
@@ -85,36 +41,20 @@ public partial class SettingsViewModel : ObservableObject
         SyncHexToColor(value, c => EmptyStageBackgroundColor = c);
     }
 
-    [ObservableProperty]
-    private string _emptyStageBackgroundGradientStartHex = "#1A0533";
-
     partial void OnEmptyStageBackgroundGradientStartHexChanged(string value)
     {
         SyncHexToColor(value, c => EmptyStageBackgroundGradientStartColor = c);
     }
-
-    [ObservableProperty]
-    private string _emptyStageBackgroundGradientEndHex = "#0A0A2E";
 
     partial void OnEmptyStageBackgroundGradientEndHexChanged(string value)
     {
         SyncHexToColor(value, c => EmptyStageBackgroundGradientEndColor = c);
     }
 
-    /// <summary>
-    /// The direction is stored as two "x,y" points separated by "|". The default,
-    /// "1.0,0.0|0.0,0.0", runs from the right edge to the left. The angle is derived from this
-    /// string, so a change here must re-notify the angle.
-    /// </summary>
-    [ObservableProperty]
-    private string _emptyStageBackgroundGradientDirection = "1.0,0.0|0.0,0.0";
-
     partial void OnEmptyStageBackgroundGradientDirectionChanged(string value)
     {
         OnPropertyChanged(nameof(EmptyStageBackgroundGradientAngle));
     }
-    [ObservableProperty]
-    private bool _isSavingTheme;
 
     /// <summary>
     /// Saving and duplicating are disabled while a save is in progress, so both command states are
@@ -125,8 +65,6 @@ public partial class SettingsViewModel : ObservableObject
         OnPropertyChanged(nameof(CanSaveThemeDraft));
         OnPropertyChanged(nameof(CanDuplicateThemeForEdit));
     }
-    [ObservableProperty]
-    private bool _isThemeEditorOpen;
 
     /// <summary>
     /// Opening or closing the editor refreshes the theme lists, so they reflect any changes made
@@ -136,9 +74,6 @@ public partial class SettingsViewModel : ObservableObject
     {
         RefreshThemeCollections();
     }
-
-    [ObservableProperty]
-    private string _selectedThemeEditorTarget = ThemeEditorTargetBackground;
 
     /// <summary>
     /// One target value drives every tab's visibility flag. Any new tab section bound to the target
@@ -160,16 +95,10 @@ public partial class SettingsViewModel : ObservableObject
         OnPropertyChanged(nameof(ShowThemeEditorLayoutTabReference));
     }
 
-    [ObservableProperty]
-    private string _themeSearchQuery = string.Empty;
-
     /// <summary>
     /// Every keystroke refilters the theme lists.
     /// </summary>
     partial void OnThemeSearchQueryChanged(string value) => RefreshThemeCollections();
-
-    [ObservableProperty]
-    private string _selectedPreviewContentType = ThemeDraftContentTypeReferenceOnly;
 
     /// <summary>
     /// The preview content type and the draft content type both feed IsLyricsThemeDraft and the
@@ -181,9 +110,6 @@ public partial class SettingsViewModel : ObservableObject
         OnPropertyChanged(nameof(ShowLyricsReferenceFormatOptions));
         OnPropertyChanged(nameof(ThemeDraftCanvasState));
     }
-
-    [ObservableProperty]
-    private string _themeEditorActionMessage = string.Empty;
 
     /// <summary>
     /// Any non-blank message is also raised as a warning toast. Setting the same text again raises
@@ -201,9 +127,6 @@ public partial class SettingsViewModel : ObservableObject
             _toastService?.ShowWarning(value);
         }
     }
-
-    [ObservableProperty]
-    private double _themeEditorZoomPercent = 100d;
 
     partial void OnThemeEditorZoomPercentChanged(double value)
     {
@@ -224,9 +147,6 @@ public partial class SettingsViewModel : ObservableObject
         OnPropertyChanged(nameof(CanZoomOut));
     }
 
-    [ObservableProperty]
-    private StageThemePresetDto? _selectedThemePreset;
-
     /// <summary>
     /// A new selection can change whether the theme is built in and editable. Those flags gate save
     /// and duplicate, so all of them are re-raised together with the filtered lists.
@@ -241,9 +161,6 @@ public partial class SettingsViewModel : ObservableObject
         OnPropertyChanged(nameof(ThemeDraftCanvasState));
     }
 
-    [ObservableProperty]
-    private string _themeDraftContentType = ThemeDraftContentTypeReferenceOnly;
-
     partial void OnThemeDraftContentTypeChanged(string value)
     {
         OnPropertyChanged(nameof(IsLyricsThemeDraft));
@@ -251,24 +168,15 @@ public partial class SettingsViewModel : ObservableObject
         OnPropertyChanged(nameof(ThemeDraftCanvasState));
     }
 
-    [ObservableProperty]
-    private string _themeDraftMainTextColorHex = "#FFFFFF";
-
     partial void OnThemeDraftMainTextColorHexChanged(string value)
     {
         SyncHexToColor(value, c => ThemeDraftMainTextColor = c);
     }
 
-    [ObservableProperty]
-    private string _themeDraftReferenceColorHex = "#B8C4DC";
-
     partial void OnThemeDraftReferenceColorHexChanged(string value)
     {
         SyncHexToColor(value, c => ThemeDraftReferenceColor = c);
     }
-
-    [ObservableProperty]
-    private string _themeDraftBackgroundMode = "Gradient";
 
     /// <summary>
     /// HasImageFile and HasActiveMediaFile depend on both the mode and the image URL, so they are
@@ -286,32 +194,20 @@ public partial class SettingsViewModel : ObservableObject
         ReloadBackgroundImageBitmap();
     }
 
-    [ObservableProperty]
-    private string _themeDraftBackgroundPrimaryHex = "#1E293B";
-
     partial void OnThemeDraftBackgroundPrimaryHexChanged(string value)
     {
         SyncHexToColor(value, c => ThemeDraftBackgroundPrimaryColor = c);
     }
-
-    [ObservableProperty]
-    private string _themeDraftBackgroundSecondaryHex = "#0F172A";
 
     partial void OnThemeDraftBackgroundSecondaryHexChanged(string value)
     {
         SyncHexToColor(value, c => ThemeDraftBackgroundSecondaryColor = c);
     }
 
-    [ObservableProperty]
-    private string _themeDraftBackgroundGradientDirection = "1.0,0.0|0.0,0.0";
-
     partial void OnThemeDraftBackgroundGradientDirectionChanged(string value)
     {
         OnPropertyChanged(nameof(ThemeDraftBackgroundGradientAngle));
     }
-
-    [ObservableProperty]
-    private string _themeDraftBackgroundImageUrl = string.Empty;
 
     /// <summary>
     /// A new URL reloads the preview bitmap and updates the file-presence flags.
@@ -323,16 +219,10 @@ public partial class SettingsViewModel : ObservableObject
         ReloadBackgroundImageBitmap();
     }
 
-    [ObservableProperty]
-    private string _themeDraftBackgroundOverlayColorHex = "#000000";
-
     partial void OnThemeDraftBackgroundOverlayColorHexChanged(string value)
     {
         SyncHexToColor(value, c => ThemeDraftBackgroundOverlayColor = c);
     }
-
-    [ObservableProperty]
-    private string _themeDraftMainTextStripStyle = ThemeDraftStripStyleNone;
 
     /// <summary>
     /// The strip style decides which colour, direction and corner-radius controls are visible.
@@ -347,32 +237,20 @@ public partial class SettingsViewModel : ObservableObject
         OnPropertyChanged(nameof(ShowMainTextStripPerCornerRadius));
     }
 
-    [ObservableProperty]
-    private string _themeDraftMainTextStripPrimaryHex = "#1E293B";
-
     partial void OnThemeDraftMainTextStripPrimaryHexChanged(string value)
     {
         SyncHexToColor(value, c => ThemeDraftMainTextStripPrimaryColor = c);
     }
-
-    [ObservableProperty]
-    private string _themeDraftMainTextStripSecondaryHex = "#0F172A";
 
     partial void OnThemeDraftMainTextStripSecondaryHexChanged(string value)
     {
         SyncHexToColor(value, c => ThemeDraftMainTextStripSecondaryColor = c);
     }
 
-    [ObservableProperty]
-    private string _themeDraftMainTextStripGradientDirection = "1.0,0.0|0.0,0.0";
-
     partial void OnThemeDraftMainTextStripGradientDirectionChanged(string value)
     {
         OnPropertyChanged(nameof(ThemeDraftMainTextStripGradientAngle));
     }
-
-    [ObservableProperty]
-    private bool _themeDraftMainTextStripRadiusUnlinked;
 
     /// <summary>
     /// Per-corner radius controls appear only when unlinked, and ShowMainTextStripPerCornerRadius
@@ -382,9 +260,6 @@ public partial class SettingsViewModel : ObservableObject
     {
         OnPropertyChanged(nameof(ShowMainTextStripPerCornerRadius));
     }
-
-    [ObservableProperty]
-    private string _themeDraftMainTextStripBorderHex = "#334155";
 
     partial void OnThemeDraftMainTextStripBorderHexChanged(string value)
     {

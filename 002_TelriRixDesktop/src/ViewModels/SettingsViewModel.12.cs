@@ -17,8 +17,6 @@ using NuGet.Versioning;
 using QRCoder;
 using TelriRix.Application.DTOs;
 using TelriRix.Application.Interfaces;
-using TelriRix.Desktop.Helpers;
-using TelriRix.Desktop.Haptics;
 using TelriRix.Desktop.Services;
 using TelriRix.Domain.Entities;
 
@@ -27,7 +25,7 @@ namespace TelriRix.Desktop.ViewModels;
 public partial class SettingsViewModel : ObservableObject
 {
     [RelayCommand]
-    private async Task BrowseEmptyStageBackgroundImageAsync()
+    private async Task BrowseEmptyStageBackgroundImageAsync(TopLevel? topLevel)
     {
         if (topLevel == null) return;
 
@@ -54,7 +52,7 @@ public partial class SettingsViewModel : ObservableObject
     /// the theme draft's background to the chosen file's local path.
     /// </summary>
     [RelayCommand]
-    private async Task BrowseThemeImageAsync()
+    private async Task BrowseThemeImageAsync(TopLevel? topLevel)
     {
         if (topLevel == null) return;
 
@@ -96,7 +94,7 @@ public partial class SettingsViewModel : ObservableObject
     /// each exit so the screen always shows the outcome, including cancel and failure.
     /// </summary>
     [RelayCommand]
-    private async Task ExportCreativeDataAsync()
+    private async Task ExportCreativeDataAsync(TopLevel? topLevel)
     {
         // The IsCreativeDataExporting check stops a second click from starting an overlapping
         // export while one is still running.

@@ -1,9 +1,11 @@
 using Microsoft.Extensions.Logging;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using System;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
+using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using TelriRix.Desktop.Services;
 
@@ -16,9 +18,10 @@ public partial class SettingsViewModel : ObservableObject
     /// items in the status text; returns silently when no window, no backup service or an import is
     /// already running.
     /// </summary>
-    public async Task ImportCreativeDataAsync()
+    [RelayCommand]
+    public async Task ImportCreativeDataAsync(TopLevel? topLevel)
     {
-        if (_topLevel is not { } topLevel ||
+        if (topLevel is null ||
             _creativeDataBackupService is null ||
             IsCreativeDataImporting)
         {

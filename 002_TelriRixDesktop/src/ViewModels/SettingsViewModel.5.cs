@@ -196,12 +196,19 @@ public partial class SettingsViewModel : ObservableObject
 
         // The prompt is reached only when no file was picked. A blank or cancelled answer leaves
         // the current value unchanged.
-        var selectedUrl = await PromptForMediaUrlAsync();
+        var selectedUrl = await PromptForMediaUrlAsync(topLevel);
         if (!string.IsNullOrWhiteSpace(selectedUrl))
         {
             ThemeDraftBackgroundImageUrl = selectedUrl;
         }
     }
+
+    /// <summary>
+    /// Asks for an image or video URL in a dialog over the window the picker was opened from;
+    /// null when the dialog is cancelled.
+    /// </summary>
+    private static async Task<string?> PromptForMediaUrlAsync(TopLevel topLevel)
+        => topLevel is Window owner ? await new Views.MediaUrlDialog().ShowDialog(owner) : null;
 
     [RelayCommand]
     public void ParseThemeDraftJsonToStructured()

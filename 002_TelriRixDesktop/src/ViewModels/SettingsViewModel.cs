@@ -16,7 +16,6 @@ using Material.Icons;
 using Microsoft.Extensions.Logging;
 using TelriRix.Application.DTOs;
 using TelriRix.Application.Interfaces;
-using TelriRix.Domain;
 using TelriRix.Desktop.Services;
 using TelriRix.Desktop.ViewModels;
 

@@ -20,6 +20,23 @@ public partial class StageWindow : Window
     private bool _presentationModePending;
     private int? _targetDisplayIndex;
 
+    public StageWindow()
+    {
+        // The window owns a scope for its view model's scoped services; OnClosed disposes both.
+        _scope = Program.Services!.CreateScope();
+        _viewModel = ActivatorUtilities.GetServiceOrCreateInstance<StageViewModel>(_scope.ServiceProvider);
+        DataContext = _viewModel;
+        InitializeComponent();
+        Opened += OnStageWindowOpened;
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        _viewModel?.Dispose();
+        _scope.Dispose();
+        base.OnClosed(e);
+    }
+
     /// <summary>
     /// Displays the stage window in presentation mode. The window is positioned and configured for
     /// fullscreen only after it has been opened; otherwise Avalonia can recreate the underlying
@@ -50,7 +67,7 @@ public partial class StageWindow : Window
     private void ApplyPresentationMode()
     {
         Cursor = new Cursor(StandardCursorType.None);
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
         CanResize = false;
 
         var screens = Screens.All;

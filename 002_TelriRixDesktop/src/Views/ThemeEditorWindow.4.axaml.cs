@@ -241,3 +241,80 @@ internal sealed class DeleteThemeConfirmDialog : Window
     }
 
 } // end DeleteThemeConfirmDialog
+
+internal sealed class MediaUrlDialog : Window
+{
+    /// <summary>
+    /// Stays null unless the use button is clicked, so closing the window any other way reads as
+    /// cancel.
+    /// </summary>
+    string? _url;
+
+    public MediaUrlDialog()
+    {
+        Title = "Media URL";
+        Width = 540;
+        MinWidth = 500;
+        SizeToContent = SizeToContent.Height;
+        CanResize = false;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Background = UiPalette.AppChromeBg;
+
+        var msg = new TextBlock
+        {
+            Text = "Enter the URL of an image or video.",
+            Foreground = UiPalette.TextPrimary,
+            FontSize = 14,
+            TextWrapping = TextWrapping.Wrap
+        };
+
+        var input = new TextBox { Watermark = "https://" };
+
+        var useBtn = new Button
+        {
+            Content = "Use URL",
+            FontSize = 13,
+            Padding = new Thickness(16, 8),
+            CornerRadius = new CornerRadius(6),
+            IsDefault = true
+        };
+        useBtn.Classes.Add("primary");
+        useBtn.Click += (_, _) =>
+        {
+            _url = input.Text?.Trim();
+            Close();
+        };
+
+        var cancelBtn = new Button
+        {
+            Content = "Cancel",
+            FontSize = 13,
+            Padding = new Thickness(16, 8),
+            CornerRadius = new CornerRadius(6),
+            IsCancel = true
+        };
+        cancelBtn.Classes.Add("ghost");
+        cancelBtn.Click += (_, _) => Close();
+
+        Content = new StackPanel
+        {
+            Margin = new Thickness(24, 18, 24, 20),
+            Spacing = 16,
+            Children =
+            {
+                msg,
+                input,
+                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { useBtn, cancelBtn } }
+            }
+        };
+    }
+
+    /// <summary>
+    /// Completes after the window closes and returns the entered URL, or null when cancelled.
+    /// </summary>
+    public new async Task<string?> ShowDialog(Window owner)
+    {
+        await base.ShowDialog(owner);
+        return _url;
+    }
+} // end MediaUrlDialog

@@ -36,6 +36,20 @@ public partial class ThemeEditorWindow : Window
     private Point _lastTouchCentroid;
     private double _lastTouchDistance;
 
+    public ThemeEditorWindow(ViewModels.SettingsViewModel settings)
+    {
+        _settings = settings;
+        _originalJson = settings.ThemeDraftSettingsJson;
+        _originalName = settings.ThemeDraftName;
+        DataContext = settings;
+        InitializeComponent();
+        AddEditorResources();
+        // Both are removed again in OnClosed.
+        _settings.ThemeDraftSaved += OnThemeDraftSaved;
+        _settings.PropertyChanged += OnSettingsPropertyChanged;
+        Opened += OnWindowOpened;
+    }
+
     private void OnThemeDraftSaved(object sender, EventArgs e)
     {
         _closingViaCommand = true;
@@ -132,7 +146,7 @@ public partial class ThemeEditorWindow : Window
     private async Task<string?> ShowUnsavedChangesDialogAsync()
     {
         var dialog = new UnsavedChangesDialog();
-        return await dialog.ShowDialog<string?>(this);
+        return await dialog.ShowDialog(this);
     }
 
     /// <summary>
@@ -229,7 +243,7 @@ public partial class ThemeEditorWindow : Window
         var focusedControl = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement();
         if (focusedControl is TextBox)
         {
-            TopLevel.GetTopLevel(this)?.FocusManager?.ClearFocus();
+            TopLevel.GetTopLevel(this)?.FocusManager?.Focus(null);
         }
     }
 
@@ -405,7 +419,7 @@ public partial class ThemeEditorWindow : Window
 
         e.Handled = true;
         var dialog = new DeleteThemeConfirmDialog(preset.Name);
-        var confirmed = await dialog.ShowDialog<bool>(this);
+        var confirmed = await dialog.ShowDialog(this);
         if (!confirmed)
         {
             return;

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -404,7 +405,7 @@ namespace TelriRix.Desktop.Views
                 activeRing.BorderThickness = new Thickness(2);
                 activeRing.CornerRadius = new CornerRadius(10);
                 activeRing.IsHitTestVisible = false;
-                activeRing[!Visual.IsVisibleProperty] = new Binding("IsActive");
+                activeRing[!Visual.IsVisibleProperty] = new Binding("IsEditorActive");
                 grid.Children.Add(activeRing);
 
                 return cardButton;

@@ -6,7 +6,7 @@ namespace TelriRix.Desktop.Views.Usage;
 public partial class UsageModal : UserControl
 {
     /// <summary>
-    /// Visuals and bindings come from UsageModal.axaml; DataContext must be a UsageViewModel.
+    /// Visuals and bindings come from UsageModal.axaml; DataContext must be a UsageModalViewModel.
     /// </summary>
     public UsageModal()
     {

@@ -1,0 +1,15 @@
+#!/usr/bin/env bash
+# Starts the program: PostgreSQL and the cloud stand-in on localhost (scripts/start-cloud.sh),
+# then the desktop app, under a virtual X display (xvfb-run) when there is no display.
+# TELRIRIX_MIC_WAV names a WAV file that the microphone stand-in plays as its input.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+
+scripts/start-cloud.sh >/dev/null
+dotnet build 002_TelriRixDesktop/TelriRix.Desktop.csproj -nologo -v quiet -clp:NoSummary
+
+app=(dotnet 002_TelriRixDesktop/bin/Debug/net10.0/TelriRix.Desktop.dll "$@")
+if [ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null 2>&1; then
+    exec xvfb-run -a -s "-screen 0 1600x1000x24" "${app[@]}"
+fi
+exec "${app[@]}"
