@@ -8,7 +8,8 @@ namespace TelriRix.Tests.Desktop;
 
 /// <summary>
 /// The desktop app as its Program builds it, headless, with a fresh home folder for the whole
-/// test run (its database, logs and caches go to ~/.telririx there).
+/// test run (its database, logs and caches go to ~/.telririx there), talking to a cloud stand-in
+/// of its own.
 /// </summary>
 public static class DesktopProgramHost
 {
@@ -16,6 +17,9 @@ public static class DesktopProgramHost
     private static bool _built;
 
     public static string Home { get; } = Directory.CreateTempSubdirectory("telririx-home-").FullName;
+
+    /// <summary>The program's own cloud for this test run (a stand-in started with the host).</summary>
+    public static CloudStandInProcess Cloud { get; private set; } = null!;
 
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
@@ -30,8 +34,10 @@ public static class DesktopProgramHost
                 if (!_built)
                 {
                     Environment.SetEnvironmentVariable("HOME", Home);
+                    Cloud = new CloudStandInProcess();
+                    AppDomain.CurrentDomain.ProcessExit += (_, _) => Cloud.Dispose();
                     Velopack.VelopackApp.Build().Run();
-                    Program.BuildHost([]);
+                    Program.BuildHost([$"--DesktopCloud:BaseUrl={Cloud.BaseUrl}"]);
                     _built = true;
                 }
 

@@ -1,0 +1,101 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Npgsql;
+
+namespace TelriRix.Tests.Desktop;
+
+/// <summary>
+/// The cloud stand-in (stubs/CloudStandIn, built with the solution) run as its own process on a
+/// free localhost port, on a database and data folder of its own that are removed at the end.
+/// </summary>
+public sealed class CloudStandInProcess : IDisposable
+{
+    private readonly Process _process;
+    private readonly string _serverConnection;
+    private readonly string _database = "telririx_cloud_test_" + Guid.NewGuid().ToString("N");
+    private readonly string _dataFolder = Directory.CreateTempSubdirectory("telririx-cloud-").FullName;
+
+    public CloudStandInProcess()
+    {
+        var port = FreePort();
+        BaseUrl = $"http://localhost:{port}";
+        _serverConnection = Environment.GetEnvironmentVariable("TELRIRIX_TEST_POSTGRES")
+            ?? "Host=localhost;Username=telririx;Password=telririx;Database=postgres";
+        var dll = Path.Combine(RepositoryRoot(), "stubs", "CloudStandIn", "bin", "Debug", "net10.0", "TelriRix.CloudStandIn.dll");
+        var start = new ProcessStartInfo("dotnet", [dll, "--urls", BaseUrl])
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            WorkingDirectory = Path.GetDirectoryName(dll)!
+        };
+        start.Environment["ConnectionStrings__TelriRix"] =
+            new NpgsqlConnectionStringBuilder(_serverConnection) { Database = _database }.ConnectionString;
+        start.Environment["CloudStandIn__DataFolder"] = _dataFolder;
+        _process = Process.Start(start)!;
+        _process.OutputDataReceived += (_, e) => { if (e.Data is not null) lock (Log) Log.Add(e.Data); };
+        _process.ErrorDataReceived += (_, e) => { if (e.Data is not null) lock (Log) Log.Add(e.Data); };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+        WaitUntilHealthy();
+    }
+
+    public string BaseUrl { get; }
+
+    /// <summary>What the stand-in wrote to its console (reset tokens are written there).</summary>
+    public List<string> Log { get; } = [];
+
+    private void WaitUntilHealthy()
+    {
+        using var http = new HttpClient();
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        while (DateTime.UtcNow < deadline)
+        {
+            if (_process.HasExited)
+                throw new InvalidOperationException("The cloud stand-in exited: " + string.Join("\n", Log));
+            try
+            {
+                if (http.GetAsync(BaseUrl + "/health").GetAwaiter().GetResult().IsSuccessStatusCode)
+                    return;
+            }
+            catch (HttpRequestException)
+            {
+            }
+
+            Thread.Sleep(250);
+        }
+
+        throw new TimeoutException("The cloud stand-in did not answer: " + string.Join("\n", Log));
+    }
+
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    private static string RepositoryRoot()
+    {
+        var folder = new DirectoryInfo(AppContext.BaseDirectory);
+        while (folder is not null && !File.Exists(Path.Combine(folder.FullName, "TelriRix.sln")))
+            folder = folder.Parent;
+        return folder?.FullName ?? throw new InvalidOperationException("TelriRix.sln not found above the test folder.");
+    }
+
+    public void Dispose()
+    {
+        if (!_process.HasExited)
+        {
+            _process.Kill(entireProcessTree: true);
+            _process.WaitForExit();
+        }
+
+        NpgsqlConnection.ClearAllPools();
+        using var connection = new NpgsqlConnection(_serverConnection);
+        connection.Open();
+        using var drop = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{_database}\" WITH (FORCE)", connection);
+        drop.ExecuteNonQuery();
+        Directory.Delete(_dataFolder, recursive: true);
+    }
+}
