@@ -120,6 +120,7 @@ internal class Program
                 config.AddJsonFile("appsettings.json", optional: true, reloadOnChange: false);
                 config.AddJsonFile($"appsettings.{context.HostingEnvironment.EnvironmentName}.json",
                     optional: true, reloadOnChange: false);
+                config.AddCommandLine(args);
             })
             .ConfigureLogging((context, logging) =>
             {

@@ -3,8 +3,10 @@
 // the desktop calls to the first-commit cloud service that does that work, on PostgreSQL. Sign-in
 // is a plain stand-in of its own (DesktopTokenService). It listens on localhost only:
 // http://localhost:5000 unless --urls or ASPNETCORE_URLS names another loopback address.
-// The AI, speech, bible, remote session e-mail and remote-control hub routes are not here yet and
-// answer 404, which the desktop's callers fall back from.
+// ai/quote-refine hands the quote to OpenRouterQuoteRefinementService, whose LLM is the OpenRouter
+// stand-in (OpenRouterStandIn.cs, routes in this process). The other AI routes, speech, bible,
+// remote session e-mail and remote-control hub routes are not here yet and answer 404, which the
+// desktop's callers fall back from.
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Identity;
@@ -24,7 +26,9 @@ if (string.IsNullOrWhiteSpace(urls))
     urls = "http://localhost:5000";
     builder.WebHost.UseUrls(urls);
 }
-foreach (var url in urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+var openRouterUrl = builder.Configuration["OpenRouterStandIn:BaseUrl"]
+    ?? urls.Split(';', StringSplitOptions.TrimEntries)[0].TrimEnd('/') + "/openrouter";
+foreach (var url in urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Append(openRouterUrl))
 {
     if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || !(uri.IsLoopback || uri.Host == "localhost"))
     {
@@ -57,6 +61,10 @@ builder.Services.AddScoped<IStageThemeService, StageThemeService>();
 builder.Services.AddScoped<ISongLibraryService, SongLibraryService>();
 builder.Services.AddScoped<IUsageSummaryQueryService, CloudUsageSummaryQueryService>();
 builder.Services.AddSingleton<ISermonSummaryService, NoSermonSummary>();
+builder.Services.AddScoped<IUsageService, UsageService>();
+builder.Services.Configure<OpenRouterOptions>(builder.Configuration.GetSection("OpenRouter"));
+builder.Services.AddTransient(_ => new OpenRouterRedirectHandler(new Uri(openRouterUrl)));
+builder.Services.AddHttpClient<OpenRouterQuoteRefinementService>().AddHttpMessageHandler<OpenRouterRedirectHandler>();
 builder.Services.AddSingleton<IBackgroundStorageService>(
     new FolderBackgroundStorageService(Path.Combine(dataFolder, "backgrounds")));
 builder.Services.AddSingleton(sp => new DesktopTokenService(
@@ -96,6 +104,8 @@ SongRoutes.Map(authorized);
 SessionRoutes.Map(authorized);
 UsageRoutes.Map(authorized);
 BackgroundRoutes.Map(app, authorized);
+AiRoutes.Map(authorized);
+OpenRouterStandIn.Map(app);
 
 await app.RunAsync();
 return 0;

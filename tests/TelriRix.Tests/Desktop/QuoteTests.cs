@@ -1,0 +1,95 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using TelriRix.Application.DTOs;
+using TelriRix.Application.Interfaces;
+using TelriRix.Desktop;
+using TelriRix.Desktop.Controls;
+using TelriRix.Desktop.Services;
+using TelriRix.Desktop.ViewModels;
+
+namespace TelriRix.Tests.Desktop;
+
+public class QuoteTests
+{
+    private const string Sentence = "So, um, grace is, uh, enough for today and for every day after it";
+
+    [Fact]
+    public async Task Offline_a_transcript_sentence_is_refined_by_the_offline_service()
+    {
+        var services = DesktopProgramHost.Services;
+        Assert.False(services.GetRequiredService<IAuthGuardService>().IsCloudAllowed);
+
+        using var scope = services.CreateScope();
+        var refined = await scope.ServiceProvider.GetRequiredService<IQuoteRefinementService>().RefineAsync(Sentence);
+
+        Assert.Equal(("um, grace is, uh, enough for", "um, grace is, uh, enough for today and for every day after it."), refined);
+    }
+
+    [AvaloniaFact]
+    public async Task Signed_in_a_transcript_sentence_becomes_a_titled_quote_draft_from_the_cloud()
+    {
+        var services = DesktopProgramHost.Services;
+        await Program.InitializeDesktopStorageAsync();
+        var auth = services.GetRequiredService<IDesktopAuthService>();
+        var guard = services.GetRequiredService<IAuthGuardService>();
+        var email = $"quotes-{Guid.NewGuid():N}@example.com";
+        Assert.True((await auth.RegisterAsync(new DesktopRegisterRequestDto { Email = email, Password = "Quote-pass-1" })).Success);
+        Assert.True((await auth.LoginAsync(email, "Quote-pass-1")).Success);
+        await guard.ValidateNowAsync();
+        var window = new MainWindow();
+        try
+        {
+            window.Show();
+            var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+            Assert.True(vm.CanUseQuoteRefinement);
+
+            await vm.CreateQuoteFromTextCommand.ExecuteAsync(Sentence);
+
+            var draft = Assert.Single(vm.QuoteDrafts);
+            Assert.Equal("Grace is enough for today and", draft.Quote.Title);
+            Assert.Equal("Grace is enough for today and for every day after it.", draft.Quote.Text);
+            Assert.True(vm.IsQuotesTabActive);
+        }
+        finally
+        {
+            window.Close();
+            await guard.ForceLogoutAsync();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_quote_draft_written_by_hand_shows_its_text_and_title_on_the_stage()
+    {
+        _ = DesktopProgramHost.Services;
+        await Program.InitializeDesktopStorageAsync();
+        var window = new MainWindow();
+        window.Show();
+        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+
+        vm.SwitchToQuotesTabCommand.Execute(null);
+        vm.ShowAddQuoteDraftFormCommand.Execute(null);
+        vm.QuoteDraftTitleInput = "Faith over fear";
+        vm.QuoteDraftTextInput = "Faith is trust in the middle of fear.";
+        vm.SaveQuoteDraftInputCommand.Execute(null);
+        vm.SendQuoteDraftToStageCommand.Execute(vm.QuoteDrafts[0]);
+
+        var canvas = window.FindControl<OutputPanel>("OutputPanelControl")!.FindControl<StageCanvas>("PreviewStageCanvas")!;
+        var mainText = canvas.FindControl<TextBlock>("PART_MainText")!;
+        // The preview cross-fades to the new content.
+        for (var i = 0; i < 100 && mainText.Text?.Contains("Faith is trust") != true; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+
+        Assert.Contains("Faith is trust in the middle of fear.", mainText.Text);
+        var titles = new[] { "PART_RefAboveText", "PART_RefBelowText" }
+            .Select(name => canvas.FindControl<TextBlock>(name)!)
+            .Where(t => t.IsEffectivelyVisible)
+            .Select(t => t.Text);
+        Assert.Contains(titles, t => t?.Contains("Faith over fear") == true);
+        window.Close();
+    }
+}
