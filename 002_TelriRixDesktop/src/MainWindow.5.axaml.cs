@@ -19,6 +19,7 @@ public partial class MainWindow : Window
     public MainWindow() : this(Design.IsDesignMode ? null : Program.Services)
     {
         InitializeComponent();
+        AccountView.DeviceList.ItemTemplate = PairedDeviceTemplate;
         if (_boundViewModel is not null)
             Init(_boundViewModel);
         // Window-level handler: a Space key press whose sender is a TextBox is marked handled
@@ -82,12 +83,12 @@ public partial class MainWindow : Window
     private static readonly FuncDataTemplate<object> PairedDeviceTemplate = new((_, _) =>
     {
         var name = new TextBlock { FontWeight = FontWeight.SemiBold, FontSize = 12 };
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
         BindResource(name, TextBlock.ForegroundProperty, "TextPrimaryBrush");
 
         var lastSeen = new TextBlock { FontSize = 11 };
         // "g" is the current culture's short date and short time pattern.
-        lastSeen.Bind(TextBlock.TextProperty, new Binding("LastSeenAt") { StringFormat = "Last seen {0:g}" });
+        lastSeen.Bind(TextBlock.TextProperty, new Binding("LastSeenAtUtc") { StringFormat = "Last seen {0:g}" });
         BindResource(lastSeen, TextBlock.ForegroundProperty, "TextSubtleBrush");
 
         var info = new StackPanel { Spacing = 2, Children = { name, lastSeen } };
@@ -102,7 +103,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(revoke, 1);
         // The item's own DataContext is the device, so the command is fetched from the enclosing
         // Window's view model instead.
-        revoke.Bind(Button.CommandProperty, new Binding("DataContext.RevokeCommand")
+        revoke.Bind(Button.CommandProperty, new Binding("DataContext.RevokeAuthDeviceCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
         });

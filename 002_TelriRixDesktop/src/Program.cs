@@ -120,6 +120,8 @@ internal class Program
                 config.AddJsonFile("appsettings.json", optional: true, reloadOnChange: false);
                 config.AddJsonFile($"appsettings.{context.HostingEnvironment.EnvironmentName}.json",
                     optional: true, reloadOnChange: false);
+                // Added again after the files, so a setting given on the command line wins over them.
+                config.AddCommandLine(args);
             })
             .ConfigureLogging((context, logging) =>
             {

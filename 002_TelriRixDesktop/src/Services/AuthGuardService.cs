@@ -142,6 +142,8 @@ public sealed class AuthGuardService : IAuthGuardService, IDisposable
             var online = await TryOnlineValidateInternalAsync(ct);
             if (online is not null)
             {
+                // A fresh sign-in is checked from here on, as a restored one is from InitializeAsync.
+                EnsureValidationLoop();
                 return online;
             }
 

@@ -150,7 +150,7 @@ public sealed class CloudBackedUserSettingsService : IUserSettingsService, IDisp
 
     private void OnAuthGuardStateChanged(AuthGuardResult result)
     {
-        if (result.State != AuthGuardState.AuthenticatedOnline)
+        if (result.State is not (AuthGuardState.AuthenticatedOnline or AuthGuardState.EntitlementGrace))
             return;
 
         // Fire and forget on the thread pool. The event handler must not block the auth guard, and

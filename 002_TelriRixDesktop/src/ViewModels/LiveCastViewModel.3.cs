@@ -95,6 +95,8 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     [ObservableProperty] private string _authStatusCode = string.Empty;
     [ObservableProperty] private string _authStatusBannerText = string.Empty;
     [ObservableProperty] private string _authStatusBadgeText = string.Empty;
+    /// <summary>The signed-in account's plan, from the last ping or bootstrap.</summary>
+    [ObservableProperty] private EntitlementStatusDto? _accountEntitlement;
     [ObservableProperty] private string _announcementTitle = string.Empty;
     [ObservableProperty] private string _announcementMessage = string.Empty;
     [ObservableProperty] private string _updateReadyVersion = string.Empty;

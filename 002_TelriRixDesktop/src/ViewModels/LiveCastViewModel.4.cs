@@ -152,6 +152,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         Dispatcher.UIThread.Post(() =>
         {
             AuthEmail = bootstrap.Email;
+            AccountEntitlement = bootstrap.Entitlement ?? AccountEntitlement;
             IsCurrentUserAdmin = bootstrap.IsAdmin;
             StatusMessage = $"Signed in as {bootstrap.Email}";
             IsCloudActionsEnabled = true;
@@ -292,13 +293,13 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void OpenAccountCenterFromProfile()
     {
-        OpenAuthShellPage("/account-center");
+        OpenAuthShellPage("/account-center", "devices");
     }
 
     [RelayCommand]
     private async Task ShowDeviceManagementFromProfileAsync()
     {
-        OpenAuthShellPage("/account-center?tab=devices");
+        OpenAuthShellPage("/account-center?tab=devices", "devices");
         // Awaits nothing; it is async only so it matches the command signature.
         await Task.CompletedTask;
     }
@@ -306,7 +307,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private async Task OpenDeviceManagementAsync()
     {
-        OpenAuthShellPage("/account-center?tab=devices");
+        OpenAuthShellPage("/account-center?tab=devices", "devices");
         await Task.CompletedTask;
     }
 
@@ -541,31 +542,31 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void OpenAccountRegister()
     {
-        OpenAuthShellPage("/account/register");
+        OpenAuthShellPage("/account/register", "signup");
     }
 
     [RelayCommand]
     private void OpenAccountForgotPassword()
     {
-        OpenAuthShellPage("/account/forgot-password");
+        OpenAuthShellPage("/account/forgot-password", "forgot");
     }
 
     [RelayCommand]
     private void OpenAccountChangePassword()
     {
-        OpenAuthShellPage("/account/change-password");
+        OpenAuthShellPage("/account/change-password", "change");
     }
 
     [RelayCommand]
     private void OpenAccountSecurityDevices()
     {
-        OpenAuthShellPage("/account/security/devices");
+        OpenAuthShellPage("/account/security/devices", "devices");
     }
 
     [RelayCommand]
     private void OpenAccountLogin()
     {
-        OpenAuthShellPage("/account-center");
+        OpenAuthShellPage("/account-center", "login");
     }
 
     [RelayCommand]
@@ -582,7 +583,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         var result = await _authGuardService.ValidateNowAsync();
         ApplyAuthGuardState(result);
 
-        if (result.State == AuthGuardState.AuthenticatedOnline)
+        if (result.State is AuthGuardState.AuthenticatedOnline or AuthGuardState.EntitlementGrace)
         {
             await TryApplyCloudBootstrapAsync();
 
@@ -827,7 +828,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
             RefreshSupportInfoProperties();
 
             // Check if we need to reload user-scoped data after auth state changes
-            bool transitionedToOnline = !wasCloudAllowed && result.State == AuthGuardState.AuthenticatedOnline;
+            bool transitionedToOnline = !wasCloudAllowed && result.State is AuthGuardState.AuthenticatedOnline or AuthGuardState.EntitlementGrace;
             if (transitionedToOnline)
             {
                 // Connectivity restored, reload user-scoped desktop state
@@ -863,10 +864,13 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         // Kept so the Bible version catalog is reloaded only when cloud access actually flips
         // between allowed and not allowed.
         var wasCloudAllowed = IsCloudActionsEnabled;
-        IsCloudActionsEnabled = result.State == AuthGuardState.AuthenticatedOnline;
+        // A signed-in account in its plan's billing grace may use the cloud, as the guard allows.
+        var isSignedIn = result.State is AuthGuardState.AuthenticatedOnline or AuthGuardState.EntitlementGrace;
+        IsCloudActionsEnabled = isSignedIn;
+        AccountEntitlement = result.Entitlement ?? AccountEntitlement;
         AuthStatusBadgeText = result.State switch
         {
-            AuthGuardState.AuthenticatedOnline => "Online",
+            AuthGuardState.AuthenticatedOnline or AuthGuardState.EntitlementGrace => "Online",
             AuthGuardState.OfflineGrace => "Offline",
             AuthGuardState.AuthExpired => "Re-auth required",
             _ => "Sign in"
@@ -902,7 +906,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
             IsCurrentUserAdmin = false;
             return;
         }
-        else if (result.State == AuthGuardState.AuthenticatedOnline)
+        else if (isSignedIn)
         {
             IsAuthGateVisible = false;
             StatusMessage = "Authenticated";

@@ -33,11 +33,21 @@ namespace TelriRix.Desktop.ViewModels;
 /// </summary>
 public partial class LiveCastViewModel : ObservableObject, IDisposable
 {
-    private void OpenAuthShellPage(string relativePath)
+    private void OpenAuthShellPage(string relativePath, string? inAppAuthMode = null)
     {
         try
         {
-            // With no auth shell base URL configured, nothing is opened and the user is told why.
+            // With no auth shell base URL configured, the page's counterpart opens in the app's
+            // account card; a page without one is not opened and the user is told why.
+            if (string.IsNullOrWhiteSpace(_desktopCloudOptions.AuthShellBaseUrl) && inAppAuthMode is not null)
+            {
+                SwitchAuthMode(inAppAuthMode);
+                IsAuthGateVisible = true;
+                if (IsAuthModeDevices)
+                    _ = RefreshAuthDevicesAsync();
+                return;
+            }
+
             if (string.IsNullOrWhiteSpace(_desktopCloudOptions.AuthShellBaseUrl))
             {
                 StatusMessage = "Auth shell is not configured. Set DesktopCloud:AuthShellBaseUrl to your Next.js URL.";

@@ -1,0 +1,113 @@
+using Avalonia.Headless.XUnit;
+using Microsoft.Extensions.DependencyInjection;
+using TelriRix.Application.DTOs;
+using TelriRix.Application.Interfaces;
+using TelriRix.Desktop;
+using TelriRix.Desktop.Services;
+using TelriRix.Desktop.ViewModels;
+using TelriRix.Domain.Entities;
+
+namespace TelriRix.Tests.Desktop;
+
+/// <summary>
+/// The account jobs through the desktop's own services, against the host's cloud stand-in. Every
+/// test registers a new account with the desktop's RegisterAsync and signs it in.
+/// </summary>
+public class AccountTests
+{
+    private static IServiceProvider Services => DesktopProgramHost.Services;
+    private static IDesktopAuthService Auth => Services.GetRequiredService<IDesktopAuthService>();
+    private static IAuthGuardService Guard => Services.GetRequiredService<IAuthGuardService>();
+
+    private static async Task<string> RegisterAsync(string password)
+    {
+        var email = $"user-{Guid.NewGuid():N}@example.test";
+        var registered = await Auth.RegisterAsync(new DesktopRegisterRequestDto { Email = email, Password = password });
+        Assert.True(registered.Success, registered.Message);
+        return email;
+    }
+
+    private static async Task SignInAsync()
+    {
+        var email = await RegisterAsync("Right-pass1");
+        Assert.True((await Auth.LoginAsync(email, "Right-pass1")).Success);
+        await Guard.ValidateNowAsync();
+        Assert.True(Guard.IsCloudAllowed);
+    }
+
+    [Fact]
+    public async Task A_wrong_password_is_refused_and_the_right_one_signs_in()
+    {
+        var email = await RegisterAsync("Right-pass1");
+
+        var wrong = await Auth.LoginAsync(email, "Wrong-pass1");
+        Assert.False(wrong.Success);
+
+        var right = await Auth.LoginAsync(email, "Right-pass1");
+        Assert.True(right.Success, right.Message);
+        Assert.Equal(email, Auth.Email);
+        // A new account is on the unpaid plan, in its billing grace period.
+        var guard = await Guard.ValidateNowAsync();
+        Assert.Equal(AuthGuardState.EntitlementGrace, guard.State);
+        Assert.Equal(PlanCodes.Vine, guard.Entitlement?.PlanCode);
+    }
+
+    [Fact]
+    public async Task A_session_saved_while_signed_in_is_found_on_the_cloud()
+    {
+        await SignInAsync();
+        await Program.InitializeDesktopStorageAsync();
+        await using var scope = Services.CreateAsyncScope();
+        var sessions = scope.ServiceProvider.GetRequiredService<ISessionService>();
+
+        var id = await sessions.CreateSessionAsync(Auth.UserId!, "AssemblyAI", "Sunday service");
+        await sessions.SaveSnapshotAsync(id, Auth.UserId!,
+            [new TranscriptSegment { Text = "In the beginning was the Word", IsFinal = true }], [], [], [], []);
+
+        var onCloud = await Services.GetRequiredService<ICloudApiClient>().GetSessionAsync(id);
+        Assert.Equal("Sunday service", onCloud?.Title);
+        Assert.Equal("In the beginning was the Word", Assert.Single(onCloud!.Segments).Text);
+    }
+
+    [Fact]
+    public async Task A_revoked_device_is_signed_out_at_its_next_ping()
+    {
+        await SignInAsync();
+
+        var revoked = await Services.GetRequiredService<ICloudApiClient>().RevokeDeviceAsync(Auth.DeviceId);
+        Assert.True(revoked?.Success);
+
+        Assert.Equal(AuthGuardState.AuthExpired, (await Guard.ValidateNowAsync()).State);
+        Assert.False(Auth.IsAuthenticated);
+    }
+
+    [AvaloniaFact]
+    public async Task An_account_in_its_billing_grace_gets_past_the_gate_and_sees_its_plan_and_devices()
+    {
+        await Auth.LogoutAsync();
+        await Program.InitializeDesktopStorageAsync();
+        var window = new MainWindow();
+        window.Show();
+        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+        await WaitUntilAsync(() => vm.IsAuthGateVisible);
+
+        var email = await RegisterAsync("Right-pass1");
+        Assert.True((await Auth.LoginAsync(email, "Right-pass1")).Success);
+        await vm.ReconnectNowCommand.ExecuteAsync(null);
+        Assert.False(vm.IsAuthGateVisible);
+
+        await vm.ShowDeviceManagementFromProfileCommand.ExecuteAsync(null);
+        await WaitUntilAsync(() => vm.HasAuthDevices);
+        Assert.True(vm.IsAuthGateVisible && vm.IsAuthModeDevices);
+        Assert.Equal(PlanCodes.Vine, vm.AccountEntitlement?.PlanCode);
+        Assert.Contains(vm.AuthDevices, d => d.IsCurrentDevice);
+        window.Close();
+    }
+
+    private static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        for (var i = 0; i < 600 && !condition(); i++)
+            await Task.Delay(50);
+        Assert.True(condition());
+    }
+}
