@@ -39,6 +39,11 @@ if pid="$(running_pid)"; then
 fi
 
 scripts/postgres.sh
+# Debian's pocketsphinx: the recogniser behind the stand-in's streaming speech service.
+if ! command -v pocketsphinx_continuous >/dev/null 2>&1 || [ ! -d /usr/share/pocketsphinx/model/en-us ]; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq pocketsphinx pocketsphinx-en-us >/dev/null
+fi
 dotnet build stubs/CloudStandIn/TelriRix.CloudStandIn.csproj -nologo -v quiet -clp:NoSummary
 out="stubs/CloudStandIn/bin/Debug/net10.0"
 

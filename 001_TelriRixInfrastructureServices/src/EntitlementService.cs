@@ -389,7 +389,15 @@ public sealed class EntitlementService : IEntitlementService
         snapshot.UsedJson = JsonSerializer.Serialize(status.Used);
         snapshot.RemainingJson = JsonSerializer.Serialize(status.Remaining);
         snapshot.UpdatedAtUtc = status.UpdatedAtUtc;
-        await db.SaveChangesAsync(ct);
+        try
+        {
+            await db.SaveChangesAsync(ct);
+        }
+        catch (DbUpdateException) when (db.Entry(snapshot).State == EntityState.Added)
+        {
+            // A concurrent request stored the user's first snapshot between the read and this
+            // insert; that row was computed just now too, so it stands.
+        }
     }
 
     /// <summary>

@@ -38,9 +38,9 @@ public static class AccountRoutes
                 FirstName = user?.FirstName,
                 IsAdmin = false,
                 ServerTimeUtc = DateTime.UtcNow,
-                // The AI and speech routes are not part of the stand-in yet.
+                // The AI routes are not part of the stand-in yet.
                 CanUseOpenRouter = false,
-                CanUseAssemblyAi = false,
+                CanUseAssemblyAi = true,
                 ActiveAnnouncement = maintenance.ActiveAnnouncement,
                 Entitlement = await entitlements.GetStatusAsync(caller.UserId),
                 Settings = await settings.GetSettingsAsync(caller.UserId) ?? new UserSettingsDto(),

@@ -3,8 +3,9 @@
 // the desktop calls to the first-commit cloud service that does that work, on PostgreSQL. Sign-in
 // is a plain stand-in of its own (DesktopTokenService). It listens on localhost only:
 // http://localhost:5000 unless --urls or ASPNETCORE_URLS names another loopback address.
-// The AI, speech, bible, remote session e-mail and remote-control hub routes are not here yet and
-// answer 404, which the desktop's callers fall back from.
+// The speech routes stand in for the streaming speech service too (SpeechRoutes). The AI, bible,
+// remote session e-mail and remote-control hub routes are not here yet and answer 404, which the
+// desktop's callers fall back from.
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Identity;
@@ -78,6 +79,7 @@ await using (var db = await dbFactory.CreateDbContextAsync())
 await StageThemeSeeder.SeedAsync(dbFactory);
 await app.Services.GetRequiredService<MaintenanceModeService>().InitializeAsync();
 
+app.UseWebSockets();
 app.UseAuthentication();
 app.UseAuthorization();
 
@@ -96,6 +98,7 @@ SongRoutes.Map(authorized);
 SessionRoutes.Map(authorized);
 UsageRoutes.Map(authorized);
 BackgroundRoutes.Map(app, authorized);
+SpeechRoutes.Map(app, authorized);
 
 await app.RunAsync();
 return 0;

@@ -100,8 +100,8 @@ public partial class LiveTranscriptPanel : UserControl
         ToolTip.SetTip(expandButton, "Inspect full verse");
         actions.Children.Add(expandButton);
 
-        actions.Children.Add(CreateActionButton("OpenInChapterCommand", "Open in chapter", MaterialIconKind.BookOpenPageVariant));
-        actions.Children.Add(CreateActionButton("AddToStagedCommand", "Add to staged", MaterialIconKind.PlaylistPlus));
+        actions.Children.Add(CreateActionButton("NavigateToReferenceCommand", "Open in chapter", MaterialIconKind.BookOpenPageVariant));
+        actions.Children.Add(CreateActionButton("AddSearchResultToQueueCommand", "Add to staged", MaterialIconKind.PlaylistPlus));
 
         var presentButton = CreateActionButton("PresentVerseCommand", "Present on stage", MaterialIconKind.Play);
         presentButton.Classes.Add("transcriptMatchBtnPresent");

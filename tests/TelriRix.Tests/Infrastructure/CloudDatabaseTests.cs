@@ -45,4 +45,15 @@ public class CloudDatabaseTests : IDisposable
         Assert.Equal("subscription_required", status.FailureCode);
         Assert.Equal(1, status.Limits.ActiveDevices);
     }
+
+    [Fact]
+    public async Task A_new_users_first_status_reads_made_at_once_all_answer()
+    {
+        var entitlements = new EntitlementService(_db.Factory, Options.Create(new BillingOptions()), NullLogger<EntitlementService>.Instance);
+
+        var statuses = await Task.WhenAll(Enumerable.Range(0, 8)
+            .Select(_ => Task.Run(() => entitlements.GetStatusAsync("user-signing-in"))));
+
+        Assert.All(statuses, status => Assert.Equal("vine", status.PlanCode));
+    }
 }

@@ -1,0 +1,75 @@
+using System.Diagnostics;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using TelriRix.Application.DTOs;
+using TelriRix.Application.Interfaces;
+using TelriRix.Desktop;
+using TelriRix.Desktop.Services;
+using TelriRix.Desktop.ViewModels;
+using TelriRix.Infrastructure.Services;
+
+namespace TelriRix.Tests.Desktop;
+
+public class LiveTranscriptionTests
+{
+    [Fact]
+    public async Task When_the_streaming_service_refuses_the_session_falls_back_to_whisper()
+    {
+        var services = DesktopProgramHost.Services;
+        var refusedUrl = DesktopProgramHost.Cloud.BaseUrl.Replace("http://", "ws://") + "/v3/ws?token=not-a-token";
+        var streaming = new AssemblyAiRealtimeSttService(
+            services.GetRequiredService<ILogger<AssemblyAiRealtimeSttService>>(), new FixedSpeechConfig(refusedUrl));
+        using var stt = new ResilientDesktopSttService(streaming, services.GetRequiredService<WhisperSttService>(),
+            services.GetRequiredService<ILogger<ResilientDesktopSttService>>());
+
+        // There is no Whisper model in the models folder, so the backup cannot start either.
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => stt.StartAsync());
+
+        Assert.IsType<FileNotFoundException>(error.InnerException);
+        Assert.Contains("401", error.Message);
+        Assert.False(stt.IsActive);
+        Assert.Equal("AssemblyAI failed and Whisper backup could not start.", stt.LastStatusMessage);
+    }
+
+    [AvaloniaFact]
+    public async Task Speech_from_the_microphone_reaches_the_live_transcript()
+    {
+        var services = DesktopProgramHost.Services;
+        await Program.InitializeDesktopStorageAsync();
+        var wav = Path.Combine(DesktopProgramHost.Home, "speech.wav");
+        using (var espeak = Process.Start("espeak-ng", ["-v", "en-us+klatt2", "-s", "130", "-w", wav, "The Lord is my shepherd. I shall not want."]))
+            await espeak.WaitForExitAsync();
+        Environment.SetEnvironmentVariable("TELRIRIX_MIC_WAV", wav);
+        var auth = services.GetRequiredService<IDesktopAuthService>();
+        var email = $"listener-{Guid.NewGuid():N}@example.com";
+        Assert.True((await auth.RegisterAsync(new DesktopRegisterRequestDto { Email = email, Password = "Listen-1234" })).Success);
+        Assert.True((await auth.LoginAsync(email, "Listen-1234")).Success);
+
+        var window = new MainWindow();
+        window.Show();
+        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+        await vm.ToggleRecordingCommand.ExecuteAsync(null);
+        Assert.True(vm.IsRecording, vm.StatusMessage);
+
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!vm.TranscriptSegments.Any(s => s.IsFinal && s.Text.Contains("shepherd", StringComparison.OrdinalIgnoreCase))
+               && DateTime.UtcNow < deadline)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(100);
+        }
+
+        Assert.Contains(vm.TranscriptSegments, s => s.IsFinal && s.Text.Contains("shepherd", StringComparison.OrdinalIgnoreCase));
+        await vm.ToggleRecordingCommand.ExecuteAsync(null);
+        Assert.False(vm.IsRecording);
+        window.Close();
+    }
+
+    private sealed class FixedSpeechConfig(string webSocketUrl) : IAssemblyAiSpeechConfigProvider
+    {
+        public Task<SpeechConfigDto> GetSpeechConfigAsync(CancellationToken cancellationToken = default) =>
+            Task.FromResult(new SpeechConfigDto { Provider = "AssemblyAI", WebSocketUrl = webSocketUrl });
+    }
+}
