@@ -4,7 +4,8 @@
 // is a plain stand-in of its own (DesktopTokenService). It listens on localhost only:
 // http://localhost:5000 unless --urls or ASPNETCORE_URLS names another loopback address.
 // ai/quote-refine hands the quote to OpenRouterQuoteRefinementService, whose LLM is the OpenRouter
-// stand-in (OpenRouterStandIn.cs, routes in this process). The other AI routes, speech, bible,
+// stand-in (OpenRouterStandIn.cs, routes in this process). The speech routes stand in for the
+// streaming speech service too (SpeechRoutes). The other AI routes, bible,
 // remote session e-mail and remote-control hub routes are not here yet and answer 404, which the
 // desktop's callers fall back from.
 using Microsoft.AspNetCore.Authentication;
@@ -86,6 +87,7 @@ await using (var db = await dbFactory.CreateDbContextAsync())
 await StageThemeSeeder.SeedAsync(dbFactory);
 await app.Services.GetRequiredService<MaintenanceModeService>().InitializeAsync();
 
+app.UseWebSockets();
 app.UseAuthentication();
 app.UseAuthorization();
 
@@ -106,6 +108,7 @@ UsageRoutes.Map(authorized);
 BackgroundRoutes.Map(app, authorized);
 AiRoutes.Map(authorized);
 OpenRouterStandIn.Map(app);
+SpeechRoutes.Map(app, authorized);
 
 await app.RunAsync();
 return 0;
