@@ -24,7 +24,9 @@ public class ScriptureDetectionService : IScriptureDetectionService
     private static readonly Regex CommaDigitRegex = new(@"^\s*,?\s*(\d{1,3})\s*,\s*(\d{1,3})(?:\s|$|[\.])", RegexOptions.Compiled);
     private static readonly Regex SpaceRegex = new(@"^\s*,?\s*(\d{1,3})\s+(\d{1,3})", RegexOptions.Compiled);
     private static readonly Regex ChapterVerseRangeWordRegex = new(@"^\s*,?\s*chapte(?:r)?\s+(\w+)\s*[,]?\s*(?:from\s+)?verses?\s+(?:number\s+)?(\w+)\s*(?:-|–|to|through|thru|until)\s*(?:verses?\s+)?(?:number\s+)?(\w+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-    private static readonly Regex ChapterVerseRegex = new(@"^\s*,?\s*chapte(?:r)?\s+(\w+)\s*[,]?\s*(?:and\s+)?verses?\s+(?:number\s+)?(\w+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    // A spoken compound number ("twenty eight") is one number, which ParseNumber reads whole.
+    private const string NumberWords = @"(?:twenty|thirty|forty|fifty|sixty|seventy|eighty|ninety)[\s-]+(?:one|two|three|four|five|six|seven|eight|nine)\b|\w+";
+    private static readonly Regex ChapterVerseRegex = new(@"^\s*,?\s*chapte(?:r)?\s+(" + NumberWords + @")\s*[,]?\s*(?:and\s+)?verses?\s+(?:number\s+)?(" + NumberWords + ")", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex ChapterOnlyRegex = new(@"^\s*,?\s*chapte(?:r)?\s+(\w+)(?:\s|$|[,\.\?!])", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex CommaVerseRegex = new(@"^\s*,?\s*(\w+)\s*,\s*verses?\s+(?:number\s+)?(\w+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex AndVerseRegex = new(@"^\s*,?\s*(\w+)\s+(?:and\s+)?verses?\s+(?:number\s+)?(\w+)(?:\s|$|[,\.])", RegexOptions.IgnoreCase | RegexOptions.Compiled);

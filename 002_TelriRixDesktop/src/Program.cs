@@ -120,6 +120,8 @@ internal class Program
                 config.AddJsonFile("appsettings.json", optional: true, reloadOnChange: false);
                 config.AddJsonFile($"appsettings.{context.HostingEnvironment.EnvironmentName}.json",
                     optional: true, reloadOnChange: false);
+                // Given last, so the command line overrides the settings files.
+                config.AddCommandLine(args);
             })
             .ConfigureLogging((context, logging) =>
             {

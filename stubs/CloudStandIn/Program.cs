@@ -3,8 +3,9 @@
 // the desktop calls to the first-commit cloud service that does that work, on PostgreSQL. Sign-in
 // is a plain stand-in of its own (DesktopTokenService). It listens on localhost only:
 // http://localhost:5000 unless --urls or ASPNETCORE_URLS names another loopback address.
-// The AI, speech, bible, remote session e-mail and remote-control hub routes are not here yet and
-// answer 404, which the desktop's callers fall back from.
+// The AI, speech, remote session e-mail and remote-control hub routes are not here yet and answer
+// 404, which the desktop's callers fall back from. API.Bible is stood in for by routes of its own
+// (ApiBibleStandInRoutes), which ApiBible:BaseUrl points at unless it names another address.
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Identity;
@@ -64,6 +65,20 @@ builder.Services.AddSingleton(sp => new DesktopTokenService(
     sp.GetRequiredService<IEntitlementService>(),
     DesktopTokenService.LoadOrCreateKey(Path.Combine(dataFolder, "token-signing.key"))));
 
+builder.Services.Configure<BibleDatabaseOptions>(builder.Configuration.GetSection("BibleDatabase"));
+builder.Services.Configure<ApiBibleOptions>(builder.Configuration.GetSection("ApiBible"));
+builder.Services.PostConfigure<ApiBibleOptions>(o =>
+{
+    if (string.IsNullOrWhiteSpace(o.BaseUrl))
+        o.BaseUrl = urls.Split(';')[0];
+});
+builder.Services.AddMemoryCache();
+builder.Services.AddSingleton<BibleVerseStore>();
+builder.Services.AddSingleton<SqliteBibleService>();
+builder.Services.AddHttpClient<ApiBibleService>();
+builder.Services.AddHttpClient<IBibleCatalogService, ApiBibleCatalogService>();
+builder.Services.AddScoped<CompositeBibleService>();
+
 builder.Services.AddAuthentication(DesktopBearerHandler.SchemeName)
     .AddScheme<AuthenticationSchemeOptions, DesktopBearerHandler>(DesktopBearerHandler.SchemeName, null);
 builder.Services.AddAuthorization();
@@ -96,6 +111,9 @@ SongRoutes.Map(authorized);
 SessionRoutes.Map(authorized);
 UsageRoutes.Map(authorized);
 BackgroundRoutes.Map(app, authorized);
+BibleRoutes.Map(authorized);
+ApiBibleStandInRoutes.Map(app, Path.Combine(app.Environment.ContentRootPath,
+    app.Services.GetRequiredService<IOptions<BibleDatabaseOptions>>().Value.DatabasePath));
 
 await app.RunAsync();
 return 0;

@@ -20,9 +20,8 @@ public partial class BibleBrowserPanel : UserControl
     private const MaterialIconKind StageNowIconKind = (MaterialIconKind)5311;
 
     /// <summary>
-    /// Builds one result row. Its bindings resolve against the row's DataContext:
-    /// SelectedResult.Reference and SelectedResult.Text for the content, and ConfidenceColor for
-    /// the badge.
+    /// Builds one result row. Its bindings resolve against the row's DataContext, a VerseMatch:
+    /// Verse.Reference and Verse.Text for the content, and Score for the badge.
     /// </summary>
     private Control BuildSearchResultItem()
     {
@@ -60,7 +59,7 @@ public partial class BibleBrowserPanel : UserControl
         var referenceText = new TextBlock();
         Grid.SetColumn(referenceText, 0);
         headerGrid.Children.Add(referenceText);
-        referenceText.Bind(TextBlock.TextProperty, new Binding("SelectedResult.Reference"));
+        referenceText.Bind(TextBlock.TextProperty, new Binding("Verse.Reference"));
         referenceText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("PrimaryGoldBrush"));
         referenceText.FontWeight = FontWeight.Bold;
         referenceText.FontSize = 12;
@@ -84,12 +83,12 @@ public partial class BibleBrowserPanel : UserControl
         // One converter serves the background, border and text brushes, and ConverterParameter
         // picks which one. FindResource runs once at build time; if the key is missing, the
         // converter is null and the raw value is bound.
-        confidenceBadge.Bind(Border.BackgroundProperty, new Binding("ConfidenceColor")
+        confidenceBadge.Bind(Border.BackgroundProperty, new Binding("Score")
         {
             Converter = this.FindResource("ConfidenceToBrushConverter") as IValueConverter,
             ConverterParameter = "background",
         });
-        confidenceBadge.Bind(Border.BorderBrushProperty, new Binding("ConfidenceColor")
+        confidenceBadge.Bind(Border.BorderBrushProperty, new Binding("Score")
         {
             Converter = this.FindResource("ConfidenceToBrushConverter") as IValueConverter,
             ConverterParameter = "border",
@@ -100,11 +99,11 @@ public partial class BibleBrowserPanel : UserControl
         var confidenceText = new TextBlock();
         confidenceBadge.Child = confidenceText;
         // P0 treats the value as a fraction, so 0.873 shows as "87%" and 1 shows as "100%".
-        confidenceText.Bind(TextBlock.TextProperty, new Binding("ConfidenceColor")
+        confidenceText.Bind(TextBlock.TextProperty, new Binding("Score")
         {
             StringFormat = "{0:P0}",
         });
-        confidenceText.Bind(TextBlock.ForegroundProperty, new Binding("ConfidenceColor")
+        confidenceText.Bind(TextBlock.ForegroundProperty, new Binding("Score")
         {
             Converter = this.FindResource("ConfidenceToBrushConverter") as IValueConverter,
             ConverterParameter = "foreground",
@@ -112,14 +111,14 @@ public partial class BibleBrowserPanel : UserControl
         confidenceText.FontWeight = FontWeight.Bold;
         confidenceText.FontSize = 9;
 
-        actions.Children.Add(BuildResultActionButton("InsertBibleResultToCanvasCommand", "Open chapter", OpenChapterIconKind));
-        actions.Children.Add(BuildResultActionButton("AddBibleResultToQueueCommand", "Add to stage queue", AddToQueueIconKind));
-        actions.Children.Add(BuildResultActionButton("QuickQueueToggleCommand", "Stage now", StageNowIconKind));
+        actions.Children.Add(BuildResultActionButton("NavigateToReferenceCommand", "Open chapter", OpenChapterIconKind));
+        actions.Children.Add(BuildResultActionButton("AddSearchResultToQueueCommand", "Add to stage queue", AddToQueueIconKind));
+        actions.Children.Add(BuildResultActionButton("PresentVerseCommand", "Stage now", StageNowIconKind));
 
         var verseText = new TextBlock();
         Grid.SetRow(verseText, 1);
         grid.Children.Add(verseText);
-        verseText.Bind(TextBlock.TextProperty, new Binding("SelectedResult.Text"));
+        verseText.Bind(TextBlock.TextProperty, new Binding("Verse.Text"));
         // Wrapping lets a long passage grow the Auto row instead of being clipped.
         verseText.TextWrapping = TextWrapping.Wrap;
         verseText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextMutedBrush"));
@@ -152,7 +151,7 @@ public partial class BibleBrowserPanel : UserControl
         };
         button.Classes.Add("ghost");
         // The command comes from the panel's view model, not the row's, while the parameter below
-        // stays the row's SelectedResult.
+        // stays the row's verse.
         button.Bind(Button.CommandProperty, new Binding($"DataContext.{commandName}")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
@@ -160,7 +159,7 @@ public partial class BibleBrowserPanel : UserControl
                 AncestorType = typeof(UserControl),
             },
         });
-        button.Bind(Button.CommandParameterProperty, new Binding("SelectedResult"));
+        button.Bind(Button.CommandParameterProperty, new Binding("Verse"));
         ToolTip.SetTip(button, tip);
         button.Content = new MaterialIcon
         {

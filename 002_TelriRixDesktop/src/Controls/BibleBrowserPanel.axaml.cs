@@ -4,7 +4,9 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Themes.Fluent;
 using Microsoft.Extensions.DependencyInjection;
+using TelriRix.Application.Scripture;
 using TelriRix.Desktop.ViewModels;
+using TelriRix.Domain.Entities;
 
 namespace TelriRix.Desktop.Controls;
 
@@ -52,5 +54,15 @@ public partial class BibleBrowserPanel : UserControl
 
         searchInput.Focus();
         searchInput.SelectAll();
+    }
+
+    /// <summary>A book picked from the list opens at its first chapter; the list then shows its placeholder again.</summary>
+    private void OnBookPicked(object? sender, SelectionChangedEventArgs e)
+    {
+        if (sender is not ComboBox { SelectedItem: BibleBookInfo book } picker || DataContext is not LiveCastViewModel vm)
+            return;
+
+        vm.NavigateToReferenceCommand.Execute(new BibleVerse { BookId = book.Id, Chapter = 1 });
+        picker.SelectedItem = null;
     }
 }

@@ -582,4 +582,11 @@ public partial class LiveTranscriptPanel : UserControl
 
         ApplyTranscriptSelectionVisuals();
     }
+
+    /// <summary>Moves a proposed verse to the verse before or after it (the button's Tag).</summary>
+    private void OnPendingVerseStep(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is LiveCastViewModel vm && sender is Button { DataContext: PendingVerseItem item, Tag: string step })
+            vm.NavigatePendingVerseCommand.Execute((item.Verse, int.Parse(step)));
+    }
 }

@@ -863,7 +863,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         // Kept so the Bible version catalog is reloaded only when cloud access actually flips
         // between allowed and not allowed.
         var wasCloudAllowed = IsCloudActionsEnabled;
-        IsCloudActionsEnabled = result.State == AuthGuardState.AuthenticatedOnline;
+        IsCloudActionsEnabled = result.State is AuthGuardState.AuthenticatedOnline or AuthGuardState.EntitlementGrace;
         AuthStatusBadgeText = result.State switch
         {
             AuthGuardState.AuthenticatedOnline => "Online",

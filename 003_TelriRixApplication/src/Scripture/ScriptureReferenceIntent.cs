@@ -11,12 +11,13 @@ public enum ScriptureReferenceIntent
     ExplicitVerse,
     VerseRange,
     VerseOnly,
-    Exact,
-    BookChapter,
-    ExplicitRange,
-    Command,
+    // The names the detection service and the live view model use for the same intents.
+    Exact = ExplicitVerse,
+    BookChapter = ChapterOnly,
+    ExplicitRange = VerseRange,
+    Command = VerseOnly,
     Verse,
-    VerseCommand,
-    ChapterQuery,
-    VerseQuery
+    VerseCommand = VerseOnly,
+    ChapterQuery = ChapterOnly,
+    VerseQuery = VerseOnly
 }

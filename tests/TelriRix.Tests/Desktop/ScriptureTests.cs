@@ -1,0 +1,150 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Reflection;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using TelriRix.Application.Interfaces;
+using TelriRix.Desktop;
+using TelriRix.Desktop.Services;
+using TelriRix.Desktop.ViewModels;
+using TelriRix.Domain.Entities;
+
+namespace TelriRix.Tests.Desktop;
+
+/// <summary>Scripture in the live view model of a headless main window, after signing in.</summary>
+public class ScriptureTests
+{
+    [AvaloniaFact]
+    public async Task A_spoken_reference_is_queued_with_its_text_and_can_be_approved_or_rejected()
+    {
+        var (window, vm) = await OpenSignedInWindowAsync();
+
+        Speak("John chapter three verse sixteen");
+
+        var pending = await UntilAsync(() => vm.PendingItems.OfType<PendingVerseItem>()
+            .FirstOrDefault(p => p.Verse.Reference == "John 3:16"));
+        Assert.StartsWith("For God so loved the world", pending.Verse.Text);
+
+        vm.ApproveVerseCommand.Execute(pending.Verse);
+
+        Assert.DoesNotContain(pending, vm.PendingItems);
+        Assert.Contains(vm.StagedVerses, v => v.Reference == "John 3:16");
+
+        Speak("Romans chapter eight verse twenty eight");
+        var rejected = await UntilAsync(() => vm.PendingItems.OfType<PendingVerseItem>()
+            .FirstOrDefault(p => p.Verse.Reference == "Romans 8:28"));
+        vm.RejectPendingCommand.Execute(rejected.Verse);
+        Assert.DoesNotContain(rejected, vm.PendingItems);
+        Assert.DoesNotContain(vm.StagedVerses, v => v.Reference == "Romans 8:28");
+        window.Close();
+    }
+
+    [Fact]
+    public async Task A_typed_search_finds_John_3_16_by_its_words_through_the_keyword_path()
+    {
+        // With no embedding model the verse search answers from its keyword search.
+        await using var scope = DesktopProgramHost.Services.CreateAsyncScope();
+        var search = scope.ServiceProvider.GetRequiredService<ISearchService>();
+        IReadOnlyList<VerseMatch> found = [];
+        search.OnInferredVersesFound += matches => found = matches;
+
+        await search.SearchAsync("so loved the world", "eng_kjv");
+
+        Assert.Equal("John 3:16", found[0].Verse.Reference);
+        Assert.StartsWith("For God so loved the world", found[0].Verse.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task Next_chapter_from_John_3_shows_John_4()
+    {
+        var (window, vm) = await OpenSignedInWindowAsync();
+        vm.SearchQuery = "John 3";
+        await vm.SearchCommand.ExecuteAsync(null);
+        await UntilAsync(() => vm.ChapterVerses.FirstOrDefault(v => v.Reference == "John 3:1"));
+
+        await vm.NavigateNextChapterCommand.ExecuteAsync(null);
+
+        var first = await UntilAsync(() => vm.ChapterVerses.FirstOrDefault(v => v.Reference == "John 4:1"));
+        Assert.StartsWith("When therefore the LORD knew", first.Text);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task The_cloud_version_is_offered_and_switching_to_it_reads_chapters_through_the_cloud()
+    {
+        var (window, vm) = await OpenSignedInWindowAsync();
+        vm.SearchQuery = "John 3";
+        await vm.SearchCommand.ExecuteAsync(null);
+        await UntilAsync(() => vm.ChapterVerses.FirstOrDefault(v => v.Reference == "John 3:1"));
+
+        var cloud = await UntilAsync(() => vm.AvailableVersions.FirstOrDefault(v => !v.IsLocal));
+        await vm.SelectVersionCommand.ExecuteAsync(cloud.Id);
+        Assert.True(vm.IsSelectedBibleVersionCloud);
+        await vm.NavigateNextChapterCommand.ExecuteAsync(null);
+
+        var first = await UntilAsync(() => vm.ChapterVerses.FirstOrDefault(v => v.Reference == "John 4:1"));
+        Assert.StartsWith("When therefore the LORD knew", first.Text);
+        await vm.SelectVersionCommand.ExecuteAsync(vm.AvailableVersions.First(v => v.IsLocal).Id);
+        window.Close();
+    }
+
+    private static readonly SemaphoreSlim SignInGate = new(1, 1);
+    private static bool _signedIn;
+
+    /// <summary>
+    /// Registers an account on the test's cloud stand-in and signs in through the desktop's auth
+    /// service (once per run), then opens the main window and waits for its Bible to load.
+    /// </summary>
+    private static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenSignedInWindowAsync()
+    {
+        var services = DesktopProgramHost.Services;
+        await Program.InitializeDesktopStorageAsync();
+        await SignInGate.WaitAsync();
+        try
+        {
+            if (!_signedIn)
+            {
+                const string email = "scripture-tests@example.com", password = "Scripture-Tests-1";
+                using var http = new HttpClient { BaseAddress = new Uri(DesktopProgramHost.Cloud.BaseUrl) };
+                (await http.PostAsJsonAsync("api/desktop/v1/auth/register", new { email, password })).EnsureSuccessStatusCode();
+                var login = await services.GetRequiredService<IDesktopAuthService>().LoginAsync(email, password);
+                Assert.True(login.Success, login.Message);
+                _signedIn = true;
+            }
+        }
+        finally
+        {
+            SignInGate.Release();
+        }
+
+        var window = new MainWindow();
+        window.Show();
+        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+        await UntilAsync(() => vm.ChapterVerses.Count > 0 && vm.IsCloudActionsEnabled ? vm : null);
+        return (window, vm);
+    }
+
+    /// <summary>A final transcript line, raised the way the speech service raises one.</summary>
+    private static void Speak(string text)
+    {
+        var stt = DesktopProgramHost.Services.GetRequiredService<ResilientDesktopSttService>();
+        var handler = (EventHandler<TranscriptSegment>?)typeof(ResilientDesktopSttService)
+            .GetField(nameof(ResilientDesktopSttService.TranscriptReceived), BindingFlags.Instance | BindingFlags.NonPublic)!
+            .GetValue(stt);
+        handler!.Invoke(stt, new TranscriptSegment { Text = text, IsFinal = true, Timestamp = DateTime.UtcNow, Confidence = 0.95 });
+    }
+
+    private static async Task<T> UntilAsync<T>(Func<T?> probe, int timeoutMs = 20000) where T : class
+    {
+        var clock = Stopwatch.StartNew();
+        while (true)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (probe() is { } value)
+                return value;
+            Assert.True(clock.ElapsedMilliseconds < timeoutMs, "Timed out waiting.");
+            await Task.Delay(50);
+        }
+    }
+}
