@@ -120,6 +120,10 @@ internal class Program
                 config.AddJsonFile("appsettings.json", optional: true, reloadOnChange: false);
                 config.AddJsonFile($"appsettings.{context.HostingEnvironment.EnvironmentName}.json",
                     optional: true, reloadOnChange: false);
+                // Added again after the files, so the environment and the command line still
+                // override them as in the default builder.
+                config.AddEnvironmentVariables();
+                config.AddCommandLine(args);
             })
             .ConfigureLogging((context, logging) =>
             {
