@@ -2,11 +2,16 @@
 # Starts the program: PostgreSQL and the cloud stand-in on localhost (scripts/start-cloud.sh),
 # then the desktop app, under a virtual X display (xvfb-run) when there is no display.
 # TELRIRIX_MIC_WAV names a WAV file that the microphone stand-in plays as its input.
+# TELRIRIX_NDI_FRAME_DIR names the folder where the NDI stand-in writes its last frame.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
 scripts/start-cloud.sh >/dev/null
 dotnet build 002_TelriRixDesktop/TelriRix.Desktop.csproj -nologo -v quiet -clp:NoSummary
+# The NDI runtime stand-in (stubs/NdiRuntime): its last frame goes to
+# ${TELRIRIX_NDI_FRAME_DIR:-${TMPDIR:-/tmp}}/ndi-<stream name>.ppm.
+stubs/NdiRuntime/build.sh
+export LD_LIBRARY_PATH="$PWD/stubs/NdiRuntime/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 
 app=(dotnet 002_TelriRixDesktop/bin/Debug/net10.0/TelriRix.Desktop.dll "$@")
 if [ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null 2>&1; then
