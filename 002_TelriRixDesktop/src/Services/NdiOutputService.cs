@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
+using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
@@ -373,7 +374,11 @@ public sealed class NdiOutputService : IDisposable
                                 AlphaFormat.Unpremul);
                             reusableFrame ??= new byte[bufferSize];
 
-                            reusableRenderTarget.Render(stageVisual);
+                            // Drawn stretched to the stream's size: a plain render would crop or
+                            // pad the captured control to it (a 1920x1080 canvas at 720p).
+                            using (var context = reusableRenderTarget.CreateDrawingContext())
+                                context.FillRectangle(new VisualBrush(stageVisual) { Stretch = Stretch.Fill },
+                                    new Rect(0, 0, width, height));
                             using var muDecoded = reusableDecoded.Lock();
                             reusableRenderTarget.CopyPixels(muDecoded);
                             Marshal.Copy(

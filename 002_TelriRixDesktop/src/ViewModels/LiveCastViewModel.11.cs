@@ -310,7 +310,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         {
             NdiState = NdiReadinessState.Streaming;
             NdiStatusTitle = "NDI streaming";
-            NdiStatusDetail = BuildNdiStreamingStatusMessage();
+            NdiStatusDetail = BuildNdiStreamingStatusMessage(BuildNdiOutputOptions());
         }
         else if (NdiEnabled)
         {
@@ -329,11 +329,6 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(NdiOutputWindowCheckLabel));
         OnPropertyChanged(nameof(NdiStreamCheckLabel));
         OnPropertyChanged(nameof(NdiNetworkHint));
-    }
-
-    private static string BuildNdiStreamingStatusMessage()
-    {
-        return $"Streaming as '{AppConstants.StageDisplayName}' (1920x1080).";
     }
 
     private static string BuildNdiStreamingStatusMessage(NdiOutputOptions options)
