@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
@@ -24,6 +25,13 @@ public partial class MainWindow : Window
         // Window-level handler: a Space key press whose sender is a TextBox is marked handled
         // here, so it goes no further up the route.
         KeyDown += OnKeyDown;
+        // A focused verse in the chapter list takes Enter for its own selection, so the window reads
+        // Enter from it on the way down, for the double-Enter that sends the selected verse.
+        AddHandler(KeyDownEvent, (_, e) =>
+        {
+            if (e.Key == Key.Enter && e.Source is ListBoxItem { DataContext: BibleVerseItemVm })
+                OnKeyDown(e);
+        }, RoutingStrategies.Tunnel);
     }
 
     /// <summary>

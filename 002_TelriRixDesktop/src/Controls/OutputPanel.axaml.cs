@@ -113,6 +113,10 @@ public partial class OutputPanel : UserControl
         {
             ScrollLiveItemIntoView();
         }
+
+        // The edit box takes the keyboard as soon as an edit begins (Ctrl+E).
+        if (e.PropertyName == nameof(LiveCastViewModel.IsEditingStaged) && _vm?.IsEditingStaged == true)
+            Dispatcher.UIThread.Post(() => StagedEditTextBox.Focus());
     }
 
     /// <summary>
