@@ -1,0 +1,92 @@
+using System.Runtime.InteropServices;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using TelriRix.Desktop;
+using TelriRix.Desktop.ViewModels;
+using TelriRix.Desktop.Views;
+using TelriRix.Domain.Entities;
+
+namespace TelriRix.Tests.Desktop;
+
+public class StageTests
+{
+    private static BibleVerse John316() => new()
+    {
+        Reference = "John 3:16",
+        Text = "For God so loved the world, that he gave his only begotten Son",
+        BookId = "JHN",
+        Chapter = 3,
+        Verse = 16,
+        VersionId = "eng_kjv"
+    };
+
+    private static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenMainWindowAsync()
+    {
+        _ = DesktopProgramHost.Services;
+        await Program.InitializeDesktopStorageAsync();
+        var window = new MainWindow();
+        window.Show();
+        return (window, Assert.IsType<LiveCastViewModel>(window.DataContext));
+    }
+
+    [AvaloniaFact]
+    public async Task A_verse_sent_to_the_stage_shows_in_the_stage_window_and_clearing_empties_it()
+    {
+        var (window, vm) = await OpenMainWindowAsync();
+        var stage = new StageWindow();
+        stage.Show();
+        var stageVm = Assert.IsType<StageViewModel>(stage.DataContext);
+
+        vm.SendToStageCommand.Execute(John316());
+        Dispatcher.UIThread.RunJobs();
+
+        var shown = stageVm.StageCanvasState;
+        Assert.Equal("verse", shown.DisplayType);
+        Assert.Equal(John316().Text, shown.Text);
+        Assert.Equal("John 3:16", shown.Reference);
+        Assert.Equal(vm.CurrentStageCanvasState with { ContentTransition = shown.ContentTransition }, shown);
+
+        vm.ClearStageCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("empty", stageVm.StageCanvasState.DisplayType);
+        Assert.Null(stageVm.StageCanvasState.Text);
+        Assert.Null(vm.CurrentStageCanvasState.Text);
+        stage.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Ndi_output_sends_frames_of_the_chosen_size_to_the_runtime()
+    {
+        // Loaded by its path, so the resolver's "libndi.so.5" finds it without LD_LIBRARY_PATH too.
+        NativeLibrary.Load(Path.Combine(CloudStandInProcess.RepositoryRoot(), "stubs", "NdiRuntime", "bin", "libndi.so.5"));
+        var (window, vm) = await OpenMainWindowAsync();
+        vm.RetryNdiDetectionCommand.Execute(null);
+        Assert.True(vm.IsNdiRuntimeInstalled);
+
+        var name = "telririx-test-" + Guid.NewGuid().ToString("N");
+        vm.NdiStreamName = name;
+        vm.NdiResolutionPreset = "720p";
+        vm.SendToStageCommand.Execute(John316());
+        vm.ToggleNdiCommand.Execute(true);
+
+        var folder = new[] { "TELRIRIX_NDI_FRAME_DIR", "TMPDIR" }
+            .Select(Environment.GetEnvironmentVariable)
+            .FirstOrDefault(v => !string.IsNullOrEmpty(v)) ?? "/tmp";
+        var file = Path.Combine(folder, $"ndi-{name}.ppm");
+        for (var i = 0; i < 100 && !File.Exists(file); i++)
+            await Task.Delay(100);
+        vm.ToggleNdiCommand.Execute(false);
+        for (var i = 0; i < 50 && vm.IsNdiStreamActive; i++)
+            await Task.Delay(100);
+
+        var header = File.ReadLines(file).Take(5).ToArray();
+        File.Delete(file);
+        Assert.Equal("P6", header[0]);
+        Assert.Equal($"# ndi-stream {name}", header[1]);
+        Assert.True(int.Parse(header[2].Split(' ')[2]) > 0);
+        Assert.Equal("1280 720", header[4]);
+        window.Close();
+    }
+}
