@@ -3,6 +3,9 @@ using Avalonia.Headless;
 using TelriRix.Desktop;
 
 [assembly: AvaloniaTestApplication(typeof(TelriRix.Tests.Desktop.DesktopProgramHost))]
+// The desktop tests share one program host and its one SQLite file, which two tests creating the
+// storage at once would both try to create.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TelriRix.Tests.Desktop;
 
