@@ -78,8 +78,7 @@ public class StageTests
         for (var i = 0; i < 100 && !File.Exists(file); i++)
             await Task.Delay(100);
         vm.ToggleNdiCommand.Execute(false);
-        for (var i = 0; i < 50 && vm.IsNdiStreamActive; i++)
-            await Task.Delay(100);
+        await Task.Delay(500); // the sender is destroyed, and writes its last frame, once its loop ends
 
         var header = File.ReadLines(file).Take(5).ToArray();
         File.Delete(file);
