@@ -3,9 +3,11 @@
 // the desktop calls to the first-commit cloud service that does that work, on PostgreSQL. Sign-in
 // is a plain stand-in of its own (DesktopTokenService). It listens on localhost only:
 // http://localhost:5000 unless --urls or ASPNETCORE_URLS names another loopback address.
-// ai/quote-refine hands the quote to OpenRouterQuoteRefinementService, whose LLM is the OpenRouter
-// stand-in (OpenRouterStandIn.cs, routes in this process). The speech routes stand in for the
-// streaming speech service too (SpeechRoutes). The other AI routes, remote session e-mail and
+// ai/quote-refine hands the quote to OpenRouterQuoteRefinementService and ai/lyrics* the song to
+// OpenRouterLyricsService, whose LLM is the OpenRouter stand-in (OpenRouterStandIn.cs, routes in
+// this process); the lyrics site and web search its LyricsFetchService reads are stood in for by
+// LyricsSiteStandIn (routes in this process too, on a folder of song files). The speech routes
+// stand in for the streaming speech service too (SpeechRoutes). The other AI routes, remote session e-mail and
 // remote-control hub routes are not here yet and answer 404, which the desktop's callers fall back
 // from. API.Bible is stood in for by routes of its own
 // (ApiBibleStandInRoutes), which ApiBible:BaseUrl points at unless it names another address.
@@ -30,7 +32,9 @@ if (string.IsNullOrWhiteSpace(urls))
 }
 var openRouterUrl = builder.Configuration["OpenRouterStandIn:BaseUrl"]
     ?? urls.Split(';', StringSplitOptions.TrimEntries)[0].TrimEnd('/') + "/openrouter";
-foreach (var url in urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Append(openRouterUrl))
+var lyricsSiteUrl = builder.Configuration["LyricsSiteStandIn:BaseUrl"]
+    ?? urls.Split(';', StringSplitOptions.TrimEntries)[0].TrimEnd('/') + "/lyrics-site";
+foreach (var url in urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Append(openRouterUrl).Append(lyricsSiteUrl))
 {
     if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || !(uri.IsLoopback || uri.Host == "localhost"))
     {
@@ -67,6 +71,9 @@ builder.Services.AddScoped<IUsageService, UsageService>();
 builder.Services.Configure<OpenRouterOptions>(builder.Configuration.GetSection("OpenRouter"));
 builder.Services.AddTransient(_ => new OpenRouterRedirectHandler(new Uri(openRouterUrl)));
 builder.Services.AddHttpClient<OpenRouterQuoteRefinementService>().AddHttpMessageHandler<OpenRouterRedirectHandler>();
+builder.Services.AddHttpClient<OpenRouterLyricsService>().AddHttpMessageHandler<OpenRouterRedirectHandler>();
+builder.Services.AddTransient(_ => new LyricsSiteRedirectHandler(new Uri(lyricsSiteUrl)));
+builder.Services.AddHttpClient<ILyricsFetchService, LyricsFetchService>().AddHttpMessageHandler<LyricsSiteRedirectHandler>();
 builder.Services.AddSingleton<IBackgroundStorageService>(
     new FolderBackgroundStorageService(Path.Combine(dataFolder, "backgrounds")));
 builder.Services.AddSingleton(sp => new DesktopTokenService(
@@ -123,6 +130,8 @@ UsageRoutes.Map(authorized);
 BackgroundRoutes.Map(app, authorized);
 AiRoutes.Map(authorized);
 OpenRouterStandIn.Map(app);
+LyricsSiteStandIn.Map(app, Path.Combine(app.Environment.ContentRootPath,
+    app.Configuration["LyricsSiteStandIn:SongsFolder"] ?? "Songs"));
 SpeechRoutes.Map(app, authorized);
 BibleRoutes.Map(authorized);
 ApiBibleStandInRoutes.Map(app, Path.Combine(app.Environment.ContentRootPath,
