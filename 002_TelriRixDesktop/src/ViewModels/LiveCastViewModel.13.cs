@@ -227,8 +227,8 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void CloseLyricsSong()
     {
-        ActiveLyricsSong = null;
         _activePreparedLyricsItemId = null;
+        ActiveLyricsSong = null;
         IsLyricsEditing = false;
         ShowLyricsDeleteConfirm = false;
         LyricsSections.Clear();

@@ -422,13 +422,14 @@ namespace TelriRix.Desktop.ViewModels
                 return;
             }
 
+            // The song identity is stored before the text, whose change runs
+            // RefreshLyricsSelectionState, so it can tell the staged lines belong to the song now
+            // open.
+            _currentStagedLyricsSongIdentity = ActiveLyricsSong is null ? null : MakeSongIdentityKey(ActiveLyricsSong);
             StagedReference = reference;
             StagedText = text;
             StagedType = "lyrics";
             StagedVersion = null;
-            // The song identity is stored alongside the text so that RefreshLyricsSelectionState
-            // can tell whether the staged lines belong to the song now open.
-            _currentStagedLyricsSongIdentity = ActiveLyricsSong is null ? null : MakeSongIdentityKey(ActiveLyricsSong);
             StagedLyricsSectionOrder = sectionOrder;
             StagedLyricsLineIndex = lineIndex;
             RefreshStagedTrailContext(sectionOrder, lineIndex, text);
