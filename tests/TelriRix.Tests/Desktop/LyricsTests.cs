@@ -16,61 +16,45 @@ namespace TelriRix.Tests.Desktop;
 public class LyricsTests
 {
     [AvaloniaFact]
-    public async Task Pasted_lyrics_formatted_on_the_desktop_and_saved_are_in_the_library_after_a_restart()
+    public async Task Pasted_lyrics_formatted_on_the_desktop_and_saved_are_in_the_library_after_a_restart() => await SignedInAsync(async userId =>
     {
         var title = "Morning Has Broken " + Guid.NewGuid().ToString("N")[..6];
-        var userId = await SignInAsync();
-        try
-        {
-            var (window, vm) = await OpenMainWindowAsync();
-            vm.OpenLyricsModalCommand.Execute(null);
-            vm.SetLyricsModalModeCommand.Execute("paste");
-            vm.LyricsPasteTitle = title;
-            vm.LyricsPasteText = "[Verse 1]\nMorning has broken like the first morning\nBlackbird has spoken like the first bird\n\n"
-                + "Chorus:\nPraise for the singing\nPraise for the morning";
-            await vm.FormatPastedLyricsCommand.ExecuteAsync(null);
-            await vm.UseLyricsPreviewCommand.ExecuteAsync(true);
-            window.Close();
+        var (window, vm) = await OpenMainWindowAsync(signedIn: true);
+        vm.OpenLyricsModalCommand.Execute(null);
+        vm.SetLyricsModalModeCommand.Execute("paste");
+        vm.LyricsPasteTitle = title;
+        vm.LyricsPasteText = "[Verse 1]\nMorning has broken like the first morning\nBlackbird has spoken like the first bird\n\n"
+            + "Chorus:\nPraise for the singing\nPraise for the morning";
+        await vm.FormatPastedLyricsCommand.ExecuteAsync(null);
+        await vm.UseLyricsPreviewCommand.ExecuteAsync(true);
+        window.Close();
 
-            // A new window has services of its own; the local store is read afresh too.
-            var (again, restarted) = await OpenMainWindowAsync();
-            await restarted.LoadLyricsLibraryCommand.ExecuteAsync(null);
-            var song = Assert.Single(restarted.LyricsLibrarySongs, s => s.Title == title);
-            Assert.Equal(["Verse 1", "Chorus"], song.Sections.Select(s => s.Label));
-            Assert.Equal(["Praise for the singing", "Praise for the morning"], song.Sections[1].Lines);
-            await using var scope = DesktopProgramHost.Services.CreateAsyncScope();
-            var local = await scope.ServiceProvider.GetRequiredService<DesktopSongLibraryService>().GetLibraryAsync(userId);
-            Assert.Contains(local, s => s.Id == song.Id);
-            again.Close();
-        }
-        finally
-        {
-            await DesktopProgramHost.Services.GetRequiredService<IAuthGuardService>().ForceLogoutAsync();
-        }
-    }
+        // A new window has services of its own; the local store is read afresh too.
+        var (again, restarted) = await OpenMainWindowAsync(signedIn: true);
+        await restarted.LoadLyricsLibraryCommand.ExecuteAsync(null);
+        var song = Assert.Single(restarted.LyricsLibrarySongs, s => s.Title == title);
+        Assert.Equal(["Verse 1", "Chorus"], song.Sections.Select(s => s.Label));
+        Assert.Equal(["Praise for the singing", "Praise for the morning"], song.Sections[1].Lines);
+        await using var scope = DesktopProgramHost.Services.CreateAsyncScope();
+        var local = await scope.ServiceProvider.GetRequiredService<DesktopSongLibraryService>().GetLibraryAsync(userId);
+        Assert.Contains(local, s => s.Id == song.Id);
+        again.Close();
+    });
 
     [AvaloniaFact]
-    public async Task A_song_found_by_its_title_through_the_cloud_comes_back_in_sections()
+    public async Task A_song_found_by_its_title_through_the_cloud_comes_back_in_sections() => await SignedInAsync(async _ =>
     {
-        await SignInAsync();
-        try
-        {
-            var (window, vm) = await OpenMainWindowAsync();
-            vm.OpenLyricsModalCommand.Execute(null);
-            vm.LyricsQuery = "it is well with my soul";
-            await vm.SearchLyricsForPreviewCommand.ExecuteAsync(null);
+        var (window, vm) = await OpenMainWindowAsync(signedIn: true);
+        vm.OpenLyricsModalCommand.Execute(null);
+        vm.LyricsQuery = "it is well with my soul";
+        await vm.SearchLyricsForPreviewCommand.ExecuteAsync(null);
 
-            var draft = vm.LyricsPreviewDraft!;
-            Assert.Equal(("It Is Well with My Soul", "Horatio Spafford"), (draft.Title, draft.Artist));
-            Assert.Equal(["Verse 1", "Chorus", "Verse 2", "Verse 3", "Verse 4"], draft.Sections.Select(s => s.Label));
-            Assert.Equal(["It is well with my soul,", "It is well, it is well with my soul."], draft.Sections[1].Lines.Select(l => l.Text));
-            window.Close();
-        }
-        finally
-        {
-            await DesktopProgramHost.Services.GetRequiredService<IAuthGuardService>().ForceLogoutAsync();
-        }
-    }
+        var draft = vm.LyricsPreviewDraft!;
+        Assert.Equal(("It Is Well with My Soul", "Horatio Spafford"), (draft.Title, draft.Artist));
+        Assert.Equal(["Verse 1", "Chorus", "Verse 2", "Verse 3", "Verse 4"], draft.Sections.Select(s => s.Label));
+        Assert.Equal(["It is well with my soul,", "It is well, it is well with my soul."], draft.Sections[1].Lines.Select(l => l.Text));
+        window.Close();
+    });
 
     [AvaloniaFact]
     public async Task Staging_a_line_and_then_its_section_puts_them_on_the_stage()
@@ -102,26 +86,41 @@ public class LyricsTests
         window.Close();
     }
 
-    /// <summary>Registers a fresh account and signs in through the desktop's auth service.</summary>
-    private static async Task<string> SignInAsync()
+    /// <summary>Registers a fresh account, signs in through the desktop's auth service, runs the body and signs out.</summary>
+    private static async Task SignedInAsync(Func<string, Task> body)
     {
         var services = DesktopProgramHost.Services;
         await Program.InitializeDesktopStorageAsync();
         var auth = services.GetRequiredService<IDesktopAuthService>();
         var email = $"lyrics-{Guid.NewGuid():N}@example.com";
-        Assert.True((await auth.RegisterAsync(new DesktopRegisterRequestDto { Email = email, Password = "Lyrics-pass-1" })).Success);
-        Assert.True((await auth.LoginAsync(email, "Lyrics-pass-1")).Success);
-        await services.GetRequiredService<IAuthGuardService>().ValidateNowAsync();
-        return auth.UserId!;
+        try
+        {
+            Assert.True((await auth.RegisterAsync(new DesktopRegisterRequestDto { Email = email, Password = "Lyrics-pass-1" })).Success);
+            Assert.True((await auth.LoginAsync(email, "Lyrics-pass-1")).Success);
+            await services.GetRequiredService<IAuthGuardService>().ValidateNowAsync();
+            await body(auth.UserId!);
+        }
+        finally
+        {
+            await services.GetRequiredService<IAuthGuardService>().ForceLogoutAsync();
+        }
     }
 
-    private static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenMainWindowAsync()
+    /// <summary>
+    /// Opens the main window; signed in, it waits until the window's startup has checked the
+    /// sign-in (the auth guard's check, which holds its lock across awaits on this thread, must not
+    /// be left running when the test ends).
+    /// </summary>
+    private static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenMainWindowAsync(bool signedIn = false)
     {
         _ = DesktopProgramHost.Services;
         await Program.InitializeDesktopStorageAsync();
         var window = new MainWindow();
         window.Show();
-        return (window, Assert.IsType<LiveCastViewModel>(window.DataContext));
+        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+        if (signedIn)
+            await UntilAsync(() => vm.IsCloudActionsEnabled);
+        return (window, vm);
     }
 
     private static async Task UntilAsync(Func<bool> probe)

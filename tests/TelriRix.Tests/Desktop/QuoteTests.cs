@@ -43,6 +43,14 @@ public class QuoteTests
         {
             window.Show();
             var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+            // The window's startup opens a new account's onboarding tour on the Bible tab; the
+            // quote is made after that.
+            for (var i = 0; i < 400 && !vm.IsOnboardingOpen; i++)
+            {
+                Dispatcher.UIThread.RunJobs();
+                await Task.Delay(25);
+            }
+
             Assert.True(vm.CanUseQuoteRefinement);
 
             await vm.CreateQuoteFromTextCommand.ExecuteAsync(Sentence);

@@ -1,7 +1,9 @@
 using System.Runtime.InteropServices;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
 using TelriRix.Desktop;
+using TelriRix.Desktop.Services;
 using TelriRix.Desktop.ViewModels;
 using TelriRix.Desktop.Views;
 using TelriRix.Domain.Entities;
@@ -22,8 +24,13 @@ public class StageTests
 
     private static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenMainWindowAsync()
     {
-        _ = DesktopProgramHost.Services;
+        var services = DesktopProgramHost.Services;
         await Program.InitializeDesktopStorageAsync();
+        // Signed out, the stage window still reads the empty-stage background of the last user the
+        // auth guard validated, which a main window stopped at the sign-in gate doesn't: these
+        // tests run with no user, as on a fresh install, whichever tests signed in before them.
+        await services.GetRequiredService<IAuthGuardService>().ForceLogoutAsync();
+        File.Delete(Path.Combine(DesktopProgramHost.Home, ".telririx", "auth-guard-state.json"));
         var window = new MainWindow();
         window.Show();
         return (window, Assert.IsType<LiveCastViewModel>(window.DataContext));
