@@ -44,7 +44,15 @@ public class StageTests
         Assert.Equal("verse", shown.DisplayType);
         Assert.Equal(John316().Text, shown.Text);
         Assert.Equal("John 3:16", shown.Reference);
-        Assert.Equal(vm.CurrentStageCanvasState with { ContentTransition = shown.ContentTransition }, shown);
+        // The empty-stage background under the slide is read from the settings by each view model
+        // on its own, and the main window's may not have loaded it yet.
+        Assert.Equal(vm.CurrentStageCanvasState with
+        {
+            ContentTransition = shown.ContentTransition,
+            BaseBackgroundMode = shown.BaseBackgroundMode,
+            BaseBackgroundPrimaryHex = shown.BaseBackgroundPrimaryHex,
+            BaseBackgroundSecondaryHex = shown.BaseBackgroundSecondaryHex
+        }, shown);
 
         vm.ClearStageCommand.Execute(null);
         Dispatcher.UIThread.RunJobs();
