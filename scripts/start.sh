@@ -7,6 +7,12 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 
 scripts/start-cloud.sh >/dev/null
+# The desktop signs in through the web browser (xdg-open). Where the machine has no xdg-open,
+# Debian's xdg-utils and the small dillo browser are installed for the sign-in page.
+if ! command -v xdg-open >/dev/null 2>&1; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq xdg-utils dillo >/dev/null
+fi
 dotnet build 002_TelriRixDesktop/TelriRix.Desktop.csproj -nologo -v quiet -clp:NoSummary
 # The NDI runtime stand-in (stubs/NdiRuntime): its last frame goes to
 # ${TELRIRIX_NDI_FRAME_DIR:-${TMPDIR:-/tmp}}/ndi-<stream name>.ppm.

@@ -90,11 +90,11 @@ public class ScriptureTests
     }
 
     private static readonly SemaphoreSlim SignInGate = new(1, 1);
-    private static bool _signedIn;
+    private static bool _registered;
 
     /// <summary>
-    /// Registers an account on the test's cloud stand-in and signs in through the desktop's auth
-    /// service (once per run), then opens the main window and waits for its Bible to load.
+    /// Registers an account on the test's cloud stand-in (once per run) and signs in through the
+    /// desktop's auth service, as other tests may have signed out or revoked this device, then opens the main window and waits for its Bible to load.
     /// </summary>
     private static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenSignedInWindowAsync()
     {
@@ -103,15 +103,16 @@ public class ScriptureTests
         await SignInGate.WaitAsync();
         try
         {
-            if (!_signedIn)
+            const string email = "scripture-tests@example.com", password = "Scripture-Tests-1";
+            if (!_registered)
             {
-                const string email = "scripture-tests@example.com", password = "Scripture-Tests-1";
                 using var http = new HttpClient { BaseAddress = new Uri(DesktopProgramHost.Cloud.BaseUrl) };
                 (await http.PostAsJsonAsync("api/desktop/v1/auth/register", new { email, password })).EnsureSuccessStatusCode();
-                var login = await services.GetRequiredService<IDesktopAuthService>().LoginAsync(email, password);
-                Assert.True(login.Success, login.Message);
-                _signedIn = true;
+                _registered = true;
             }
+
+            var login = await services.GetRequiredService<IDesktopAuthService>().LoginAsync(email, password);
+            Assert.True(login.Success, login.Message);
         }
         finally
         {
