@@ -19,7 +19,10 @@ public class QuoteTests
     public async Task Offline_a_transcript_sentence_is_refined_by_the_offline_service()
     {
         var services = DesktopProgramHost.Services;
-        Assert.False(services.GetRequiredService<IAuthGuardService>().IsCloudAllowed);
+        // Signed out, whatever an earlier test left.
+        var guard = services.GetRequiredService<IAuthGuardService>();
+        await guard.ForceLogoutAsync();
+        Assert.False(guard.IsCloudAllowed);
 
         using var scope = services.CreateScope();
         var refined = await scope.ServiceProvider.GetRequiredService<IQuoteRefinementService>().RefineAsync(Sentence);
