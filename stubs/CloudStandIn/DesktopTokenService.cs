@@ -272,7 +272,7 @@ public sealed class DesktopTokenService(
 
     private string Sign(string payload) => Base64Url(HMACSHA256.HashData(signingKey, Encoding.ASCII.GetBytes(payload)));
 
-    private static string Hash(string token) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(token)));
+    internal static string Hash(string token) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(token)));
 
     public static string Base64Url(byte[] bytes)
         => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');

@@ -5,9 +5,9 @@
 // http://localhost:5000 unless --urls or ASPNETCORE_URLS names another loopback address.
 // ai/quote-refine hands the quote to OpenRouterQuoteRefinementService, whose LLM is the OpenRouter
 // stand-in (OpenRouterStandIn.cs, routes in this process). The speech routes stand in for the
-// streaming speech service too (SpeechRoutes). The other AI routes, remote session e-mail and
-// remote-control hub routes are not here yet and answer 404, which the desktop's callers fall back
-// from. API.Bible is stood in for by routes of its own
+// streaming speech service too (SpeechRoutes), and the remote-control hub and session e-mail are
+// RemoteControlRoutes. The other AI routes are not here yet and answer 404, which the desktop's
+// callers fall back from. API.Bible is stood in for by routes of its own
 // (ApiBibleStandInRoutes), which ApiBible:BaseUrl points at unless it names another address.
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.DataProtection;
@@ -88,6 +88,10 @@ builder.Services.AddHttpClient<ApiBibleService>();
 builder.Services.AddHttpClient<IBibleCatalogService, ApiBibleCatalogService>();
 builder.Services.AddScoped<CompositeBibleService>();
 
+// The desktop's state snapshots can pass 512 KB.
+builder.Services.AddSignalR(o => o.MaximumReceiveMessageSize = 8 * 1024 * 1024);
+builder.Services.AddSingleton<RemoteSessionRegistry>();
+
 builder.Services.AddAuthentication(DesktopBearerHandler.SchemeName)
     .AddScheme<AuthenticationSchemeOptions, DesktopBearerHandler>(DesktopBearerHandler.SchemeName, null);
 builder.Services.AddAuthorization();
@@ -125,6 +129,7 @@ AiRoutes.Map(authorized);
 OpenRouterStandIn.Map(app);
 SpeechRoutes.Map(app, authorized);
 BibleRoutes.Map(authorized);
+RemoteControlRoutes.Map(app, authorized);
 ApiBibleStandInRoutes.Map(app, Path.Combine(app.Environment.ContentRootPath,
     app.Services.GetRequiredService<IOptions<BibleDatabaseOptions>>().Value.DatabasePath));
 
