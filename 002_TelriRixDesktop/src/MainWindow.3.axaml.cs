@@ -87,7 +87,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void CopyRemoteLink_Click(object? sender, RoutedEventArgs e)
+    internal async void CopyRemoteLink_Click(object? sender, RoutedEventArgs e)
     {
         // The link text comes from the button's Tag; blank or non-string tags copy nothing and
         // show no feedback.

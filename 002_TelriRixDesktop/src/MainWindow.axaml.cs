@@ -720,7 +720,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void OnCopyRemoteValueClicked(object? sender, RoutedEventArgs e)
+    internal async void OnCopyRemoteValueClicked(object? sender, RoutedEventArgs e)
     {
         if (sender is not Button button || button.Tag is not string value || string.IsNullOrWhiteSpace(value))
             return;
