@@ -3,10 +3,11 @@
 // the desktop calls to the first-commit cloud service that does that work, on PostgreSQL. Sign-in
 // is a plain stand-in of its own (DesktopTokenService). It listens on localhost only:
 // http://localhost:5000 unless --urls or ASPNETCORE_URLS names another loopback address.
-// ai/quote-refine hands the quote to OpenRouterQuoteRefinementService, whose LLM is the OpenRouter
-// stand-in (OpenRouterStandIn.cs, routes in this process). The speech routes stand in for the
-// streaming speech service too (SpeechRoutes). The other AI routes, remote session e-mail and
-// remote-control hub routes are not here yet and answer 404, which the desktop's callers fall back
+// ai/quote-refine hands the quote to OpenRouterQuoteRefinementService, and ai/summary and
+// sessions/{id}/summary the transcript to OpenRouterSermonSummaryService, whose LLM is the
+// OpenRouter stand-in (OpenRouterStandIn.cs, routes in this process). The speech routes stand in
+// for the streaming speech service too (SpeechRoutes). The other AI routes, remote session e-mail
+// and remote-control hub routes are not here yet and answer 404, which the desktop's callers fall back
 // from. API.Bible is stood in for by routes of its own
 // (ApiBibleStandInRoutes), which ApiBible:BaseUrl points at unless it names another address.
 using Microsoft.AspNetCore.Authentication;
@@ -62,11 +63,11 @@ builder.Services.AddScoped<IUserSettingsService, UserSettingsService>();
 builder.Services.AddScoped<IStageThemeService, StageThemeService>();
 builder.Services.AddScoped<ISongLibraryService, SongLibraryService>();
 builder.Services.AddScoped<IUsageSummaryQueryService, CloudUsageSummaryQueryService>();
-builder.Services.AddSingleton<ISermonSummaryService, NoSermonSummary>();
 builder.Services.AddScoped<IUsageService, UsageService>();
 builder.Services.Configure<OpenRouterOptions>(builder.Configuration.GetSection("OpenRouter"));
 builder.Services.AddTransient(_ => new OpenRouterRedirectHandler(new Uri(openRouterUrl)));
 builder.Services.AddHttpClient<OpenRouterQuoteRefinementService>().AddHttpMessageHandler<OpenRouterRedirectHandler>();
+builder.Services.AddHttpClient<ISermonSummaryService, OpenRouterSermonSummaryService>().AddHttpMessageHandler<OpenRouterRedirectHandler>();
 builder.Services.AddSingleton<IBackgroundStorageService>(
     new FolderBackgroundStorageService(Path.Combine(dataFolder, "backgrounds")));
 builder.Services.AddSingleton(sp => new DesktopTokenService(

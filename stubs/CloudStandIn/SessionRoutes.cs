@@ -71,15 +71,22 @@ public static class SessionRoutes
         authorized.MapGet("sessions/{id:guid}/export", async (Guid id, HttpContext http, ISessionService sessions)
             => await sessions.ExportAsTextAsync(id, http.Caller().UserId) is { Length: > 0 } text ? Results.Json(text) : Results.NotFound());
 
-        // The summary generator comes with the AI routes; until then only a stored summary can be
-        // answered, and otherwise the desktop makes its own.
-        authorized.MapPost("sessions/{id:guid}/summary", async (Guid id, bool? regenerate, HttpContext http, ISessionService sessions) =>
+        // A stored summary is answered as it is; a new one is made by the summary generator of the
+        // AI routes, counted against the plan's SermonSummaries and recorded as SermonSummary usage.
+        authorized.MapPost("sessions/{id:guid}/summary", async (Guid id, bool? regenerate, HttpContext http, ISessionService sessions,
+            IEntitlementService entitlements, TelriRixDbContext db, IUsageService usage) =>
         {
+            var userId = http.Caller().UserId;
+            var generates = regenerate == true || (await sessions.GetSessionAsync(id, userId))?.SermonSummary is null;
+            if (generates && await AiRoutes.SummariesUsedUpAsync(userId, entitlements, db))
+                return AiRoutes.SummariesUsedUp();
             try
             {
-                return await sessions.GenerateSermonSummaryAsync(id, http.Caller().UserId, regenerate ?? false) is { } session
-                    ? Results.Ok(session)
-                    : Results.NotFound();
+                if (await sessions.GenerateSermonSummaryAsync(id, userId, regenerate ?? false) is not { } session)
+                    return Results.NotFound();
+                if (generates)
+                    await usage.TrackUsageAsync(userId, UsageType.SermonSummary, 1, "provider=openrouter");
+                return Results.Ok(session);
             }
             catch (InvalidOperationException ex)
             {
