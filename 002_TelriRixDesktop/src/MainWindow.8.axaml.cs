@@ -41,17 +41,17 @@ public partial class MainWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         // The fallback is shown when the path cannot be resolved, for example when the entry has
-        // no Session.
-        title.Bind(TextBlock.TextProperty, new Binding("Session.Title") { FallbackValue = "Untitled Session" });
+        // no Summary.
+        title.Bind(TextBlock.TextProperty, new Binding("Summary.Title") { FallbackValue = "Untitled Session" });
         BindResource(title, TextBlock.ForegroundProperty, "TextPrimaryBrush");
 
         var startedText = CreateSmallText("TextSubtleBrush");
         // The start date shows as day, abbreviated month and four-digit year. The end time uses
         // the culture's general short date and time pattern.
-        startedText.Bind(TextBlock.TextProperty, new Binding("Session.StartedAt") { StringFormat = "{0:d MMM yyyy}" });
+        startedText.Bind(TextBlock.TextProperty, new Binding("Summary.StartedAt") { StringFormat = "{0:d MMM yyyy}" });
 
         var endedText = CreateSmallText("TextSubtleBrush");
-        endedText.Bind(TextBlock.TextProperty, new Binding("Session.EndedAt") { StringFormat = "{0:g}" });
+        endedText.Bind(TextBlock.TextProperty, new Binding("Summary.EndedAt") { StringFormat = "{0:g}" });
 
         var dateRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         dateRow.Children.Add(startedText);
@@ -60,15 +60,15 @@ public partial class MainWindow : Window
         var counts = CreateSmallText("TextMutedBrush");
         // The three counts share one TextBlock as bound runs separated by bullet runs, so they
         // wrap and trim as a single line of text.
-        counts.Inlines!.Add(CreateBoundRun("Session.SegmentCount", "{0} segments"));
+        counts.Inlines!.Add(CreateBoundRun("Summary.SegmentCount", "{0} segments"));
         counts.Inlines.Add(" ");
         counts.Inlines.Add(new Run(" • "));
         counts.Inlines.Add(" ");
-        counts.Inlines.Add(CreateBoundRun("Session.VerseCount", "{0} verses"));
+        counts.Inlines.Add(CreateBoundRun("Summary.VerseCount", "{0} verses"));
         counts.Inlines.Add(" ");
         counts.Inlines.Add(new Run(" • "));
         counts.Inlines.Add(" ");
-        counts.Inlines.Add(CreateBoundRun("Session.QuoteCount", "{0} quotes"));
+        counts.Inlines.Add(CreateBoundRun("Summary.QuoteCount", "{0} quotes"));
 
         var info = new StackPanel { Spacing = 4 };
         // The info column takes the remaining width ("*"), and the buttons keep their natural size
@@ -81,20 +81,20 @@ public partial class MainWindow : Window
         var headerButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         Grid.SetColumn(headerButtons, 1);
         headerButtons.Children.Add(CreateIconButton("Expand / Collapse", "ToggleSessionExpandedCommand", MaterialIconKind.ChevronDown, "TextMutedBrush"));
-        headerButtons.Children.Add(CreateIconButton("Delete session", "DeleteSessionCommand", MaterialIconKind.DeleteOutline, "HexEF4444Brush"));
+        headerButtons.Children.Add(CreateIconButton("Delete session", "RequestDeleteSessionFromHistoryCommand", MaterialIconKind.DeleteOutline, "HexEF4444Brush"));
 
         var header = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         header.Children.Add(info);
         header.Children.Add(headerButtons);
 
-        var loadButton = CreateAccentButton("LoadSessionCommand");
+        var loadButton = CreateAccentButton("LoadSessionFromHistoryCommand");
         loadButton.Content = "Load";
 
-        var summaryButton = CreateAccentButton("SummarizeSessionCommand");
-        summaryButton.Bind(ContentControl.ContentProperty, new Binding("SummaryButtonText"));
+        var summaryButton = CreateAccentButton("SummarizeSessionFromHistoryCommand");
+        summaryButton.Bind(ContentControl.ContentProperty, new Binding("SummaryButtonLabel"));
         // The "!" negates the bound value, so the button is disabled while a summary is being
         // generated. The progress bar beside it is shown for the same flag.
-        summaryButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsSummarizing"));
+        summaryButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsSummaryBusy"));
 
         var summaryProgress = new ProgressBar
         {
@@ -103,7 +103,7 @@ public partial class MainWindow : Window
             IsIndeterminate = true,
             VerticalAlignment = VerticalAlignment.Center
         };
-        summaryProgress.Bind(Visual.IsVisibleProperty, new Binding("IsSummarizing"));
+        summaryProgress.Bind(Visual.IsVisibleProperty, new Binding("IsSummaryBusy"));
         BindResource(summaryProgress, TemplatedControl.ForegroundProperty, "PrimaryGoldBrush");
         BindResource(summaryProgress, TemplatedControl.BackgroundProperty, "BorderSubtleBrush");
 
@@ -118,14 +118,14 @@ public partial class MainWindow : Window
             IsIndeterminate = true,
             Background = Brushes.Transparent
         };
-        detailsProgress.Bind(Visual.IsVisibleProperty, new Binding("IsLoadingDetails"));
+        detailsProgress.Bind(Visual.IsVisibleProperty, new Binding("IsBusy"));
         BindResource(detailsProgress, TemplatedControl.ForegroundProperty, "PrimaryGoldBrush");
 
-        var errorText = CreateSectionText("DetailsError", "HexF59E0BBrush", "HasDetailsError");
+        var errorText = CreateSectionText("ErrorMessage", "HexF59E0BBrush", "HasError");
 
         var copyButton = CreateSummaryActionButton("Copy");
         // Tag carries the current summary string, which the copy click handler reads.
-        copyButton.Bind(Control.TagProperty, new Binding("SummaryText"));
+        copyButton.Bind(Control.TagProperty, new Binding("SummaryPreview"));
         copyButton.Click += OnCopySessionSummaryClicked;
 
         var downloadButton = CreateSummaryActionButton("Download");
@@ -134,11 +134,16 @@ public partial class MainWindow : Window
         downloadButton.Bind(Control.TagProperty, new Binding());
         downloadButton.Click += OnDownloadSessionSummaryClicked;
 
+        var saveButton = CreateSummaryActionButton("Save as…");
+        saveButton.Bind(Control.TagProperty, new Binding());
+        saveButton.Click += SaveSessionSummary_Click;
+
         var summaryActions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-        // Copy and Download appear only when HasSummary is true.
+        // Copy, Download and Save as appear only when HasSummary is true.
         summaryActions.Bind(Visual.IsVisibleProperty, new Binding("HasSummary"));
         summaryActions.Children.Add(copyButton);
         summaryActions.Children.Add(downloadButton);
+        summaryActions.Children.Add(saveButton);
 
         var details = new StackPanel { Spacing = 6 };
         // Everything below, including the loading bar, error text and previews, is shown only
@@ -150,15 +155,15 @@ public partial class MainWindow : Window
         // together with its content.
         details.Children.Add(CreateSectionHeading("Transcript", "TranscriptPreview"));
         details.Children.Add(CreateSectionText("TranscriptPreview", "TextSoftBrush", "TranscriptPreview"));
-        details.Children.Add(CreateSectionHeading("Verses", "VersesPreview"));
-        details.Children.Add(CreateSectionText("VersesPreview", "Hex94A3B8Brush", "VersesPreview"));
-        details.Children.Add(CreateSectionHeading("Quotes", "QuotesPreview"));
-        details.Children.Add(CreateSectionText("QuotesPreview", "Hex94A3B8Brush", "QuotesPreview"));
+        details.Children.Add(CreateSectionHeading("Verses", "VersePreview"));
+        details.Children.Add(CreateSectionText("VersePreview", "Hex94A3B8Brush", "VersePreview"));
+        details.Children.Add(CreateSectionHeading("Quotes", "QuotePreview"));
+        details.Children.Add(CreateSectionText("QuotePreview", "Hex94A3B8Brush", "QuotePreview"));
         // The summary heading, copy/download buttons and summary text all depend on HasSummary.
         // They appear only once a summary exists.
         details.Children.Add(CreateSectionHeading("Summary", "HasSummary"));
         details.Children.Add(summaryActions);
-        details.Children.Add(CreateSectionText("SummaryText", "TextSoftBrush", "HasSummary"));
+        details.Children.Add(CreateSectionText("SummaryPreview", "TextSoftBrush", "HasSummary"));
 
         var content = new StackPanel { Spacing = 8 };
         content.Children.Add(header);

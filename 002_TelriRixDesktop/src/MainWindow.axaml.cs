@@ -851,9 +851,10 @@ public partial class MainWindow : Window
 
             // Set before Close() so the re-entrant OnClosing call passes straight to base instead
             // of prompting again. A cancel, or a failed save, returns before this point and leaves
-            // the window open.
+            // the window open. The close is posted because the dialog is still closing here: closed
+            // now, this window would find the dialog still open and the app would not end.
             _allowCloseWithoutPrompt = true;
-            Close();
+            Dispatcher.UIThread.Post(Close);
         }
         finally
         {

@@ -600,6 +600,7 @@ public partial class LiveCastViewModel
             _allSessionSegments.Clear();
             StagedVerses.Clear();
             StagedQuotes.Clear();
+            _approvedOrder.Clear();
             PendingItems.Clear();
             QuoteDrafts.Clear();
             SearchResults.Clear();
@@ -623,6 +624,7 @@ public partial class LiveCastViewModel
             TranscriptWordCount = 0;
             _pendingTranscriptBook = null;
             ResetTranscriptStatsCounters(resetPackets: true);
+            RebuildApprovedOrder();
         });
     }
 

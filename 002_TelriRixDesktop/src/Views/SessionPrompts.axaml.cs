@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace TelriRix.Desktop.Views;
+
+public partial class SessionPrompts : UserControl
+{
+    public SessionPrompts()
+    {
+        InitializeComponent();
+    }
+}
