@@ -126,7 +126,7 @@ public class ScriptureTests
     }
 
     /// <summary>A final transcript line, raised the way the speech service raises one.</summary>
-    private static void Speak(string text)
+    internal static void Speak(string text)
     {
         var stt = DesktopProgramHost.Services.GetRequiredService<ResilientDesktopSttService>();
         var handler = (EventHandler<TranscriptSegment>?)typeof(ResilientDesktopSttService)
@@ -135,7 +135,7 @@ public class ScriptureTests
         handler!.Invoke(stt, new TranscriptSegment { Text = text, IsFinal = true, Timestamp = DateTime.UtcNow, Confidence = 0.95 });
     }
 
-    private static async Task<T> UntilAsync<T>(Func<T?> probe, int timeoutMs = 20000) where T : class
+    internal static async Task<T> UntilAsync<T>(Func<T?> probe, int timeoutMs = 20000) where T : class
     {
         var clock = Stopwatch.StartNew();
         while (true)
