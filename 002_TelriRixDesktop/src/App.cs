@@ -102,7 +102,7 @@ public class App : Avalonia.Application
         }
     }
 
-    private static async Task ShowAboutDialogAsync(Window? owner)
+    internal static async Task ShowAboutDialogAsync(Window? owner)
     {
         // Three-part version such as 2.4.1. "Unknown" is used when the assembly carries no
         // version.

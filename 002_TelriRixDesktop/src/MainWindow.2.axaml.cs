@@ -131,6 +131,10 @@ public partial class MainWindow : Window
         this.FindControl<BibleBrowserPanel>("BiblePanel")?.FocusSearchInput();
     }
 
+    private async void OnMenuAboutClicked(object? sender, EventArgs e) => await App.ShowAboutDialogAsync(this);
+
+    private void OnMenuLogViewerClicked(object? sender, EventArgs e) => new LogViewerWindow().Show(this);
+
     private void OnMenuShowShortcutsClicked(object? sender, EventArgs e)
     {
         var shortcutsButton = this.FindControl<Button>("KeyboardShortcutsButton");

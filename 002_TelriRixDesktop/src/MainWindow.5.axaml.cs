@@ -21,6 +21,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         AccountView.DeviceList.ItemTemplate = PairedDeviceTemplate;
+        WhatsNewModal.Configure(_publicWebOptions);
         if (_boundViewModel is not null)
             Init(_boundViewModel);
         // Window-level handler: a Space key press whose sender is a TextBox is marked handled

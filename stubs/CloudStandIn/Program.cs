@@ -127,6 +127,7 @@ SpeechRoutes.Map(app, authorized);
 BibleRoutes.Map(authorized);
 ApiBibleStandInRoutes.Map(app, Path.Combine(app.Environment.ContentRootPath,
     app.Services.GetRequiredService<IOptions<BibleDatabaseOptions>>().Value.DatabasePath));
+UpdatesRoutes.Map(app, Path.Combine(app.Environment.ContentRootPath, "updates", "feed.json"));
 
 await app.RunAsync();
 return 0;

@@ -40,7 +40,8 @@ public static class DesktopProgramHost
                     Cloud = new CloudStandInProcess();
                     AppDomain.CurrentDomain.ProcessExit += (_, _) => Cloud.Dispose();
                     Velopack.VelopackApp.Build().Run();
-                    Program.BuildHost([$"--DesktopCloud:BaseUrl={Cloud.BaseUrl}"]);
+                    Program.BuildHost([$"--DesktopCloud:BaseUrl={Cloud.BaseUrl}", $"--PublicWeb:BaseUrl={Cloud.BaseUrl}",
+                        $"--PublicWeb:UpdatesFeedUrl={Cloud.BaseUrl}/updates/feed.json"]);
                     _built = true;
                 }
 
