@@ -133,6 +133,7 @@ BibleRoutes.Map(authorized);
 RemoteControlRoutes.Map(app, authorized);
 ApiBibleStandInRoutes.Map(app, Path.Combine(app.Environment.ContentRootPath,
     app.Services.GetRequiredService<IOptions<BibleDatabaseOptions>>().Value.DatabasePath));
+UpdatesRoutes.Map(app, Path.Combine(app.Environment.ContentRootPath, "updates", "feed.json"));
 
 await app.RunAsync();
 return 0;
