@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace TelriRix.Desktop.Views;
+
+public partial class SettingsView : UserControl
+{
+    public SettingsView()
+    {
+        InitializeComponent();
+    }
+}
