@@ -17,6 +17,8 @@ public partial class ThemeEditorWindow : Window
         _settings.RebuildThemeDraftJson();
         _originalJson = _settings.ThemeDraftSettingsJson;
         _originalName = _settings.ThemeDraftName ?? string.Empty;
+        // The rebuild above only re-forms the JSON; the draft matches its baseline, so it is not dirty.
+        _settings.IsThemeDraftDirty = false;
         _settings.ThemeEditorZoomPercent = 100;
         _settings.IsThemeEditorPanMode = false;
 

@@ -483,6 +483,8 @@ public partial class ThemeEditorWindow : Window
         _settings.RebuildThemeDraftJson();
         _originalJson = _settings.ThemeDraftSettingsJson;
         _originalName = _settings.ThemeDraftName ?? string.Empty;
+        // The rebuild above only re-forms the JSON; the draft matches its baseline, so it is not dirty.
+        _settings.IsThemeDraftDirty = false;
     }
 
     private void OnPreviewCanvasPointerPressed(object? sender, PointerPressedEventArgs e)
