@@ -101,7 +101,7 @@ public class AccountTests
         Assert.True(vm.IsAuthGateVisible && vm.IsAuthModeDevices);
         Assert.Equal(PlanCodes.Vine, vm.AccountEntitlement?.PlanCode);
         Assert.Contains(vm.AuthDevices, d => d.IsCurrentDevice);
-        window.Close();
+        DesktopProgramHost.Close(window);
     }
 
     private static async Task WaitUntilAsync(Func<bool> condition)

@@ -3,6 +3,11 @@ using Avalonia.Headless;
 using TelriRix.Desktop;
 
 [assembly: AvaloniaTestApplication(typeof(TelriRix.Tests.Desktop.DesktopProgramHost))]
+// One application and dispatcher for the whole run, which every test runs on, as the program host
+// is one for the whole run: work a window left running (its start-up holding the auth guard, say)
+// goes on in the next test instead of being dropped with a per-test dispatcher.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
+[assembly: Avalonia.Headless.XUnit.AvaloniaTestFramework]
 // The desktop tests share one program host and its one SQLite file, which two tests creating the
 // storage at once would both try to create.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,6 +31,24 @@ public static class DesktopProgramHost
 
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    /// <summary>
+    /// Closes a main window for good. Its unsaved session is discarded first: the prompt for it
+    /// would keep the window, and its view model acting on whoever signs in next, open.
+    /// </summary>
+    public static void Close(MainWindow window)
+    {
+        (window.DataContext as TelriRix.Desktop.ViewModels.LiveCastViewModel)?.DiscardDirtySessionChangesOnShutdown();
+        window.Close();
+    }
+
+    /// <summary>
+    /// Whether a main window's start-up has loaded and applied the user's settings (until then its
+    /// live view model runs on its own defaults, auto-present on among them).
+    /// </summary>
+    public static bool HasAppliedSettings(TelriRix.Desktop.ViewModels.LiveCastViewModel vm) =>
+        vm.AppLoadingDetail is "Preparing remote controls..." or "Loading lyrics library..." or "Preparing session..."
+            or "Checking local resources...";
 
     /// <summary>Builds the program's host once, the way Program.Main does.</summary>
     public static IServiceProvider Services

@@ -64,7 +64,7 @@ public class LiveTranscriptionTests
         Assert.Contains(vm.TranscriptSegments, s => s.IsFinal && s.Text.Contains("shepherd", StringComparison.OrdinalIgnoreCase));
         await vm.ToggleRecordingCommand.ExecuteAsync(null);
         Assert.False(vm.IsRecording);
-        window.Close();
+        DesktopProgramHost.Close(window);
     }
 
     private sealed class FixedSpeechConfig(string webSocketUrl) : IAssemblyAiSpeechConfigProvider

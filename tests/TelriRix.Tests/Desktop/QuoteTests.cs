@@ -19,6 +19,8 @@ public class QuoteTests
     public async Task Offline_a_transcript_sentence_is_refined_by_the_offline_service()
     {
         var services = DesktopProgramHost.Services;
+        // Tests run in a random order, and one before may have left an account signed in.
+        await services.GetRequiredService<IAuthGuardService>().ForceLogoutAsync();
         Assert.False(services.GetRequiredService<IAuthGuardService>().IsCloudAllowed);
 
         using var scope = services.CreateScope();
@@ -43,6 +45,10 @@ public class QuoteTests
         {
             window.Show();
             var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+            // The window's start-up checks the sign-in again (briefly "validating") before it
+            // loads the settings.
+            for (var i = 0; i < 400 && !DesktopProgramHost.HasAppliedSettings(vm); i++)
+                await Task.Delay(50);
             Assert.True(vm.CanUseQuoteRefinement);
 
             await vm.CreateQuoteFromTextCommand.ExecuteAsync(Sentence);
@@ -54,7 +60,7 @@ public class QuoteTests
         }
         finally
         {
-            window.Close();
+            DesktopProgramHost.Close(window);
             await guard.ForceLogoutAsync();
         }
     }
@@ -90,6 +96,6 @@ public class QuoteTests
             .Where(t => t.IsEffectivelyVisible)
             .Select(t => t.Text);
         Assert.Contains(titles, t => t?.Contains("Faith over fear") == true);
-        window.Close();
+        DesktopProgramHost.Close(window);
     }
 }

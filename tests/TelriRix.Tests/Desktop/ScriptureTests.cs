@@ -37,7 +37,7 @@ public class ScriptureTests
         vm.RejectPendingCommand.Execute(rejected.Verse);
         Assert.DoesNotContain(rejected, vm.PendingItems);
         Assert.DoesNotContain(vm.StagedVerses, v => v.Reference == "Romans 8:28");
-        window.Close();
+        DesktopProgramHost.Close(window);
     }
 
     [Fact]
@@ -67,7 +67,7 @@ public class ScriptureTests
 
         var first = await UntilAsync(() => vm.ChapterVerses.FirstOrDefault(v => v.Reference == "John 4:1"));
         Assert.StartsWith("When therefore the LORD knew", first.Text);
-        window.Close();
+        DesktopProgramHost.Close(window);
     }
 
     [AvaloniaFact]
@@ -86,7 +86,7 @@ public class ScriptureTests
         var first = await UntilAsync(() => vm.ChapterVerses.FirstOrDefault(v => v.Reference == "John 4:1"));
         Assert.StartsWith("When therefore the LORD knew", first.Text);
         await vm.SelectVersionCommand.ExecuteAsync(vm.AvailableVersions.First(v => v.IsLocal).Id);
-        window.Close();
+        DesktopProgramHost.Close(window);
     }
 
     private static readonly SemaphoreSlim SignInGate = new(1, 1);
@@ -121,7 +121,7 @@ public class ScriptureTests
         var window = new MainWindow();
         window.Show();
         var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
-        await UntilAsync(() => vm.ChapterVerses.Count > 0 && vm.IsCloudActionsEnabled ? vm : null);
+        await UntilAsync(() => vm.ChapterVerses.Count > 0 && vm.IsCloudActionsEnabled && DesktopProgramHost.HasAppliedSettings(vm) ? vm : null);
         return (window, vm);
     }
 

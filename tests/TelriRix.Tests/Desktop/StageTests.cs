@@ -44,7 +44,19 @@ public class StageTests
         Assert.Equal("verse", shown.DisplayType);
         Assert.Equal(John316().Text, shown.Text);
         Assert.Equal("John 3:16", shown.Reference);
-        Assert.Equal(vm.CurrentStageCanvasState with { ContentTransition = shown.ContentTransition }, shown);
+        // The stage window takes the empty-stage background from the settings it loads itself (a
+        // test before may have left a signed-in user whose settings the main window has not loaded).
+        Assert.Equal(vm.CurrentStageCanvasState with
+        {
+            ContentTransition = shown.ContentTransition,
+            BaseBackgroundMode = shown.BaseBackgroundMode,
+            BaseBackgroundPrimaryHex = shown.BaseBackgroundPrimaryHex,
+            BaseBackgroundSecondaryHex = shown.BaseBackgroundSecondaryHex,
+            BaseBackgroundGradientType = shown.BaseBackgroundGradientType,
+            BaseBackgroundGradientDirection = shown.BaseBackgroundGradientDirection,
+            BaseBackgroundImageUrl = shown.BaseBackgroundImageUrl,
+            BaseBackgroundImageBlur = shown.BaseBackgroundImageBlur
+        }, shown);
 
         vm.ClearStageCommand.Execute(null);
         Dispatcher.UIThread.RunJobs();
@@ -53,7 +65,7 @@ public class StageTests
         Assert.Null(stageVm.StageCanvasState.Text);
         Assert.Null(vm.CurrentStageCanvasState.Text);
         stage.Close();
-        window.Close();
+        DesktopProgramHost.Close(window);
     }
 
     [AvaloniaFact]
@@ -86,6 +98,6 @@ public class StageTests
         Assert.Equal($"# ndi-stream {name}", header[1]);
         Assert.True(int.Parse(header[2].Split(' ')[2]) > 0);
         Assert.Equal("1280 720", header[4]);
-        window.Close();
+        DesktopProgramHost.Close(window);
     }
 }

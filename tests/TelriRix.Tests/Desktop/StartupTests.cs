@@ -41,7 +41,7 @@ public class StartupTests
         Assert.True(window.FindControl<LiveTranscriptPanel>("TranscriptPanel")!.IsVisible);
         Assert.True(window.FindControl<BibleBrowserPanel>("BiblePanel")!.IsVisible);
         Assert.True(window.FindControl<OutputPanel>("OutputPanelControl")!.IsVisible);
-        window.Close();
+        DesktopProgramHost.Close(window);
     }
 
     [AvaloniaFact]
