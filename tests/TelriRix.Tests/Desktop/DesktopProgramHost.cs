@@ -1,17 +1,16 @@
-using System.Diagnostics;
-using System.Reflection;
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Threading;
 using TelriRix.Desktop;
-using TelriRix.Desktop.Services;
-using Xunit.v3;
 
 [assembly: AvaloniaTestApplication(typeof(TelriRix.Tests.Desktop.DesktopProgramHost))]
+// One application and dispatcher for the whole run, which every test runs on, as the program host
+// is one for the whole run: work a window left running (its start-up holding the auth guard, say)
+// goes on in the next test instead of being dropped with a per-test dispatcher.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
+[assembly: Avalonia.Headless.XUnit.AvaloniaTestFramework]
 // The desktop tests share one program host and its one SQLite file, which two tests creating the
 // storage at once would both try to create.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
-[assembly: TelriRix.Tests.Desktop.SettleAuthGuard]
 
 namespace TelriRix.Tests.Desktop;
 
@@ -25,8 +24,6 @@ public static class DesktopProgramHost
     private static readonly object Gate = new();
     private static bool _built;
 
-    internal static bool IsBuilt => _built;
-
     public static string Home { get; } = Directory.CreateTempSubdirectory("telririx-home-").FullName;
 
     /// <summary>The program's own cloud for this test run (a stand-in started with the host).</summary>
@@ -34,6 +31,24 @@ public static class DesktopProgramHost
 
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    /// <summary>
+    /// Closes a main window for good. Its unsaved session is discarded first: the prompt for it
+    /// would keep the window, and its view model acting on whoever signs in next, open.
+    /// </summary>
+    public static void Close(MainWindow window)
+    {
+        (window.DataContext as TelriRix.Desktop.ViewModels.LiveCastViewModel)?.DiscardDirtySessionChangesOnShutdown();
+        window.Close();
+    }
+
+    /// <summary>
+    /// Whether a main window's start-up has loaded and applied the user's settings (until then its
+    /// live view model runs on its own defaults, auto-present on among them).
+    /// </summary>
+    public static bool HasAppliedSettings(TelriRix.Desktop.ViewModels.LiveCastViewModel vm) =>
+        vm.AppLoadingDetail is "Preparing remote controls..." or "Loading lyrics library..." or "Preparing session..."
+            or "Checking local resources...";
 
     /// <summary>Builds the program's host once, the way Program.Main does.</summary>
     public static IServiceProvider Services
@@ -55,30 +70,6 @@ public static class DesktopProgramHost
 
                 return Program.Services!;
             }
-        }
-    }
-}
-
-/// <summary>
-/// After each test, waits (up to 20 s) for a sign-in check still in flight to finish. The headless
-/// session drops the UI-thread work still queued when a test ends, and a check cut off there would
-/// keep the auth guard's lock from every later test.
-/// </summary>
-[AttributeUsage(AttributeTargets.Assembly)]
-public sealed class SettleAuthGuardAttribute : BeforeAfterTestAttribute
-{
-    public override void After(MethodInfo methodUnderTest, IXunitTest test)
-    {
-        if (!DesktopProgramHost.IsBuilt || Program.Services?.GetService(typeof(IAuthGuardService)) is not AuthGuardService guard)
-            return;
-        var gate = (SemaphoreSlim)typeof(AuthGuardService)
-            .GetField("_lock", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(guard)!;
-        var clock = Stopwatch.StartNew();
-        while (gate.CurrentCount == 0 && clock.ElapsedMilliseconds < 20000)
-        {
-            if (Dispatcher.UIThread.CheckAccess())
-                Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(20);
         }
     }
 }

@@ -56,7 +56,7 @@ public class HelpTests
         window.KeyPressQwerty(PhysicalKey.Digit1, RawInputModifiers.None);
 
         Assert.Equal(11, vm.SelectedVerse?.Verse);
-        window.Close();
+        DesktopProgramHost.Close(window);
     }
 
     [AvaloniaFact]

@@ -46,6 +46,10 @@ public class QuoteTests
         {
             window.Show();
             var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+            // The window's start-up checks the sign-in again (briefly "validating") before it
+            // loads the settings.
+            for (var i = 0; i < 400 && !DesktopProgramHost.HasAppliedSettings(vm); i++)
+                await Task.Delay(50);
             Assert.True(vm.CanUseQuoteRefinement);
 
             await vm.CreateQuoteFromTextCommand.ExecuteAsync(Sentence);
@@ -57,7 +61,7 @@ public class QuoteTests
         }
         finally
         {
-            window.Close();
+            DesktopProgramHost.Close(window);
             await guard.ForceLogoutAsync();
         }
     }
@@ -93,6 +97,6 @@ public class QuoteTests
             .Where(t => t.IsEffectivelyVisible)
             .Select(t => t.Text);
         Assert.Contains(titles, t => t?.Contains("Faith over fear") == true);
-        window.Close();
+        DesktopProgramHost.Close(window);
     }
 }

@@ -82,7 +82,7 @@ public class RemoteControlTests
         finally
         {
             await vm.StopRemoteControlCommand.ExecuteAsync(null);
-            window.Close();
+            DesktopProgramHost.Close(window);
             await guard.ForceLogoutAsync();
         }
     }

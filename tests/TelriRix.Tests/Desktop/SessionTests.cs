@@ -178,9 +178,9 @@ public class SessionTests
         return (window, vm);
     }
 
-    private static async Task CloseAndSignOutAsync(Window window)
+    private static async Task CloseAndSignOutAsync(MainWindow window)
     {
-        window.Close();
+        DesktopProgramHost.Close(window);
         await DesktopProgramHost.Services.GetRequiredService<IAuthGuardService>().ForceLogoutAsync();
     }
 }
