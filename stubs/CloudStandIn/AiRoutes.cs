@@ -10,16 +10,19 @@ namespace TelriRix.CloudStandIn;
 /// <summary>
 /// ai/quote-refine (OpenRouterQuoteRefinementService, whose LLM is OpenRouterStandIn). Each
 /// refinement is recorded as QuoteRefine usage, which EntitlementService counts against the
-/// plan's monthly QuoteRefinements. ai/lyrics and ai/lyrics/format (OpenRouterLyricsService, which
-/// finds songs through LyricsFetchService on the lyrics site stand-in and formats them with the
-/// same LLM): a search is recorded as SongSearch usage (counted as SemanticSearches), a format as
-/// GenerateLyrics (counted as LyricsOperations).
+/// plan's monthly QuoteRefinements. ai/summary (OpenRouterSermonSummaryService, the same LLM) is
+/// refused once the plan's monthly SermonSummaries are used; the desktop records each summary it
+/// gets as SermonSummary usage itself. ai/lyrics and ai/lyrics/format (OpenRouterLyricsService,
+/// which finds songs through LyricsFetchService on the lyrics site stand-in and formats them with
+/// the same LLM): a search is recorded as SongSearch usage (counted as SemanticSearches), a
+/// format as GenerateLyrics (counted as LyricsOperations).
 /// </summary>
 public static class AiRoutes
 {
     public sealed record QuoteRefineRequest(string? Text);
     public sealed record LyricsSearchRequest(string? Query);
     public sealed record LyricsFormatRequest(string? RawLyrics, string? Title, string? Artist);
+    public sealed record SummaryRequest(string? Text);
 
     public static void Map(RouteGroupBuilder authorized)
     {
@@ -39,6 +42,20 @@ public static class AiRoutes
 
             await usage.TrackUsageAsync(userId, UsageType.QuoteRefine, 1, "provider=openrouter");
             return Results.Ok(new { title = result.Title, text });
+        });
+
+        authorized.MapPost("ai/summary", async (SummaryRequest dto, HttpContext http,
+            ISermonSummaryService summaries, IEntitlementService entitlements, TelriRixDbContext db) =>
+        {
+            if (string.IsNullOrWhiteSpace(dto.Text))
+                return Results.BadRequest(DesktopOperationResponseDto.Fail("invalid_request", "text is required."));
+            if (await SummariesUsedUpAsync(http.Caller().UserId, entitlements, db))
+                return SummariesUsedUp();
+
+            var summary = await summaries.GenerateAsync(dto.Text, http.RequestAborted);
+            return summary is { Text: { Length: > 0 } text } result
+                ? Results.Ok(new { summary = text, model = result.Model })
+                : Results.Json(DesktopOperationResponseDto.Fail("summary_unavailable", "The summary could not be generated."), statusCode: 503);
         });
 
         authorized.MapPost("ai/lyrics", async (LyricsSearchRequest dto, HttpContext http,
@@ -89,4 +106,11 @@ public static class AiRoutes
             .SumAsync(r => r.Quantity);
         return used >= limit(entitlements.GetPlanLimits(status.PlanCode));
     }
+
+    /// <summary>True when this month's SermonSummary usage has reached the plan's SermonSummaries.</summary>
+    internal static Task<bool> SummariesUsedUpAsync(string userId, IEntitlementService entitlements, TelriRixDbContext db) =>
+        MonthlyQuotaUsedUpAsync(userId, UsageType.SermonSummary, limits => limits.SermonSummaries, entitlements, db);
+
+    internal static IResult SummariesUsedUp() =>
+        Results.Json(DesktopOperationResponseDto.Fail("quota_exceeded", "Your plan's sermon summaries for this month are used up."), statusCode: 403);
 }

@@ -3,13 +3,14 @@
 // the desktop calls to the first-commit cloud service that does that work, on PostgreSQL. Sign-in
 // is a plain stand-in of its own (DesktopTokenService). It listens on localhost only:
 // http://localhost:5000 unless --urls or ASPNETCORE_URLS names another loopback address.
-// ai/quote-refine hands the quote to OpenRouterQuoteRefinementService and ai/lyrics* the song to
-// OpenRouterLyricsService, whose LLM is the OpenRouter stand-in (OpenRouterStandIn.cs, routes in
+// ai/quote-refine hands the quote to OpenRouterQuoteRefinementService, ai/summary and
+// sessions/{id}/summary the transcript to OpenRouterSermonSummaryService, and ai/lyrics* the song
+// to OpenRouterLyricsService, whose LLM is the OpenRouter stand-in (OpenRouterStandIn.cs, routes in
 // this process); the lyrics site and web search its LyricsFetchService reads are stood in for by
 // LyricsSiteStandIn (routes in this process too, on a folder of song files). The speech routes
-// stand in for the streaming speech service too (SpeechRoutes). The other AI routes, remote session e-mail and
-// remote-control hub routes are not here yet and answer 404, which the desktop's callers fall back
-// from. API.Bible is stood in for by routes of its own
+// stand in for the streaming speech service too (SpeechRoutes), and the remote-control hub and
+// session e-mail are RemoteControlRoutes. The other AI routes are not here yet and answer 404,
+// which the desktop's callers fall back from. API.Bible is stood in for by routes of its own
 // (ApiBibleStandInRoutes), which ApiBible:BaseUrl points at unless it names another address.
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.DataProtection;
@@ -66,11 +67,11 @@ builder.Services.AddScoped<IUserSettingsService, UserSettingsService>();
 builder.Services.AddScoped<IStageThemeService, StageThemeService>();
 builder.Services.AddScoped<ISongLibraryService, SongLibraryService>();
 builder.Services.AddScoped<IUsageSummaryQueryService, CloudUsageSummaryQueryService>();
-builder.Services.AddSingleton<ISermonSummaryService, NoSermonSummary>();
 builder.Services.AddScoped<IUsageService, UsageService>();
 builder.Services.Configure<OpenRouterOptions>(builder.Configuration.GetSection("OpenRouter"));
 builder.Services.AddTransient(_ => new OpenRouterRedirectHandler(new Uri(openRouterUrl)));
 builder.Services.AddHttpClient<OpenRouterQuoteRefinementService>().AddHttpMessageHandler<OpenRouterRedirectHandler>();
+builder.Services.AddHttpClient<ISermonSummaryService, OpenRouterSermonSummaryService>().AddHttpMessageHandler<OpenRouterRedirectHandler>();
 builder.Services.AddHttpClient<OpenRouterLyricsService>().AddHttpMessageHandler<OpenRouterRedirectHandler>();
 builder.Services.AddTransient(_ => new LyricsSiteRedirectHandler(new Uri(lyricsSiteUrl)));
 builder.Services.AddHttpClient<ILyricsFetchService, LyricsFetchService>().AddHttpMessageHandler<LyricsSiteRedirectHandler>();
@@ -94,6 +95,10 @@ builder.Services.AddSingleton<SqliteBibleService>();
 builder.Services.AddHttpClient<ApiBibleService>();
 builder.Services.AddHttpClient<IBibleCatalogService, ApiBibleCatalogService>();
 builder.Services.AddScoped<CompositeBibleService>();
+
+// The desktop's state snapshots can pass 512 KB.
+builder.Services.AddSignalR(o => o.MaximumReceiveMessageSize = 8 * 1024 * 1024);
+builder.Services.AddSingleton<RemoteSessionRegistry>();
 
 builder.Services.AddAuthentication(DesktopBearerHandler.SchemeName)
     .AddScheme<AuthenticationSchemeOptions, DesktopBearerHandler>(DesktopBearerHandler.SchemeName, null);
@@ -134,8 +139,10 @@ LyricsSiteStandIn.Map(app, Path.Combine(app.Environment.ContentRootPath,
     app.Configuration["LyricsSiteStandIn:SongsFolder"] ?? "Songs"));
 SpeechRoutes.Map(app, authorized);
 BibleRoutes.Map(authorized);
+RemoteControlRoutes.Map(app, authorized);
 ApiBibleStandInRoutes.Map(app, Path.Combine(app.Environment.ContentRootPath,
     app.Services.GetRequiredService<IOptions<BibleDatabaseOptions>>().Value.DatabasePath));
+UpdatesRoutes.Map(app, Path.Combine(app.Environment.ContentRootPath, "updates", "feed.json"));
 
 await app.RunAsync();
 return 0;

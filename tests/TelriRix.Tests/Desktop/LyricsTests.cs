@@ -27,7 +27,7 @@ public class LyricsTests
             + "Chorus:\nPraise for the singing\nPraise for the morning";
         await vm.FormatPastedLyricsCommand.ExecuteAsync(null);
         await vm.UseLyricsPreviewCommand.ExecuteAsync(true);
-        window.Close();
+        DesktopProgramHost.Close(window);
 
         // A new window has services of its own; the local store is read afresh too.
         var (again, restarted) = await OpenMainWindowAsync(signedIn: true);
@@ -38,7 +38,7 @@ public class LyricsTests
         await using var scope = DesktopProgramHost.Services.CreateAsyncScope();
         var local = await scope.ServiceProvider.GetRequiredService<DesktopSongLibraryService>().GetLibraryAsync(userId);
         Assert.Contains(local, s => s.Id == song.Id);
-        again.Close();
+        DesktopProgramHost.Close(again);
     });
 
     [AvaloniaFact]
@@ -53,7 +53,7 @@ public class LyricsTests
         Assert.Equal(("It Is Well with My Soul", "Horatio Spafford"), (draft.Title, draft.Artist));
         Assert.Equal(["Verse 1", "Chorus", "Verse 2", "Verse 3", "Verse 4"], draft.Sections.Select(s => s.Label));
         Assert.Equal(["It is well with my soul,", "It is well, it is well with my soul."], draft.Sections[1].Lines.Select(l => l.Text));
-        window.Close();
+        DesktopProgramHost.Close(window);
     });
 
     [AvaloniaFact]
@@ -83,7 +83,7 @@ public class LyricsTests
         await UntilAsync(() => stageVm.StageCanvasState.Text == "'Twas grace that taught my heart to fear,\nAnd grace my fears relieved;");
         Assert.Equal(("lyrics", "Verse 2"), (stageVm.StageCanvasState.DisplayType, vm.StagedReference));
         stage.Close();
-        window.Close();
+        DesktopProgramHost.Close(window);
     }
 
     /// <summary>Registers a fresh account, signs in through the desktop's auth service, runs the body and signs out.</summary>

@@ -19,7 +19,10 @@ public class QuoteTests
     public async Task Offline_a_transcript_sentence_is_refined_by_the_offline_service()
     {
         var services = DesktopProgramHost.Services;
-        Assert.False(services.GetRequiredService<IAuthGuardService>().IsCloudAllowed);
+        // Signed out, whatever an earlier test left.
+        var guard = services.GetRequiredService<IAuthGuardService>();
+        await guard.ForceLogoutAsync();
+        Assert.False(guard.IsCloudAllowed);
 
         using var scope = services.CreateScope();
         var refined = await scope.ServiceProvider.GetRequiredService<IQuoteRefinementService>().RefineAsync(Sentence);
@@ -43,14 +46,10 @@ public class QuoteTests
         {
             window.Show();
             var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
-            // The window's startup opens a new account's onboarding tour on the Bible tab; the
-            // quote is made after that.
-            for (var i = 0; i < 400 && !vm.IsOnboardingOpen; i++)
-            {
-                Dispatcher.UIThread.RunJobs();
-                await Task.Delay(25);
-            }
-
+            // The window's start-up checks the sign-in again (briefly "validating") before it
+            // loads the settings.
+            for (var i = 0; i < 400 && !DesktopProgramHost.HasAppliedSettings(vm); i++)
+                await Task.Delay(50);
             Assert.True(vm.CanUseQuoteRefinement);
 
             await vm.CreateQuoteFromTextCommand.ExecuteAsync(Sentence);
@@ -62,7 +61,7 @@ public class QuoteTests
         }
         finally
         {
-            window.Close();
+            DesktopProgramHost.Close(window);
             await guard.ForceLogoutAsync();
         }
     }
@@ -98,6 +97,6 @@ public class QuoteTests
             .Where(t => t.IsEffectivelyVisible)
             .Select(t => t.Text);
         Assert.Contains(titles, t => t?.Contains("Faith over fear") == true);
-        window.Close();
+        DesktopProgramHost.Close(window);
     }
 }

@@ -37,7 +37,7 @@ public class ScriptureTests
         vm.RejectPendingCommand.Execute(rejected.Verse);
         Assert.DoesNotContain(rejected, vm.PendingItems);
         Assert.DoesNotContain(vm.StagedVerses, v => v.Reference == "Romans 8:28");
-        window.Close();
+        DesktopProgramHost.Close(window);
     }
 
     [Fact]
@@ -67,7 +67,7 @@ public class ScriptureTests
 
         var first = await UntilAsync(() => vm.ChapterVerses.FirstOrDefault(v => v.Reference == "John 4:1"));
         Assert.StartsWith("When therefore the LORD knew", first.Text);
-        window.Close();
+        DesktopProgramHost.Close(window);
     }
 
     [AvaloniaFact]
@@ -86,15 +86,15 @@ public class ScriptureTests
         var first = await UntilAsync(() => vm.ChapterVerses.FirstOrDefault(v => v.Reference == "John 4:1"));
         Assert.StartsWith("When therefore the LORD knew", first.Text);
         await vm.SelectVersionCommand.ExecuteAsync(vm.AvailableVersions.First(v => v.IsLocal).Id);
-        window.Close();
+        DesktopProgramHost.Close(window);
     }
 
     private static readonly SemaphoreSlim SignInGate = new(1, 1);
-    private static bool _signedIn;
+    private static bool _registered;
 
     /// <summary>
-    /// Registers an account on the test's cloud stand-in and signs in through the desktop's auth
-    /// service (once per run), then opens the main window and waits for its Bible to load.
+    /// Registers an account on the test's cloud stand-in (once per run) and signs in through the
+    /// desktop's auth service, as other tests may have signed out or revoked this device, then opens the main window and waits for its Bible to load.
     /// </summary>
     private static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenSignedInWindowAsync()
     {
@@ -103,15 +103,16 @@ public class ScriptureTests
         await SignInGate.WaitAsync();
         try
         {
-            if (!_signedIn)
+            const string email = "scripture-tests@example.com", password = "Scripture-Tests-1";
+            if (!_registered)
             {
-                const string email = "scripture-tests@example.com", password = "Scripture-Tests-1";
                 using var http = new HttpClient { BaseAddress = new Uri(DesktopProgramHost.Cloud.BaseUrl) };
                 (await http.PostAsJsonAsync("api/desktop/v1/auth/register", new { email, password })).EnsureSuccessStatusCode();
-                var login = await services.GetRequiredService<IDesktopAuthService>().LoginAsync(email, password);
-                Assert.True(login.Success, login.Message);
-                _signedIn = true;
+                _registered = true;
             }
+
+            var login = await services.GetRequiredService<IDesktopAuthService>().LoginAsync(email, password);
+            Assert.True(login.Success, login.Message);
         }
         finally
         {
@@ -121,12 +122,12 @@ public class ScriptureTests
         var window = new MainWindow();
         window.Show();
         var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
-        await UntilAsync(() => vm.ChapterVerses.Count > 0 && vm.IsCloudActionsEnabled ? vm : null);
+        await UntilAsync(() => vm.ChapterVerses.Count > 0 && vm.IsCloudActionsEnabled && DesktopProgramHost.HasAppliedSettings(vm) ? vm : null);
         return (window, vm);
     }
 
     /// <summary>A final transcript line, raised the way the speech service raises one.</summary>
-    private static void Speak(string text)
+    internal static void Speak(string text)
     {
         var stt = DesktopProgramHost.Services.GetRequiredService<ResilientDesktopSttService>();
         var handler = (EventHandler<TranscriptSegment>?)typeof(ResilientDesktopSttService)
@@ -135,7 +136,7 @@ public class ScriptureTests
         handler!.Invoke(stt, new TranscriptSegment { Text = text, IsFinal = true, Timestamp = DateTime.UtcNow, Confidence = 0.95 });
     }
 
-    private static async Task<T> UntilAsync<T>(Func<T?> probe, int timeoutMs = 20000) where T : class
+    internal static async Task<T> UntilAsync<T>(Func<T?> probe, int timeoutMs = 20000) where T : class
     {
         var clock = Stopwatch.StartNew();
         while (true)
