@@ -9,8 +9,7 @@
 // this process); the lyrics site and web search its LyricsFetchService reads are stood in for by
 // LyricsSiteStandIn (routes in this process too, on a folder of song files). The speech routes
 // stand in for the streaming speech service too (SpeechRoutes), and the remote-control hub and
-// session e-mail are RemoteControlRoutes. The other AI routes are not here yet and answer 404,
-// which the desktop's callers fall back from. API.Bible is stood in for by routes of its own
+// session e-mail are RemoteControlRoutes. API.Bible is stood in for by routes of its own
 // (ApiBibleStandInRoutes), which ApiBible:BaseUrl points at unless it names another address.
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.DataProtection;
