@@ -18,8 +18,18 @@ public sealed class DesktopUsageSummaryQueryService : IUsageSummaryQueryService
     public async Task<UsageDashboardDto> GetDashboardAsync(string userId, UsageRange range, CancellationToken ct = default)
     {
         using var db = await _dbFactory.CreateDbContextAsync(ct);
+        return await BuildDashboardAsync(db.UsageRecords, db.Songs, db.StageThemePresets, userId, range, "local_provisional", ct);
+    }
 
-        var query = db.UsageRecords
+    /// <summary>
+    /// The dashboard from a database's usage records, songs and stage themes; Source names where
+    /// they come from.
+    /// </summary>
+    public static async Task<UsageDashboardDto> BuildDashboardAsync(IQueryable<UsageRecord> usageRecords,
+        IQueryable<Song> songs, IQueryable<StageThemePreset> stageThemePresets, string userId, UsageRange range,
+        string source, CancellationToken ct = default)
+    {
+        var query = usageRecords
             .AsNoTracking()
             .Where(u => u.UserId == userId);
 
@@ -42,11 +52,11 @@ public sealed class DesktopUsageSummaryQueryService : IUsageSummaryQueryService
             .Select(g => new { Type = g.Key, Total = g.Sum(u => u.Quantity) })
             .ToList();
 
-        var totalSongs = await db.Songs.AsNoTracking()
+        var totalSongs = await songs.AsNoTracking()
             .CountAsync(s => s.UserId == userId, ct);
 
         // Built-in presets are excluded; only the user's own themes count.
-        var libraryStageThemeCount = await db.StageThemePresets.AsNoTracking()
+        var libraryStageThemeCount = await stageThemePresets.AsNoTracking()
             .CountAsync(t => !t.IsBuiltIn && t.UserId == userId, ct);
 
         var totals = totalsRaw.ToDictionary(x => x.Type, x => x.Total);
@@ -65,7 +75,7 @@ public sealed class DesktopUsageSummaryQueryService : IUsageSummaryQueryService
         return new UsageDashboardDto
         {
             ContractVersion = "usage-metrics-v1",
-            Source = "local_provisional",
+            Source = source,
             Range = range,
             WindowStartUtc = startUtc,
             WindowEndUtc = endUtc,
