@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Threading;
 using TelriRix.Desktop;
 
 [assembly: AvaloniaTestApplication(typeof(TelriRix.Tests.Desktop.DesktopProgramHost))]
@@ -40,6 +42,23 @@ public static class DesktopProgramHost
     {
         (window.DataContext as TelriRix.Desktop.ViewModels.LiveCastViewModel)?.DiscardDirtySessionChangesOnShutdown();
         window.Close();
+    }
+
+    /// <summary>
+    /// Runs the dispatcher's jobs until the probe gives a value, and returns it; fails after the
+    /// timeout.
+    /// </summary>
+    public static async Task<T> UntilAsync<T>(Func<T?> probe, int timeoutMs = 20000) where T : class
+    {
+        var clock = Stopwatch.StartNew();
+        while (true)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (probe() is { } value)
+                return value;
+            Assert.True(clock.ElapsedMilliseconds < timeoutMs, "Timed out waiting.");
+            await Task.Delay(50);
+        }
     }
 
     /// <summary>

@@ -1,6 +1,4 @@
-using System.Diagnostics;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using TelriRix.Application.DTOs;
 using TelriRix.Application.Interfaces;
@@ -9,6 +7,7 @@ using TelriRix.Desktop.Services;
 using TelriRix.Desktop.ViewModels;
 using TelriRix.Desktop.Views;
 using TelriRix.Infrastructure.Services;
+using static TelriRix.Tests.Desktop.DesktopProgramHost;
 
 namespace TelriRix.Tests.Desktop;
 
@@ -76,11 +75,11 @@ public class LyricsTests
         var verse2 = vm.LyricsSections.Single(s => s.Label == "Verse 2");
 
         vm.StageLyricsLineCommand.Execute(verse2.Lines[0]);
-        await UntilAsync(() => stageVm.StageCanvasState.Text == "'Twas grace that taught my heart to fear,");
+        await UntilAsync(() => stageVm.StageCanvasState.Text == "'Twas grace that taught my heart to fear," ? stageVm : null);
         Assert.True(verse2.Lines[0].IsOnStage);
 
         vm.StageLyricsSectionCommand.Execute(verse2);
-        await UntilAsync(() => stageVm.StageCanvasState.Text == "'Twas grace that taught my heart to fear,\nAnd grace my fears relieved;");
+        await UntilAsync(() => stageVm.StageCanvasState.Text == "'Twas grace that taught my heart to fear,\nAnd grace my fears relieved;" ? stageVm : null);
         Assert.Equal(("lyrics", "Verse 2"), (stageVm.StageCanvasState.DisplayType, vm.StagedReference));
         stage.Close();
         DesktopProgramHost.Close(window);
@@ -119,18 +118,7 @@ public class LyricsTests
         window.Show();
         var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
         if (signedIn)
-            await UntilAsync(() => vm.IsCloudActionsEnabled);
+            await UntilAsync(() => vm.IsCloudActionsEnabled ? vm : null);
         return (window, vm);
-    }
-
-    private static async Task UntilAsync(Func<bool> probe)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!probe())
-        {
-            Assert.True(clock.ElapsedMilliseconds < 20000, "Timed out waiting.");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Microsoft.AspNetCore.SignalR;
@@ -9,6 +8,7 @@ using TelriRix.Desktop;
 using TelriRix.Desktop.Services;
 using TelriRix.Desktop.ViewModels;
 using TelriRix.Domain.Entities;
+using static TelriRix.Tests.Desktop.DesktopProgramHost;
 
 namespace TelriRix.Tests.Desktop;
 
@@ -120,18 +120,5 @@ public class RemoteControlTests
         }
 
         public ValueTask DisposeAsync() => connection.DisposeAsync();
-    }
-
-    private static async Task<T> UntilAsync<T>(Func<T?> probe, int timeoutMs = 20000) where T : class
-    {
-        var clock = Stopwatch.StartNew();
-        while (true)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (probe() is { } value)
-                return value;
-            Assert.True(clock.ElapsedMilliseconds < timeoutMs, "Timed out waiting.");
-            await Task.Delay(50);
-        }
     }
 }

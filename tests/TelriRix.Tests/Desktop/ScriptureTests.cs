@@ -1,14 +1,13 @@
-using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Reflection;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using TelriRix.Application.Interfaces;
 using TelriRix.Desktop;
 using TelriRix.Desktop.Services;
 using TelriRix.Desktop.ViewModels;
 using TelriRix.Domain.Entities;
+using static TelriRix.Tests.Desktop.DesktopProgramHost;
 
 namespace TelriRix.Tests.Desktop;
 
@@ -134,18 +133,5 @@ public class ScriptureTests
             .GetField(nameof(ResilientDesktopSttService.TranscriptReceived), BindingFlags.Instance | BindingFlags.NonPublic)!
             .GetValue(stt);
         handler!.Invoke(stt, new TranscriptSegment { Text = text, IsFinal = true, Timestamp = DateTime.UtcNow, Confidence = 0.95 });
-    }
-
-    internal static async Task<T> UntilAsync<T>(Func<T?> probe, int timeoutMs = 20000) where T : class
-    {
-        var clock = Stopwatch.StartNew();
-        while (true)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (probe() is { } value)
-                return value;
-            Assert.True(clock.ElapsedMilliseconds < timeoutMs, "Timed out waiting.");
-            await Task.Delay(50);
-        }
     }
 }

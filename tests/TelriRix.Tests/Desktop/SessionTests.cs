@@ -13,6 +13,7 @@ using TelriRix.Desktop.ViewModels;
 using TelriRix.Desktop.Views;
 using TelriRix.Domain.Entities;
 using TelriRix.Infrastructure.Data;
+using static TelriRix.Tests.Desktop.DesktopProgramHost;
 using static TelriRix.Tests.Desktop.ScriptureTests;
 
 namespace TelriRix.Tests.Desktop;

@@ -1,6 +1,4 @@
-using System.Diagnostics;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using TelriRix.Application.DTOs;
 using TelriRix.Application.Interfaces;
@@ -9,6 +7,7 @@ using TelriRix.Desktop.Services;
 using TelriRix.Desktop.ViewModels;
 using TelriRix.Desktop.Views;
 using TelriRix.Domain.Entities;
+using static TelriRix.Tests.Desktop.DesktopProgramHost;
 
 namespace TelriRix.Tests.Desktop;
 
@@ -157,18 +156,5 @@ public class SettingsTests
         var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
         await UntilAsync(() => DesktopProgramHost.HasAppliedSettings(vm) ? vm : null);
         return (window, vm);
-    }
-
-    private static async Task<T> UntilAsync<T>(Func<T?> probe, int timeoutMs = 20000) where T : class
-    {
-        var clock = Stopwatch.StartNew();
-        while (true)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (probe() is { } value)
-                return value;
-            Assert.True(clock.ElapsedMilliseconds < timeoutMs, "Timed out waiting.");
-            await Task.Delay(50);
-        }
     }
 }
