@@ -99,7 +99,8 @@ public static class SessionRoutes
             => await sessions.GetSessionAsync(id, http.Caller().UserId) is null ? Results.NotFound() : Results.NoContent());
     }
 
-    private static DateTime? AsUtc(DateTime? value) => value?.Kind switch
+    /// <summary>The time as UTC; a time of unspecified kind is taken to be UTC already.</summary>
+    internal static DateTime? AsUtc(DateTime? value) => value?.Kind switch
     {
         DateTimeKind.Utc => value,
         DateTimeKind.Local => value.Value.ToUniversalTime(),

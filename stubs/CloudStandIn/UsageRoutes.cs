@@ -34,12 +34,7 @@ public static class UsageRoutes
             var now = DateTime.UtcNow;
             foreach (var e in events)
             {
-                var timestamp = e.TimestampUtc.Kind switch
-                {
-                    DateTimeKind.Utc => e.TimestampUtc,
-                    DateTimeKind.Local => e.TimestampUtc.ToUniversalTime(),
-                    _ => DateTime.SpecifyKind(e.TimestampUtc, DateTimeKind.Utc)
-                };
+                var timestamp = SessionRoutes.AsUtc(e.TimestampUtc)!.Value;
                 if (stored.TryGetValue(e.EventId, out var owner) && owner == userId)
                 {
                     response.DuplicateCount++;
