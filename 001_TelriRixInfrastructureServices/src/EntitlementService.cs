@@ -352,7 +352,7 @@ public sealed class EntitlementService : IEntitlementService
             SttMinutes = (int)Math.Ceiling(GetValueOrDefault(UsageType.SttSeconds) / 60d),
             SemanticSearches = (int)Math.Ceiling(GetValueOrDefault(UsageType.SongSearch)),
             LyricsOperations = (int)Math.Ceiling(GetValueOrDefault(UsageType.GenerateLyrics) + GetValueOrDefault(UsageType.RegenerateScene)),
-            QuoteRefinements = (int)Math.Ceiling(GetValueOrDefault(UsageType.QuoteRefine)),
+            QuoteRefinements = (int)Math.Ceiling(GetValueOrDefault(UsageType.QuoteRefinement)),
             SermonSummaries = (int)Math.Ceiling(GetValueOrDefault(UsageType.SermonSummary))
         };
 

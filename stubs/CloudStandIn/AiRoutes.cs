@@ -8,14 +8,15 @@ using TelriRix.Infrastructure.Services;
 namespace TelriRix.CloudStandIn;
 
 /// <summary>
-/// ai/quote-refine (OpenRouterQuoteRefinementService, whose LLM is OpenRouterStandIn). Each
-/// refinement is recorded as QuoteRefine usage, which EntitlementService counts against the
-/// plan's monthly QuoteRefinements. ai/summary (OpenRouterSermonSummaryService, the same LLM) is
+/// ai/quote-refine (OpenRouterQuoteRefinementService, whose LLM is OpenRouterStandIn); the desktop
+/// records each refinement it gets as QuoteRefinement usage, which EntitlementService counts against
+/// the plan's monthly QuoteRefinements. ai/summary (OpenRouterSermonSummaryService, the same LLM) is
 /// refused once the plan's monthly SermonSummaries are used; the desktop records each summary it
 /// gets as SermonSummary usage itself. ai/lyrics and ai/lyrics/format (OpenRouterLyricsService,
 /// which finds songs through LyricsFetchService on the lyrics site stand-in and formats them with
 /// the same LLM): a search is recorded as SongSearch usage (counted as SemanticSearches), a
-/// format as GenerateLyrics (counted as LyricsOperations).
+/// format as GenerateLyrics (counted as LyricsOperations). The group they are mapped on refuses an
+/// account that the plan denies (Program.cs).
 /// </summary>
 public static class AiRoutes
 {
@@ -27,20 +28,19 @@ public static class AiRoutes
     public static void Map(RouteGroupBuilder authorized)
     {
         authorized.MapPost("ai/quote-refine", async (QuoteRefineRequest dto, HttpContext http,
-            OpenRouterQuoteRefinementService refiner, IEntitlementService entitlements, TelriRixDbContext db, IUsageService usage) =>
+            OpenRouterQuoteRefinementService refiner, IEntitlementService entitlements, TelriRixDbContext db) =>
         {
             if (string.IsNullOrWhiteSpace(dto.Text))
                 return Results.BadRequest(DesktopOperationResponseDto.Fail("invalid_request", "text is required."));
 
             var userId = http.Caller().UserId;
-            if (await MonthlyQuotaUsedUpAsync(userId, UsageType.QuoteRefine, limits => limits.QuoteRefinements, entitlements, db))
+            if (await MonthlyQuotaUsedUpAsync(userId, UsageType.QuoteRefinement, limits => limits.QuoteRefinements, entitlements, db))
                 return Results.Json(DesktopOperationResponseDto.Fail("quota_exceeded", "Your plan's quote refinements for this month are used up."), statusCode: 403);
 
             var refined = await refiner.RefineAsync(dto.Text, http.RequestAborted);
             if (refined is not { Text: { Length: > 0 } text } result)
                 return Results.Json(DesktopOperationResponseDto.Fail("refinement_unavailable", "The quote could not be refined."), statusCode: 503);
 
-            await usage.TrackUsageAsync(userId, UsageType.QuoteRefine, 1, "provider=openrouter");
             return Results.Ok(new { title = result.Title, text });
         });
 

@@ -17,6 +17,7 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using TelriRix.Application.Configuration;
+using TelriRix.Application.DTOs;
 using TelriRix.Application.Interfaces;
 using TelriRix.CloudStandIn;
 using TelriRix.Infrastructure.Data;
@@ -121,6 +122,20 @@ app.MapGet("/health", () => Results.Text("ok"));
 
 var api = app.MapGroup("api/desktop/v1");
 var authorized = app.MapGroup("api/desktop/v1").RequireAuthorization();
+// The routes that spend the plan (speech, AI, a session's summary) refuse an account that
+// EntitlementService.EnsureUsableAsync denies, with its code, message and entitlement, as the
+// sign-in and device routes refuse a seat.
+var planned = authorized.MapGroup("").AddEndpointFilter(async (context, next) =>
+{
+    var http = context.HttpContext;
+    var decision = await http.RequestServices.GetRequiredService<IEntitlementService>()
+        .EnsureUsableAsync(http.Caller().UserId, http.RequestAborted);
+    if (decision.IsAllowed)
+        return await next(context);
+    var denial = DesktopOperationResponseDto.Fail(decision.FailureCode!, decision.Message!);
+    denial.Entitlement = decision.Status;
+    return Results.Json(denial, statusCode: 403);
+});
 
 AuthRoutes.Map(api, authorized);
 BrowserSignInRoutes.Map(app, api);
@@ -129,14 +144,14 @@ DeviceRoutes.Map(authorized);
 SettingsRoutes.Map(authorized);
 ThemeRoutes.Map(authorized);
 SongRoutes.Map(authorized);
-SessionRoutes.Map(authorized);
+SessionRoutes.Map(authorized, planned);
 UsageRoutes.Map(authorized);
 BackgroundRoutes.Map(app, authorized);
-AiRoutes.Map(authorized);
+AiRoutes.Map(planned);
 OpenRouterStandIn.Map(app);
 LyricsSiteStandIn.Map(app, Path.Combine(app.Environment.ContentRootPath,
     app.Configuration["LyricsSiteStandIn:SongsFolder"] ?? "Songs"));
-SpeechRoutes.Map(app, authorized);
+SpeechRoutes.Map(app, planned);
 BibleRoutes.Map(authorized);
 RemoteControlRoutes.Map(app, authorized);
 ApiBibleStandInRoutes.Map(app, Path.Combine(app.Environment.ContentRootPath,

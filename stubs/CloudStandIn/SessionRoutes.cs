@@ -9,7 +9,8 @@ namespace TelriRix.CloudStandIn;
 /// <summary>sessions (SessionService: list, get, upsert, delete, export, summary, load-to-stage).</summary>
 public static class SessionRoutes
 {
-    public static void Map(RouteGroupBuilder authorized)
+    /// <summary>The summary route is on <paramref name="planned"/>, which refuses an account that the plan denies.</summary>
+    public static void Map(RouteGroupBuilder authorized, RouteGroupBuilder planned)
     {
         authorized.MapGet("sessions", async (int? page, int? pageSize, HttpContext http, ISessionService sessions)
             => Results.Ok(await sessions.GetUserSessionsAsync(http.Caller().UserId, page ?? 1, pageSize ?? 20)));
@@ -73,7 +74,7 @@ public static class SessionRoutes
 
         // A stored summary is answered as it is; a new one is made by the summary generator of the
         // AI routes, counted against the plan's SermonSummaries and recorded as SermonSummary usage.
-        authorized.MapPost("sessions/{id:guid}/summary", async (Guid id, bool? regenerate, HttpContext http, ISessionService sessions,
+        planned.MapPost("sessions/{id:guid}/summary", async (Guid id, bool? regenerate, HttpContext http, ISessionService sessions,
             IEntitlementService entitlements, TelriRixDbContext db, IUsageService usage) =>
         {
             var userId = http.Caller().UserId;

@@ -16,7 +16,10 @@ using TelriRix.Application.DTOs;
 
 namespace TelriRix.CloudStandIn;
 
-/// <summary>speech/token and the streaming speech websocket /v3/ws.</summary>
+/// <summary>
+/// speech/token (its group refuses an account that the plan denies) and the streaming speech
+/// websocket /v3/ws.
+/// </summary>
 public static class SpeechRoutes
 {
     private const int SampleRate = 16000;

@@ -39,6 +39,13 @@ public sealed class AuthGuardService : IAuthGuardService, IDisposable
         _cloud = cloud;
         _options = options.Value;
         _logger = logger;
+        // The cloud refusing a call because the account is blocked moves the guard at once, as the
+        // next check would, with the refusal's code and message.
+        _cloud.EntitlementRefused += entitlement =>
+        {
+            if (EvaluateEntitlement(entitlement, _auth.Email ?? string.Empty) is { } refused)
+                SetState(refused.State, refused.Reason, refused.Message, refused.GraceDaysRemaining, entitlement);
+        };
     }
 
     public AuthGuardState CurrentState { get; private set; } = AuthGuardState.Unauthenticated;

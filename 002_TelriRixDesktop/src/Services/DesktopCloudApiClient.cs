@@ -58,6 +58,8 @@ public sealed class DesktopCloudApiClient : ICloudApiClient
         _http.BaseAddress = new Uri(baseUrl + "/");
     }
 
+    public event Action<EntitlementStatusDto>? EntitlementRefused;
+
     public Task<DesktopBootstrapResponseDto?> GetBootstrapAsync(CancellationToken ct = default)
         => GetAuthorizedJsonAsync<DesktopBootstrapResponseDto>("api/desktop/v1/me/bootstrap", ct);
 
@@ -777,6 +779,7 @@ public sealed class DesktopCloudApiClient : ICloudApiClient
                 {
                     _logger.LogDebug("Cloud GET error response body length={BodyLength}", body.Length);
                 }
+                NoteRefusal(response.StatusCode, body);
                 return default;
             }
 
@@ -822,6 +825,7 @@ public sealed class DesktopCloudApiClient : ICloudApiClient
             {
                 var body = await response.Content.ReadAsStringAsync(ct);
                 _logger.LogWarning("Cloud POST failed ({StatusCode}) for {Path}. BodyLength={BodyLength} Reason={ReasonPhrase}", (int)response.StatusCode, path, body?.Length ?? 0, response.ReasonPhrase);
+                NoteRefusal(response.StatusCode, body);
                 return default;
             }
 
@@ -940,6 +944,25 @@ public sealed class DesktopCloudApiClient : ICloudApiClient
         req.Headers.TryAddWithoutValidation("X-App-Instance-ID", _appInstanceId);
         req.Headers.TryAddWithoutValidation("X-Device-ID", _auth.DeviceId);
         return req;
+    }
+
+    /// <summary>Raises EntitlementRefused for a 403 answer whose entitlement says the account is blocked.</summary>
+    private void NoteRefusal(System.Net.HttpStatusCode statusCode, string? body)
+    {
+        if (statusCode != System.Net.HttpStatusCode.Forbidden || string.IsNullOrWhiteSpace(body))
+            return;
+        try
+        {
+            if (JsonSerializer.Deserialize<DesktopOperationResponseDto>(body, JsonSerializerOptions.Web) is { Entitlement: { Status: "Blocked" } entitlement } refusal)
+            {
+                entitlement.FailureCode = refusal.Code;
+                entitlement.UserMessage = refusal.Message;
+                EntitlementRefused?.Invoke(entitlement);
+            }
+        }
+        catch (JsonException)
+        {
+        }
     }
 
     private static string CategorizeResponseFailure(System.Net.HttpStatusCode statusCode)

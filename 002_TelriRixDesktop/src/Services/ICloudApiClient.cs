@@ -6,6 +6,12 @@ namespace TelriRix.Desktop.Services;
 /// <summary>The program's own cloud API (api/desktop/v1), called with the signed-in user's token.</summary>
 public interface ICloudApiClient
 {
+    /// <summary>
+    /// Raised when the cloud refuses a call because the account is blocked (a 403 answer carrying
+    /// a blocked entitlement), with the refusal's code and message set on that entitlement.
+    /// </summary>
+    event Action<EntitlementStatusDto>? EntitlementRefused;
+
     Task<DesktopBootstrapResponseDto?> GetBootstrapAsync(CancellationToken ct = default);
     Task<EntitlementStatusDto?> GetEntitlementsAsync(CancellationToken ct = default);
     Task<DesktopPingResponseDto?> PingAsync(CancellationToken ct = default);

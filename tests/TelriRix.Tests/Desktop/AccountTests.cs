@@ -6,6 +6,7 @@ using TelriRix.Desktop;
 using TelriRix.Desktop.Services;
 using TelriRix.Desktop.ViewModels;
 using TelriRix.Domain.Entities;
+using TelriRix.Infrastructure.Services;
 
 namespace TelriRix.Tests.Desktop;
 
@@ -102,6 +103,40 @@ public class AccountTests
         Assert.Equal(PlanCodes.Vine, vm.AccountEntitlement?.PlanCode);
         Assert.Contains(vm.AuthDevices, d => d.IsCurrentDevice);
         DesktopProgramHost.Close(window);
+    }
+
+    [AvaloniaFact]
+    public async Task An_account_past_its_grace_and_over_a_quota_is_refused_a_quote_refinement_and_a_speech_token_and_told_why()
+    {
+        await SignInAsync();
+        await Program.InitializeDesktopStorageAsync();
+        var window = new MainWindow();
+        window.Show();
+        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+        await DesktopProgramHost.UntilAsync(() => DesktopProgramHost.HasAppliedSettings(vm) ? vm : null);
+        // The plan's 40 quote refinements a month, gone over.
+        await new UsageService(DesktopProgramHost.Cloud.Database).TrackUsageAsync(Auth.UserId!, UsageType.QuoteRefinement, 41);
+        var refusals = new List<string>();
+        Action<AuthGuardResult> refused = r => { if (r.State == AuthGuardState.SubscriptionInactive) refusals.Add(r.Message); };
+        Guard.StateChanged += refused;
+        try
+        {
+            await DesktopProgramHost.Cloud.BackdateEntitlementAsync(Auth.UserId!, endGrace: true);
+            await vm.CreateQuoteFromTextCommand.ExecuteAsync("Grace is enough for today and for every day after it");
+            await DesktopProgramHost.Cloud.BackdateEntitlementAsync(Auth.UserId!, endGrace: true);
+            await vm.ToggleRecordingCommand.ExecuteAsync(null);
+        }
+        finally
+        {
+            Guard.StateChanged -= refused;
+        }
+
+        const string graceOver = "Your billing grace period has ended. Choose a plan to continue.";
+        Assert.Equal(new[] { graceOver, graceOver }, refusals);
+        Assert.False(vm.IsRecording);
+        await DesktopProgramHost.UntilAsync(() => vm.AccountEntitlement?.UserMessage == graceOver ? vm : null);
+        DesktopProgramHost.Close(window);
+        await Guard.ForceLogoutAsync();
     }
 
     private static async Task WaitUntilAsync(Func<bool> condition)

@@ -1,7 +1,10 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
+using TelriRix.Infrastructure.Data;
 
 namespace TelriRix.Tests.Desktop;
 
@@ -29,8 +32,10 @@ public sealed class CloudStandInProcess : IDisposable
             RedirectStandardError = true,
             WorkingDirectory = Path.GetDirectoryName(dll)!
         };
-        start.Environment["ConnectionStrings__TelriRix"] =
-            new NpgsqlConnectionStringBuilder(_serverConnection) { Database = _database }.ConnectionString;
+        var connection = new NpgsqlConnectionStringBuilder(_serverConnection) { Database = _database }.ConnectionString;
+        start.Environment["ConnectionStrings__TelriRix"] = connection;
+        Database = new ServiceCollection().AddDbContextFactory<TelriRixDbContext>(o => o.UseNpgsql(connection))
+            .BuildServiceProvider().GetRequiredService<IDbContextFactory<TelriRixDbContext>>();
         start.Environment["CloudStandIn__DataFolder"] = _dataFolder;
         _process = Process.Start(start)!;
         _process.OutputDataReceived += (_, e) => { if (e.Data is not null) lock (Log) Log.Add(e.Data); };
@@ -41,6 +46,22 @@ public sealed class CloudStandInProcess : IDisposable
     }
 
     public string BaseUrl { get; }
+
+    /// <summary>The stand-in's database, for a test's own changes to an account.</summary>
+    public IDbContextFactory<TelriRixDbContext> Database { get; }
+
+    /// <summary>
+    /// Dates the account's stored entitlement back a day, past EntitlementService's 30-second
+    /// snapshot so that its next check counts afresh, and with endGrace, past its billing grace.
+    /// </summary>
+    public async Task BackdateEntitlementAsync(string userId, bool endGrace)
+    {
+        var dayAgo = DateTime.UtcNow.AddDays(-1);
+        await using var db = await Database.CreateDbContextAsync();
+        await db.EntitlementSnapshots.Where(s => s.UserId == userId).ExecuteUpdateAsync(s => s
+            .SetProperty(x => x.UpdatedAtUtc, dayAgo)
+            .SetProperty(x => x.GraceEndsAtUtc, x => endGrace ? dayAgo : x.GraceEndsAtUtc));
+    }
 
     /// <summary>What the stand-in wrote to its console (reset tokens are written there).</summary>
     public List<string> Log { get; } = [];
