@@ -12,7 +12,7 @@ namespace TelriRix.Tests.Infrastructure;
 
 /// <summary>
 /// The Infrastructure services wired as the desktop wires them, on a SQLite file in a fresh
-/// folder and the shipped Bible data.
+/// folder and the shipped Bible data (or the Bible database given).
 /// </summary>
 internal sealed class InfrastructureHost : IDisposable
 {
@@ -20,7 +20,7 @@ internal sealed class InfrastructureHost : IDisposable
 
     private readonly IHost _host;
 
-    public InfrastructureHost()
+    public InfrastructureHost(string bibleDatabasePath = "Data/bible.db")
     {
         Folder = Directory.CreateTempSubdirectory("telririx-test-").FullName;
         var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
@@ -29,7 +29,7 @@ internal sealed class InfrastructureHost : IDisposable
         });
         builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
         {
-            ["BibleDatabase:DatabasePath"] = "Data/bible.db"
+            ["BibleDatabase:DatabasePath"] = bibleDatabasePath
         });
         builder.Services.AddTelriRixCore(builder.Configuration);
         builder.Services.AddTelriRixLocal(builder.Configuration);
