@@ -90,8 +90,8 @@ public partial class MainWindow : Window
 
         var summary = $"{segmentCount} transcript segments • {wordCount} words • {verseCount} verses • {quoteCount} quotes";
         var dialog = new SessionUnsavedChangesDialog(summary);
-        // The returned string is whatever the dialog closes with; it may be null if the window is
-        // closed directly.
-        return await dialog.ShowDialog<string>(this);
+        // The dialog's own ShowDialog, not Window's generic one, gives "save", "discard" or "cancel"
+        // (also when the dialog is closed without a button).
+        return await dialog.ShowDialog(this);
     }
 }

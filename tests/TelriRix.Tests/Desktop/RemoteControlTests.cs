@@ -18,7 +18,7 @@ namespace TelriRix.Tests.Desktop;
 /// </summary>
 public class RemoteControlTests
 {
-    private static readonly BibleVerse John316 = new()
+    internal static readonly BibleVerse John316 = new()
     {
         Reference = "John 3:16",
         Text = "For God so loved the world, that he gave his only begotten Son",

@@ -7,6 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using TelriRix.Application.Configuration;
 using TelriRix.Application.DTOs;
+using TelriRix.Application.Interfaces;
 using TelriRix.Desktop;
 using TelriRix.Desktop.Services;
 using TelriRix.Desktop.ViewModels;
@@ -89,6 +90,33 @@ public class SessionTests
         var file = Path.Combine(DesktopProgramHost.Home, "Downloads", vm.BuildSessionSummaryFileName(item));
         Assert.Contains(item.SummaryPreview, await File.ReadAllTextAsync(file));
         await CloseAndSignOutAsync(window);
+    }
+
+    [AvaloniaFact]
+    public async Task Closing_with_unsaved_changes_asks_cancel_keeps_the_window_dont_save_discards_and_save_saves()
+    {
+        foreach (var (answer, savedVerses) in new[] { ("Don't Save", 0), ("Save", 1) })
+        {
+            var (window, vm) = await OpenWindowAsNewAccountAsync();
+            vm.SendToStageCommand.Execute(RemoteControlTests.John316);
+
+            // Cancel keeps the window open, so closing it asks again.
+            window.Close();
+            Click(await UntilAsync(() => window.OwnedWindows.FirstOrDefault()), "Cancel");
+            await UntilAsync(() => window.OwnedWindows.Count == 0 ? window : null);
+            window.Close();
+            Click(await UntilAsync(() => window.OwnedWindows.FirstOrDefault()), answer);
+            await UntilAsync(() => window.IsVisible ? null : window);
+
+            await using var scope = Services.CreateAsyncScope();
+            var last = await scope.ServiceProvider.GetRequiredService<ISessionService>()
+                .GetLastSessionAsync(Services.GetRequiredService<IDesktopAuthService>().UserId!);
+            Assert.Equal(savedVerses, last?.VerseCount);
+            await Services.GetRequiredService<IAuthGuardService>().ForceLogoutAsync();
+        }
+
+        static void Click(Window dialog, string content) => dialog.GetVisualDescendants().OfType<Button>()
+            .Single(b => Equals(b.Content, content)).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
     }
 
     [Fact]
