@@ -228,7 +228,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         RefreshNdiState();
     }
 
-    private void OnThemeEditorOpenRequested(object? sender, StageThemePresetDto preset)
+    private void OnThemeEditorOpenRequested(object? sender, StageThemePresetDto? preset)
     {
         if (_themeEditorWindow is { IsVisible: true })
         {
