@@ -27,71 +27,55 @@ public static class AiRoutes
 
     public static void Map(RouteGroupBuilder authorized)
     {
-        authorized.MapPost("ai/quote-refine", async (QuoteRefineRequest dto, HttpContext http,
-            OpenRouterQuoteRefinementService refiner, IEntitlementService entitlements, TelriRixDbContext db) =>
+        MapSpending<QuoteRefineRequest>(authorized, "ai/quote-refine", dto => dto.Text, "text", UsageType.QuoteRefinement,
+            limits => limits.QuoteRefinements, "quote refinements for this month are used up", tracked: false,
+            Results.Json(DesktopOperationResponseDto.Fail("refinement_unavailable", "The quote could not be refined."), statusCode: 503),
+            async (dto, services, aborted) => await services.GetRequiredService<OpenRouterQuoteRefinementService>()
+                .RefineAsync(dto.Text!, aborted) is { Text: { Length: > 0 } text } result ? new { title = result.Title, text } : null);
+
+        MapSpending<SummaryRequest>(authorized, "ai/summary", dto => dto.Text, "text", UsageType.SermonSummary,
+            limits => limits.SermonSummaries, SummariesUsedUpText, tracked: false,
+            Results.Json(DesktopOperationResponseDto.Fail("summary_unavailable", "The summary could not be generated."), statusCode: 503),
+            async (dto, services, aborted) => await services.GetRequiredService<ISermonSummaryService>()
+                .GenerateAsync(dto.Text!, aborted) is { Text: { Length: > 0 } text } result ? new { summary = text, model = result.Model } : null);
+
+        MapSpending<LyricsSearchRequest>(authorized, "ai/lyrics", dto => dto.Query, "query", UsageType.SongSearch,
+            limits => limits.SemanticSearches, "song searches for this month are used up", tracked: true,
+            Results.NotFound(DesktopOperationResponseDto.Fail("not_found", "The song was not found.")),
+            async (dto, services, aborted) => await services.GetRequiredService<OpenRouterLyricsService>().SearchAsync(dto.Query!, aborted));
+
+        MapSpending<LyricsFormatRequest>(authorized, "ai/lyrics/format", dto => dto.RawLyrics, "rawLyrics", UsageType.GenerateLyrics,
+            limits => limits.LyricsOperations, "lyrics formatting for this month is used up", tracked: true,
+            Results.Json(DesktopOperationResponseDto.Fail("formatting_unavailable", "The lyrics could not be formatted."), statusCode: 503),
+            async (dto, services, aborted) => await services.GetRequiredService<OpenRouterLyricsService>()
+                .FormatAsync(dto.RawLyrics!, dto.Title, dto.Artist, aborted));
+    }
+
+    /// <summary>
+    /// One AI route: refused without its input (400) or once this month's usage of the type has
+    /// reached the plan's limit for it (403); otherwise run's answer, or unavailable when it has
+    /// none. A tracked route records one use of the type for each answer.
+    /// </summary>
+    private static void MapSpending<TRequest>(RouteGroupBuilder group, string route, Func<TRequest, string?> input,
+        string inputName, UsageType type, Func<EntitlementQuotaDto, int> limit, string usedUpText, bool tracked,
+        IResult unavailable, Func<TRequest, IServiceProvider, CancellationToken, Task<object?>> run)
+    {
+        group.MapPost(route, async (TRequest dto, HttpContext http, IEntitlementService entitlements, TelriRixDbContext db,
+            IUsageService usage) =>
         {
-            if (string.IsNullOrWhiteSpace(dto.Text))
-                return Results.BadRequest(DesktopOperationResponseDto.Fail("invalid_request", "text is required."));
+            if (string.IsNullOrWhiteSpace(input(dto)))
+                return Results.BadRequest(DesktopOperationResponseDto.Fail("invalid_request", $"{inputName} is required."));
 
             var userId = http.Caller().UserId;
-            if (await MonthlyQuotaUsedUpAsync(userId, UsageType.QuoteRefinement, limits => limits.QuoteRefinements, entitlements, db))
-                return Results.Json(DesktopOperationResponseDto.Fail("quota_exceeded", "Your plan's quote refinements for this month are used up."), statusCode: 403);
+            if (await MonthlyQuotaUsedUpAsync(userId, type, limit, entitlements, db))
+                return UsedUp(usedUpText);
 
-            var refined = await refiner.RefineAsync(dto.Text, http.RequestAborted);
-            if (refined is not { Text: { Length: > 0 } text } result)
-                return Results.Json(DesktopOperationResponseDto.Fail("refinement_unavailable", "The quote could not be refined."), statusCode: 503);
+            if (await run(dto, http.RequestServices, http.RequestAborted) is not { } answer)
+                return unavailable;
 
-            return Results.Ok(new { title = result.Title, text });
-        });
-
-        authorized.MapPost("ai/summary", async (SummaryRequest dto, HttpContext http,
-            ISermonSummaryService summaries, IEntitlementService entitlements, TelriRixDbContext db) =>
-        {
-            if (string.IsNullOrWhiteSpace(dto.Text))
-                return Results.BadRequest(DesktopOperationResponseDto.Fail("invalid_request", "text is required."));
-            if (await SummariesUsedUpAsync(http.Caller().UserId, entitlements, db))
-                return SummariesUsedUp();
-
-            var summary = await summaries.GenerateAsync(dto.Text, http.RequestAborted);
-            return summary is { Text: { Length: > 0 } text } result
-                ? Results.Ok(new { summary = text, model = result.Model })
-                : Results.Json(DesktopOperationResponseDto.Fail("summary_unavailable", "The summary could not be generated."), statusCode: 503);
-        });
-
-        authorized.MapPost("ai/lyrics", async (LyricsSearchRequest dto, HttpContext http,
-            OpenRouterLyricsService lyrics, IEntitlementService entitlements, TelriRixDbContext db, IUsageService usage) =>
-        {
-            if (string.IsNullOrWhiteSpace(dto.Query))
-                return Results.BadRequest(DesktopOperationResponseDto.Fail("invalid_request", "query is required."));
-
-            var userId = http.Caller().UserId;
-            if (await MonthlyQuotaUsedUpAsync(userId, UsageType.SongSearch, limits => limits.SemanticSearches, entitlements, db))
-                return Results.Json(DesktopOperationResponseDto.Fail("quota_exceeded", "Your plan's song searches for this month are used up."), statusCode: 403);
-
-            var found = await lyrics.SearchAsync(dto.Query, http.RequestAborted);
-            if (found is null)
-                return Results.NotFound(DesktopOperationResponseDto.Fail("not_found", "The song was not found."));
-
-            await usage.TrackUsageAsync(userId, UsageType.SongSearch, 1, "provider=openrouter");
-            return Results.Ok(found);
-        });
-
-        authorized.MapPost("ai/lyrics/format", async (LyricsFormatRequest dto, HttpContext http,
-            OpenRouterLyricsService lyrics, IEntitlementService entitlements, TelriRixDbContext db, IUsageService usage) =>
-        {
-            if (string.IsNullOrWhiteSpace(dto.RawLyrics))
-                return Results.BadRequest(DesktopOperationResponseDto.Fail("invalid_request", "rawLyrics is required."));
-
-            var userId = http.Caller().UserId;
-            if (await MonthlyQuotaUsedUpAsync(userId, UsageType.GenerateLyrics, limits => limits.LyricsOperations, entitlements, db))
-                return Results.Json(DesktopOperationResponseDto.Fail("quota_exceeded", "Your plan's lyrics formatting for this month is used up."), statusCode: 403);
-
-            var formatted = await lyrics.FormatAsync(dto.RawLyrics, dto.Title, dto.Artist, http.RequestAborted);
-            if (formatted is null)
-                return Results.Json(DesktopOperationResponseDto.Fail("formatting_unavailable", "The lyrics could not be formatted."), statusCode: 503);
-
-            await usage.TrackUsageAsync(userId, UsageType.GenerateLyrics, 1, "provider=openrouter");
-            return Results.Ok(formatted);
+            if (tracked)
+                await usage.TrackUsageAsync(userId, type, 1, "provider=openrouter");
+            return Results.Ok(answer);
         });
     }
 
@@ -111,6 +95,10 @@ public static class AiRoutes
     internal static Task<bool> SummariesUsedUpAsync(string userId, IEntitlementService entitlements, TelriRixDbContext db) =>
         MonthlyQuotaUsedUpAsync(userId, UsageType.SermonSummary, limits => limits.SermonSummaries, entitlements, db);
 
-    internal static IResult SummariesUsedUp() =>
-        Results.Json(DesktopOperationResponseDto.Fail("quota_exceeded", "Your plan's sermon summaries for this month are used up."), statusCode: 403);
+    private const string SummariesUsedUpText = "sermon summaries for this month are used up";
+
+    internal static IResult SummariesUsedUp() => UsedUp(SummariesUsedUpText);
+
+    private static IResult UsedUp(string usedUpText) =>
+        Results.Json(DesktopOperationResponseDto.Fail("quota_exceeded", $"Your plan's {usedUpText}."), statusCode: 403);
 }

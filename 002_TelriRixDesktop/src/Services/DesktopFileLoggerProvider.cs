@@ -11,7 +11,7 @@ public sealed class DesktopFileLoggerProvider : ILoggerProvider
     private const int LogRetentionDays = 3;
 
     private readonly StreamWriter _writer;
-    private readonly ConcurrentDictionary<string, DesktopFileLogger> _loggers = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, DesktopLogger> _loggers = new(StringComparer.OrdinalIgnoreCase);
     private readonly LogLevel _minimumLevel;
     private readonly object _writeGate = new();
 
@@ -43,7 +43,8 @@ public sealed class DesktopFileLoggerProvider : ILoggerProvider
     }
 
     public ILogger CreateLogger(string categoryName)
-        => _loggers.GetOrAdd(categoryName, name => new DesktopFileLogger(name, this));
+        => _loggers.GetOrAdd(categoryName, name => new DesktopLogger(_minimumLevel,
+            (logLevel, eventId, message) => WriteEntry(name, logLevel, eventId, message)));
 
     public void Dispose()
     {
@@ -88,22 +89,45 @@ public sealed class DesktopFileLoggerProvider : ILoggerProvider
         }
     }
 
-    private sealed class DesktopFileLogger : ILogger
+    private void WriteEntry(string categoryName, LogLevel logLevel, EventId eventId, string message)
     {
-        private readonly string _categoryName;
-        private readonly DesktopFileLoggerProvider _provider;
-
-        public DesktopFileLogger(string categoryName, DesktopFileLoggerProvider provider)
+        // A message that is blank and has no exception writes nothing.
+        if (string.IsNullOrWhiteSpace(message))
         {
-            _categoryName = categoryName;
-            _provider = provider;
+            return;
+        }
+
+        var level = logLevel.ToString().ToUpperInvariant();
+        var line = $"{DateTimeOffset.UtcNow:O} [{level}] {categoryName}";
+        if (eventId.Id != 0)
+        {
+            line += $"({eventId.Id})";
+        }
+        line += ": " + message;
+
+        WriteLine(line);
+    }
+
+    /// <summary>
+    /// The logger of the desktop's own providers, this one's and the log viewer's
+    /// (LogCaptureLoggerProvider): it hands each entry's message on to the provider.
+    /// </summary>
+    internal sealed class DesktopLogger : ILogger
+    {
+        private readonly LogLevel _minimumLevel;
+        private readonly Action<LogLevel, EventId, string> _write;
+
+        public DesktopLogger(LogLevel minimumLevel, Action<LogLevel, EventId, string> write)
+        {
+            _minimumLevel = minimumLevel;
+            _write = write;
         }
 
         public IDisposable? BeginScope<TState>(TState state)
             => null;
 
         public bool IsEnabled(LogLevel logLevel)
-            => logLevel != LogLevel.None && logLevel >= _provider._minimumLevel;
+            => logLevel != LogLevel.None && logLevel >= _minimumLevel;
 
         public void Log<TState>(
             LogLevel logLevel,
@@ -118,28 +142,14 @@ public sealed class DesktopFileLoggerProvider : ILoggerProvider
             }
 
             var message = formatter(state, exception);
-            // A message that is blank and has no exception writes nothing.
-            if (string.IsNullOrWhiteSpace(message) && exception is null)
-            {
-                return;
-            }
-
-            var level = logLevel.ToString().ToUpperInvariant();
-            var line = $"{DateTimeOffset.UtcNow:O} [{level}] {_categoryName}";
-            if (eventId.Id != 0)
-            {
-                line += $"({eventId.Id})";
-            }
-            line += ": " + message;
-
             if (exception is not null)
             {
                 // The exception text is written on the lines that follow, so one entry can span
                 // several lines.
-                line += $"{Environment.NewLine}{exception}";
+                message += $"{Environment.NewLine}{exception}";
             }
 
-            _provider.WriteLine(line);
+            _write(logLevel, eventId, message);
         }
     }
 }

@@ -7,39 +7,10 @@ namespace TelriRix.Desktop.Services;
 /// </summary>
 public sealed class LogCaptureLoggerProvider : ILoggerProvider
 {
-    public ILogger CreateLogger(string categoryName) => new LogCaptureLogger(categoryName);
+    public ILogger CreateLogger(string categoryName) => new DesktopFileLoggerProvider.DesktopLogger(LogLevel.Trace,
+        (logLevel, _, message) => LogCapture.Add(new LogCaptureEntry(DateTime.Now, logLevel, categoryName, message)));
 
     public void Dispose()
     {
-    }
-
-    private sealed class LogCaptureLogger(string categoryName) : ILogger
-    {
-        public IDisposable? BeginScope<TState>(TState state) where TState : notnull
-            => null;
-
-        public bool IsEnabled(LogLevel logLevel)
-            => logLevel != LogLevel.None;
-
-        public void Log<TState>(
-            LogLevel logLevel,
-            EventId eventId,
-            TState state,
-            Exception? exception,
-            Func<TState, Exception?, string> formatter)
-        {
-            if (!IsEnabled(logLevel))
-            {
-                return;
-            }
-
-            var message = formatter(state, exception);
-            if (exception is not null)
-            {
-                message = $"{message}{Environment.NewLine}{exception}";
-            }
-
-            LogCapture.Add(new LogCaptureEntry(DateTime.Now, logLevel, categoryName, message));
-        }
     }
 }

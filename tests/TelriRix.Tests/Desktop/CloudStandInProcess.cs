@@ -2,9 +2,8 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
-using Npgsql;
 using TelriRix.Infrastructure.Data;
+using TelriRix.Tests.Infrastructure;
 
 namespace TelriRix.Tests.Desktop;
 
@@ -15,16 +14,13 @@ namespace TelriRix.Tests.Desktop;
 public sealed class CloudStandInProcess : IDisposable
 {
     private readonly Process _process;
-    private readonly string _serverConnection;
-    private readonly string _database = "telririx_cloud_test_" + Guid.NewGuid().ToString("N");
+    private readonly PostgresDatabase _database = new(createSchema: false);
     private readonly string _dataFolder = Directory.CreateTempSubdirectory("telririx-cloud-").FullName;
 
     public CloudStandInProcess()
     {
         var port = FreePort();
         BaseUrl = $"http://localhost:{port}";
-        _serverConnection = Environment.GetEnvironmentVariable("TELRIRIX_TEST_POSTGRES")
-            ?? "Host=localhost;Username=telririx;Password=telririx;Database=postgres";
         var dll = Path.Combine(RepositoryRoot(), "stubs", "CloudStandIn", "bin", "Debug", "net10.0", "TelriRix.CloudStandIn.dll");
         var start = new ProcessStartInfo("dotnet", [dll, "--urls", BaseUrl])
         {
@@ -32,10 +28,7 @@ public sealed class CloudStandInProcess : IDisposable
             RedirectStandardError = true,
             WorkingDirectory = Path.GetDirectoryName(dll)!
         };
-        var connection = new NpgsqlConnectionStringBuilder(_serverConnection) { Database = _database }.ConnectionString;
-        start.Environment["ConnectionStrings__TelriRix"] = connection;
-        Database = new ServiceCollection().AddDbContextFactory<TelriRixDbContext>(o => o.UseNpgsql(connection))
-            .BuildServiceProvider().GetRequiredService<IDbContextFactory<TelriRixDbContext>>();
+        start.Environment["ConnectionStrings__TelriRix"] = _database.ConnectionString;
         start.Environment["CloudStandIn__DataFolder"] = _dataFolder;
         _process = Process.Start(start)!;
         _process.OutputDataReceived += (_, e) => { if (e.Data is not null) lock (Log) Log.Add(e.Data); };
@@ -48,7 +41,7 @@ public sealed class CloudStandInProcess : IDisposable
     public string BaseUrl { get; }
 
     /// <summary>The stand-in's database, for a test's own changes to an account.</summary>
-    public IDbContextFactory<TelriRixDbContext> Database { get; }
+    public IDbContextFactory<TelriRixDbContext> Database => _database.Factory;
 
     /// <summary>
     /// Dates the account's stored entitlement back a day, past EntitlementService's 30-second
@@ -112,11 +105,7 @@ public sealed class CloudStandInProcess : IDisposable
             _process.WaitForExit();
         }
 
-        NpgsqlConnection.ClearAllPools();
-        using var connection = new NpgsqlConnection(_serverConnection);
-        connection.Open();
-        using var drop = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{_database}\" WITH (FORCE)", connection);
-        drop.ExecuteNonQuery();
+        _database.Dispose();
         Directory.Delete(_dataFolder, recursive: true);
     }
 }

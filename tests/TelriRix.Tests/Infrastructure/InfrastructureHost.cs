@@ -76,24 +76,29 @@ internal sealed class NoSummary : ISermonSummaryService
 
 /// <summary>
 /// A fresh PostgreSQL database (TELRIRIX_TEST_POSTGRES names the server; .ci/run starts one on
-/// localhost) with the cloud's schema, dropped again at the end.
+/// localhost) with the cloud's schema, dropped again at the end. Without createSchema it is left
+/// for its user (the cloud stand-in) to create.
 /// </summary>
 internal sealed class PostgresDatabase : IDisposable
 {
     private readonly string _serverConnection;
     private readonly string _name = "telririx_test_" + Guid.NewGuid().ToString("N");
 
-    public PostgresDatabase()
+    public PostgresDatabase(bool createSchema = true)
     {
         _serverConnection = Environment.GetEnvironmentVariable("TELRIRIX_TEST_POSTGRES")
             ?? "Host=localhost;Username=telririx;Password=telririx;Database=postgres";
+        ConnectionString = new NpgsqlConnectionStringBuilder(_serverConnection) { Database = _name }.ConnectionString;
         var services = new ServiceCollection();
-        services.AddDbContextFactory<TelriRixDbContext>(o => o.UseNpgsql(
-            new NpgsqlConnectionStringBuilder(_serverConnection) { Database = _name }.ConnectionString));
+        services.AddDbContextFactory<TelriRixDbContext>(o => o.UseNpgsql(ConnectionString));
         Factory = services.BuildServiceProvider().GetRequiredService<IDbContextFactory<TelriRixDbContext>>();
+        if (!createSchema)
+            return;
         using var db = Factory.CreateDbContext();
         db.Database.EnsureCreated();
     }
+
+    public string ConnectionString { get; }
 
     public IDbContextFactory<TelriRixDbContext> Factory { get; }
 
