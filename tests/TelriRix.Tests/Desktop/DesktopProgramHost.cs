@@ -2,7 +2,11 @@ using System.Diagnostics;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using TelriRix.Application.DTOs;
 using TelriRix.Desktop;
+using TelriRix.Desktop.Services;
+using TelriRix.Desktop.ViewModels;
 
 [assembly: AvaloniaTestApplication(typeof(TelriRix.Tests.Desktop.DesktopProgramHost))]
 // One application and dispatcher for the whole run, which every test runs on, as the program host
@@ -40,7 +44,7 @@ public static class DesktopProgramHost
     /// </summary>
     public static void Close(MainWindow window)
     {
-        (window.DataContext as TelriRix.Desktop.ViewModels.LiveCastViewModel)?.DiscardDirtySessionChangesOnShutdown();
+        (window.DataContext as LiveCastViewModel)?.DiscardDirtySessionChangesOnShutdown();
         window.Close();
     }
 
@@ -65,9 +69,33 @@ public static class DesktopProgramHost
     /// Whether a main window's start-up has loaded and applied the user's settings (until then its
     /// live view model runs on its own defaults, auto-present on among them).
     /// </summary>
-    public static bool HasAppliedSettings(TelriRix.Desktop.ViewModels.LiveCastViewModel vm) =>
+    public static bool HasAppliedSettings(LiveCastViewModel vm) =>
         vm.AppLoadingDetail is "Preparing remote controls..." or "Loading lyrics library..." or "Preparing session..."
             or "Checking local resources...";
+
+    /// <summary>
+    /// Registers a new account on the cloud stand-in, signs the desktop in with it and opens a main
+    /// window for it.
+    /// </summary>
+    public static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenWindowForNewAccountAsync()
+    {
+        var auth = Services.GetRequiredService<IDesktopAuthService>();
+        await Program.InitializeDesktopStorageAsync();
+        var email = $"new-{Guid.NewGuid():N}@example.com";
+        Assert.True((await auth.RegisterAsync(new DesktopRegisterRequestDto { Email = email, Password = "New-account-1" })).Success);
+        Assert.True((await auth.LoginAsync(email, "New-account-1")).Success);
+        return await OpenWindowAsync();
+    }
+
+    /// <summary>Opens a main window and waits until its start-up has applied the user's settings.</summary>
+    public static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenWindowAsync()
+    {
+        var window = new MainWindow();
+        window.Show();
+        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+        await UntilAsync(() => HasAppliedSettings(vm) ? vm : null);
+        return (window, vm);
+    }
 
     /// <summary>Builds the program's host once, the way Program.Main does.</summary>
     public static IServiceProvider Services

@@ -7,13 +7,14 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using TelriRix.Application.Interfaces;
 using TelriRix.Desktop;
 using TelriRix.Desktop.Services;
 using TelriRix.Desktop.ViewModels;
 
 namespace TelriRix.Tests.Desktop;
 
-/// <summary>What's New, the verse-number keys and the log viewer's capture.</summary>
+/// <summary>What's New, the onboarding tour, the verse-number keys and the log viewer's capture.</summary>
 public class HelpTests
 {
     [Fact]
@@ -35,6 +36,32 @@ public class HelpTests
         await whatsNew.MarkCurrentVersionSeenAsync();
 
         Assert.False((await whatsNew.EvaluateStartupAsync()).ShouldShow);
+    }
+
+    [AvaloniaFact]
+    public async Task The_tour_starts_for_a_new_account_walks_its_steps_and_once_finished_does_not_start_again()
+    {
+        var (window, vm) = await DesktopProgramHost.OpenWindowForNewAccountAsync();
+        await DesktopProgramHost.UntilAsync(() => vm.IsOnboardingTourVisible ? vm : null);
+        Assert.Equal("Set your output mode", vm.OnboardingTitle);
+
+        await vm.AdvanceOnboardingCommand.ExecuteAsync(null);
+        Assert.Equal(("Step 2 of 15", "Start listening quickly"), (vm.OnboardingProgressText, vm.OnboardingTitle));
+        vm.PreviousOnboardingStepCommand.Execute(null);
+        Assert.Equal("Set your output mode", vm.OnboardingTitle);
+        while (vm.OnboardingPrimaryActionLabel == "Next")
+            await vm.AdvanceOnboardingCommand.ExecuteAsync(null);
+        Assert.Equal(("Step 15 of 15", "Manage your account"), (vm.OnboardingProgressText, vm.OnboardingTitle));
+        await vm.AdvanceOnboardingCommand.ExecuteAsync(null);
+
+        Assert.False(vm.IsOnboardingTourVisible);
+        await using var scope = DesktopProgramHost.Services.CreateAsyncScope();
+        var userId = DesktopProgramHost.Services.GetRequiredService<IDesktopAuthService>().UserId!;
+        Assert.True((await scope.ServiceProvider.GetRequiredService<IUserSettingsService>().GetSettingsAsync(userId))?.HasCompletedOnboardingTour);
+        DesktopProgramHost.Close(window);
+        (window, vm) = await DesktopProgramHost.OpenWindowAsync();
+        Assert.False(vm.IsOnboardingOpen);
+        DesktopProgramHost.Close(window);
     }
 
     [AvaloniaFact]

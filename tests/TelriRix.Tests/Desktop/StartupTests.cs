@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using TelriRix.Desktop;
 using TelriRix.Desktop.Controls;
 using TelriRix.Desktop.Models;
-using TelriRix.Desktop.ViewModels;
 using TelriRix.Infrastructure.Data;
 
 namespace TelriRix.Tests.Desktop;
@@ -27,17 +26,14 @@ public class StartupTests
     }
 
     [AvaloniaFact]
-    public async Task The_main_window_runs_on_the_live_view_model_with_its_three_panels()
+    public async Task The_main_window_runs_on_the_live_view_model_with_its_three_panels_and_checks_the_local_models()
     {
-        _ = DesktopProgramHost.Services;
-        await Program.InitializeDesktopStorageAsync();
+        var (window, vm) = await DesktopProgramHost.OpenWindowForNewAccountAsync();
 
-        var window = new MainWindow();
-        window.Show();
-
-        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
         await vm.InitializeResourceSetupCommand.ExecuteAsync(null);
-        Assert.False(vm.InitializeResourceSetupCommand.IsRunning);
+        // There is no Whisper model in the models folder, so setup is not complete and names it.
+        Assert.False(vm.IsResourceSetupComplete);
+        Assert.Contains("Whisper speech model", vm.ResourceSetupDetail);
         Assert.True(window.FindControl<LiveTranscriptPanel>("TranscriptPanel")!.IsVisible);
         Assert.True(window.FindControl<BibleBrowserPanel>("BiblePanel")!.IsVisible);
         Assert.True(window.FindControl<OutputPanel>("OutputPanelControl")!.IsVisible);
