@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -104,21 +105,31 @@ public partial class MainWindow : Window
         var info = new StackPanel { Spacing = 2, Children = { name, lastSeen } };
         Grid.SetColumn(info, 0);
 
-        var revoke = new Button
+        Button DeviceButton(string text, string command)
         {
-            Padding = new Thickness(10, 6, 10, 6),
-            Content = new TextBlock { Text = "Revoke", FontSize = 12 }
-        };
-        revoke.Classes.Add("ghost");
-        Grid.SetColumn(revoke, 1);
-        // The item's own DataContext is the device, so the command is fetched from the enclosing
-        // Window's view model instead.
-        revoke.Bind(Button.CommandProperty, new Binding("DataContext.RevokeAuthDeviceCommand")
-        {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
-        });
-        // An empty Binding passes the whole item (the paired device) as the command parameter.
-        revoke.Bind(Button.CommandParameterProperty, new Binding());
+            var button = new Button
+            {
+                Padding = new Thickness(10, 6, 10, 6),
+                Content = new TextBlock { Text = text, FontSize = 12 }
+            };
+            button.Classes.Add("ghost");
+            // The item's own DataContext is the device, so the command is fetched from the enclosing
+            // Window's view model instead.
+            button.Bind(Button.CommandProperty, new Binding("DataContext." + command)
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
+            });
+            // An empty Binding passes the whole item (the paired device) as the command parameter.
+            button.Bind(Button.CommandParameterProperty, new Binding());
+            return button;
+        }
+
+        var revoke = DeviceButton("Revoke", "RevokeAuthDeviceCommand");
+        // Gives this desktop the device's seat; the row of this desktop itself has none.
+        var replace = DeviceButton("Replace with this device", "ReplaceAuthDeviceWithCurrentCommand");
+        replace.Bind(Visual.IsVisibleProperty, new Binding("IsCurrentDevice") { Converter = BoolConverters.Not });
+        var actions = new StackPanel { Spacing = 4, Children = { revoke, replace } };
+        Grid.SetColumn(actions, 1);
 
         var border = new Border
         {
@@ -130,7 +141,7 @@ public partial class MainWindow : Window
             {
                 ColumnDefinitions = new ColumnDefinitions("*,Auto"),
                 ColumnSpacing = 10,
-                Children = { info, revoke }
+                Children = { info, actions }
             }
         };
         BindResource(border, Border.BackgroundProperty, "Hex0D0F14Brush");

@@ -6,21 +6,40 @@ using TelriRix.Infrastructure.Services;
 
 namespace TelriRix.CloudStandIn;
 
-/// <summary>me/ping, me/bootstrap and entitlements (EntitlementService, MaintenanceModeService).</summary>
+/// <summary>
+/// me/ping, me/bootstrap (with MaintenanceModeService's active announcement, the settings row
+/// ActiveBroadcastAnnouncement) and entitlements (EntitlementService).
+/// </summary>
 public static class AccountRoutes
 {
     public static void Map(RouteGroupBuilder authorized)
     {
-        authorized.MapGet("me/ping", async (HttpContext http, IEntitlementService entitlements) =>
+        authorized.MapGet("me/ping", async (HttpContext http, IEntitlementService entitlements, TelriRixDbContext db) =>
         {
             var caller = http.Caller();
+            EntitlementStatusDto entitlement;
+            if (caller.HasSeat)
+                entitlement = await entitlements.GetStatusAsync(caller.UserId);
+            else
+            {
+                // A desktop signed in without a seat gets the seat check's answer, and the seat
+                // once the account has one free.
+                var seat = await entitlements.EnsureDeviceSeatAsync(caller.UserId, caller.DeviceId);
+                entitlement = seat.Status;
+                if (seat.IsAllowed)
+                {
+                    await DesktopTokenService.ActivateDeviceAsync(db, caller.UserId, caller.DeviceId, null, DateTime.UtcNow, default);
+                    await db.SaveChangesAsync();
+                }
+            }
+
             return Results.Ok(new DesktopPingResponseDto
             {
                 UserId = caller.UserId,
                 Email = caller.Email,
-                Entitlement = await entitlements.GetStatusAsync(caller.UserId)
+                Entitlement = entitlement
             });
-        });
+        }).WithMetadata(new SeatNotRequired());
 
         authorized.MapGet("entitlements", async (HttpContext http, IEntitlementService entitlements)
             => Results.Ok(await entitlements.GetStatusAsync(http.Caller().UserId)));

@@ -51,7 +51,7 @@ public static class AuthRoutes
         {
             await tokens.EndSessionAsync(http.Caller(), "logout");
             return Results.Ok(DesktopOperationResponseDto.Ok());
-        });
+        }).WithMetadata(new SeatNotRequired());
 
         api.MapPost("auth/forgot-password", async (DesktopForgotPasswordRequestDto dto, UserManager<ApplicationUser> users, ILogger<DesktopTokenService> logger) =>
         {

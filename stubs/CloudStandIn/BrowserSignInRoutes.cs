@@ -76,8 +76,8 @@ public static class BrowserSignInRoutes
             if (consumed != 1 || user is null)
                 return Results.Unauthorized();
 
-            // A refusal (e.g. device_limit_exceeded) goes back as a 2xx coded answer, which ends the
-            // desktop's polling with that result.
+            // A refusal (no usable plan) goes back as a 2xx coded answer, which ends the desktop's
+            // polling with that result.
             var (issued, denial) = await tokens.SignInAsync(user, request.DeviceId, request.DeviceName);
             return issued is not null ? Results.Ok(issued) : Results.Ok(denial);
         });

@@ -7,7 +7,8 @@ namespace TelriRix.CloudStandIn;
 
 /// <summary>
 /// Checks "Authorization: Bearer …" on every authorized route with DesktopTokenService; a token
-/// that is not accepted gets 401.
+/// that is not accepted gets 401, as does one of a device without a seat on a route not marked
+/// SeatNotRequired.
 /// </summary>
 public sealed class DesktopBearerHandler(
     IOptionsMonitor<AuthenticationSchemeOptions> options,
@@ -23,7 +24,8 @@ public sealed class DesktopBearerHandler(
         if (!header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
             return AuthenticateResult.NoResult();
 
-        var caller = await tokens.ValidateAsync(header["Bearer ".Length..].Trim(), Context.RequestAborted);
+        var seatless = Context.GetEndpoint()?.Metadata.GetMetadata<SeatNotRequired>() is not null;
+        var caller = await tokens.ValidateAsync(header["Bearer ".Length..].Trim(), Context.RequestAborted, seatless);
         if (caller is null)
             return AuthenticateResult.Fail("The access token is not valid.");
 
@@ -32,6 +34,12 @@ public sealed class DesktopBearerHandler(
         return AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), SchemeName));
     }
 }
+
+/// <summary>
+/// Marks the routes a desktop signed in without a device seat may call: its check, the account's
+/// devices, replacing one, and signing out.
+/// </summary>
+public sealed class SeatNotRequired;
 
 public static class DesktopCallerExtensions
 {

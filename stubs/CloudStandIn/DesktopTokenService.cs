@@ -7,8 +7,11 @@ using TelriRix.Infrastructure.Data;
 
 namespace TelriRix.CloudStandIn;
 
-/// <summary>The signed-in desktop behind a request: its account, sign-in session and device.</summary>
-public sealed record DesktopCaller(string UserId, string Email, Guid SessionId, string DeviceId);
+/// <summary>
+/// The signed-in desktop behind a request: its account, sign-in session and device, and whether the
+/// device holds a seat.
+/// </summary>
+public sealed record DesktopCaller(string UserId, string Email, Guid SessionId, string DeviceId, bool HasSeat = true);
 
 /// <summary>
 /// The stand-in's own desktop sign-in. An access token is "{session id}.{expiry}.{HMAC-SHA256}" and
@@ -40,7 +43,9 @@ public sealed class DesktopTokenService(
     /// <summary>
     /// Signs a device in after its password or browser approval was checked: takes a device seat
     /// (EntitlementService decides), ends the device's earlier sessions and starts a new one.
-    /// Returns the tokens, or the denial to send back.
+    /// Returns the tokens, or the denial to send back. A device refused only a seat
+    /// (device_limit_exceeded) is signed in without one: its tokens reach only the routes marked
+    /// SeatNotRequired, where it can replace one of the account's devices.
     /// </summary>
     public async Task<(DesktopTokenResponseDto? Tokens, DesktopOperationResponseDto? Denial)> SignInAsync(
         ApplicationUser user, string deviceId, string? deviceName, CancellationToken ct = default)
@@ -50,7 +55,7 @@ public sealed class DesktopTokenService(
             return (null, DesktopOperationResponseDto.Fail("invalid_device", "A device id is required."));
 
         var seat = await entitlements.EnsureDeviceSeatAsync(user.Id, deviceId, ct);
-        if (!seat.IsAllowed)
+        if (!seat.IsAllowed && seat.FailureCode != "device_limit_exceeded")
         {
             var denial = DesktopOperationResponseDto.Fail(seat.FailureCode ?? "subscription_required", seat.Message ?? "Sign-in is not allowed.");
             denial.Entitlement = seat.Status;
@@ -59,7 +64,8 @@ public sealed class DesktopTokenService(
 
         await using var db = await dbFactory.CreateDbContextAsync(ct);
         var now = DateTime.UtcNow;
-        await ActivateDeviceAsync(db, user.Id, deviceId, deviceName, now, ct);
+        if (seat.IsAllowed)
+            await ActivateDeviceAsync(db, user.Id, deviceId, deviceName, now, ct);
         await RevokeSessionsAsync(db, user.Id, deviceId, null, "superseded", now, ct);
 
         var session = new DesktopAuthSession
@@ -143,8 +149,11 @@ public sealed class DesktopTokenService(
         return Issue(session, user.Email ?? string.Empty, newToken, now);
     }
 
-    /// <summary>The caller named by an access token, or null when the token is not accepted.</summary>
-    public async Task<DesktopCaller?> ValidateAsync(string accessToken, CancellationToken ct = default)
+    /// <summary>
+    /// The caller named by an access token, or null when the token is not accepted; a session whose
+    /// device holds no seat is accepted only when seatless is true.
+    /// </summary>
+    public async Task<DesktopCaller?> ValidateAsync(string accessToken, CancellationToken ct = default, bool seatless = false)
     {
         var parts = accessToken.Split('.');
         if (parts.Length != 3
@@ -164,7 +173,7 @@ public sealed class DesktopTokenService(
         var deviceActive = await db.DesktopDevices.AnyAsync(
             d => d.UserId == session.UserId && d.DeviceId == session.DeviceId && d.Status == "active", ct);
         var email = await db.Users.Where(u => u.Id == session.UserId).Select(u => u.Email).FirstOrDefaultAsync(ct);
-        if (!deviceActive || email is null)
+        if ((!deviceActive && !seatless) || email is null)
             return null;
 
         var now = DateTime.UtcNow;
@@ -176,7 +185,7 @@ public sealed class DesktopTokenService(
                 .ExecuteUpdateAsync(s => s.SetProperty(x => x.LastSeenAtUtc, now), ct);
         }
 
-        return new DesktopCaller(session.UserId, email, session.Id, session.DeviceId);
+        return new DesktopCaller(session.UserId, email, session.Id, session.DeviceId, deviceActive);
     }
 
     /// <summary>Ends one sign-in session (logout).</summary>

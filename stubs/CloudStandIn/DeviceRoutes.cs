@@ -7,7 +7,8 @@ namespace TelriRix.CloudStandIn;
 
 /// <summary>
 /// devices (DesktopDevices: list, revoke, replace) and remote/trusted-devices
-/// (TrustedRemoteDevices: list, revoke).
+/// (TrustedRemoteDevices: list, revoke). A desktop signed in without a seat may list the devices
+/// and replace one, whose seat the seat check (EnsureDeviceSeatAsync) then gives it.
 /// </summary>
 public static class DeviceRoutes
 {
@@ -32,7 +33,7 @@ public static class DeviceRoutes
                 IsCurrentDevice = d.DeviceId == caller.DeviceId,
                 Status = d.Status
             }).ToList());
-        });
+        }).WithMetadata(new SeatNotRequired());
 
         authorized.MapPost("devices/{deviceId}/revoke", async (string deviceId, DesktopRevokeDeviceRequestDto? dto,
             HttpContext http, TelriRixDbContext db) =>
@@ -67,7 +68,7 @@ public static class DeviceRoutes
             await DesktopTokenService.ActivateDeviceAsync(db, caller.UserId, newDeviceId, dto.NewDeviceName, DateTime.UtcNow, default);
             await db.SaveChangesAsync();
             return Results.Ok(DesktopOperationResponseDto.Ok("Device replaced."));
-        });
+        }).WithMetadata(new SeatNotRequired());
 
         authorized.MapGet("remote/trusted-devices", async (HttpContext http, TelriRixDbContext db) =>
         {

@@ -329,7 +329,10 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     public bool CanDismissResourceSetupBanner => !IsResourceSetupInProgress && !IsResourceSetupConsentRequired;
     public bool HasChapterSuggestions =>
         !string.IsNullOrWhiteSpace(ChapterAlternateSuggestion) || SisterBookSuggestions.Count > 0;
-    public bool IsOnboardingTourVisible => IsOnboardingOpen && !IsBootstrapping;
+    /// <summary>
+    /// The tour waits while the sign-in card covers the window it points at.
+    /// </summary>
+    public bool IsOnboardingTourVisible => IsOnboardingOpen && !IsBootstrapping && !IsAuthGateVisible;
     public string OnboardingTitle => GetCurrentOnboardingStep()?.Title ?? "Welcome";
     public string OnboardingBody => GetCurrentOnboardingStep()?.Body ?? "Let's take a quick look around.";
     public string CurrentOnboardingTargetKey => GetCurrentOnboardingStep()?.TargetKey ?? string.Empty;

@@ -315,6 +315,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
 
     partial void OnIsAuthGateVisibleChanged(bool value)
     {
+        OnPropertyChanged(nameof(IsOnboardingTourVisible));
         // Each time the auth gate opens, the recent-email picker is shown again, even if it was
         // dismissed before.
         if (value)

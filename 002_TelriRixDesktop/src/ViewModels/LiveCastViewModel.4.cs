@@ -388,6 +388,9 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                 // The refresh runs while IsAuthDevicesLoading is still true. The core method
                 // returns early on that flag, so the list is not actually reloaded at this point.
                 await RefreshAuthDevicesCoreAsync(includeUnauthorizedHint: false);
+                // A desktop that was refused a seat has it now: its sign-in is checked again.
+                if (!IsCloudActionsEnabled)
+                    await ReconnectNowAsync();
             }
             else
             {
@@ -910,6 +913,14 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         {
             IsAuthGateVisible = false;
             StatusMessage = "Authenticated";
+        }
+        else if (result.State == AuthGuardState.DeviceLimitExceeded)
+        {
+            // Signed in without a device seat: the sign-in card stays, with its device-limit action.
+            IsAuthGateVisible = true;
+            AuthStatusCode = result.Reason;
+            IsAuthStatusError = true;
+            AuthStatusMessage = result.Message;
         }
 
         // Reload Bible versions when transitioning auth state to or from cloud-enabled

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Http.Json;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using TelriRix.Application.DTOs;
@@ -101,6 +103,35 @@ public class AccountTests
         Assert.True(vm.IsAuthGateVisible && vm.IsAuthModeDevices);
         Assert.Equal(PlanCodes.Vine, vm.AccountEntitlement?.PlanCode);
         Assert.Contains(vm.AuthDevices, d => d.IsCurrentDevice);
+        DesktopProgramHost.Close(window);
+    }
+
+    [AvaloniaFact]
+    public async Task A_desktop_at_the_device_limit_replaces_the_first_device_which_is_signed_out_at_its_next_check()
+    {
+        await Auth.LogoutAsync();
+        var email = await RegisterAsync("Right-pass1");
+        using var first = new HttpClient { BaseAddress = new Uri(DesktopProgramHost.Cloud.BaseUrl + "/api/desktop/v1/") };
+        var firstSignIn = await first.PostAsJsonAsync("auth/login",
+            new DesktopAuthRequestDto { Email = email, Password = "Right-pass1", DeviceId = "first-desktop" });
+        var firstTokens = await firstSignIn.Content.ReadFromJsonAsync<DesktopTokenResponseDto>();
+        first.DefaultRequestHeaders.Authorization = new("Bearer", firstTokens!.AccessToken);
+        await Program.InitializeDesktopStorageAsync();
+        var window = new MainWindow();
+        window.Show();
+        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+
+        // The unpaid plan's one seat is taken: this desktop signs in without one.
+        Assert.True((await Auth.LoginAsync(email, "Right-pass1")).Success);
+        await vm.ReconnectNowCommand.ExecuteAsync(null);
+        Assert.True(vm.IsAuthGateVisible && vm.IsAuthDeviceLimitActionVisible && !Guard.IsCloudAllowed);
+
+        await vm.OpenDeviceManagementCommand.ExecuteAsync(null);
+        var firstDevice = await DesktopProgramHost.UntilAsync(() => vm.AuthDevices.FirstOrDefault());
+        await vm.ReplaceAuthDeviceWithCurrentCommand.ExecuteAsync(firstDevice);
+        Assert.False(vm.IsAuthGateVisible);
+        Assert.True(Guard.IsCloudAllowed);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await first.GetAsync("me/ping")).StatusCode);
         DesktopProgramHost.Close(window);
     }
 
