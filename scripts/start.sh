@@ -13,6 +13,11 @@ if ! command -v xdg-open >/dev/null 2>&1; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq xdg-utils dillo >/dev/null
 fi
+# Without a display the app runs under xvfb-run, from Debian's xvfb, installed where it is missing.
+if [ -z "${DISPLAY:-}" ] && ! command -v xvfb-run >/dev/null 2>&1; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq xvfb >/dev/null
+fi
 dotnet build 002_TelriRixDesktop/TelriRix.Desktop.csproj -nologo -v quiet -clp:NoSummary
 # The NDI runtime stand-in (stubs/NdiRuntime): its last frame goes to
 # ${TELRIRIX_NDI_FRAME_DIR:-${TMPDIR:-/tmp}}/ndi-<stream name>.ppm.
@@ -20,7 +25,7 @@ stubs/NdiRuntime/build.sh
 export LD_LIBRARY_PATH="$PWD/stubs/NdiRuntime/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 
 app=(dotnet 002_TelriRixDesktop/bin/Debug/net10.0/TelriRix.Desktop.dll "$@")
-if [ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null 2>&1; then
-    exec xvfb-run -a -s "-screen 0 1600x1000x24" "${app[@]}"
+if [ -z "${DISPLAY:-}" ]; then
+    exec xvfb-run -a -s "-screen 0 1280x800x24" "${app[@]}"
 fi
 exec "${app[@]}"
