@@ -57,8 +57,7 @@ public static class AccountRoutes
                 FirstName = user?.FirstName,
                 IsAdmin = false,
                 ServerTimeUtc = DateTime.UtcNow,
-                // The AI routes are not part of the stand-in yet.
-                CanUseOpenRouter = false,
+                CanUseOpenRouter = true,
                 CanUseAssemblyAi = true,
                 ActiveAnnouncement = maintenance.ActiveAnnouncement,
                 Entitlement = await entitlements.GetStatusAsync(caller.UserId),

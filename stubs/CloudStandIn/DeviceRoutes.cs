@@ -14,15 +14,10 @@ public static class DeviceRoutes
 {
     public static void Map(RouteGroupBuilder authorized)
     {
-        authorized.MapGet("devices", async (HttpContext http, TelriRixDbContext db) =>
+        authorized.MapGet("devices", (HttpContext http, TelriRixDbContext db) =>
         {
             var caller = http.Caller();
-            var devices = await db.DesktopDevices.AsNoTracking()
-                .Where(d => d.UserId == caller.UserId)
-                .OrderBy(d => d.Status == "active" ? 0 : 1)
-                .ThenByDescending(d => d.LastSeenAtUtc)
-                .ToListAsync();
-            return Results.Ok(devices.Select(d => new DesktopDeviceDto
+            return ListAsync(db.DesktopDevices, caller.UserId, d => new DesktopDeviceDto
             {
                 DeviceId = d.DeviceId,
                 DisplayName = d.DisplayName,
@@ -32,7 +27,7 @@ public static class DeviceRoutes
                 RevocationReason = d.RevocationReason,
                 IsCurrentDevice = d.DeviceId == caller.DeviceId,
                 Status = d.Status
-            }).ToList());
+            });
         }).WithMetadata(new SeatNotRequired());
 
         authorized.MapPost("devices/{deviceId}/revoke", async (string deviceId, DesktopRevokeDeviceRequestDto? dto,
@@ -70,15 +65,8 @@ public static class DeviceRoutes
             return Results.Ok(DesktopOperationResponseDto.Ok("Device replaced."));
         }).WithMetadata(new SeatNotRequired());
 
-        authorized.MapGet("remote/trusted-devices", async (HttpContext http, TelriRixDbContext db) =>
-        {
-            var userId = http.Caller().UserId;
-            var devices = await db.TrustedRemoteDevices.AsNoTracking()
-                .Where(d => d.UserId == userId)
-                .OrderBy(d => d.Status == "active" ? 0 : 1)
-                .ThenByDescending(d => d.LastSeenAtUtc)
-                .ToListAsync();
-            return Results.Ok(devices.Select(d => new DesktopTrustedRemoteDeviceDto
+        authorized.MapGet("remote/trusted-devices", (HttpContext http, TelriRixDbContext db) =>
+            ListAsync(db.TrustedRemoteDevices, http.Caller().UserId, d => new DesktopTrustedRemoteDeviceDto
             {
                 Id = d.Id,
                 DisplayName = d.DisplayName,
@@ -88,8 +76,7 @@ public static class DeviceRoutes
                 RevokedAtUtc = d.RevokedAtUtc,
                 RevocationReason = d.RevocationReason,
                 UserAgent = d.UserAgent
-            }).ToList());
-        });
+            }));
 
         authorized.MapPost("remote/trusted-devices/{id:guid}/revoke", async (Guid id, DesktopRevokeDeviceRequestDto? dto,
             HttpContext http, TelriRixDbContext db) =>
@@ -105,6 +92,18 @@ public static class DeviceRoutes
             await db.SaveChangesAsync();
             return Results.Ok(DesktopOperationResponseDto.Ok("Trusted device revoked."));
         });
+    }
+
+    /// <summary>The caller's devices of one kind, the active first, then the most recently seen.</summary>
+    private static async Task<IResult> ListAsync<TDevice, TDto>(IQueryable<TDevice> devices, string userId, Func<TDevice, TDto> toDto)
+        where TDevice : class, IAccountDevice
+    {
+        var list = await devices.AsNoTracking()
+            .Where(d => d.UserId == userId)
+            .OrderBy(d => d.Status == "active" ? 0 : 1)
+            .ThenByDescending(d => d.LastSeenAtUtc)
+            .ToListAsync();
+        return Results.Ok(list.Select(toDto).ToList());
     }
 
     private static string Reason(string? reason, string fallback)

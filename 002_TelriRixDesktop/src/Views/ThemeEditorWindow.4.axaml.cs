@@ -51,24 +51,7 @@ internal sealed class UnsavedChangesDialog : Window
 
     public UnsavedChangesDialog()
     {
-        Title = "Unsaved Changes";
-        Width = 540;
-        MinWidth = 500;
-        // Width stays fixed at 540 and the height follows the content, so a long wrapped message
-        // grows the dialog downward instead of clipping.
-        SizeToContent = SizeToContent.Height;
-        CanResize = false;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Background = UiPalette.AppChromeBg;
-
-        var msg = new TextBlock
-        {
-            Text = "You have unsaved changes to this theme.",
-            Foreground = UiPalette.TextPrimary,
-            FontSize = 14,
-            TextWrapping = TextWrapping.Wrap,
-            Margin = new Thickness(0, 2, 0, 0)
-        };
+        var msg = Frame(this, "Unsaved Changes", "You have unsaved changes to this theme.");
 
         var saveBtn = new Button
         {
@@ -103,15 +86,8 @@ internal sealed class UnsavedChangesDialog : Window
             Close();
         };
 
-        var cancelBtn = new Button
-        {
-            Content = "Cancel",
-            FontSize = 13,
-            Padding = new Thickness(16, 8),
-            CornerRadius = new CornerRadius(6),
-            IsCancel = true
-        };
-        cancelBtn.Classes.Add("ghost");
+        var cancelBtn = StyledButton("Cancel", "ghost");
+        cancelBtn.IsCancel = true;
         cancelBtn.Click += (_, _) =>
         {
             _result = "cancel";
@@ -129,12 +105,58 @@ internal sealed class UnsavedChangesDialog : Window
         btnRow.Children.Add(discardBtn);
         btnRow.Children.Add(cancelBtn);
 
-        Content = new StackPanel
+        Content = Body(msg, btnRow);
+    }
+
+    /// <summary>
+    /// Gives a theme editor dialog its title and frame, and returns its message line.
+    /// </summary>
+    internal static TextBlock Frame(Window dialog, string title, string message)
+    {
+        dialog.Title = title;
+        dialog.Width = 540;
+        dialog.MinWidth = 500;
+        // Width stays fixed at 540 and the height follows the content, so a long wrapped message
+        // grows the dialog downward instead of clipping.
+        dialog.SizeToContent = SizeToContent.Height;
+        dialog.CanResize = false;
+        dialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        dialog.Background = UiPalette.AppChromeBg;
+
+        return new TextBlock
+        {
+            Text = message,
+            Foreground = UiPalette.TextPrimary,
+            FontSize = 14,
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 2, 0, 0)
+        };
+    }
+
+    /// <summary>A dialog button in one of the app's button classes ("primary", "ghost").</summary>
+    internal static Button StyledButton(string content, string buttonClass)
+    {
+        var button = new Button
+        {
+            Content = content,
+            FontSize = 13,
+            Padding = new Thickness(16, 8),
+            CornerRadius = new CornerRadius(6)
+        };
+        button.Classes.Add(buttonClass);
+        return button;
+    }
+
+    /// <summary>A dialog's content: its rows, one under the other.</summary>
+    internal static StackPanel Body(params Control[] rows)
+    {
+        var body = new StackPanel
         {
             Margin = new Thickness(24, 18, 24, 20),
-            Spacing = 16,
-            Children = { msg, btnRow }
+            Spacing = 16
         };
+        body.Children.AddRange(rows);
+        return body;
     }
 
     protected override void OnClosed(EventArgs e)
@@ -252,61 +274,22 @@ internal sealed class MediaUrlDialog : Window
 
     public MediaUrlDialog()
     {
-        Title = "Media URL";
-        Width = 540;
-        MinWidth = 500;
-        SizeToContent = SizeToContent.Height;
-        CanResize = false;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Background = UiPalette.AppChromeBg;
-
-        var msg = new TextBlock
-        {
-            Text = "Enter the URL of an image or video.",
-            Foreground = UiPalette.TextPrimary,
-            FontSize = 14,
-            TextWrapping = TextWrapping.Wrap
-        };
-
+        var msg = UnsavedChangesDialog.Frame(this, "Media URL", "Enter the URL of an image or video.");
         var input = new TextBox { Watermark = "https://" };
 
-        var useBtn = new Button
-        {
-            Content = "Use URL",
-            FontSize = 13,
-            Padding = new Thickness(16, 8),
-            CornerRadius = new CornerRadius(6),
-            IsDefault = true
-        };
-        useBtn.Classes.Add("primary");
+        var useBtn = UnsavedChangesDialog.StyledButton("Use URL", "primary");
+        useBtn.IsDefault = true;
         useBtn.Click += (_, _) =>
         {
             _url = input.Text?.Trim();
             Close();
         };
-
-        var cancelBtn = new Button
-        {
-            Content = "Cancel",
-            FontSize = 13,
-            Padding = new Thickness(16, 8),
-            CornerRadius = new CornerRadius(6),
-            IsCancel = true
-        };
-        cancelBtn.Classes.Add("ghost");
+        var cancelBtn = UnsavedChangesDialog.StyledButton("Cancel", "ghost");
+        cancelBtn.IsCancel = true;
         cancelBtn.Click += (_, _) => Close();
 
-        Content = new StackPanel
-        {
-            Margin = new Thickness(24, 18, 24, 20),
-            Spacing = 16,
-            Children =
-            {
-                msg,
-                input,
-                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { useBtn, cancelBtn } }
-            }
-        };
+        Content = UnsavedChangesDialog.Body(msg, input,
+            new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { useBtn, cancelBtn } });
     }
 
     /// <summary>

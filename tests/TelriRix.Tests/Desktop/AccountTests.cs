@@ -92,7 +92,7 @@ public class AccountTests
         var window = new MainWindow();
         window.Show();
         var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
-        await WaitUntilAsync(() => vm.IsAuthGateVisible);
+        await DesktopProgramHost.UntilAsync(() => vm.IsAuthGateVisible ? vm : null);
 
         var email = await RegisterAsync("Right-pass1");
         Assert.True((await Auth.LoginAsync(email, "Right-pass1")).Success);
@@ -100,7 +100,7 @@ public class AccountTests
         Assert.False(vm.IsAuthGateVisible);
 
         await vm.ShowDeviceManagementFromProfileCommand.ExecuteAsync(null);
-        await WaitUntilAsync(() => vm.HasAuthDevices);
+        await DesktopProgramHost.UntilAsync(() => vm.HasAuthDevices ? vm : null);
         Assert.True(vm.IsAuthGateVisible && vm.IsAuthModeDevices);
         Assert.Equal(PlanCodes.Vine, vm.AccountEntitlement?.PlanCode);
         Assert.Contains(vm.AuthDevices, d => d.IsCurrentDevice);
@@ -168,12 +168,5 @@ public class AccountTests
         Assert.True(Guard.IsCloudAllowed);
         Assert.Equal(HttpStatusCode.Unauthorized, (await first.GetAsync("me/ping")).StatusCode);
         DesktopProgramHost.Close(window);
-    }
-
-    private static async Task WaitUntilAsync(Func<bool> condition)
-    {
-        for (var i = 0; i < 600 && !condition(); i++)
-            await Task.Delay(50);
-        Assert.True(condition());
     }
 }

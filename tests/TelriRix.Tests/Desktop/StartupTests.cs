@@ -6,6 +6,8 @@ using TelriRix.Desktop;
 using TelriRix.Desktop.Controls;
 using TelriRix.Desktop.Models;
 using TelriRix.Infrastructure.Data;
+using TelriRix.Infrastructure.Services;
+using TelriRix.Tests.Infrastructure;
 
 namespace TelriRix.Tests.Desktop;
 
@@ -26,17 +28,36 @@ public class StartupTests
     }
 
     [AvaloniaFact]
-    public async Task The_main_window_runs_on_the_live_view_model_with_its_three_panels_and_checks_the_local_models()
+    public async Task The_main_window_runs_on_the_live_view_model_with_its_three_panels_and_names_the_missing_local_models()
     {
         var (window, vm) = await DesktopProgramHost.OpenWindowForNewAccountAsync();
 
         await vm.InitializeResourceSetupCommand.ExecuteAsync(null);
-        // There is no Whisper model in the models folder, so setup is not complete and names it.
+        // The models folder is empty, so setup is not complete and names the Whisper and embedding models.
         Assert.False(vm.IsResourceSetupComplete);
         Assert.Contains("Whisper speech model", vm.ResourceSetupDetail);
+        Assert.Contains("semantic search model", vm.ResourceSetupDetail);
         Assert.True(window.FindControl<LiveTranscriptPanel>("TranscriptPanel")!.IsVisible);
         Assert.True(window.FindControl<BibleBrowserPanel>("BiblePanel")!.IsVisible);
         Assert.True(window.FindControl<OutputPanel>("OutputPanelControl")!.IsVisible);
+
+        // The window's start-up began building the verse index, which fails without the model;
+        // waited for here, so the model put in below starts no build of the whole Bible.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DesktopProgramHost.Services.GetRequiredService<HnswVerseSearchService>().InitializeAsync());
+        var files = ScriptureSearchTests.WriteEmbeddingModel(Path.Combine(DesktopProgramHost.Home, ".telririx", "models"));
+        try
+        {
+            await vm.InitializeResourceSetupCommand.ExecuteAsync(null);
+            Assert.DoesNotContain("semantic search model", vm.ResourceSetupDetail);
+            Assert.Contains("Whisper speech model", vm.ResourceSetupDetail);
+        }
+        finally
+        {
+            // No later test is to build the index of the whole Bible from it.
+            foreach (var file in files)
+                File.Delete(file);
+        }
+
         DesktopProgramHost.Close(window);
     }
 

@@ -1,7 +1,7 @@
 namespace TelriRix.Infrastructure.Data;
 
 /// <summary>A desktop signed in to an account; it takes one device seat while active.</summary>
-public class DesktopDevice
+public class DesktopDevice : IAccountDevice
 {
     public Guid Id { get; set; }
     public string UserId { get; set; } = string.Empty;
@@ -62,7 +62,7 @@ public class DesktopRefreshTokenRecord
 }
 
 /// <summary>A phone or browser trusted to control a desktop remotely without asking again.</summary>
-public class TrustedRemoteDevice
+public class TrustedRemoteDevice : IAccountDevice
 {
     public Guid Id { get; set; }
     public string UserId { get; set; } = string.Empty;
@@ -74,4 +74,12 @@ public class TrustedRemoteDevice
     public DateTime LastSeenAtUtc { get; set; }
     public DateTime? RevokedAtUtc { get; set; }
     public string? RevocationReason { get; set; }
+}
+
+/// <summary>A device let in to an account (a desktop, a trusted remote), listed active first.</summary>
+public interface IAccountDevice
+{
+    string UserId { get; }
+    string Status { get; }
+    DateTime LastSeenAtUtc { get; }
 }
