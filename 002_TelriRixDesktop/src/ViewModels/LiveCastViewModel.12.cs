@@ -119,7 +119,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                 if (!IsCloudActionsEnabled && previousCloudCount > 0 && cloudDtos.Count == 0)
                 {
                     StatusMessage = "Offline mode active: showing local Bible versions only.";
-                    if (IsAuthStatusBannerVisible)
+                    if (IsAuthStatusBannerVisible && _authGuardService?.IsLocalOnlyMode == true)
                     {
                         AuthStatusBannerText = OfflineLocalBibleBannerMessage;
                     }
@@ -171,7 +171,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                             ? fallback.Id
                             : fallback.Abbreviation;
                         StatusMessage = "Selected Bible version is unavailable offline. Switched to a local version.";
-                        if (IsAuthStatusBannerVisible)
+                        if (IsAuthStatusBannerVisible && _authGuardService?.IsLocalOnlyMode == true)
                         {
                             AuthStatusBannerText = OfflineLocalBibleBannerMessage;
                         }
@@ -211,7 +211,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         if (selectedVersion is { IsLocal: false } && !IsCloudActionsEnabled)
         {
             StatusMessage = "Cloud Bible versions are unavailable while offline. Select a local version.";
-            if (IsAuthStatusBannerVisible)
+            if (IsAuthStatusBannerVisible && _authGuardService?.IsLocalOnlyMode == true)
             {
                 AuthStatusBannerText = OfflineLocalBibleBannerMessage;
             }

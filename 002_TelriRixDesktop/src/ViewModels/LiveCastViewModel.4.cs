@@ -879,16 +879,23 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
             _ => "Sign in"
         };
 
-        var showAuthBanner = result.State is AuthGuardState.OfflineGrace or AuthGuardState.AuthExpired;
+        // The banner also tells a signed-in account why its plan refuses the cloud.
+        var showAuthBanner = result.State is AuthGuardState.OfflineGrace or AuthGuardState.AuthExpired
+            or AuthGuardState.QuotaExceeded or AuthGuardState.SubscriptionInactive;
         IsAuthStatusBannerVisible = showAuthBanner;
         if (showAuthBanner)
         {
             // De-dupe banner text: OfflineGrace has a dedicated state badge; avoid duplicating the same message.
+            // Its banner tells what offline mode leaves out instead.
             if (result.State != AuthGuardState.OfflineGrace)
             {
                 AuthStatusBannerText = string.IsNullOrWhiteSpace(result.Message)
                     ? "Authentication required."
                     : result.Message!;
+            }
+            else
+            {
+                AuthStatusBannerText = OfflineLocalBibleBannerMessage;
             }
         }
         else

@@ -806,7 +806,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         if (version is not null && !version.IsLocal && !IsCloudActionsEnabled)
         {
             StatusMessage = "Cloud Bible versions are unavailable while offline. Select a local version.";
-            if (IsAuthStatusBannerVisible)
+            if (IsAuthStatusBannerVisible && _authGuardService?.IsLocalOnlyMode == true)
             {
                 AuthStatusBannerText = OfflineLocalBibleBannerMessage;
             }

@@ -116,15 +116,21 @@ public class AccountTests
         window.Show();
         var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
         await DesktopProgramHost.UntilAsync(() => DesktopProgramHost.HasAppliedSettings(vm) ? vm : null);
-        // The plan's 40 quote refinements a month, gone over.
+        // Past its grace, an account is refused only over its plan's free limits: here its 40 quote
+        // refinements a month.
         await new UsageService(DesktopProgramHost.Cloud.Database).TrackUsageAsync(Auth.UserId!, UsageType.QuoteRefinement, 41);
+        const string graceOver = "Your billing grace period has ended. Choose a plan to continue.";
         var refusals = new List<string>();
         Action<AuthGuardResult> refused = r => { if (r.State == AuthGuardState.SubscriptionInactive) refusals.Add(r.Message); };
         Guard.StateChanged += refused;
         try
         {
             await DesktopProgramHost.Cloud.BackdateEntitlementAsync(Auth.UserId!, endGrace: true);
+            await DesktopProgramHost.UntilAsync(() => vm.AvailableVersions.Any(v => !v.IsLocal) ? vm : null);
             await vm.CreateQuoteFromTextCommand.ExecuteAsync("Grace is enough for today and for every day after it");
+            // The refusal drops the cloud's Bible versions, and the banner still tells why.
+            await DesktopProgramHost.UntilAsync(() => vm.AvailableVersions.All(v => v.IsLocal) ? vm : null);
+            Assert.Equal((true, graceOver), (vm.IsAuthStatusBannerVisible, vm.AuthStatusBannerText));
             await DesktopProgramHost.Cloud.BackdateEntitlementAsync(Auth.UserId!, endGrace: true);
             await vm.ToggleRecordingCommand.ExecuteAsync(null);
         }
@@ -133,10 +139,9 @@ public class AccountTests
             Guard.StateChanged -= refused;
         }
 
-        const string graceOver = "Your billing grace period has ended. Choose a plan to continue.";
         Assert.Equal(new[] { graceOver, graceOver }, refusals);
         Assert.False(vm.IsRecording);
-        await DesktopProgramHost.UntilAsync(() => vm.AccountEntitlement?.UserMessage == graceOver ? vm : null);
+        await DesktopProgramHost.UntilAsync(() => vm.IsAuthStatusBannerVisible && vm.AuthStatusBannerText == graceOver ? vm : null);
         DesktopProgramHost.Close(window);
         await Guard.ForceLogoutAsync();
     }
