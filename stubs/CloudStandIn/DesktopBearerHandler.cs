@@ -37,7 +37,7 @@ public sealed class DesktopBearerHandler(
 
 /// <summary>
 /// Marks the routes a desktop signed in without a device seat may call: its check, the account's
-/// devices, replacing one, and signing out.
+/// devices, revoking or replacing one, and signing out.
 /// </summary>
 public sealed class SeatNotRequired;
 

@@ -45,7 +45,7 @@ public sealed class DesktopTokenService(
     /// (EntitlementService decides), ends the device's earlier sessions and starts a new one.
     /// Returns the tokens, or the denial to send back. A device refused only a seat
     /// (device_limit_exceeded) is signed in without one: its tokens reach only the routes marked
-    /// SeatNotRequired, where it can replace one of the account's devices.
+    /// SeatNotRequired, where it can revoke or replace one of the account's devices.
     /// </summary>
     public async Task<(DesktopTokenResponseDto? Tokens, DesktopOperationResponseDto? Denial)> SignInAsync(
         ApplicationUser user, string deviceId, string? deviceName, CancellationToken ct = default)

@@ -8,7 +8,8 @@ namespace TelriRix.CloudStandIn;
 /// <summary>
 /// devices (DesktopDevices: list, revoke, replace) and remote/trusted-devices
 /// (TrustedRemoteDevices: list, revoke). A desktop signed in without a seat may list the devices
-/// and replace one, whose seat the seat check (EnsureDeviceSeatAsync) then gives it.
+/// and replace one, whose seat the seat check (EnsureDeviceSeatAsync) then gives it, or revoke one,
+/// whose seat it takes at its next me/ping.
 /// </summary>
 public static class DeviceRoutes
 {
@@ -38,7 +39,7 @@ public static class DeviceRoutes
 
             await db.SaveChangesAsync();
             return Results.Ok(DesktopOperationResponseDto.Ok("Device revoked."));
-        });
+        }).WithMetadata(new SeatNotRequired());
 
         authorized.MapPost("devices/replace", async (DesktopReplaceDeviceRequestDto dto, HttpContext http,
             TelriRixDbContext db, IEntitlementService entitlements) =>

@@ -387,8 +387,9 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                 ApplyAuthGuardState(guardResult);
                 // When sign-in or reauthentication is required or auth has expired, startup stops here:
                 // settings, library, session and resources are not loaded until the user signs in
-                // again.
-                if (guardResult.State is AuthGuardState.ReauthRequired or AuthGuardState.AuthExpired or AuthGuardState.AuthRequired)
+                // again, or, signed in without a device seat, until the seat comes.
+                if (guardResult.State is AuthGuardState.ReauthRequired or AuthGuardState.AuthExpired or AuthGuardState.AuthRequired
+                    || WaitsForDeviceSeat(guardResult))
                 {
                     return;
                 }

@@ -342,6 +342,9 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                 // Passing false keeps the sign-in hint out of the follow-up refresh after a change
                 // that succeeded.
                 await RefreshAuthDevicesCoreAsync(includeUnauthorizedHint: false);
+                // A desktop without a seat takes the one freed at its check.
+                if (!IsCloudActionsEnabled)
+                    await ReconnectNowAsync();
             }
             else
             {
@@ -840,14 +843,28 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         });
     }
 
+    /// <summary>
+    /// Whether a sign-in or start-up stops at the guard's answer: a desktop signed in without a
+    /// device seat loads and saves nothing of the account's own until the seat comes.
+    /// </summary>
+    private bool WaitsForDeviceSeat(AuthGuardResult guard)
+        => _isWaitingForDeviceSeat = guard.State == AuthGuardState.DeviceLimitExceeded;
+
     private async Task ReloadUserScopedDesktopStateAsync()
     {
+        // A desktop given its seat now is set up as at a sign-in: bootstrap and session as well.
+        var isFirstLoad = _isWaitingForDeviceSeat;
+        _isWaitingForDeviceSeat = false;
         try
         {
             // The steps run in order, and the first one to fail stops the rest; the error is only
             // logged.
+            if (isFirstLoad)
+                await TryApplyCloudBootstrapAsync();
             await LoadAndApplyBehaviorSettingsAsync();
             await LoadLyricsLibraryAsync();
+            if (isFirstLoad)
+                await InitializeSessionAsync();
             await RefreshResourceReadinessAsync();
         }
         catch (Exception ex)

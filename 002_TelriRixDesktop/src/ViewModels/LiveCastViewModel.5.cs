@@ -791,6 +791,8 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                 // whether cloud access is allowed. With no guard service, cloud is allowed.
                 var guard = await _authGuardService.ValidateNowAsync();
                 ApplyAuthGuardState(guard);
+                if (WaitsForDeviceSeat(guard))
+                    return;
             }
 
             if (_authGuardService?.IsCloudAllowed ?? true)
@@ -852,6 +854,8 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
             {
                 var guard = await _authGuardService.ValidateNowAsync();
                 ApplyAuthGuardState(guard);
+                if (WaitsForDeviceSeat(guard))
+                    return;
             }
 
             // The same sequence as password login. The guard runs first, and cloud bootstrap runs

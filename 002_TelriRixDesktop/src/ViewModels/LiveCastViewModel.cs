@@ -259,6 +259,10 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     /// Makes sure the startup announcement is checked only once for each run.
     /// </summary>
     private bool _hasCheckedStartupAnnouncement;
+    /// <summary>
+    /// Set while a desktop signed in without a device seat has loaded nothing of the account's own.
+    /// </summary>
+    private bool _isWaitingForDeviceSeat;
 
     // ── Connected features ────────────────────────────
     [ObservableProperty]

@@ -151,21 +151,26 @@ public class AccountTests
             new DesktopAuthRequestDto { Email = email, Password = "Right-pass1", DeviceId = "first-desktop" });
         var firstTokens = await firstSignIn.Content.ReadFromJsonAsync<DesktopTokenResponseDto>();
         first.DefaultRequestHeaders.Authorization = new("Bearer", firstTokens!.AccessToken);
+        // The account's settings, saved by the first desktop.
+        Assert.True((await first.PostAsJsonAsync("settings", new UserSettingsDto { QuoteDefaultTitle = "Morning prayer" })).IsSuccessStatusCode);
         await Program.InitializeDesktopStorageAsync();
-        var window = new MainWindow();
-        window.Show();
-        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
 
         // The unpaid plan's one seat is taken: this desktop signs in without one.
         Assert.True((await Auth.LoginAsync(email, "Right-pass1")).Success);
-        await vm.ReconnectNowCommand.ExecuteAsync(null);
-        Assert.True(vm.IsAuthGateVisible && vm.IsAuthDeviceLimitActionVisible && !Guard.IsCloudAllowed);
+        var window = new MainWindow();
+        window.Show();
+        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+        await DesktopProgramHost.UntilAsync(() => vm.IsAuthDeviceLimitActionVisible ? vm : null);
+        Assert.True(vm.IsAuthGateVisible && !Guard.IsCloudAllowed);
 
         await vm.OpenDeviceManagementCommand.ExecuteAsync(null);
         var firstDevice = await DesktopProgramHost.UntilAsync(() => vm.AuthDevices.FirstOrDefault());
         await vm.ReplaceAuthDeviceWithCurrentCommand.ExecuteAsync(firstDevice);
         Assert.False(vm.IsAuthGateVisible);
         Assert.True(Guard.IsCloudAllowed);
+        // The account's settings are applied here as at a sign-in, and the cloud keeps them.
+        await DesktopProgramHost.UntilAsync(() => vm.Settings.QuoteDefaultTitle == "Morning prayer" ? vm : null);
+        Assert.Equal("Morning prayer", (await Services.GetRequiredService<ICloudApiClient>().GetSettingsAsync())?.QuoteDefaultTitle);
         Assert.Equal(HttpStatusCode.Unauthorized, (await first.GetAsync("me/ping")).StatusCode);
         DesktopProgramHost.Close(window);
     }
