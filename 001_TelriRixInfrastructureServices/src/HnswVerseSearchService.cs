@@ -97,9 +97,9 @@ public sealed class HnswVerseSearchService : IVerseEmbeddingService
         // vector candidates.
         var semanticPoolSize = Math.Max(maxResults, candidateLimit);
 
-        // SortedList rejects duplicate keys; scores are made unique below and kept in descending
-        // order, so the last entry is the weakest.
-        var semanticHeap = new SortedList<float, int>(new DescendingFloatComparer());
+        // SortedList rejects duplicate keys; each key is a score with its verse index, kept in
+        // descending score order, so the last entry is the weakest.
+        var semanticHeap = new SortedList<(float Score, int Index), int>(new DescendingFloatComparer());
 
         for (var i = 0; i < _vectors.Length; i++)
         {
@@ -107,11 +107,8 @@ public sealed class HnswVerseSearchService : IVerseEmbeddingService
             if (score < minScore)
                 continue;
 
-            // A tiny per-index offset keeps equal scores from colliding as keys. For example, two
-            // verses at 0.8 with indexes 3 and 7 become 0.8 + 3e-10 and 0.8 + 7e-10. At float
-            // precision near 0.8 the offset is usually lost, so ties can still throw on Add.
-            var key = score + (i * 1e-10f);
-            semanticHeap.Add(key, i);
+            // The verse index keeps equal scores (verses of the same text) from colliding as keys.
+            semanticHeap.Add((score, i), i);
             // Trims to the pool size after each insert, so memory stays bounded by the pool size,
             // not by the corpus.
             if (semanticHeap.Count > semanticPoolSize)
@@ -124,9 +121,7 @@ public sealed class HnswVerseSearchService : IVerseEmbeddingService
             .Select(kvp =>
             {
                 var verse = _verses[kvp.Value];
-                // Removes the tie-break offset to recover the raw cosine score.
-                var score = kvp.Key - (kvp.Value * 1e-10f);
-                return new SemanticVerseCandidate(verse, score);
+                return new SemanticVerseCandidate(verse, kvp.Key.Score);
             })
             .ToList();
 
@@ -417,11 +412,12 @@ public sealed class HnswVerseSearchService : IVerseEmbeddingService
         public DateTime CreatedAtUtc { get; set; }
     }
 
-    private sealed class DescendingFloatComparer : IComparer<float>
+    private sealed class DescendingFloatComparer : IComparer<(float Score, int Index)>
     {
         /// <summary>
-        /// Reverses the default order so the highest score comes first.
+        /// Reverses the default order so the highest score comes first; equal scores go by index.
         /// </summary>
-        public int Compare(float x, float y) => y.CompareTo(x);
+        public int Compare((float Score, int Index) x, (float Score, int Index) y) =>
+            (y.Score, x.Index).CompareTo((x.Score, y.Index));
     }
 }

@@ -7,6 +7,7 @@
  * (characters other than letters, digits, '-', '_' and '.' in the name become '_'). The file is
  * rewritten at most every 200 ms while frames arrive and once more when the sender is destroyed;
  * its header comment holds the stream name, the frame count and the FourCC. Alpha is dropped.
+ * The folder is created, with its parents, where it doesn't exist.
  * Built by build.sh beside this file into bin/libndi.so.5, where LD_LIBRARY_PATH finds it.
  */
 #include <stdbool.h>
@@ -14,6 +15,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 #include <time.h>
 
 typedef struct {
@@ -75,6 +77,11 @@ void *NDIlib_send_create(const NDIlib_send_create_t *settings)
     const char *dir = getenv("TELRIRIX_NDI_FRAME_DIR");
     if (!dir || !*dir) dir = getenv("TMPDIR");
     if (!dir || !*dir) dir = "/tmp";
+    char made[4096];   /* the folder and its parents are made where missing */
+    snprintf(made, sizeof made, "%s", dir);
+    for (char *p = made + 1; *p; p++)
+        if (*p == '/') { *p = '\0'; mkdir(made, 0777); *p = '/'; }
+    mkdir(made, 0777);
     snprintf(s->path, sizeof s->path, "%s/ndi-%s.ppm", dir, safe);
     fprintf(stderr, "NDI stand-in: sender '%s' writes its frames to %s\n", s->name, s->path);
     return s;

@@ -622,7 +622,8 @@ public partial class StageCanvas : UserControl
             && (absoluteUri.Scheme.Equals(Uri.UriSchemeHttp, StringComparison.OrdinalIgnoreCase)
                 || absoluteUri.Scheme.Equals(Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)))
         {
-            await using var stream = await ImageHttpClient.GetStreamAsync(absoluteUri);
+            // Read into memory first: Bitmap needs a stream it can seek, which a response isn't.
+            await using var stream = new MemoryStream(await ImageHttpClient.GetByteArrayAsync(absoluteUri));
             var bitmap = new Bitmap(stream);
             ReplaceCachedBitmap(path, bitmap, isBaseLayer);
             return bitmap;

@@ -111,11 +111,7 @@ public class AccountTests
     public async Task An_account_past_its_grace_and_over_a_quota_is_refused_a_quote_refinement_and_a_speech_token_and_told_why()
     {
         await SignInAsync();
-        await Program.InitializeDesktopStorageAsync();
-        var window = new MainWindow();
-        window.Show();
-        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
-        await DesktopProgramHost.UntilAsync(() => DesktopProgramHost.HasAppliedSettings(vm) ? vm : null);
+        var (window, vm) = await DesktopProgramHost.OpenWindowAsync();
         // The plan's 40 quote refinements a month, gone over.
         await new UsageService(DesktopProgramHost.Cloud.Database).TrackUsageAsync(Auth.UserId!, UsageType.QuoteRefinement, 41);
         var refusals = new List<string>();
@@ -151,15 +147,16 @@ public class AccountTests
             new DesktopAuthRequestDto { Email = email, Password = "Right-pass1", DeviceId = "first-desktop" });
         var firstTokens = await firstSignIn.Content.ReadFromJsonAsync<DesktopTokenResponseDto>();
         first.DefaultRequestHeaders.Authorization = new("Bearer", firstTokens!.AccessToken);
-        await Program.InitializeDesktopStorageAsync();
-        var window = new MainWindow();
-        window.Show();
-        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+        var (window, vm) = await DesktopProgramHost.OpenWindowAsync();
 
         // The unpaid plan's one seat is taken: this desktop signs in without one.
         Assert.True((await Auth.LoginAsync(email, "Right-pass1")).Success);
         await vm.ReconnectNowCommand.ExecuteAsync(null);
         Assert.True(vm.IsAuthGateVisible && vm.IsAuthDeviceLimitActionVisible && !Guard.IsCloudAllowed);
+        // Its token serves the device routes, and no other such as speech/token.
+        using var seatless = new HttpClient { BaseAddress = first.BaseAddress };
+        seatless.DefaultRequestHeaders.Authorization = new("Bearer", await Auth.GetAccessTokenAsync());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await seatless.GetAsync("speech/token")).StatusCode);
 
         await vm.OpenDeviceManagementCommand.ExecuteAsync(null);
         var firstDevice = await DesktopProgramHost.UntilAsync(() => vm.AuthDevices.FirstOrDefault());

@@ -80,20 +80,24 @@ public static class DesktopProgramHost
     public static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenWindowForNewAccountAsync()
     {
         var auth = Services.GetRequiredService<IDesktopAuthService>();
-        await Program.InitializeDesktopStorageAsync();
         var email = $"new-{Guid.NewGuid():N}@example.com";
         Assert.True((await auth.RegisterAsync(new DesktopRegisterRequestDto { Email = email, Password = "New-account-1" })).Success);
         Assert.True((await auth.LoginAsync(email, "New-account-1")).Success);
         return await OpenWindowAsync();
     }
 
-    /// <summary>Opens a main window and waits until its start-up has applied the user's settings.</summary>
+    /// <summary>
+    /// Opens a main window and waits until its start-up has applied the user's settings or, signed
+    /// out, stopped at the sign-in gate.
+    /// </summary>
     public static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenWindowAsync()
     {
+        var signedIn = Services.GetRequiredService<IDesktopAuthService>().IsAuthenticated;
+        await Program.InitializeDesktopStorageAsync();
         var window = new MainWindow();
         window.Show();
         var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
-        await UntilAsync(() => HasAppliedSettings(vm) ? vm : null);
+        await UntilAsync(() => (signedIn ? HasAppliedSettings(vm) : !vm.IsBootstrapping) ? vm : null);
         return (window, vm);
     }
 

@@ -18,7 +18,7 @@ public class LyricsTests
     public async Task Pasted_lyrics_formatted_on_the_desktop_and_saved_are_in_the_library_after_a_restart() => await SignedInAsync(async userId =>
     {
         var title = "Morning Has Broken " + Guid.NewGuid().ToString("N")[..6];
-        var (window, vm) = await OpenMainWindowAsync(signedIn: true);
+        var (window, vm) = await OpenWindowAsync();
         vm.OpenLyricsModalCommand.Execute(null);
         vm.SetLyricsModalModeCommand.Execute("paste");
         vm.LyricsPasteTitle = title;
@@ -29,7 +29,7 @@ public class LyricsTests
         DesktopProgramHost.Close(window);
 
         // A new window has services of its own; the local store is read afresh too.
-        var (again, restarted) = await OpenMainWindowAsync(signedIn: true);
+        var (again, restarted) = await OpenWindowAsync();
         await restarted.LoadLyricsLibraryCommand.ExecuteAsync(null);
         var song = Assert.Single(restarted.LyricsLibrarySongs, s => s.Title == title);
         Assert.Equal(["Verse 1", "Chorus"], song.Sections.Select(s => s.Label));
@@ -43,7 +43,7 @@ public class LyricsTests
     [AvaloniaFact]
     public async Task A_song_found_by_its_title_through_the_cloud_comes_back_in_sections() => await SignedInAsync(async _ =>
     {
-        var (window, vm) = await OpenMainWindowAsync(signedIn: true);
+        var (window, vm) = await OpenWindowAsync();
         vm.OpenLyricsModalCommand.Execute(null);
         vm.LyricsQuery = "it is well with my soul";
         await vm.SearchLyricsForPreviewCommand.ExecuteAsync(null);
@@ -58,7 +58,7 @@ public class LyricsTests
     [AvaloniaFact]
     public async Task Staging_a_line_and_then_its_section_puts_them_on_the_stage()
     {
-        var (window, vm) = await OpenMainWindowAsync();
+        var (window, vm) = await OpenWindowAsync();
         var stage = new StageWindow();
         stage.Show();
         var stageVm = Assert.IsType<StageViewModel>(stage.DataContext);
@@ -103,22 +103,5 @@ public class LyricsTests
         {
             await services.GetRequiredService<IAuthGuardService>().ForceLogoutAsync();
         }
-    }
-
-    /// <summary>
-    /// Opens the main window; signed in, it waits until the window's startup has checked the
-    /// sign-in (the auth guard's check, which holds its lock across awaits on this thread, must not
-    /// be left running when the test ends).
-    /// </summary>
-    private static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenMainWindowAsync(bool signedIn = false)
-    {
-        _ = DesktopProgramHost.Services;
-        await Program.InitializeDesktopStorageAsync();
-        var window = new MainWindow();
-        window.Show();
-        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
-        if (signedIn)
-            await UntilAsync(() => vm.IsCloudActionsEnabled ? vm : null);
-        return (window, vm);
     }
 }

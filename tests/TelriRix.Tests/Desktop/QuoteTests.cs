@@ -58,9 +58,9 @@ public class QuoteTests
             Assert.Equal("Grace is enough for today and", draft.Quote.Title);
             Assert.Equal("Grace is enough for today and for every day after it.", draft.Quote.Text);
             Assert.True(vm.IsQuotesTabActive);
-            // Counted once in the plan's quote refinements.
-            await DesktopProgramHost.Cloud.BackdateEntitlementAsync(auth.UserId!, endGrace: false);
-            Assert.Equal(1, (await services.GetRequiredService<ICloudApiClient>().GetEntitlementsAsync())?.Used.QuoteRefinements);
+            // Counted once on the usage dashboard, which adds up every usage type of quotes.
+            await vm.OpenResourceUsageCommand.ExecuteAsync(null);
+            Assert.Equal(1, vm.UsageModal.Metrics.Single(m => m.Key == UsageMetricContract.Quotes).Value);
         }
         finally
         {

@@ -98,7 +98,6 @@ public class ScriptureTests
     private static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenSignedInWindowAsync()
     {
         var services = DesktopProgramHost.Services;
-        await Program.InitializeDesktopStorageAsync();
         await SignInGate.WaitAsync();
         try
         {
@@ -118,10 +117,8 @@ public class ScriptureTests
             SignInGate.Release();
         }
 
-        var window = new MainWindow();
-        window.Show();
-        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
-        await UntilAsync(() => vm.ChapterVerses.Count > 0 && vm.IsCloudActionsEnabled && DesktopProgramHost.HasAppliedSettings(vm) ? vm : null);
+        var (window, vm) = await DesktopProgramHost.OpenWindowAsync();
+        await UntilAsync(() => vm.ChapterVerses.Count > 0 && vm.IsCloudActionsEnabled ? vm : null);
         return (window, vm);
     }
 

@@ -186,23 +186,10 @@ public class SessionTests
         await CloseAndSignOutAsync(window);
     }
 
-    /// <summary>
-    /// Registers a new account on the test's cloud stand-in, signs in through the desktop's auth
-    /// service and opens the main window once its first session has started.
-    /// </summary>
+    /// <summary>Opens the main window as a new account once its first session has started.</summary>
     private static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenWindowAsNewAccountAsync()
     {
-        var services = DesktopProgramHost.Services;
-        await Program.InitializeDesktopStorageAsync();
-        var auth = services.GetRequiredService<IDesktopAuthService>();
-        var email = $"sessions-{Guid.NewGuid():N}@example.com";
-        Assert.True((await auth.RegisterAsync(new DesktopRegisterRequestDto { Email = email, Password = "Session-pass-1" })).Success);
-        Assert.True((await auth.LoginAsync(email, "Session-pass-1")).Success);
-        await services.GetRequiredService<IAuthGuardService>().ValidateNowAsync();
-
-        var window = new MainWindow();
-        window.Show();
-        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+        var (window, vm) = await DesktopProgramHost.OpenWindowForNewAccountAsync();
         await UntilAsync(() => vm.ActiveSessionId is not null && vm.IsCloudActionsEnabled ? vm : null);
         return (window, vm);
     }

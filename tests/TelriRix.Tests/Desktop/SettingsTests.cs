@@ -22,7 +22,7 @@ public class SettingsTests
         await SignInNewAccountAsync();
         try
         {
-            var (window, vm) = await OpenMainWindowAsync();
+            var (window, vm) = await OpenWindowAsync();
             vm.Settings.AutoSendToStage = true;
             vm.Settings.QuoteDefaultTitle = "Sunday service";
             vm.Settings.EmptyStageBackgroundMode = "Color";
@@ -34,7 +34,7 @@ public class SettingsTests
             Assert.Equal("#123456", vm.CurrentStageCanvasState.BaseBackgroundPrimaryHex);
             DesktopProgramHost.Close(window);
 
-            var (next, nextVm) = await OpenMainWindowAsync();
+            var (next, nextVm) = await OpenWindowAsync();
             Assert.True(nextVm.AutoSendToStage);
             Assert.Equal("Sunday service", nextVm.Settings.QuoteDefaultTitle);
             Assert.Equal("Color", nextVm.Settings.EmptyStageBackgroundMode);
@@ -53,7 +53,7 @@ public class SettingsTests
         await SignInNewAccountAsync();
         try
         {
-            var (window, vm) = await OpenMainWindowAsync();
+            var (window, vm) = await OpenWindowAsync();
             var settings = vm.Settings;
             await vm.OpenThemeEditorCommand.ExecuteAsync(null);
             Assert.True(settings.IsThemeEditorOpen);
@@ -145,16 +145,5 @@ public class SettingsTests
         await guard.ValidateNowAsync();
         Assert.True(guard.IsCloudAllowed);
         return auth.UserId!;
-    }
-
-    /// <summary>Opens the main window and waits until its start-up has loaded and applied the settings.</summary>
-    private static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenMainWindowAsync()
-    {
-        await Program.InitializeDesktopStorageAsync();
-        var window = new MainWindow();
-        window.Show();
-        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
-        await UntilAsync(() => DesktopProgramHost.HasAppliedSettings(vm) ? vm : null);
-        return (window, vm);
     }
 }

@@ -25,15 +25,12 @@ public class StageTests
     private static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenMainWindowAsync()
     {
         var services = DesktopProgramHost.Services;
-        await Program.InitializeDesktopStorageAsync();
         // Signed out, the stage window still reads the empty-stage background of the last user the
         // auth guard validated, which a main window stopped at the sign-in gate doesn't: these
         // tests run with no user, as on a fresh install, whichever tests signed in before them.
         await services.GetRequiredService<IAuthGuardService>().ForceLogoutAsync();
         File.Delete(Path.Combine(DesktopProgramHost.Home, ".telririx", "auth-guard-state.json"));
-        var window = new MainWindow();
-        window.Show();
-        return (window, Assert.IsType<LiveCastViewModel>(window.DataContext));
+        return await DesktopProgramHost.OpenWindowAsync();
     }
 
     [AvaloniaFact]

@@ -67,31 +67,40 @@ public class ScriptureSearchTests : IDisposable
     }
 
     [Fact]
-    public async Task An_idea_finds_its_verse_by_meaning_on_the_embedding_model()
+    public Task An_idea_finds_its_verse_by_meaning_on_the_embedding_model() => InOwnHomeAsync(async home =>
     {
-        // A home of its own with the model where the start command puts it, and a Bible of a few
-        // verses taken from the shipped one, so the index is built in moments.
-        var home = Directory.CreateTempSubdirectory("telririx-idea-").FullName;
+        // The model where the start command puts it, and a Bible of a few verses taken from the
+        // shipped one, so the index is built in moments; a copy of Matthew 5:9 a verse on scores
+        // the same as it.
         WriteEmbeddingModel(Path.Combine(home, ".telririx", "models"));
-
         var bible = Path.Combine(home, "bible.db");
         using (var db = new SqliteConnection($"Data Source={bible}"))
-            db.Execute("ATTACH @Shipped AS shipped; CREATE TABLE Versions AS SELECT * FROM shipped.Versions; CREATE TABLE Verses AS SELECT * FROM shipped.Verses WHERE reference IN @References",
-                new { Shipped = Path.Combine(AppContext.BaseDirectory, "Data", "bible.db"), References = new[] { "Genesis 1:1", "Psalms 23:1", "Proverbs 3:5", "Matthew 5:9", "John 3:16" } });
+            db.Execute("ATTACH @Shipped AS shipped; CREATE TABLE Versions AS SELECT * FROM shipped.Versions; CREATE TABLE Verses AS SELECT * FROM shipped.Verses WHERE reference IN @References UNION ALL SELECT version_id, book_id, chapter, verse + 1, reference, text FROM shipped.Verses WHERE reference = @Twice",
+                new { Shipped = Path.Combine(AppContext.BaseDirectory, "Data", "bible.db"), References = new[] { "Genesis 1:1", "Psalms 23:1", "Proverbs 3:5", "Matthew 5:9", "John 3:16" }, Twice = "Matthew 5:9" });
 
+        using var host = new InfrastructureHost(bible);
+        var search = host.Get<IVerseEmbeddingService>();
+        await search.InitializeAsync();
+        // Waits for the index that InitializeAsync builds in the background.
+        await host.Get<HnswVerseSearchService>().InitializeAsync();
+
+        var matches = await search.SearchAsync("Happy are those who end quarrels and reconcile enemies", 3, 0.3f);
+
+        Assert.Equal("Matthew 5:9", matches[0].Verse.Reference);
+    });
+
+    /// <summary>
+    /// Runs the body with a home folder of its own, where the models folder is looked for, deleted
+    /// after.
+    /// </summary>
+    private static async Task InOwnHomeAsync(Func<string, Task> body)
+    {
+        var home = Directory.CreateTempSubdirectory("telririx-home-").FullName;
         var previousHome = Environment.GetEnvironmentVariable("HOME");
         Environment.SetEnvironmentVariable("HOME", home);
         try
         {
-            using var host = new InfrastructureHost(bible);
-            var search = host.Get<IVerseEmbeddingService>();
-            await search.InitializeAsync();
-            // Waits for the index that InitializeAsync builds in the background.
-            await host.Get<HnswVerseSearchService>().InitializeAsync();
-
-            var matches = await search.SearchAsync("Happy are those who end quarrels and reconcile enemies", 3, 0.3f);
-
-            Assert.Equal("Matthew 5:9", matches[0].Verse.Reference);
+            await body(home);
         }
         finally
         {
@@ -119,14 +128,12 @@ public class ScriptureSearchTests : IDisposable
     }
 
     [Fact]
-    public async Task The_embedding_service_refuses_without_a_model()
+    public Task The_embedding_service_refuses_without_a_model() => InOwnHomeAsync(async home =>
     {
+        // An empty models folder where the start command puts the model.
+        Directory.CreateDirectory(Path.Combine(home, ".telririx", "models"));
         var embedding = new OnnxEmbeddingService(Microsoft.Extensions.Logging.Abstractions.NullLogger<OnnxEmbeddingService>.Instance);
-        // Passes over a machine where the start command has put the model into a folder it reads.
-        if (new[] { AppContext.BaseDirectory, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".telririx") }
-            .Any(folder => File.Exists(Path.Combine(folder, "models", OnnxEmbeddingService.ModelFileName))))
-            return;
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => embedding.EmbedAsync("grace"));
-    }
+    });
 }
