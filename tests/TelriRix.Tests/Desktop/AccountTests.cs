@@ -111,11 +111,7 @@ public class AccountTests
     public async Task An_account_past_its_grace_and_over_a_quota_is_refused_a_quote_refinement_and_a_speech_token_and_told_why()
     {
         await SignInAsync();
-        await Program.InitializeDesktopStorageAsync();
-        var window = new MainWindow();
-        window.Show();
-        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
-        await DesktopProgramHost.UntilAsync(() => DesktopProgramHost.HasAppliedSettings(vm) ? vm : null);
+        var (window, vm) = await DesktopProgramHost.OpenWindowAsync();
         // Past its grace, an account is refused only over its plan's free limits: here its 40 quote
         // refinements a month.
         await new UsageService(DesktopProgramHost.Cloud.Database).TrackUsageAsync(Auth.UserId!, UsageType.QuoteRefinement, 41);
@@ -167,6 +163,10 @@ public class AccountTests
         var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
         await DesktopProgramHost.UntilAsync(() => vm.IsAuthDeviceLimitActionVisible ? vm : null);
         Assert.True(vm.IsAuthGateVisible && !Guard.IsCloudAllowed);
+        // Its token serves the device routes, and no other such as speech/token.
+        using var seatless = new HttpClient { BaseAddress = first.BaseAddress };
+        seatless.DefaultRequestHeaders.Authorization = new("Bearer", await Auth.GetAccessTokenAsync());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await seatless.GetAsync("speech/token")).StatusCode);
 
         await vm.OpenDeviceManagementCommand.ExecuteAsync(null);
         var firstDevice = await DesktopProgramHost.UntilAsync(() => vm.AuthDevices.FirstOrDefault());
