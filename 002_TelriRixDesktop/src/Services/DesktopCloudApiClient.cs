@@ -56,6 +56,8 @@ public sealed class DesktopCloudApiClient : ICloudApiClient
         _logger = logger;
         var baseUrl = options.Value.BaseUrl?.TrimEnd('/') ?? "http://localhost:5000";
         _http.BaseAddress = new Uri(baseUrl + "/");
+        // Cached settings are the account's that was signed in when they were read or saved.
+        _auth.AuthStateChanged += () => { lock (_settingsLock) _settingsCache = null; };
     }
 
     public event Action<EntitlementStatusDto>? EntitlementRefused;
