@@ -88,10 +88,7 @@ public class AccountTests
     public async Task An_account_in_its_billing_grace_gets_past_the_gate_and_sees_its_plan_and_devices()
     {
         await Auth.LogoutAsync();
-        await Program.InitializeDesktopStorageAsync();
-        var window = new MainWindow();
-        window.Show();
-        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+        var (window, vm) = await DesktopProgramHost.OpenWindowAsync();
         await DesktopProgramHost.UntilAsync(() => vm.IsAuthGateVisible ? vm : null);
 
         var email = await RegisterAsync("Right-pass1");

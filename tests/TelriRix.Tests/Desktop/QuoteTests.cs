@@ -33,23 +33,10 @@ public class QuoteTests
     [AvaloniaFact]
     public async Task Signed_in_a_transcript_sentence_becomes_a_titled_quote_draft_from_the_cloud()
     {
-        var services = DesktopProgramHost.Services;
-        await Program.InitializeDesktopStorageAsync();
-        var auth = services.GetRequiredService<IDesktopAuthService>();
-        var guard = services.GetRequiredService<IAuthGuardService>();
-        var email = $"quotes-{Guid.NewGuid():N}@example.com";
-        Assert.True((await auth.RegisterAsync(new DesktopRegisterRequestDto { Email = email, Password = "Quote-pass-1" })).Success);
-        Assert.True((await auth.LoginAsync(email, "Quote-pass-1")).Success);
-        await guard.ValidateNowAsync();
-        var window = new MainWindow();
+        var guard = DesktopProgramHost.Services.GetRequiredService<IAuthGuardService>();
+        var (window, vm) = await DesktopProgramHost.OpenWindowForNewAccountAsync();
         try
         {
-            window.Show();
-            var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
-            // The window's start-up checks the sign-in again (briefly "validating") before it
-            // loads the settings.
-            for (var i = 0; i < 400 && !DesktopProgramHost.HasAppliedSettings(vm); i++)
-                await Task.Delay(50);
             Assert.True(vm.CanUseQuoteRefinement);
 
             await vm.CreateQuoteFromTextCommand.ExecuteAsync(Sentence);
