@@ -1,8 +1,10 @@
+using System.Collections.Specialized;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Themes.Fluent;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using TelriRix.Application.Scripture;
 using TelriRix.Desktop.ViewModels;
@@ -13,12 +15,20 @@ namespace TelriRix.Desktop.Controls;
 public partial class BibleBrowserPanel : UserControl
 {
     /// <summary>
-    /// Code-behind only loads the markup; behavior comes from bindings to the DataContext view
-    /// model.
+    /// Code-behind loads the markup and opens a new search's results at their first (the view model
+    /// clears the list before it adds them); other behavior comes from bindings to the DataContext
+    /// view model.
     /// </summary>
     public BibleBrowserPanel()
     {
         InitializeComponent();
+
+        var results = this.FindControl<ItemsControl>("SearchResultsList")!;
+        results.ItemsView.CollectionChanged += (_, e) =>
+        {
+            if (e.Action == NotifyCollectionChangedAction.Reset)
+                results.GetVisualDescendants().OfType<ScrollViewer>().FirstOrDefault()?.ScrollToHome();
+        };
     }
 
     /// <summary>

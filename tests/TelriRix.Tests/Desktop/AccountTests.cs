@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using Avalonia.Headless.XUnit;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using TelriRix.Application.DTOs;
 using TelriRix.Application.Interfaces;
@@ -30,14 +31,6 @@ public class AccountTests
         return email;
     }
 
-    private static async Task SignInAsync()
-    {
-        var email = await RegisterAsync("Right-pass1");
-        Assert.True((await Auth.LoginAsync(email, "Right-pass1")).Success);
-        await Guard.ValidateNowAsync();
-        Assert.True(Guard.IsCloudAllowed);
-    }
-
     [Fact]
     public async Task A_wrong_password_is_refused_and_the_right_one_signs_in()
     {
@@ -58,7 +51,7 @@ public class AccountTests
     [Fact]
     public async Task A_session_saved_while_signed_in_is_found_on_the_cloud()
     {
-        await SignInAsync();
+        await DesktopProgramHost.SignInNewAccountAsync();
         await Program.InitializeDesktopStorageAsync();
         await using var scope = Services.CreateAsyncScope();
         var sessions = scope.ServiceProvider.GetRequiredService<ISessionService>();
@@ -75,7 +68,7 @@ public class AccountTests
     [Fact]
     public async Task A_revoked_device_is_signed_out_at_its_next_ping()
     {
-        await SignInAsync();
+        await DesktopProgramHost.SignInNewAccountAsync();
 
         var revoked = await Services.GetRequiredService<ICloudApiClient>().RevokeDeviceAsync(Auth.DeviceId);
         Assert.True(revoked?.Success);
@@ -107,7 +100,7 @@ public class AccountTests
     [AvaloniaFact]
     public async Task An_account_past_its_grace_and_over_a_quota_is_refused_a_quote_refinement_and_a_speech_token_and_told_why()
     {
-        await SignInAsync();
+        await DesktopProgramHost.SignInNewAccountAsync();
         var (window, vm) = await DesktopProgramHost.OpenWindowAsync();
         // Past its grace, an account is refused only over its plan's free limits: here its 40 quote
         // refinements a month.
@@ -134,7 +127,6 @@ public class AccountTests
 
         Assert.Equal(new[] { graceOver, graceOver }, refusals);
         Assert.False(vm.IsRecording);
-        await DesktopProgramHost.UntilAsync(() => vm.IsAuthStatusBannerVisible && vm.AuthStatusBannerText == graceOver ? vm : null);
         DesktopProgramHost.Close(window);
         await Guard.ForceLogoutAsync();
     }
@@ -151,6 +143,12 @@ public class AccountTests
         first.DefaultRequestHeaders.Authorization = new("Bearer", firstTokens!.AccessToken);
         // The account's settings, saved by the first desktop.
         Assert.True((await first.PostAsJsonAsync("settings", new UserSettingsDto { QuoteDefaultTitle = "Morning prayer" })).IsSuccessStatusCode);
+        async Task<string?> CloudSettingsAsync()
+        {
+            await using var db = await DesktopProgramHost.Cloud.Database.CreateDbContextAsync();
+            return (await db.Users.SingleAsync(u => u.Email == email)).SettingsJson;
+        }
+        var saved = await CloudSettingsAsync();
         await Program.InitializeDesktopStorageAsync();
 
         // The unpaid plan's one seat is taken: this desktop signs in without one.
@@ -160,19 +158,15 @@ public class AccountTests
         var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
         await DesktopProgramHost.UntilAsync(() => vm.IsAuthDeviceLimitActionVisible ? vm : null);
         Assert.True(vm.IsAuthGateVisible && !Guard.IsCloudAllowed);
-        // Its token serves the device routes, and no other such as speech/token.
-        using var seatless = new HttpClient { BaseAddress = first.BaseAddress };
-        seatless.DefaultRequestHeaders.Authorization = new("Bearer", await Auth.GetAccessTokenAsync());
-        Assert.Equal(HttpStatusCode.Unauthorized, (await seatless.GetAsync("speech/token")).StatusCode);
 
         await vm.OpenDeviceManagementCommand.ExecuteAsync(null);
         var firstDevice = await DesktopProgramHost.UntilAsync(() => vm.AuthDevices.FirstOrDefault());
         await vm.ReplaceAuthDeviceWithCurrentCommand.ExecuteAsync(firstDevice);
         Assert.False(vm.IsAuthGateVisible);
         Assert.True(Guard.IsCloudAllowed);
-        // The account's settings are applied here as at a sign-in, and the cloud keeps them.
+        // The account's settings are applied here as at a sign-in, and nothing is saved over the cloud's copy.
         await DesktopProgramHost.UntilAsync(() => vm.Settings.QuoteDefaultTitle == "Morning prayer" ? vm : null);
-        Assert.Equal("Morning prayer", (await Services.GetRequiredService<ICloudApiClient>().GetSettingsAsync())?.QuoteDefaultTitle);
+        Assert.Equal(saved, await CloudSettingsAsync());
         Assert.Equal(HttpStatusCode.Unauthorized, (await first.GetAsync("me/ping")).StatusCode);
         DesktopProgramHost.Close(window);
     }

@@ -74,15 +74,28 @@ public static class DesktopProgramHost
             or "Checking local resources...";
 
     /// <summary>
-    /// Registers a new account on the cloud stand-in, signs the desktop in with it and opens a main
-    /// window for it.
+    /// Registers a new account on the cloud stand-in and signs the desktop in with it, which the
+    /// auth guard then lets use the cloud; returns its user id.
     /// </summary>
-    public static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenWindowForNewAccountAsync()
+    public static async Task<string> SignInNewAccountAsync()
     {
         var auth = Services.GetRequiredService<IDesktopAuthService>();
         var email = $"new-{Guid.NewGuid():N}@example.com";
         Assert.True((await auth.RegisterAsync(new DesktopRegisterRequestDto { Email = email, Password = "New-account-1" })).Success);
         Assert.True((await auth.LoginAsync(email, "New-account-1")).Success);
+        var guard = Services.GetRequiredService<IAuthGuardService>();
+        await guard.ValidateNowAsync();
+        Assert.True(guard.IsCloudAllowed);
+        return auth.UserId!;
+    }
+
+    /// <summary>
+    /// Registers a new account on the cloud stand-in, signs the desktop in with it and opens a main
+    /// window for it.
+    /// </summary>
+    public static async Task<(MainWindow Window, LiveCastViewModel Vm)> OpenWindowForNewAccountAsync()
+    {
+        await SignInNewAccountAsync();
         return await OpenWindowAsync();
     }
 

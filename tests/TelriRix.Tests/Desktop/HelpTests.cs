@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Avalonia.Headless;
@@ -67,17 +66,8 @@ public class HelpTests
     [AvaloniaFact]
     public async Task A_digit_typed_twice_jumps_to_that_verse_of_the_chapter()
     {
-        _ = DesktopProgramHost.Services;
-        await Program.InitializeDesktopStorageAsync();
-        var window = new MainWindow();
-        window.Show();
-        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
-        var clock = Stopwatch.StartNew();
-        while (vm.ChapterVerses.Count < 11 && clock.ElapsedMilliseconds < 20000)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
+        var (window, vm) = await DesktopProgramHost.OpenWindowAsync();
+        await DesktopProgramHost.UntilAsync(() => vm.ChapterVerses.Count >= 11 ? vm : null);
 
         window.KeyPressQwerty(PhysicalKey.Digit1, RawInputModifiers.None);
         window.KeyPressQwerty(PhysicalKey.Digit1, RawInputModifiers.None);

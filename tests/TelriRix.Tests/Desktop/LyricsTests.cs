@@ -88,20 +88,14 @@ public class LyricsTests
     /// <summary>Registers a fresh account, signs in through the desktop's auth service, runs the body and signs out.</summary>
     private static async Task SignedInAsync(Func<string, Task> body)
     {
-        var services = DesktopProgramHost.Services;
         await Program.InitializeDesktopStorageAsync();
-        var auth = services.GetRequiredService<IDesktopAuthService>();
-        var email = $"lyrics-{Guid.NewGuid():N}@example.com";
         try
         {
-            Assert.True((await auth.RegisterAsync(new DesktopRegisterRequestDto { Email = email, Password = "Lyrics-pass-1" })).Success);
-            Assert.True((await auth.LoginAsync(email, "Lyrics-pass-1")).Success);
-            await services.GetRequiredService<IAuthGuardService>().ValidateNowAsync();
-            await body(auth.UserId!);
+            await body(await DesktopProgramHost.SignInNewAccountAsync());
         }
         finally
         {
-            await services.GetRequiredService<IAuthGuardService>().ForceLogoutAsync();
+            await DesktopProgramHost.Services.GetRequiredService<IAuthGuardService>().ForceLogoutAsync();
         }
     }
 }

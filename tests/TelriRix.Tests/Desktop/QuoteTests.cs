@@ -48,6 +48,10 @@ public class QuoteTests
             // Counted once on the usage dashboard, which adds up every usage type of quotes.
             await vm.OpenResourceUsageCommand.ExecuteAsync(null);
             Assert.Equal(1, vm.UsageModal.Metrics.Single(m => m.Key == UsageMetricContract.Quotes).Value);
+            // And once in the plan's own count of quote refinements.
+            var auth = DesktopProgramHost.Services.GetRequiredService<IDesktopAuthService>();
+            await DesktopProgramHost.Cloud.BackdateEntitlementAsync(auth.UserId!, endGrace: false);
+            Assert.Equal(1, (await DesktopProgramHost.Services.GetRequiredService<ICloudApiClient>().GetEntitlementsAsync())?.Used.QuoteRefinements);
         }
         finally
         {
@@ -59,11 +63,7 @@ public class QuoteTests
     [AvaloniaFact]
     public async Task A_quote_draft_written_by_hand_shows_its_text_and_title_on_the_stage()
     {
-        _ = DesktopProgramHost.Services;
-        await Program.InitializeDesktopStorageAsync();
-        var window = new MainWindow();
-        window.Show();
-        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+        var (window, vm) = await DesktopProgramHost.OpenWindowAsync();
 
         vm.SwitchToQuotesTabCommand.Execute(null);
         vm.ShowAddQuoteDraftFormCommand.Execute(null);

@@ -1,6 +1,8 @@
 using System.Net.Http.Json;
 using System.Reflection;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using TelriRix.Application.Interfaces;
 using TelriRix.Desktop;
@@ -52,6 +54,27 @@ public class ScriptureTests
 
         Assert.Equal("John 3:16", found[0].Verse.Reference);
         Assert.StartsWith("For God so loved the world", found[0].Verse.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task A_new_list_of_search_results_opens_at_its_first_result()
+    {
+        var (window, vm) = await OpenSignedInWindowAsync();
+        // The view model's own search service, whose matches it puts in the list.
+        var search = (ISearchService)typeof(LiveCastViewModel)
+            .GetField("_searchService", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(vm)!;
+        var results = window.GetVisualDescendants().OfType<ItemsControl>().Single(c => c.Name == "SearchResultsList");
+        await search.SearchAsync("love one another", vm.SelectedVersionId);
+        var scroller = await UntilAsync(() => results.GetVisualDescendants().OfType<ScrollViewer>()
+            .FirstOrDefault(s => s.Extent.Height > s.Viewport.Height));
+        scroller.ScrollToEnd();
+        await UntilAsync(() => scroller.Offset.Y > 0 ? scroller : null);
+
+        await search.SearchAsync("the lost sheep", vm.SelectedVersionId);
+
+        await UntilAsync(() => vm.SearchResults.FirstOrDefault(m => m.Verse.Text.Contains("sheep")));
+        Assert.Equal(0, scroller.Offset.Y);
+        DesktopProgramHost.Close(window);
     }
 
     [AvaloniaFact]

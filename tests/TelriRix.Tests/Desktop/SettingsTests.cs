@@ -19,7 +19,7 @@ public class SettingsTests
     [AvaloniaFact]
     public async Task A_settings_change_is_saved_applied_and_found_again_by_the_next_window()
     {
-        await SignInNewAccountAsync();
+        await DesktopProgramHost.SignInNewAccountAsync();
         try
         {
             var (window, vm) = await OpenWindowAsync();
@@ -50,7 +50,7 @@ public class SettingsTests
     [AvaloniaFact]
     public async Task A_theme_duplicated_in_the_editor_edited_and_assigned_to_verses_styles_the_stage()
     {
-        await SignInNewAccountAsync();
+        await DesktopProgramHost.SignInNewAccountAsync();
         try
         {
             var (window, vm) = await OpenWindowAsync();
@@ -88,7 +88,7 @@ public class SettingsTests
     [Fact]
     public async Task An_export_imported_by_an_account_with_an_empty_library_brings_back_its_themes_and_songs()
     {
-        var owner = await SignInNewAccountAsync();
+        var owner = await DesktopProgramHost.SignInNewAccountAsync();
         await Program.InitializeDesktopStorageAsync();
         string package;
         try
@@ -111,7 +111,7 @@ public class SettingsTests
             await Services.GetRequiredService<IAuthGuardService>().ForceLogoutAsync();
         }
 
-        var other = await SignInNewAccountAsync();
+        var other = await DesktopProgramHost.SignInNewAccountAsync();
         try
         {
             await using var scope = Services.CreateAsyncScope();
@@ -132,18 +132,5 @@ public class SettingsTests
         {
             await Services.GetRequiredService<IAuthGuardService>().ForceLogoutAsync();
         }
-    }
-
-    /// <summary>Registers a new account on the test's cloud stand-in and signs it in; returns its user id.</summary>
-    private static async Task<string> SignInNewAccountAsync()
-    {
-        var auth = Services.GetRequiredService<IDesktopAuthService>();
-        var email = $"settings-{Guid.NewGuid():N}@example.test";
-        Assert.True((await auth.RegisterAsync(new DesktopRegisterRequestDto { Email = email, Password = "Settings-pass-1" })).Success);
-        Assert.True((await auth.LoginAsync(email, "Settings-pass-1")).Success);
-        var guard = Services.GetRequiredService<IAuthGuardService>();
-        await guard.ValidateNowAsync();
-        Assert.True(guard.IsCloudAllowed);
-        return auth.UserId!;
     }
 }
