@@ -44,16 +44,13 @@ public class LiveTranscriptionTests
     [AvaloniaFact]
     public async Task Speech_from_the_microphone_reaches_the_live_transcript()
     {
-        var services = DesktopProgramHost.Services;
+        _ = DesktopProgramHost.Services;
         await Program.InitializeDesktopStorageAsync();
         var wav = Path.Combine(DesktopProgramHost.Home, "speech.wav");
         using (var espeak = Process.Start("espeak-ng", ["-v", "en-us+klatt2", "-s", "130", "-w", wav, "The Lord is my shepherd. I shall not want."]))
             await espeak.WaitForExitAsync();
         Environment.SetEnvironmentVariable("TELRIRIX_MIC_WAV", wav);
-        var auth = services.GetRequiredService<IDesktopAuthService>();
-        var email = $"listener-{Guid.NewGuid():N}@example.com";
-        Assert.True((await auth.RegisterAsync(new DesktopRegisterRequestDto { Email = email, Password = "Listen-1234" })).Success);
-        Assert.True((await auth.LoginAsync(email, "Listen-1234")).Success);
+        await DesktopProgramHost.SignInNewAccountAsync();
 
         var window = new MainWindow();
         window.Show();

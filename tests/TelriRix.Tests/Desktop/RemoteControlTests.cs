@@ -64,12 +64,8 @@ public class RemoteControlTests
     {
         var services = DesktopProgramHost.Services;
         await Program.InitializeDesktopStorageAsync();
-        var auth = services.GetRequiredService<IDesktopAuthService>();
         var guard = services.GetRequiredService<IAuthGuardService>();
-        var email = $"remote-{Guid.NewGuid():N}@example.com";
-        Assert.True((await auth.RegisterAsync(new DesktopRegisterRequestDto { Email = email, Password = "Remote-pass-1" })).Success);
-        Assert.True((await auth.LoginAsync(email, "Remote-pass-1")).Success);
-        await guard.ValidateNowAsync();
+        await DesktopProgramHost.SignInNewAccountAsync();
         var window = new MainWindow();
         var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
         try
