@@ -134,7 +134,7 @@ public class ApiBibleCatalogService : IBibleCatalogService
                     return fallback;
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException && ct.IsCancellationRequested))
             {
                 _logger.LogDebug(ex, "[ApiBibleCatalog] Exception loading API.Bible versions");
                 // Items parsed before the exception are returned and cached briefly, so a
