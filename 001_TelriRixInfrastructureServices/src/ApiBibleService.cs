@@ -888,8 +888,10 @@ public class ApiBibleService
     {
         var cacheKey = GetPassageCacheKey(versionId, apiBookId, chapter, anchorVerse);
         var passage = new CachedPassage(reference, text, DateTime.UtcNow);
-        _passageCache[cacheKey] = passage;
-        _passageCacheOrder.Enqueue(cacheKey);
+        if (_passageCache.TryAdd(cacheKey, passage))
+            _passageCacheOrder.Enqueue(cacheKey);
+        else
+            _passageCache[cacheKey] = passage;
         TrimPassageCacheIfNeeded();
     }
 
@@ -932,7 +934,7 @@ public class ApiBibleService
 
     private void TrimPassageCacheIfNeeded()
     {
-        // A key is enqueued on every store, so the queue can hold it more than once. Eviction
+        // A key can be enqueued again after removal, so the queue can hold it more than once. Eviction
         // follows queue order until the count is at most 1000, and a key stored again later still
         // sits at its earlier queue position.
         while (_passageCache.Count > PassageCacheLimit && _passageCacheOrder.TryDequeue(out var cacheKey))
