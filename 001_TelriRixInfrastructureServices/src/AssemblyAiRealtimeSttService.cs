@@ -26,6 +26,7 @@ public sealed class AssemblyAiRealtimeSttService : ISttService, IRealtimeAudioSi
     private readonly IAssemblyAiSpeechConfigProvider _configService;
     private readonly object _stateLock = new();
     private readonly ConcurrentQueue<byte[]> _sendQueue = new();
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
 
     private ClientWebSocket? _socket;
     private CancellationTokenSource? _cts;
@@ -64,6 +65,9 @@ public sealed class AssemblyAiRealtimeSttService : ISttService, IRealtimeAudioSi
             return;
         }
 
+        // Releases a socket and token source left by a faulted session before a new one is set.
+        await StopAsync();
+
         var config = await _configService.GetSpeechConfigAsync(cancellationToken);
         if (string.IsNullOrWhiteSpace(config.WebSocketUrl))
         {
@@ -101,7 +105,7 @@ public sealed class AssemblyAiRealtimeSttService : ISttService, IRealtimeAudioSi
 
     public async Task StopAsync()
     {
-        if (!_isActive)
+        if (!_isActive && _socket is null && _cts is null)
         {
             return;
         }
@@ -134,7 +138,15 @@ public sealed class AssemblyAiRealtimeSttService : ISttService, IRealtimeAudioSi
             if (ws is { State: WebSocketState.Open })
             {
                 var terminateMsg = Encoding.UTF8.GetBytes("{\"type\":\"Terminate\"}");
-                await ws.SendAsync(terminateMsg, WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None);
+                await _sendLock.WaitAsync(CancellationToken.None);
+                try
+                {
+                    await ws.SendAsync(terminateMsg, WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None);
+                }
+                finally
+                {
+                    _sendLock.Release();
+                }
             }
         }
         catch (Exception ex)
@@ -234,7 +246,15 @@ public sealed class AssemblyAiRealtimeSttService : ISttService, IRealtimeAudioSi
         }
 
         var payload = Encoding.UTF8.GetBytes("{\"type\":\"ForceEndpoint\"}");
-        await ws.SendAsync(payload, WebSocketMessageType.Text, endOfMessage: true, cancellationToken);
+        await _sendLock.WaitAsync(cancellationToken);
+        try
+        {
+            await ws.SendAsync(payload, WebSocketMessageType.Text, endOfMessage: true, cancellationToken);
+        }
+        finally
+        {
+            _sendLock.Release();
+        }
     }
 
     private async Task SendLoopAsync(CancellationToken ct)
@@ -262,7 +282,15 @@ public sealed class AssemblyAiRealtimeSttService : ISttService, IRealtimeAudioSi
                 Interlocked.Decrement(ref _queuedChunks);
 
                 // AssemblyAI expects raw PCM bytes as binary frames.
-                await ws.SendAsync(chunk, WebSocketMessageType.Binary, endOfMessage: true, ct);
+                await _sendLock.WaitAsync(ct);
+                try
+                {
+                    await ws.SendAsync(chunk, WebSocketMessageType.Binary, endOfMessage: true, ct);
+                }
+                finally
+                {
+                    _sendLock.Release();
+                }
             }
         }
         catch (OperationCanceledException) { }
