@@ -111,8 +111,27 @@ public class OpenRouterSermonSummaryService : ISermonSummaryService
                 response_format = new { type = "json_object" }
             };
 
-            using var response = await _httpClient.PostAsJsonAsync(ChatUrl, request, ct);
-            var content = await response.Content.ReadAsStringAsync(ct);
+            HttpResponseMessage? response = null;
+            string content;
+            try
+            {
+                response = await _httpClient.PostAsJsonAsync(ChatUrl, request, ct);
+                content = await response.Content.ReadAsStringAsync(ct);
+            }
+            catch (Exception ex) when (ex is HttpRequestException
+                || (ex is TaskCanceledException && !ct.IsCancellationRequested))
+            {
+                response?.Dispose();
+                _logger.LogWarning(
+                    ex,
+                    "[OpenRouter] Sermon summary request failed for model {Model} attempt {Attempt}/{MaxAttempts}",
+                    model,
+                    attempt,
+                    maxAttempts);
+                break;
+            }
+
+            using var responseScope = response;
 
             if (response.IsSuccessStatusCode)
             {
