@@ -27,7 +27,7 @@ internal static class ScriptureTextSanitizer
 
         foreach (var ch in stripped)
         {
-            if (ch is '\u00AD' or '\u200B' or '\u200C' or '\u200D' or '\uFEFF' || char.IsControl(ch))
+            if (ch is '\u00AD' or '\u200B' or '\u200C' or '\u200D' or '\uFEFF' || (char.IsControl(ch) && !char.IsWhiteSpace(ch)))
             {
                 continue;
             }
