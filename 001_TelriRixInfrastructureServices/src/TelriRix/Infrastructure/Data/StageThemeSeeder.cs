@@ -64,7 +64,7 @@ public static class StageThemeSeeder
         var remap = new Dictionary<Guid, Guid>();
         var desiredPresence = new HashSet<Guid>();
 
-        foreach (var existing in existingBuiltIn)
+        foreach (var existing in existingBuiltIn.OrderBy(p => desiredById.ContainsKey(p.Id) ? 0 : 1))
         {
             Guid? targetId = null;
             // Matching by id comes first. A row whose id is canonical keeps its id even if its
@@ -137,14 +137,18 @@ public static class StageThemeSeeder
             desiredPresence.Add(preset.Id);
         }
 
-        // SaveChanges has not run yet, and AsNoTracking reads stored rows only. So this list still
-        // holds rows removed above and lacks presets added above. The union below adds every
-        // canonical id so that users already pointing at one are never sent to a fallback.
+        // SaveChanges has not run yet, and AsNoTracking reads stored rows only. So this list lacks
+        // presets added above, and rows removed above are taken out using the change tracker. The
+        // union below adds every canonical id so that users already pointing at one are never
+        // sent to a fallback.
         var allPresetIds = await db.StageThemePresets
             .AsNoTracking()
             .Select(p => p.Id)
             .ToListAsync();
         var allPresetIdSet = allPresetIds.ToHashSet();
+        allPresetIdSet.ExceptWith(db.ChangeTracker.Entries<StageThemePreset>()
+            .Where(e => e.State == EntityState.Deleted)
+            .Select(e => e.Entity.Id));
         allPresetIdSet.UnionWith(desiredById.Keys);
 
         await RemapDesktopThemeAssignmentsAsync(db, remap, allPresetIdSet);
@@ -167,7 +171,7 @@ public static class StageThemeSeeder
         var remap = new Dictionary<Guid, Guid>();
         var desiredPresence = new HashSet<Guid>();
 
-        foreach (var existing in existingBuiltIn)
+        foreach (var existing in existingBuiltIn.OrderBy(p => desiredById.ContainsKey(p.Id) ? 0 : 1))
         {
             Guid? targetId = null;
             if (desiredById.ContainsKey(existing.Id))
@@ -230,6 +234,9 @@ public static class StageThemeSeeder
             .Select(p => p.Id)
             .ToListAsync();
         var allPresetIdSet = allPresetIds.ToHashSet();
+        allPresetIdSet.ExceptWith(db.ChangeTracker.Entries<StageThemePreset>()
+            .Where(e => e.State == EntityState.Deleted)
+            .Select(e => e.Entity.Id));
         allPresetIdSet.UnionWith(desiredById.Keys);
 
         await RemapWebThemeAssignmentsAsync(db, remap, allPresetIdSet);
