@@ -261,9 +261,9 @@ public sealed class WhisperSttService : ISttService, IRealtimeAudioSink, IDispos
             }
             else
             {
-                // The loop polls an empty queue every 50 ms. Cancellation during the delay throws,
-                // which StopAsync swallows.
-                await Task.Delay(50, ct);
+                // The loop polls an empty queue every 50 ms. Cancellation during the delay ends
+                // the loop, so the remaining audio below is still processed.
+                try { await Task.Delay(50, ct); } catch (OperationCanceledException) { break; }
             }
         }
 
