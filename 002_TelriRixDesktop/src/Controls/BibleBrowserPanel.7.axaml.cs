@@ -81,7 +81,7 @@ public partial class BibleBrowserPanel : UserControl
     private void OnLyricsLineDoubleTapped(object? sender, Avalonia.Input.TappedEventArgs e)
     {
         // Only respond to direct double-tap on the button, not bubbled events from the remove button
-        if (e.Source is not Button source) return;
+        if (sender is not Button source) return;
         // Check if the source button is the remove button
         if (source.Name == "RemoveBibleButton") return;
         var original = e.Source as Control;
@@ -111,8 +111,8 @@ public partial class BibleBrowserPanel : UserControl
         if (!int.TryParse(parts[0], out var ch)) return;
         var verseParts = parts[1].Split('-');
         if (!int.TryParse(verseParts[0], out var vs)) return;
-        // Without an end verse, vt is a letter counted from verse 1, so verse 2 gives "b".
-        var vt = verseParts.Length > 1 ? verseParts[1] : ((char)('a' + vs - 1)).ToString();
+        // Without an end verse, vt is the start verse itself, so "3:2" gives vt "2".
+        var vt = verseParts.Length > 1 ? verseParts[1] : vs.ToString();
         await vm.ShowPassageOnStageAsync(btn.DisplayLabel, btn.BookAbbreviation, ch, vs, vt);
     }
 }
