@@ -76,7 +76,7 @@ public partial class OutputPanel : UserControl
         if (!double.IsFinite(targetHeight)) return;
 
         // Avoid tiny hair-thin oscillations caused by layout feedback loops.
-        if (Math.Abs(PreviewViewport.Height - targetHeight) > 0.5)
+        if (double.IsNaN(PreviewViewport.Height) || Math.Abs(PreviewViewport.Height - targetHeight) > 0.5)
             PreviewViewport.Height = targetHeight;
     }
 
