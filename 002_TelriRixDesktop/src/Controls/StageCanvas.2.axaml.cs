@@ -463,6 +463,11 @@ public partial class StageCanvas : UserControl
             // The line height is recomputed from the font size that was actually applied, because
             // the size may be unchanged when the difference was within 0.1.
             PART_MainText.LineHeight = GetMainTextLineHeight(PART_MainText.FontSize, lineSpacingFactor, HasInlineVerseNumber(state));
+            // The inline verse number follows the applied main size at the same 30% ratio.
+            if (PART_MainText.Inlines is { Count: > 0 } inlines && inlines[0] is Run verseRun)
+            {
+                verseRun.FontSize = Math.Max(PART_MainText.FontSize * 0.30, 6);
+            }
             _lastMainTextFitSignature = fitSignature;
         }
         finally
