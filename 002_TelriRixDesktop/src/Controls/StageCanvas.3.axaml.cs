@@ -201,6 +201,8 @@ public partial class StageCanvas : UserControl
 
         if (mainVisible && contentChanged && !string.Equals(state.MainTextStripInAnimation, "none", StringComparison.OrdinalIgnoreCase))
         {
+                _mainStripLoopTimer?.Stop();
+                CancelAnimation(ref _mainStripLoopDelayCts);
                 StartStripInAnimation(
                     PART_MainContainer,
                     state.MainTextStripInAnimation,
@@ -237,6 +239,8 @@ public partial class StageCanvas : UserControl
 
         if (referenceVisible && contentChanged && !string.Equals(state.ReferenceStripInAnimation, "none", StringComparison.OrdinalIgnoreCase))
         {
+                _referenceStripLoopTimer?.Stop();
+                CancelAnimation(ref _referenceStripLoopDelayCts);
                 StartStripInAnimation(
                     referenceContainer!,
                     state.ReferenceStripInAnimation,
@@ -728,12 +732,12 @@ public partial class StageCanvas : UserControl
             {
                 var tr = container.RenderTransform as TranslateTransform ?? new TranslateTransform();
                 container.RenderTransform = tr;
-                tr.X = Math.Sin(phase) * ScaleByIntensity(TrailCurrentFontFloor, intensityScale);
+                tr.X = Math.Sin(phase) * ScaleByIntensity(TrailCurrentFontFloor, intensityScale * 100);
 
                 // 摆荡时只轻微提亮亮灭段，避免过亮影响阅读
                 var peak = Math.Pow(Math.Max(0, Math.Sin(phase * 1.15)), 8d);
                 const double peakOpacityDelta = 0.08;
-                var peakOpacity = ScaleByIntensity(peakOpacityDelta, intensityScale);
+                var peakOpacity = ScaleByIntensity(peakOpacityDelta, intensityScale * 100);
                 container.Opacity = Math.Clamp(0.92 + (peak * peakOpacity), 0.15, 1);
                 break;
             }
