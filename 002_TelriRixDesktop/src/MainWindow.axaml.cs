@@ -101,7 +101,7 @@ public partial class MainWindow : Window
             ? rightPlacementX
             : leftPlacementX >= OnboardingCardPadding
                 ? leftPlacementX
-                : Math.Clamp((Bounds.Width - cardWidth) * 0.5, OnboardingCardPadding, Bounds.Width - cardWidth - OnboardingCardPadding);
+                : Math.Clamp((Bounds.Width - cardWidth) * 0.5, OnboardingCardPadding, Math.Max(OnboardingCardPadding, Bounds.Width - cardWidth - OnboardingCardPadding));
 
         var cardY = Math.Clamp(
             effectiveHighlightRect.Top,
