@@ -123,8 +123,19 @@ public sealed class AuthGuardService : IAuthGuardService, IDisposable
         await _lock.WaitAsync(ct);
         try
         {
-            // Validating is published before any check, so listeners briefly see "transient" on
-            // every periodic tick.
+            if (!_auth.IsAuthenticated && CurrentState == AuthGuardState.Unauthenticated)
+            {
+                return new AuthGuardResult
+                {
+                    State = CurrentState,
+                    Reason = _reason,
+                    Message = _reason == "signed_out" ? "Signed out." : "Sign in to continue.",
+                    LastValidatedAtUtc = _snapshot.LastValidatedAtUtc
+                };
+            }
+
+            // Apart from the signed-out case, Validating is published before any check, so
+            // listeners briefly see "transient" on every periodic tick.
             SetState(AuthGuardState.Validating, "validating", "Validating session...");
 
             if (!_auth.IsAuthenticated)
@@ -170,13 +181,21 @@ public sealed class AuthGuardService : IAuthGuardService, IDisposable
     }
 
     /// <summary>
-    /// Does not take _lock, so it can run while a validation holds it, and that validation's later
-    /// SetState can overwrite the signed-out state.
+    /// Takes _lock, so it waits for any running validation, and that validation cannot later
+    /// overwrite the signed-out state.
     /// </summary>
     public async Task ForceLogoutAsync(CancellationToken ct = default)
     {
-        await _auth.LogoutAsync(ct);
-        SetState(AuthGuardState.Unauthenticated, "signed_out", "Signed out.");
+        await _lock.WaitAsync(ct);
+        try
+        {
+            await _auth.LogoutAsync(ct);
+            SetState(AuthGuardState.Unauthenticated, "signed_out", "Signed out.");
+        }
+        finally
+        {
+            _lock.Release();
+        }
     }
 
     private async Task<AuthGuardResult?> TryOnlineValidateInternalAsync(CancellationToken ct)
