@@ -79,9 +79,13 @@ public sealed class CloudBackedSessionService : ISessionService, ICloudSessionSy
             return;
         }
 
+        var existing = await _cloud.GetSessionAsync(sessionId);
+        var title = existing?.Title ?? (await _local.GetSessionAsync(sessionId, userId))?.Title;
+
         var synced = await _cloud.UpsertSessionAsync(new DesktopSessionUpsertRequestDto
         {
             SessionId = sessionId,
+            Title = title,
             Segments = segments,
             Verses = verses,
             Quotes = quotes,
