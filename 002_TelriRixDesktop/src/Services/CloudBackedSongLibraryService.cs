@@ -90,6 +90,7 @@ public sealed class CloudBackedSongLibraryService : ISongLibraryService
         // not allowed or returns null.
         if (CanUseCloud())
         {
+            await ReplayQueueAsync(userId, ct);
             var cloud = await _cloud.GetSongAsync(id, ct);
             if (cloud is not null)
                 return cloud;
