@@ -432,7 +432,7 @@ public sealed class CloudBackedStageThemeService : IStageThemeService
         }
 
         // Strip flags may be dropped on cloud round-trip: preserve local desktop settings.
-        var cloudHasMainFlag = HasNestedPropertyIgnoreCase(cloudMaterialized.SettingsJson, "mainText", "stripFullWidth");
+        var cloudHasMainFlag = HasNestedPropertyIgnoreCase(cloudRaw.SettingsJson, "mainText", "stripFullWidth");
         var localHasMainFlag = HasNestedPropertyIgnoreCase(local.SettingsJson, "mainText", "stripFullWidth");
         // The local flag is applied only when the local JSON spells out the key. Otherwise the
         // normalized value is a default, and copying it would overwrite a real cloud value.
@@ -451,7 +451,7 @@ public sealed class CloudBackedStageThemeService : IStageThemeService
             changed = true;
         }
 
-        var cloudHasReferenceFlag = HasNestedPropertyIgnoreCase(cloudMaterialized.SettingsJson, "referenceText", "stripFullWidth");
+        var cloudHasReferenceFlag = HasNestedPropertyIgnoreCase(cloudRaw.SettingsJson, "referenceText", "stripFullWidth");
         var localHasReferenceFlag = HasNestedPropertyIgnoreCase(local.SettingsJson, "referenceText", "stripFullWidth");
         if (localHasReferenceFlag &&
             (!cloudHasReferenceFlag ||
