@@ -48,14 +48,21 @@ public sealed class CloudBackedUserSettingsService : IUserSettingsService, IDisp
         // Shares one gate with every save, so a pending flush never runs alongside a save. Only
         // the flush is inside the gate. The cloud read below runs outside it and may overlap a
         // save.
+        var hasPendingLocalChanges = false;
         await _saveGate.WaitAsync(ct);
         try
         {
             await TryFlushPendingCloudSettingsAsync(ct);
+            hasPendingLocalChanges = _pendingCloudSettings is not null;
         }
         finally
         {
             _saveGate.Release();
+        }
+
+        if (hasPendingLocalChanges)
+        {
+            return localSettings;
         }
 
         var cloudSettings = await _cloud.GetSettingsAsync(ct);
@@ -101,14 +108,11 @@ public sealed class CloudBackedUserSettingsService : IUserSettingsService, IDisp
 
             // An older pending copy is flushed before the new one. If that flush fails, the new
             // payload is still tried, and a success here sets a new fingerprint. The old pending
-            // copy stays set, though, and a later flush can send it over the newer cloud state.
+            // copy is then cleared on success, or replaced by the new settings on failure.
             await TryFlushPendingCloudSettingsAsync(ct);
             var cloudPayload = await PrepareCloudSettingsAsync(settings, ct);
             var succeeded = await TrySaveCloudPayloadAsync(cloudPayload, ct);
-            if (!succeeded)
-            {
-                _pendingCloudSettings = Clone(settings);
-            }
+            _pendingCloudSettings = succeeded ? null : Clone(settings);
         }
         finally
         {
@@ -358,6 +362,12 @@ public sealed class CloudBackedUserSettingsService : IUserSettingsService, IDisp
 
     private static bool IsLocalFilePath(string value)
     {
+        // Server-relative API paths are remote, never files on this machine.
+        if (IsRemoteMediaPath(value))
+        {
+            return false;
+        }
+
         if (System.Uri.TryCreate(value, UriKind.Absolute, out var uri))
         {
             if (uri.IsFile)
