@@ -463,6 +463,8 @@ public sealed class DesktopAuthService : IDesktopAuthService
             // Another caller or app instance may have saved new tokens while this one waited.
             // Adopting them first avoids spending a refresh token that has already been rotated.
             await TryAdoptLatestSnapshotAsync(ct);
+            if (_snapshot is null)
+                return null;
             if (_snapshot.AccessTokenExpiresAtUtc > DateTime.UtcNow.AddMinutes(1))
                 return _snapshot.AccessToken;
 
@@ -550,11 +552,14 @@ public sealed class DesktopAuthService : IDesktopAuthService
             catch
             {
                 // A thrown refresh, from the network or from bad JSON, gets the same recovery
-                // attempt as a non-success status. If that finds nothing usable, local auth is
-                // cleared even though the token might have had time left.
+                // attempt as a non-success status. If that finds nothing usable and the current
+                // token has five seconds or less left, local auth is cleared.
                 var recoveredToken = await TryRecoverTokenAfterRefreshFailureAsync(ct);
                 if (!string.IsNullOrWhiteSpace(recoveredToken))
                     return recoveredToken;
+
+                if (_snapshot is not null && _snapshot.AccessTokenExpiresAtUtc > DateTime.UtcNow.AddSeconds(5))
+                    return _snapshot.AccessToken;
 
                 await ClearStaleLocalAuthAsync();
                 _logger.LogWarning(
