@@ -214,8 +214,12 @@ public sealed class DesktopCloudApiClient : ICloudApiClient
 
             // The caller's token is captured by the shared fetch. If that caller cancels, every
             // other caller awaiting the same task also sees the cancellation.
-            _settingsInFlight = FetchSettingsAsync(ct);
-            return _settingsInFlight;
+            var task = FetchSettingsAsync(ct);
+            if (!task.IsCompleted)
+            {
+                _settingsInFlight = task;
+            }
+            return task;
         }
     }
 
@@ -295,7 +299,8 @@ public sealed class DesktopCloudApiClient : ICloudApiClient
                 return inflight;
 
             var task = FetchThemeAsync(id, ct);
-            _themeInFlight[id] = task;
+            if (!task.IsCompleted)
+                _themeInFlight[id] = task;
             return task;
         }
     }
