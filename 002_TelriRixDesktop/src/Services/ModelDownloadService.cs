@@ -250,14 +250,15 @@ public sealed class ModelDownloadService
             }
             catch (OperationCanceledException)
             {
-                CleanupTemp(tempPath);
+                // The partial file is kept so the next run can resume it with a Range request.
                 throw;
             }
             catch (Exception ex)
             {
-                // Any other failure also removes the partial file, reports Failed with the error
-                // text and rethrows, so later resources in the list are not attempted.
-                CleanupTemp(tempPath);
+                // A failure status from the server removes the partial file; connection and IO
+                // failures keep it for a later resume. Either way Failed is reported with the error
+                // text and the exception rethrown, so later resources in the list are not attempted.
+                if (ex is HttpRequestException { StatusCode: not null }) CleanupTemp(tempPath);
                 _logger.LogError(ex, "Failed to download {Resource}", resource.FileName);
                 progress?.Report(new ModelDownloadProgress(
                     ResourceId: resource.Id,
