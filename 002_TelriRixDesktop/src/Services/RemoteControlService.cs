@@ -109,6 +109,7 @@ public sealed class RemoteControlService : ObservableObject, IRemoteControlServi
         }
         _currentAccessToken = accessToken;
 
+        await DisposeConnectionAsync();
         SessionCode = GenerateSessionCode();
         RemoteUrl = BuildRemoteUrl(SessionCode);
         RemoteQrCode = CreateQrCode(RemoteUrl);
