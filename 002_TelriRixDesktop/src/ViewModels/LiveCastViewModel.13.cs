@@ -65,6 +65,8 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void LoadLyricsSong(SongDto? song)
     {
+        if (song is null) return;
+
         // Loading straight from the library detaches the view from any setlist item, so next and
         // previous start from the top.
         _activePreparedLyricsItemId = null;
@@ -171,8 +173,8 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         ActiveLyricsSectionOrder = null;
         ActiveLyricsLineIndex = null;
         // The song is cloned so edits to the active song do not change the setlist item or library
-        // entry it came from. The null-forgiving operator assumes callers never pass null, but
-        // LoadLyricsSong forwards its parameter unchecked.
+        // entry it came from. The null-forgiving operator assumes callers never pass null, and
+        // each caller checks its parameter first.
         ActiveLyricsSong = CloneSong(song!);
         ApplyLyricsDisplayPreferencesForActiveSong();
         IsLyricsEditing = false;
