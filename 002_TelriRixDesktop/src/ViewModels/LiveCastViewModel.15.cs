@@ -246,11 +246,12 @@ public partial class LiveCastViewModel
             }
             catch (Exception ex)
             {
-                // The fallback creates a fresh session but never starts the autosave timer, and a
+                // The fallback creates a fresh session and starts the autosave timer, and a
                 // failure here propagates after the finally block resets bootstrapping.
                 _logger.LogError(ex, "Failed to initialize session");
                 var fallbackUserId = await GetRequiredUserIdAsync();
                 await CreateNewSessionAsync(fallbackUserId);
+                StartAutoSaveTimer();
             }
         }
         finally
@@ -345,6 +346,9 @@ public partial class LiveCastViewModel
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to resume session {Id}", sessionToResume.Id);
+            StatusMessage = "Could not fully restore the previous session.";
+            if (ActiveSessionId == null)
+                await CreateNewSessionAsync(userId);
         }
 
         // Runs even when loading failed, so the session keeps autosaving after a partial resume.
