@@ -169,22 +169,12 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         if (fromIndex < 0 || toIndex < 0 || fromIndex == toIndex)
             return;
 
-        // Removing the dragged item first shifts every later index down by one, so a target that
-        // sat after the source must be decremented to keep pointing at the same model. Example:
-        // from 1, to 4 in a list of six; after removal the target is at 3.
+        // Removing the dragged item first shifts every later index down by one, so inserting at
+        // the target's original index lands the item just after the target when it moved along
+        // the list and just before it when it moved back. Example: from 1, to 4 in a list of six;
+        // after removal the target is at 3 and the item goes to 4. The visible list is
+        // _approvedOrder or its reverse, so in both sort modes the item takes the target's place.
         _approvedOrder.RemoveAt(fromIndex);
-
-        // After removal, recalculate indices because the removed item shifted positions.
-        if (fromIndex < toIndex)
-            toIndex--;
-
-        // The visible list is the reverse of _approvedOrder when sorting oldest first, so
-        // inserting one slot further along places the dragged item on the same visual side of the
-        // target as in newest-first mode. The Math.Min clamp keeps the index within Insert's
-        // allowed range of 0..Count.
-        if (!StagedSortNewestFirst)
-            toIndex = Math.Min(toIndex + 1, _approvedOrder.Count);
-
         _approvedOrder.Insert(toIndex, draggedModel);
         RebuildApprovedOrder();
     }
