@@ -230,17 +230,15 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
 
     partial void OnIsLyricsSectionModeChanged(bool value)
     {
-        // Reuses the same guard as OnLyricsModeChanged, so a change that starts here writes
-        // LyricsMode once and is not echoed back.
+        // Returns while OnLyricsModeChanged or the song's preferences set this flag. A change that
+        // starts here writes LyricsMode, whose handler then updates the song and the stage.
         if (_syncingLyricsMode) return;
-        _syncingLyricsMode = true;
         // Turning section mode off resets the mode to "line" only when it was "section", so other
         // non-section modes stay as they are.
         if (value)
             LyricsMode = "section";
         else if (string.Equals(LyricsMode, "section", StringComparison.OrdinalIgnoreCase))
             LyricsMode = "line";
-        _syncingLyricsMode = false;
     }
 
     partial void OnLyricsModalModeChanged(string value)
