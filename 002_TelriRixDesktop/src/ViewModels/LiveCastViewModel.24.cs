@@ -234,10 +234,10 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         // for 4 lines with nothing selected the new line gets 5.
         var position = section.Line?.Position ?? SelectedLyricsLine?.Position ?? _transcriptPreviewLines.Count + 1;
         var line = new TranscriptPreviewLine { Position = position };
-        _transcriptPreviewLines.Add(line);
+        _transcriptPreviewLines.Insert(Math.Clamp(position - 1, 0, _transcriptPreviewLines.Count), line);
 
-        // Renumbers every line 1..n after the append, so the new line keeps the position it was
-        // given only until this pass; positions always end up contiguous and one-based.
+        // Renumbers every line 1..n after the insert, so the new line keeps its place in the
+        // order; positions always end up contiguous and one-based.
         for (var i = 0; i < _transcriptPreviewLines.Count; i++)
         {
             _transcriptPreviewLines[i].Position = i + 1;
@@ -444,7 +444,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         // then made active after it.
         await _sessionManagementService.SetActiveSessionAsync(summary.SessionId, CancellationToken.None);
         NotificationBadgeCount = 0;
-        SelectView("Life");
+        SelectView("LiveCast");
         await RunOperationAsync("Starting new session...", async () =>
         {
             var newSession = await _sessionManagementService.CreateAudioSessionAsync(DateTime.Now, 30);
