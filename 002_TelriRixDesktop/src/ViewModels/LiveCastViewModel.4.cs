@@ -341,6 +341,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                     ?? $"Revoked device '{device.DisplayName ?? ShortDeviceId(device.DeviceId)}'.";
                 // Passing false keeps the sign-in hint out of the follow-up refresh after a change
                 // that succeeded.
+                IsAuthDevicesLoading = false;
                 await RefreshAuthDevicesCoreAsync(includeUnauthorizedHint: false);
                 // A desktop without a seat takes the one freed at its check.
                 if (!IsCloudActionsEnabled)
@@ -388,8 +389,9 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
             {
                 IsAuthStatusError = false;
                 AuthStatusMessage = result.Message ?? "Replaced device with this machine.";
-                // The refresh runs while IsAuthDevicesLoading is still true. The core method
-                // returns early on that flag, so the list is not actually reloaded at this point.
+                // IsAuthDevicesLoading is cleared first because the core method returns early on
+                // that flag, and the list would otherwise not be reloaded at this point.
+                IsAuthDevicesLoading = false;
                 await RefreshAuthDevicesCoreAsync(includeUnauthorizedHint: false);
                 // A desktop that was refused a seat has it now: its sign-in is checked again.
                 if (!IsCloudActionsEnabled)
