@@ -487,11 +487,12 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
             partialTokens.Length >= 6 &&
             incomingTokens.Length <= 3 &&
             incoming.Length <= (partial.Length / 2);
-        // This only checks that the partial begins with the final text. A final equal to the
-        // partial's last word alone does not pass unless it is also the partial's first word.
-        var startsWithPartial = partial.StartsWith(incoming, StringComparison.OrdinalIgnoreCase);
+        // This checks that the partial begins or ends with the final text, so a final equal to
+        // the partial's last word alone also passes.
+        var partialStartsOrEndsWithFinal = partial.StartsWith(incoming, StringComparison.OrdinalIgnoreCase) ||
+            partial.EndsWith(incoming, StringComparison.OrdinalIgnoreCase);
 
-        if (looksLikeTruncatedFinal && startsWithPartial)
+        if (looksLikeTruncatedFinal && partialStartsOrEndsWithFinal)
         {
             _logger.LogInformation(
                 "Transcript finalization guard preserved richer partial text. partialWords={PartialWords} finalWords={FinalWords}",
