@@ -194,10 +194,10 @@ public partial class LiveCastViewModel
         // The position in StagedVerses follows the current sort direction. _approvedOrder always
         // puts the newest item first and is then rebuilt. Duplicates, matched by book, chapter,
         // verse and version, are never queued a second time.
+        // Staged verses are capped at 10, and pinned verses are not counted as removable.
+        TrimList(StagedVerses, 9);
         StagedVerses.Insert(StagedSortNewestFirst ? 0 : StagedVerses.Count, queuedVerse);
         _approvedOrder.Insert(0, queuedVerse);
-        // Staged verses are capped at 10, and pinned verses are not counted as removable.
-        TrimList(StagedVerses, 10);
         RebuildApprovedOrder();
         MarkActivity();
     }
@@ -298,7 +298,12 @@ public partial class LiveCastViewModel
             // Trims to 9 before inserting, so the list holds at most 10 unpinned-limited items
             // after the insert. Trimming after the insert could drop the new item only if it sat
             // at the end; here it always goes to index 0.
+            var beforeTrim = PendingItems.OfType<PendingVerseItem>().ToList();
             TrimList(PendingItems, 9);
+            foreach (var trimmed in beforeTrim.Where(p => !PendingItems.Contains(p)))
+            {
+                _pendingVerseKeys.Remove(MakePendingVerseKey(trimmed.Verse));
+            }
             PendingItems.Insert(0, new PendingVerseItem(DateTime.UtcNow, verse));
             ActivePendingVerse = verse;
             ActivePendingVerseReference = verse.Reference;
