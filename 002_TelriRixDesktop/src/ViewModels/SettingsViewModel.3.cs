@@ -314,17 +314,18 @@ public partial class SettingsViewModel : ObservableObject
             ? settings.FavoriteThemeIds.ToHashSet()
             : new HashSet<Guid>();
 
-        // The device marked as the system default takes precedence over the stored device id. The
-        // stored id is only looked up when no enumerated device is flagged as default.
+        // The stored device id takes precedence over the device marked as the system default. The
+        // default is only used when no stored id is set or the stored id matches no device.
         var defaultDevice = AudioInputDevices.FirstOrDefault(d => d.IsDefault);
-        if (defaultDevice is not null)
-        {
-            SelectedAudioInputDevice = defaultDevice;
-        }
-        else if (!string.IsNullOrWhiteSpace(settings.AudioInputDeviceId))
+        if (!string.IsNullOrWhiteSpace(settings.AudioInputDeviceId))
         {
             SelectedAudioInputDevice = AudioInputDevices.FirstOrDefault(
-                d => string.Equals(d.Id, settings.AudioInputDeviceId, StringComparison.OrdinalIgnoreCase));
+                d => string.Equals(d.Id, settings.AudioInputDeviceId, StringComparison.OrdinalIgnoreCase))
+                ?? defaultDevice;
+        }
+        else if (defaultDevice is not null)
+        {
+            SelectedAudioInputDevice = defaultDevice;
         }
 
         // If neither the default nor the stored id matched, the first device is used. When
