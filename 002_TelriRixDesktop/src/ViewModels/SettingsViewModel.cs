@@ -279,9 +279,9 @@ public partial class SettingsViewModel : ObservableObject
         _themeAssignmentSaveDebounceCts = new CancellationTokenSource();
         var ct = _themeAssignmentSaveDebounceCts.Token;
 
-        // The save runs off the UI thread; cancellation during the delay or while waiting for the
+        // The save runs on the UI thread; cancellation during the delay or while waiting for the
         // gate ends quietly.
-        _ = Task.Run(async () =>
+        _ = Dispatcher.UIThread.InvokeAsync(async () =>
         {
             try
             {
@@ -289,7 +289,7 @@ public partial class SettingsViewModel : ObservableObject
                 await SaveThemeAssignmentsAsync(ct);
             }
             catch (OperationCanceledException) { /* debounce superseded by newer selection */ }
-        }, ct);
+        });
     }
 
     /// <summary>
