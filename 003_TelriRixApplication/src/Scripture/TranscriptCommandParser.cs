@@ -279,13 +279,14 @@ public static class TranscriptCommandParser
             return null;
 
         var spoken = matches[^1].Groups[1].Value.Trim();
+        var firstWord = spoken.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)[0];
         // Zero and negative digits fall through to word parsing, which rejects them.
-        if (int.TryParse(spoken, out var digit) && digit >= 1)
+        if (int.TryParse(firstWord, out var digit) && digit >= 1)
             return digit;
 
-        // A capture such as "eight please" has two parts and no tens word, so it returns null
-        // rather than 8.
-        return ParseSmallSpokenNumber(spoken);
+        // A capture such as "eight please" has two parts and no tens word, so the first word
+        // alone is parsed and 8 is returned.
+        return ParseSmallSpokenNumber(spoken) ?? ParseSmallSpokenNumber(firstWord);
     }
 
     private static readonly Dictionary<string, int> Units = new(StringComparer.OrdinalIgnoreCase)

@@ -45,7 +45,7 @@ public class TranscriptCommandParserTests
     [Theory]
     [InlineData("jump to verse twenty one", 21)]
     [InlineData("from verse two to verse 5", 5)]
-    [InlineData("verse eight please", null)]
+    [InlineData("verse eight please", 8)]
     [InlineData("turn with me to the gospel", null)]
     public void The_requested_verse_is_read_from_words_or_digits(string text, int? expected)
     {
