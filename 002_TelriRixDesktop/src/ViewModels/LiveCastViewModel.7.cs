@@ -220,15 +220,14 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         ClearStagedLyricsTrailContext();
         if (addIfMissing && existing == null)
         {
+            // The list is capped at 10, so adding an 11th approval first drops one entry from
+            // StagedVerses; trimming before the insert keeps the new verse when it goes last.
+            TrimList(StagedVerses, 9);
             // New verses go to the top or the bottom of StagedVerses depending on the sort toggle,
             // but _approvedOrder always takes them at the front, so the approved history stays
             // newest first whichever way the list is sorted.
             StagedVerses.Insert(StagedSortNewestFirst ? 0 : StagedVerses.Count, verseToStage);
             _approvedOrder.Insert(0, verseToStage);
-            // The list is capped at 10, so adding an 11th approval drops one entry from
-            // StagedVerses; the rebuild that follows resynchronises the approved view with what is
-            // left.
-            TrimList(StagedVerses, 10);
             RebuildApprovedOrder();
         }
 
