@@ -38,6 +38,53 @@ public class ScriptureTests
         vm.RejectPendingCommand.Execute(rejected.Verse);
         Assert.DoesNotContain(rejected, vm.PendingItems);
         Assert.DoesNotContain(vm.StagedVerses, v => v.Reference == "Romans 8:28");
+
+        // A detected verse pushed out of the pending list by ten newer ones is queued again when
+        // it is detected again.
+        Speak("Genesis chapter one verse one");
+        await UntilAsync(() => vm.ActivePendingVerseReference == "Genesis 1:1" ? vm : null);
+        for (var verse = 2; verse <= 12; verse++)
+        {
+            await vm.AddAdjacentPendingVerseCommand.ExecuteAsync(1);
+            await UntilAsync(() => vm.ActivePendingVerseReference == $"Genesis 1:{verse}" ? vm : null);
+        }
+        Assert.DoesNotContain(vm.PendingItems.OfType<PendingVerseItem>(), p => p.Verse.Reference == "Genesis 1:2");
+        Speak("Genesis chapter one verse two");
+        await UntilAsync(() => vm.PendingItems.OfType<PendingVerseItem>().FirstOrDefault(p => p.Verse.Reference == "Genesis 1:2"));
+
+        // Sorted oldest first, an eleventh verse sent to the stage and an eleventh verse added to
+        // the queue (as a search result is) go to the end of the ten kept, and stay.
+        vm.StagedSortNewestFirst = false;
+        vm.SearchQuery = "John 3";
+        await vm.SearchCommand.ExecuteAsync(null);
+        var john3 = await UntilAsync(() => vm.ChapterVerses.Any(v => v.Reference == "John 3:31") ? vm.ChapterVerses.Select(v => v.Model).ToList() : null);
+        foreach (var verse in john3.Where(v => v.Verse is >= 21 and <= 30))
+            vm.SendToStageCommand.Execute(verse);
+        Assert.Equal("John 3:30", vm.StagedVerses[^1].Reference);
+        vm.AddSearchResultToQueueCommand.Execute(john3.Single(v => v.Verse == 31));
+        Assert.Equal("John 3:31", vm.StagedVerses[^1].Reference);
+        DesktopProgramHost.Close(window);
+    }
+
+    [AvaloniaFact]
+    public async Task An_approved_item_dropped_on_the_one_below_it_moves_below_it_whichever_way_the_list_is_sorted()
+    {
+        var (window, vm) = await OpenSignedInWindowAsync();
+        vm.SearchQuery = "John 1";
+        await vm.SearchCommand.ExecuteAsync(null);
+        var john1 = await UntilAsync(() => vm.ChapterVerses.Any(v => v.Reference == "John 1:3") ? vm.ChapterVerses.Select(v => v.Model).ToList() : null);
+        foreach (var verse in john1.Take(3))
+            vm.SendToStageCommand.Execute(verse);
+
+        for (var sorted = 0; sorted < 2; sorted++)
+        {
+            // Dropped the way the approved list's drag and drop does it.
+            var (dragged, below) = (vm.OrderedApprovedItems[0], vm.OrderedApprovedItems[1]);
+            vm.MoveApprovedItemByViewModels(dragged, below);
+            Assert.Equal([below.Reference, dragged.Reference], vm.OrderedApprovedItems.Take(2).Select(i => i.Reference));
+            vm.ToggleStagedSortCommand.Execute(null);
+        }
+
         DesktopProgramHost.Close(window);
     }
 
