@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using TelriRix.Application.DTOs;
@@ -75,6 +76,20 @@ public class AccountTests
 
         Assert.Equal(AuthGuardState.AuthExpired, (await Guard.ValidateNowAsync()).State);
         Assert.False(Auth.IsAuthenticated);
+    }
+
+    [AvaloniaFact]
+    public async Task A_desktop_signed_out_from_its_window_is_still_signed_out_after_its_next_check()
+    {
+        var (window, vm) = await DesktopProgramHost.OpenWindowForNewAccountAsync();
+        await vm.LogoutCommand.ExecuteAsync(null);
+
+        // The check the guard runs every interval.
+        var check = await Guard.ValidateNowAsync();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal((AuthGuardState.Unauthenticated, "signed_out"), (check.State, check.Reason));
+        Assert.Equal((false, "Signed out."), (vm.IsAuthStatusBannerVisible, vm.AuthStatusMessage));
+        DesktopProgramHost.Close(window);
     }
 
     [AvaloniaFact]
@@ -164,10 +179,39 @@ public class AccountTests
         await vm.ReplaceAuthDeviceWithCurrentCommand.ExecuteAsync(firstDevice);
         Assert.False(vm.IsAuthGateVisible);
         Assert.True(Guard.IsCloudAllowed);
+        // The device list is loaded again: the replaced device shows as revoked.
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("revoked", vm.AuthDevices.Single(d => d.DeviceId == "first-desktop").Status);
         // The account's settings are applied here as at a sign-in, and nothing is saved over the cloud's copy.
         await DesktopProgramHost.UntilAsync(() => vm.Settings.QuoteDefaultTitle == "Morning prayer" ? vm : null);
         Assert.Equal(saved, await CloudSettingsAsync());
         Assert.Equal(HttpStatusCode.Unauthorized, (await first.GetAsync("me/ping")).StatusCode);
+        DesktopProgramHost.Close(window);
+    }
+
+    [AvaloniaFact]
+    public async Task A_desktop_at_the_device_limit_that_revokes_the_first_device_sees_it_revoked_and_takes_its_seat()
+    {
+        await Auth.LogoutAsync();
+        var email = await RegisterAsync("Right-pass1");
+        using var first = new HttpClient { BaseAddress = new Uri(DesktopProgramHost.Cloud.BaseUrl + "/api/desktop/v1/") };
+        (await first.PostAsJsonAsync("auth/login",
+            new DesktopAuthRequestDto { Email = email, Password = "Right-pass1", DeviceId = "first-desktop" })).EnsureSuccessStatusCode();
+        await Program.InitializeDesktopStorageAsync();
+        // The unpaid plan's one seat is taken by the first desktop: this one signs in without one.
+        Assert.True((await Auth.LoginAsync(email, "Right-pass1")).Success);
+        var window = new MainWindow();
+        window.Show();
+        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+        await DesktopProgramHost.UntilAsync(() => vm.IsAuthDeviceLimitActionVisible ? vm : null);
+
+        await vm.OpenDeviceManagementCommand.ExecuteAsync(null);
+        var firstDevice = await DesktopProgramHost.UntilAsync(() => vm.AuthDevices.FirstOrDefault());
+        await vm.RevokeAuthDeviceCommand.ExecuteAsync(firstDevice);
+        Assert.True(Guard.IsCloudAllowed);
+        // The device list is loaded again: the revoked device shows as revoked.
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("revoked", vm.AuthDevices.Single(d => d.DeviceId == "first-desktop").Status);
         DesktopProgramHost.Close(window);
     }
 }
