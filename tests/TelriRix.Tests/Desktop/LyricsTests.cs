@@ -77,6 +77,13 @@ public class LyricsTests
         vm.StageLyricsLineCommand.Execute(verse2.Lines[0]);
         await UntilAsync(() => stageVm.StageCanvasState.Text == "'Twas grace that taught my heart to fear," ? stageVm : null);
         Assert.True(verse2.Lines[0].IsOnStage);
+        // In trail mode the line is shown between its neighbours; turning the section switch on
+        // leaves trail mode, for the song as well, and the stage shows the line on its own again.
+        vm.SetLyricsModeCommand.Execute("trail");
+        await UntilAsync(() => stageVm.StageCanvasState.LyricsRenderMode == "trail" ? stageVm : null);
+        vm.IsLyricsSectionMode = true;
+        await UntilAsync(() => stageVm.StageCanvasState.LyricsRenderMode == "default" ? stageVm : null);
+        Assert.Equal("section", vm.ActiveLyricsSong?.LyricsDisplayMode);
 
         vm.StageLyricsSectionCommand.Execute(verse2);
         await UntilAsync(() => stageVm.StageCanvasState.Text == "'Twas grace that taught my heart to fear,\nAnd grace my fears relieved;" ? stageVm : null);
