@@ -95,10 +95,11 @@ public class LyricsTests
     /// <summary>Registers a fresh account, signs in through the desktop's auth service, runs the body and signs out.</summary>
     private static async Task SignedInAsync(Func<string, Task> body)
     {
+        var userId = await DesktopProgramHost.SignInNewAccountAsync();
         await Program.InitializeDesktopStorageAsync();
         try
         {
-            await body(await DesktopProgramHost.SignInNewAccountAsync());
+            await body(userId);
         }
         finally
         {
