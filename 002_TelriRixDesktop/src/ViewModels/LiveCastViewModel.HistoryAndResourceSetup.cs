@@ -634,7 +634,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
             var userId = await GetRequiredUserIdAsync();
             var settings = await _settingsService.GetSettingsAsync(userId) ?? new UserSettingsDto();
             settings.ResourceSetupConsentGiven = true;
-            settings.ResourceSetupCompletedVersion = 1;
+            settings.ResourceSetupCompletedVersion = ResourceSetupVersion;
             await _settingsService.SaveSettingsAsync(userId, settings);
         }
         catch (OperationCanceledException)

@@ -291,7 +291,7 @@ namespace TelriRix.Desktop.ViewModels
                 {
                     Label = "Title",
                     Lines = [title],
-                    Order = -1
+                    Order = LyricsTitleSectionOrder
                 }
             };
 
@@ -315,7 +315,7 @@ namespace TelriRix.Desktop.ViewModels
                 var section = new LyricsSectionDisplayItem
                 {
                     Order = s.Order,
-                    IsTitleSection = s.Order == -1,
+                    IsTitleSection = s.Order == LyricsTitleSectionOrder,
                     Label = s.Label ?? string.Empty,
                 };
 

@@ -735,7 +735,7 @@ public partial class LiveCastViewModel
 
         // Merging can exceed the cap, so the list is trimmed to 10 afterwards and the approved
         // order rebuilt to match.
-        TrimList(StagedVerses, 10);
+        TrimList(StagedVerses, MaxApprovedVerses);
         RebuildApprovedOrder();
     }
 
@@ -752,7 +752,7 @@ public partial class LiveCastViewModel
             _approvedOrder.Add(q);
         }
 
-        TrimList(StagedQuotes, 10);
+        TrimList(StagedQuotes, MaxApprovedQuotes);
         RebuildApprovedOrder();
     }
 

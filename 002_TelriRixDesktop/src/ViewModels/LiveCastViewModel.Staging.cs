@@ -282,7 +282,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         {
             StagedQuotes.Insert(0, quote);
             _approvedOrder.Insert(0, quote);
-            TrimList(StagedQuotes, 10);
+            TrimList(StagedQuotes, MaxApprovedQuotes);
             RebuildApprovedOrder();
         }
 

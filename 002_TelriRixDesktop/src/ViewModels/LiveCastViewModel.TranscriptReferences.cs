@@ -497,7 +497,7 @@ public partial class LiveCastViewModel
 
         // A pending book expires after 10 seconds and is cleared on read. An expired book then
         // also fails later checks.
-        if ((DateTime.UtcNow - pending.ObservedAtUtc).TotalSeconds > 10)
+        if ((DateTime.UtcNow - pending.ObservedAtUtc).TotalSeconds > PendingBookTtlSeconds)
         {
             _logger.LogInformation(
                 "[Scripture][Unified] Pending book expired: {BookId} Chapter={Chapter} AgeSeconds={AgeSeconds}",
@@ -654,7 +654,7 @@ public partial class LiveCastViewModel
             _lastPartialDetectedRefAtUtc,
             key,
             DateTime.UtcNow,
-            2);
+            PartialDuplicateWindowSeconds);
     }
 
     private bool WasRecentlyHandledFromPartial(string key)
@@ -799,7 +799,7 @@ public partial class LiveCastViewModel
     private void PruneRecentRefs()
     {
         // Recently added references block repeats for 10 seconds, whatever the source.
-        var cutoff = DateTime.UtcNow.AddSeconds(-10);
+        var cutoff = DateTime.UtcNow.AddSeconds(-RecentRefWindowSeconds);
         while (_recentlyAddedRefs.Count > 0 && _recentlyAddedRefs.Peek().AddedUtc < cutoff)
         {
             var stale = _recentlyAddedRefs.Dequeue();

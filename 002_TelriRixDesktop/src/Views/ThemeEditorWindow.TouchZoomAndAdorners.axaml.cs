@@ -171,7 +171,7 @@ public partial class ThemeEditorWindow : Window
         {
             // Fit the 1920x1080 stage inside the viewport, then shrink by the padding factor. In a
             // 960x720 viewport, min(0.5, 0.667) gives 0.5 before padding.
-            fitScale = Math.Min(viewportWidth / 1920.0, viewportHeight / 1080.0) * FitPaddingFactor;
+            fitScale = Math.Min(viewportWidth / StageWidth, viewportHeight / StageHeight) * FitPaddingFactor;
         }
 
         // Zoom is relative to the fit scale, and the clamp keeps the final scale between 5% and
@@ -199,8 +199,8 @@ public partial class ThemeEditorWindow : Window
     {
         var viewportWidth = PreviewViewport?.Bounds.Width ?? 0;
         var viewportHeight = PreviewViewport?.Bounds.Height ?? 0;
-        var scaledWidth = 1920 * scale;
-        var scaledHeight = 1080 * scale;
+        var scaledWidth = StageWidth * scale;
+        var scaledHeight = StageHeight * scale;
         // The stage sits one stage size up-left of its own origin, so the centred position is
         // shifted back by scaledWidth/scaledHeight; StageBoundsToViewportBounds adds 1920/1080
         // back before scaling to undo this. At scale 0.5 in a 1000x600 viewport: X = (1000-960)/2
@@ -376,8 +376,8 @@ public partial class ThemeEditorWindow : Window
         // Stage coordinates are offset by one full stage size to match the shift in
         // GetPreviewBaseOffset, so stage (0,0) lands at the centred top-left plus pan.
         return new Rect(
-            offset.X + ((1920 + stageBounds.X) * scale),
-            offset.Y + ((1080 + stageBounds.Y) * scale),
+            offset.X + ((PreviewSurfaceOriginX + stageBounds.X) * scale),
+            offset.Y + ((PreviewSurfaceOriginY + stageBounds.Y) * scale),
             stageBounds.Width * scale,
             stageBounds.Height * scale);
     }
