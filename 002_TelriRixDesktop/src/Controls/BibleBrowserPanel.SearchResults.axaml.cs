@@ -15,9 +15,9 @@ using TelriRix.Desktop.ViewModels;
 
 public partial class BibleBrowserPanel : UserControl
 {
-    private const MaterialIconKind OpenChapterIconKind = (MaterialIconKind)1059;
-    private const MaterialIconKind AddToQueueIconKind = (MaterialIconKind)5340;
-    private const MaterialIconKind StageNowIconKind = (MaterialIconKind)5311;
+    private const MaterialIconKind OpenChapterIconKind = MaterialIconKind.BookOpenPageVariant;
+    private const MaterialIconKind AddToQueueIconKind = MaterialIconKind.PlaylistPlus;
+    private const MaterialIconKind StageNowIconKind = MaterialIconKind.Play;
 
     /// <summary>
     /// Builds one result row. Its bindings resolve against the row's DataContext, a VerseMatch:
