@@ -84,8 +84,8 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         for (var i = 0; i < screens.Count; i++)
         {
             var screen = screens[i];
-            var width = (int)Math.Round((double)screen.Bounds.Width);
-            var height = (int)Math.Round((double)screen.Bounds.Height);
+            var width = screen.Bounds.Width;
+            var height = screen.Bounds.Height;
             AvailableDisplayTargets.Add(new DisplayTargetOption(i, $"Display {i + 1} ({width}x{height})"));
         }
 
