@@ -689,7 +689,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                 return;
             }
 
-            // Phase 2.6: Pending book resolution
+            // Pending book resolution
             var pendingResolution = await Task.Run(() => TryResolveFromPendingBook(text));
             if (pendingResolution is not null)
             {
@@ -701,7 +701,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
                 return;
             }
 
-            // Phase 2.7: Active scripture-book focus resolution
+            // Active scripture-book focus resolution
             var activeBookResolution = await Task.Run(() => TryResolveFromActiveScriptureBookChapterVerse(text));
             if (activeBookResolution is not null)
             {
