@@ -24,12 +24,12 @@ public partial class ThemeEditorWindow : Window
     private partial Control CreatePresetItem(StageThemePresetDto preset);
 
     /// <summary>
-    /// Each preset card is the window's compiled preset template (XamlClosure_11), built with
+    /// Each preset card is the window's compiled preset template (ThemeCardTemplate), built with
     /// this window as its root object and the preset as its data context.
     /// </summary>
     private partial Control CreatePresetItem(StageThemePresetDto preset)
     {
-        var card = (Control)XamlClosure_11.Build_6(new TemplateRootProvider(this));
+        var card = (Control)ThemeCardTemplate.Build(new TemplateRootProvider(this));
         card.DataContext = preset;
         return card;
     }

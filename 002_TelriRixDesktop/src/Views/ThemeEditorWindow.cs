@@ -18,14 +18,14 @@ namespace TelriRix.Desktop.Views
     // TelriRix.Desktop/Views/ThemeEditorWindow.axaml(46,54)
     public partial class ThemeEditorWindow : Avalonia.Controls.Window
     {
-        private partial class XamlClosure_11
+        private partial class ThemeCardTemplate
         {
             /// <summary>
             /// Builds one theme card for the theme editor's list; the data context is one theme
             /// item, and the card reads IsAssignedToVerse, IsAssignedToQuote, IsAssignedToLyrics,
             /// IsBuiltIn, IsFavorite, IsActive and Name from it.
             /// </summary>
-            public static object Build_6(System.IServiceProvider serviceProvider)
+            public static object Build(System.IServiceProvider serviceProvider)
             {
                 // The root object is the window that owns this template, so the card's handlers
                 // and resources come from that one ThemeEditorWindow instance.
