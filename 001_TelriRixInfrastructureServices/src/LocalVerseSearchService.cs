@@ -215,10 +215,7 @@ public class LocalVerseSearchService : IVerseEmbeddingService
                 }
 
                 // 3b. Word-by-word keyword match
-                // Build combined reference + text for matching
-                var fullText = refAndText;
-
-                var (matches, inOrder, maxGap) = CountMatches(fullText, contentWords);
+                var (matches, inOrder, maxGap) = CountMatches(refAndText, contentWords);
                 var matchRatio = (float)matches / contentWords.Count;
 
                 // The raw ratio is checked before scaling. Rejected verses get score 0, which the

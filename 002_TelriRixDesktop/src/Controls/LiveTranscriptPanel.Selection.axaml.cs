@@ -104,8 +104,7 @@ public partial class LiveTranscriptPanel : UserControl
         var searchBtn = this.FindControl<Button>("SearchBtn");
         if (searchBtn != null)
         {
-            var isEnabled = hasSelection;
-            searchBtn.IsEnabled = isEnabled;
+            searchBtn.IsEnabled = hasSelection;
             // Only an explicit false shows the setup hint; a null view model falls back to the
             // normal tooltip.
             ToolTip.SetTip(searchBtn,
