@@ -134,10 +134,10 @@ public class BibleVerseStore
     public BibleVerse? GetVerse(string bookId, int chapter, int verse)
     {
         // Reads the field once so the check and the lookup use the same dictionary.
-        var by = _verseLookup;
-        if (by != null)
+        var lookup = _verseLookup;
+        if (lookup != null)
         {
-            return by.GetValueOrDefault((bookId.ToLowerInvariant(), chapter, verse));
+            return lookup.GetValueOrDefault((bookId.ToLowerInvariant(), chapter, verse));
         }
 
         // Before the cache is loaded, each call opens its own read-only connection and queries one
