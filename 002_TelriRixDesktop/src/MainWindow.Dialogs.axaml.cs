@@ -25,7 +25,7 @@ public partial class MainWindow : Window
     /// async void: exceptions from the fetch are not observed by any caller. This returns early
     /// when no version can be resolved or the service is absent.
     /// </summary>
-    private async void ShowWhatsNewModalIfAvailableAsync()
+    private async void ShowWhatsNewModalIfAvailable()
     {
         var currentVersion = _whatsNewService?.CurrentVersion ?? _boundViewModel?.SupportAppVersion ?? string.Empty;
         if (string.IsNullOrWhiteSpace(currentVersion) || _whatsNewService is null)

@@ -57,7 +57,7 @@ public partial class MainWindow : Window
         _boundViewModel.PropertyChanged += OnViewModelPropertyChanged;
     }
 
-    private void OnWhatsNewRequested(object? sender, EventArgs e) => ShowWhatsNewModalIfAvailableAsync();
+    private void OnWhatsNewRequested(object? sender, EventArgs e) => ShowWhatsNewModalIfAvailable();
 
     private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {

@@ -471,7 +471,7 @@ public partial class StageCanvas : UserControl
             image.Source = null;
             image.IsVisible = false;
             rect.IsVisible = true;
-            StartBackgroundImageLoadAsync(mediaPath, image, rect, isBaseLayer, primaryHex);
+            StartBackgroundImageLoad(mediaPath, image, rect, isBaseLayer, primaryHex);
             return;
         }
 
@@ -542,7 +542,7 @@ public partial class StageCanvas : UserControl
         }
     }
 
-    private void StartBackgroundImageLoadAsync(
+    private void StartBackgroundImageLoad(
         string mediaPath,
         Image image,
         Rectangle rect,
