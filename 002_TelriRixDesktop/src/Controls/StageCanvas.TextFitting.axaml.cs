@@ -497,8 +497,7 @@ public partial class StageCanvas : UserControl
             return themeFontSize;
         }
 
-        const double minFontSize = 6;
-        var lo = minFontSize;
+        var lo = MainTextAutoFitFloor;
         var hi = themeFontSize;
         var best = lo;
 
@@ -520,7 +519,7 @@ public partial class StageCanvas : UserControl
 
         // If nothing fits, even at the minimum, best stays at 6, so the text is never shrunk below
         // 6.
-        return Math.Clamp(best, minFontSize, themeFontSize);
+        return Math.Clamp(best, MainTextAutoFitFloor, themeFontSize);
     }
 
     private double FitMainTextFontForUnwrappedLyrics(
@@ -534,8 +533,7 @@ public partial class StageCanvas : UserControl
             return themeFontSize;
         }
 
-        const double minFontSize = 6;
-        var lo = minFontSize;
+        var lo = MainTextAutoFitFloor;
         var hi = themeFontSize;
         var best = lo;
 
@@ -554,7 +552,7 @@ public partial class StageCanvas : UserControl
             }
         }
 
-        return Math.Clamp(best, minFontSize, themeFontSize);
+        return Math.Clamp(best, MainTextAutoFitFloor, themeFontSize);
     }
 
     private static bool ShouldContainUnwrappedLyricsLines(StageCanvasState state)
