@@ -195,7 +195,7 @@ public partial class LiveCastViewModel
         // puts the newest item first and is then rebuilt. Duplicates, matched by book, chapter,
         // verse and version, are never queued a second time.
         // Staged verses are capped at 10, and pinned verses are not counted as removable.
-        TrimList(StagedVerses, 9);
+        TrimList(StagedVerses, MaxApprovedVerses - 1);
         StagedVerses.Insert(StagedSortNewestFirst ? 0 : StagedVerses.Count, queuedVerse);
         _approvedOrder.Insert(0, queuedVerse);
         RebuildApprovedOrder();
@@ -299,7 +299,7 @@ public partial class LiveCastViewModel
             // after the insert. Trimming after the insert could drop the new item only if it sat
             // at the end; here it always goes to index 0.
             var beforeTrim = PendingItems.OfType<PendingVerseItem>().ToList();
-            TrimList(PendingItems, 9);
+            TrimList(PendingItems, MaxPendingItems - 1);
             foreach (var trimmed in beforeTrim.Where(p => !PendingItems.Contains(p)))
             {
                 _pendingVerseKeys.Remove(MakePendingVerseKey(trimmed.Verse));

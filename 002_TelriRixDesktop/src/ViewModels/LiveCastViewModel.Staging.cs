@@ -222,7 +222,7 @@ public partial class LiveCastViewModel : ObservableObject, IDisposable
         {
             // The list is capped at 10, so adding an 11th approval first drops one entry from
             // StagedVerses; trimming before the insert keeps the new verse when it goes last.
-            TrimList(StagedVerses, 9);
+            TrimList(StagedVerses, MaxApprovedVerses - 1);
             // New verses go to the top or the bottom of StagedVerses depending on the sort toggle,
             // but _approvedOrder always takes them at the front, so the approved history stays
             // newest first whichever way the list is sorted.
