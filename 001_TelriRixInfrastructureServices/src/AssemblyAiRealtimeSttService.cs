@@ -138,15 +138,7 @@ public sealed class AssemblyAiRealtimeSttService : ISttService, IRealtimeAudioSi
             if (ws is { State: WebSocketState.Open })
             {
                 var terminateMsg = Encoding.UTF8.GetBytes("{\"type\":\"Terminate\"}");
-                await _sendLock.WaitAsync(CancellationToken.None);
-                try
-                {
-                    await ws.SendAsync(terminateMsg, WebSocketMessageType.Text, endOfMessage: true, CancellationToken.None);
-                }
-                finally
-                {
-                    _sendLock.Release();
-                }
+                await SendOneAtATimeAsync(ws, terminateMsg, WebSocketMessageType.Text, CancellationToken.None);
             }
         }
         catch (Exception ex)
@@ -246,10 +238,19 @@ public sealed class AssemblyAiRealtimeSttService : ISttService, IRealtimeAudioSi
         }
 
         var payload = Encoding.UTF8.GetBytes("{\"type\":\"ForceEndpoint\"}");
-        await _sendLock.WaitAsync(cancellationToken);
+        await SendOneAtATimeAsync(ws, payload, WebSocketMessageType.Text, cancellationToken);
+    }
+
+    /// <summary>
+    /// A client websocket allows one send at a time; the send loop, ForceEndpointAsync and the
+    /// Terminate message of StopAsync take turns through _sendLock.
+    /// </summary>
+    private async Task SendOneAtATimeAsync(ClientWebSocket ws, byte[] message, WebSocketMessageType type, CancellationToken ct)
+    {
+        await _sendLock.WaitAsync(ct);
         try
         {
-            await ws.SendAsync(payload, WebSocketMessageType.Text, endOfMessage: true, cancellationToken);
+            await ws.SendAsync(message, type, endOfMessage: true, ct);
         }
         finally
         {
@@ -282,15 +283,7 @@ public sealed class AssemblyAiRealtimeSttService : ISttService, IRealtimeAudioSi
                 Interlocked.Decrement(ref _queuedChunks);
 
                 // AssemblyAI expects raw PCM bytes as binary frames.
-                await _sendLock.WaitAsync(ct);
-                try
-                {
-                    await ws.SendAsync(chunk, WebSocketMessageType.Binary, endOfMessage: true, ct);
-                }
-                finally
-                {
-                    _sendLock.Release();
-                }
+                await SendOneAtATimeAsync(ws, chunk, WebSocketMessageType.Binary, ct);
             }
         }
         catch (OperationCanceledException) { }
