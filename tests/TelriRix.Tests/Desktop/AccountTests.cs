@@ -164,18 +164,8 @@ public class AccountTests
             return (await db.Users.SingleAsync(u => u.Email == email)).SettingsJson;
         }
         var saved = await CloudSettingsAsync();
-        await Program.InitializeDesktopStorageAsync();
 
-        // The unpaid plan's one seat is taken: this desktop signs in without one.
-        Assert.True((await Auth.LoginAsync(email, "Right-pass1")).Success);
-        var window = new MainWindow();
-        window.Show();
-        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
-        await DesktopProgramHost.UntilAsync(() => vm.IsAuthDeviceLimitActionVisible ? vm : null);
-        Assert.True(vm.IsAuthGateVisible && !Guard.IsCloudAllowed);
-
-        await vm.OpenDeviceManagementCommand.ExecuteAsync(null);
-        var firstDevice = await DesktopProgramHost.UntilAsync(() => vm.AuthDevices.FirstOrDefault());
+        var (window, vm, firstDevice) = await OpenSeatlessWindowAsync(email);
         await vm.ReplaceAuthDeviceWithCurrentCommand.ExecuteAsync(firstDevice);
         Assert.False(vm.IsAuthGateVisible);
         Assert.True(Guard.IsCloudAllowed);
@@ -197,21 +187,32 @@ public class AccountTests
         using var first = new HttpClient { BaseAddress = new Uri(DesktopProgramHost.Cloud.BaseUrl + "/api/desktop/v1/") };
         (await first.PostAsJsonAsync("auth/login",
             new DesktopAuthRequestDto { Email = email, Password = "Right-pass1", DeviceId = "first-desktop" })).EnsureSuccessStatusCode();
-        await Program.InitializeDesktopStorageAsync();
-        // The unpaid plan's one seat is taken by the first desktop: this one signs in without one.
-        Assert.True((await Auth.LoginAsync(email, "Right-pass1")).Success);
-        var window = new MainWindow();
-        window.Show();
-        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
-        await DesktopProgramHost.UntilAsync(() => vm.IsAuthDeviceLimitActionVisible ? vm : null);
 
-        await vm.OpenDeviceManagementCommand.ExecuteAsync(null);
-        var firstDevice = await DesktopProgramHost.UntilAsync(() => vm.AuthDevices.FirstOrDefault());
+        var (window, vm, firstDevice) = await OpenSeatlessWindowAsync(email);
         await vm.RevokeAuthDeviceCommand.ExecuteAsync(firstDevice);
         Assert.True(Guard.IsCloudAllowed);
         // The device list is loaded again: the revoked device shows as revoked.
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("revoked", vm.AuthDevices.Single(d => d.DeviceId == "first-desktop").Status);
         DesktopProgramHost.Close(window);
+    }
+
+    /// <summary>
+    /// Signs this desktop in to an account whose one seat the first desktop holds, so it gets none,
+    /// opens its window at the device-limit action and its device list, and returns the first
+    /// desktop's row.
+    /// </summary>
+    private static async Task<(MainWindow Window, LiveCastViewModel Vm, DesktopDeviceDto FirstDevice)> OpenSeatlessWindowAsync(string email)
+    {
+        await Program.InitializeDesktopStorageAsync();
+        Assert.True((await Auth.LoginAsync(email, "Right-pass1")).Success);
+        var window = new MainWindow();
+        window.Show();
+        var vm = Assert.IsType<LiveCastViewModel>(window.DataContext);
+        await DesktopProgramHost.UntilAsync(() => vm.IsAuthDeviceLimitActionVisible ? vm : null);
+        Assert.True(vm.IsAuthGateVisible && !Guard.IsCloudAllowed);
+
+        await vm.OpenDeviceManagementCommand.ExecuteAsync(null);
+        return (window, vm, await DesktopProgramHost.UntilAsync(() => vm.AuthDevices.FirstOrDefault()));
     }
 }
