@@ -55,9 +55,7 @@ public class ScriptureTests
         // Sorted oldest first, an eleventh verse sent to the stage and an eleventh verse added to
         // the queue (as a search result is) go to the end of the ten kept, and stay.
         vm.StagedSortNewestFirst = false;
-        vm.SearchQuery = "John 3";
-        await vm.SearchCommand.ExecuteAsync(null);
-        var john3 = await UntilAsync(() => vm.ChapterVerses.Any(v => v.Reference == "John 3:31") ? vm.ChapterVerses.Select(v => v.Model).ToList() : null);
+        var john3 = await OpenChapterAsync(vm, "John 3", "John 3:31");
         foreach (var verse in john3.Where(v => v.Verse is >= 21 and <= 30))
             vm.SendToStageCommand.Execute(verse);
         Assert.Equal("John 3:30", vm.StagedVerses[^1].Reference);
@@ -70,9 +68,7 @@ public class ScriptureTests
     public async Task An_approved_item_dropped_on_the_one_below_it_moves_below_it_whichever_way_the_list_is_sorted()
     {
         var (window, vm) = await OpenSignedInWindowAsync();
-        vm.SearchQuery = "John 1";
-        await vm.SearchCommand.ExecuteAsync(null);
-        var john1 = await UntilAsync(() => vm.ChapterVerses.Any(v => v.Reference == "John 1:3") ? vm.ChapterVerses.Select(v => v.Model).ToList() : null);
+        var john1 = await OpenChapterAsync(vm, "John 1", "John 1:3");
         foreach (var verse in john1.Take(3))
             vm.SendToStageCommand.Execute(verse);
 
@@ -193,6 +189,14 @@ public class ScriptureTests
     }
 
     /// <summary>A final transcript line, raised the way the speech service raises one.</summary>
+    /// <summary>Types a chapter into the Bible search and returns its verses once one of them has come.</summary>
+    private static async Task<List<BibleVerse>> OpenChapterAsync(LiveCastViewModel vm, string chapter, string verseShown)
+    {
+        vm.SearchQuery = chapter;
+        await vm.SearchCommand.ExecuteAsync(null);
+        return await UntilAsync(() => vm.ChapterVerses.Any(v => v.Reference == verseShown) ? vm.ChapterVerses.Select(v => v.Model).ToList() : null);
+    }
+
     internal static void Speak(string text)
     {
         var stt = DesktopProgramHost.Services.GetRequiredService<ResilientDesktopSttService>();
