@@ -98,6 +98,7 @@ public partial class StageCanvas : UserControl
     {
         InitializeComponent();
         DetachedFromVisualTree += OnDetachedFromVisualTree;
+        AttachedToVisualTree += OnAttachedToVisualTree;
         SizeChanged += OnCanvasSizeChanged;
     }
 
@@ -114,6 +115,22 @@ public partial class StageCanvas : UserControl
         if (change.Property == IsThemeEditorInteractiveProperty || change.Property == EditorSelectedTargetProperty)
         {
             QueueEditorSelectionVisualUpdate();
+        }
+    }
+
+    /// <summary>
+    /// Takes back what a detach released: the size handler (removed first, as the constructor
+    /// already added it for the first attach) and a background image whose source the detach
+    /// cleared, reloaded for the state last drawn.
+    /// </summary>
+    private void OnAttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs e)
+    {
+        SizeChanged -= OnCanvasSizeChanged;
+        SizeChanged += OnCanvasSizeChanged;
+        if ((PART_BaseBgImage.IsVisible && PART_BaseBgImage.Source is null)
+            || (PART_ThemeBgImage.IsVisible && PART_ThemeBgImage.Source is null))
+        {
+            UpdateBackground(_lastRenderedState);
         }
     }
 

@@ -72,17 +72,15 @@ public sealed class CloudFirstLyricsService : ILyricsService
         string rawLyrics, string? title = null, string? artist = null,
         CancellationToken ct = default)
     {
-        // Unlike search, formatting has no offline fallback once the cloud is allowed: a null
-        // cloud result is returned as is.
+        // As in search, a null cloud result falls through to the offline formatter.
         if (_authGuard.IsCloudAllowed)
         {
             var cloud = await _cloudApi.FormatLyricsAsync(rawLyrics, title, artist, ct);
             if (cloud != null)
             {
                 await TrackUsageSafeAsync(UsageType.LyricsFormatting, 1, "provider=cloud");
+                return cloud;
             }
-
-            return cloud;
         }
 
         var offline = await _offline.FormatAsync(rawLyrics, title, artist, ct);

@@ -1,8 +1,11 @@
 using System.Runtime.InteropServices;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using TelriRix.Desktop;
+using TelriRix.Desktop.Controls;
+using TelriRix.Desktop.Models;
 using TelriRix.Desktop.Services;
 using TelriRix.Desktop.ViewModels;
 using TelriRix.Desktop.Views;
@@ -103,5 +106,39 @@ public class StageTests
         Assert.True(int.Parse(header[2].Split(' ')[2]) > 0);
         Assert.Equal("1280 720", header[4]);
         DesktopProgramHost.Close(window);
+    }
+
+    [AvaloniaFact]
+    public async Task A_stage_canvas_moved_to_another_panel_keeps_its_background_image_and_fits_its_text_to_a_new_size()
+    {
+        // A 1x1 PNG as the theme's background image.
+        var imagePath = Path.Combine(DesktopProgramHost.Home, "stage-background.png");
+        File.WriteAllBytes(imagePath, Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
+        var canvas = new StageCanvas { Width = 1920, Height = 1080 };
+        var first = new Border { Child = canvas };
+        var second = new Border();
+        var window = new Window { Content = new StackPanel { Children = { first, second } } };
+        window.Show();
+        canvas.State = StageCanvasState.Empty with
+        {
+            DisplayType = "scripture",
+            Text = John316().Text,
+            ContentTransition = "none",
+            BackgroundMode = "Image",
+            BackgroundImageUrl = imagePath
+        };
+        var image = canvas.FindControl<Image>("PART_ThemeBgImage")!;
+        var mainText = canvas.FindControl<TextBlock>("PART_MainText")!;
+        await DesktopProgramHost.UntilAsync(() => image.Source);
+
+        first.Child = null;
+        second.Child = canvas;
+        Assert.NotNull(await DesktopProgramHost.UntilAsync(() => image.IsVisible ? image.Source : null));
+
+        var fontSize = mainText.FontSize;
+        canvas.Width = 480;
+        await DesktopProgramHost.UntilAsync(() => mainText.FontSize < fontSize ? "fitted" : null);
+        window.Close();
     }
 }
